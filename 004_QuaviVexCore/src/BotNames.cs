@@ -21,6 +21,9 @@ namespace QuaviVex.Core
         public static bool IsFemale(CharacterDef character) => character != null && FemaleCharacters.Contains(character.Id);
         public static string Placeholder(int number) => "Bot " + number;
 
+        /// <summary>Whether <paramref name="name"/> is one of the names <see cref="Assign"/> hands out.</summary>
+        public static bool In(string name) => Array.IndexOf(Men, name) >= 0 || Array.IndexOf(Women, name) >= 0;
+
         /// <summary>Give every bot in <paramref name="botIds"/> an unnumbered name of his character's
         /// gender that nobody else at the table carries. Deterministic for a given seed; a bot
         /// without a character keeps his placeholder name.</summary>

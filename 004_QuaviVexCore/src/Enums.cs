@@ -78,37 +78,6 @@ public enum CardEffect
     MarkedCards
 }
 
-/// <summary>Cosmetic reward slots.</summary>
-public enum CosmeticSlot
-{
-    Hat,
-    FacialHair,
-    Eyewear,
-    Plume,
-    Neck,
-    Belt,
-    Outfit,
-    Revolver,
-    Title
-}
-
-/// <summary>Achievement categories.</summary>
-public enum AchievementGroup
-{
-    Ranks,
-    FirstSteps,
-    Roles,
-    Characters,
-    Gunplay,
-    HighNoon,
-    Cheating,
-    Items,
-    Hogtied,
-    Online,
-    Wardrobe,
-    Endurance
-}
-
 /// <summary>Passive character abilities.</summary>
 public enum Ability
 {

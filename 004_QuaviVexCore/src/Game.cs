@@ -715,7 +715,7 @@ namespace QuaviVex.Core
             drunkSince[p.Id] = Turn;
         }
 
-        public ActionResult Respond(int playerId, int? cardUid)
+        public ActionResult Respond(int playerId, int? cardUid = null)
         {
             var r = RespondNow(playerId, cardUid);
             if (r.Success) NoonIfDue();
@@ -1356,6 +1356,7 @@ namespace QuaviVex.Core
         {
             // Lucky Star adds one chamber but is capped at chambers − 1, so it never makes a spin
             // certain.
+            int odds = luckyChambers;
             if (p.Has(Ability.LuckyStar)) luckyChambers = Math.Min(luckyChambers + 1, chambers - 1);
             // Forced spins are used first and draw nothing from rng, so the seeded sequence after
             // a rigged spin is unchanged.
@@ -1383,7 +1384,7 @@ namespace QuaviVex.Core
                     Emit(new GameEvent { Type = GameEventType.CardDiscarded, Actor = p.Id, Card = cross });
                     // Each re-roll uses up one charm, so the recursion ends when the charms run
                     // out. The failed spin's event stays in the log ahead of the retry.
-                    return Spin(p, reason, luckyChambers, chambers); // re-roll with the same odds
+                    return Spin(p, reason, odds, chambers); // re-roll with the same odds
                 }
             }
             return passed;

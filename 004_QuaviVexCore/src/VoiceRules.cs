@@ -68,7 +68,7 @@ public static class VoiceRules
         if (!voiceOn) return VoicePlan.Off; // voice switched off: nothing to connect
         // Everyone goes to the lobby after game over, dead or alive, as does anyone without a
         // seat.
-        if (!seated || gameOver) return new VoicePlan(VoiceRoom.Lobby);
+        if (!seated || gameOver) return new VoicePlan(VoiceRoom.Saloon);
         // The living hear only the table.
         if (alive) return new VoicePlan(VoiceRoom.Table);
         VoiceRoom room;

@@ -59,8 +59,9 @@ namespace QuaviVex.Core.Bots
         }
 
         // --------------------------------------------------- play ----
-        public static BotCommand? TryPlay(PlayerView view, CardInstance card, int target, bool defensiveOnly)
+        public static BotCommand? TryPlay(PlayerView view, CardInstance card, int target = -1, bool safe = false)
         {
+            bool defensiveOnly = safe;
             var me = view.ViewerId;
             var self = view.Self;
             var players = view.Players;

@@ -30,7 +30,7 @@ public sealed class SmartBot : IBot, IInterjectingBot, IShoppingBot, IGhostBot
             if (price > view.OwnNuggets) continue;
             float value = BotValues.Keep(card);
             if (card.Effect == CardEffect.Beer && me.Life < me.MaxLife) value += 3f;
-            if (card.Effect == CardEffect.Bang && me.Ammo <= 1) value += 3f;
+            if (card.Effect == CardEffect.Shot && me.Ammo <= 1) value += 3f;
             if (card.Effect == CardEffect.Dodge && me.Life <= 2) value += 3f;
             // Holding a weapon already makes a second one worth 4 less.
             if (card.Effect == CardEffect.Weapon && Rules.Weapon(me) is not null) value -= 4f;
@@ -172,7 +172,7 @@ public sealed class SmartBot : IBot, IInterjectingBot, IShoppingBot, IGhostBot
         }
     }
 
-    private static bool IsHostile(CardEffect effect) => effect is CardEffect.Bang or CardEffect.Dodge
+    private static bool IsHostile(CardEffect effect) => effect is CardEffect.Shot or CardEffect.Dodge
         or CardEffect.Duel or CardEffect.Pickpocket or CardEffect.Knockout or CardEffect.HiredGun or CardEffect.Blast;
 
     private static bool IsTeam(Role r) => r is Role.Red or Role.Blue;
@@ -306,7 +306,7 @@ public sealed class SmartBot : IBot, IInterjectingBot, IShoppingBot, IGhostBot
                 ? (int)BotCode.PickHead : (int)BotCode.None);
         // A Duel from a friend is declined only while life is above 2, so a badly hurt bot answers
         // normally.
-        if (view.RequestKind == RequestKind.DiscardShot
+        if (view.RequestKind == RequestKind.Duel
             && view.RequestCause?.Effect == CardEffect.Duel && Enmity(view, view.RequestSource) < 0f && view.Self.Life > 2)
             return BotCommand.Respond((int)BotCode.Decline);
         return BotLogic.Respond(view);
@@ -604,7 +604,7 @@ public sealed class SmartBot : IBot, IInterjectingBot, IShoppingBot, IGhostBot
 
         // See the roles, when the table allows it.
         if (self.GhostCan(GhostAct.SeeRoles) && view.Config.GhostsSeeRoles && !view.Config.FreeForAll && (self.Revived || view.OwnRole == Role.Marshal))
-            return BotCommand.Play((int)BotCode.Haunt, code: Game.GhostCode(GhostAct.SeeRoles));
+            return BotCommand.Play((int)BotCode.Haunt, targetCard: Game.GhostCode(GhostAct.SeeRoles));
         // Avenge the seat that put you here, if they are still standing.
         if (self.GhostCan(GhostAct.Revenge) && self.KilledBy >= 0 && view.Players[self.KilledBy].IsAlive
             && rng.Next(100) < 45)

@@ -250,9 +250,9 @@ namespace QuaviVex.Core.Net
 
         private void HandleHello(ulong clientId, int version, string name, string token)
         {
-            if (version != NetCodec.Version)
+            if (version != NetCodec.ProtocolVersion)
             {
-                Refuse(clientId, $"Different game version (host {NetCodec.Version}, you {version}).");
+                Refuse(clientId, $"Different game version (host {NetCodec.ProtocolVersion}, you {version}).");
                 return;
             }
             // A blank name becomes "Player", and any name is trimmed and cut to 16 characters.
@@ -308,7 +308,7 @@ namespace QuaviVex.Core.Net
             // finds one.
             var me = members.First(x => x.ClientId == clientId && x.Connected);
             send(clientId, NetCodec.Build(MessageType.Welcome,
-                w => { w.Write(NetCodec.Version); w.Write(me.PlayerId); }));
+                w => { w.Write(NetCodec.ProtocolVersion); w.Write(me.PlayerId); }));
             BroadcastLobby();
             if (Game != null) BroadcastProfiles();
             Flush();
@@ -471,7 +471,7 @@ namespace QuaviVex.Core.Net
             var all = Bots.SmartBot.Personality.All;
             // Example: with seed 10 and seat 2, the bot's seed is 312 and its personality is
             // All[12 % All.Length]. Neighbouring seats get neighbouring personalities.
-            return new Bots.BotSeat(playerId, new Bots.SmartBot(seed * 31 + playerId, all[(seed + playerId) % all.Length]));
+            return new Bots.BotSeat(playerId, new Bots.SmartBot(seed * 31 + playerId, all[((seed + playerId) % all.Length + all.Length) % all.Length]));
         }
 
         private void HandleCommand(ulong clientId, BotCommand command)
@@ -550,7 +550,7 @@ namespace QuaviVex.Core.Net
             clock += deltaTime;
             if (Game == null || Game.Phase == Phase.GameOver) return;
 
-            if (Game.Phase == Phase.Choosing)
+            if (Game.Phase == Phase.CharacterSelection)
             {
                 // Every bot that still has to choose does so now.
                 foreach (var bot in bots.Values.ToList())
@@ -710,7 +710,7 @@ namespace QuaviVex.Core.Net
             if (Game == null) return;
 
             // Once, when the choosing is over: the bots get their names.
-            if (!botsNamed && Game.Phase != Phase.Choosing) { botsNamed = true; BotNames.Assign(Game, botIds, seed, BotSuffix); }
+            if (!botsNamed && Game.Phase != Phase.CharacterSelection) { botsNamed = true; BotNames.Assign(Game, botIds, seed, BotSuffix); }
 
             foreach (var m in members)
             {

@@ -76,7 +76,7 @@ public static class BalanceReport
         var all = SmartBot.Personality.All;
         // Example: seed 1 at seat 2 gives bot seed 97 + 26 + 1 = 124 and personality all[3 %
         // length].
-        return new SmartBot(seed * 97 + playerId * 13 + 1, all[(seed + playerId) % all.Length]);
+        return new SmartBot(seed * 97 + playerId * 13 + 1, all[((seed + playerId) % all.Length + all.Length) % all.Length]);
     }
 
     public static BalanceSummary Run(int players, int games,

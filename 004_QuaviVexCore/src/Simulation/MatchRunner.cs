@@ -26,7 +26,7 @@ namespace QuaviVex.Core.Simulation
                 // The step cap keeps a game that never reaches GameOver from looping forever. The
                 // message carries players, seed and phase so the run can be replayed.
                 if (++steps > maxSteps) throw new InvalidOperationException($"Game did not finish (players {players}, seed {seed}, phase {game.Phase}).");
-                if (game.Phase == Phase.Duel)
+                if (game.Phase == Phase.CharacterSelection)
                 {
                     // In a duel every seat that still owes an action acts in the same step. The
                     // continue skips shopping, reactions and the single acting player.
@@ -121,7 +121,9 @@ namespace QuaviVex.Core.Simulation
                         break;
                     case GameEventType.CardPlayed:
                         Count(result.CardsPlayed, e.Card.Def.Id);
-                        if (e.Card.Def.Effect == CardEffect.Bang) result.Shots++;
+                        break;
+                    case GameEventType.Fired:
+                        result.Shots++;
                         break;
                     case GameEventType.CardEquipped:
                         // Equipped cards count toward CardsPlayed as well.
