@@ -312,24 +312,23 @@ namespace QuaviVex.Presentation
             {
                 switch (e.Type)
                 {
-                    case GameEventType.PhaseChanged:
+                    case GameEventType.TurnStarted:
                         ResetAll();                               // new round: everyone back at their posts
                         break;
 
                     case GameEventType.CardPlayed:
                         // The attack the target may answer, so a reaction is read as the answer it is
-                        if (e.Card != null && e.Card.Def.Effect == CardEffect.Shoot) lastAttack = CardEffect.Shoot;
-                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.Gatling)
+                        if (e.Card != null && e.Card.Def.Effect == CardEffect.Duel) lastAttack = CardEffect.Duel;
+                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.Volley)
                         {
-                            lastAttack = CardEffect.Gatling;
+                            lastAttack = CardEffect.Volley;
                             Play(e.Actor, Gatling(Get(e.Actor), OthersAlive(e.Actor)));
                         }
-                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.WildShot) lastAttack = CardEffect.WildShot;
-                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.ThrowWeapon && e.Text == "throw" && e.Target >= 0)
+                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.Knife && e.Text == "throw" && e.Target >= 0)
                             Play(e.Actor, ThrowKnife(Get(e.Actor), e.Target));
-                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.StageCoach)
+                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.Stagecoach)
                             StartCoroutine(Delivery(e.Actor, sackPrefab, 0.3f));
-                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.WellsFargoStage)
+                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.Express)
                             StartCoroutine(Delivery(e.Actor, chestPrefab, 0.32f));
                         else if (e.Card != null && e.Card.Def.Effect == CardEffect.Beer)
                         {
@@ -337,58 +336,57 @@ namespace QuaviVex.Presentation
                             Play(drinker, Drink(Get(drinker), bottlePrefab, bottleScale, 0.13f, null));
                         }
                         else if (e.Card != null && e.Card.Def.Effect == CardEffect.Saloon) StartCoroutine(Saloon());
-                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.SodaPop)
+                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.Coffee)
                             Play(e.Actor, Drink(Get(e.Actor), mugPrefab, mugScale, 0.1f, null));
-                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.HiredHand)
+                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.HiredGun)
                         {
-                            lastAttack = CardEffect.HiredHand;                         // an incoming shot
+                            lastAttack = CardEffect.HiredGun;                         // an incoming shot
                             if (e.Target >= 0) StartCoroutine(HiredShot(e.Target));    // from nowhere
                         }
-                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.ThrownTomahawk)
+                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.Blast)
                         {
-                            lastAttack = CardEffect.ThrownTomahawk;                    // an incoming throw
+                            lastAttack = CardEffect.Blast;                    // an incoming throw
                             if (e.Target >= 0) StartCoroutine(Thrown(e.Target));
                         }
                         break;
 
-                    case GameEventType.UndeadAttacked:
+                    case GameEventType.Fired:
                         lastAttack = default;                                // the undead's own attack is not a held one
                         if (e.Target >= 0) Play(e.Actor, Shoot(Get(e.Actor), new[] { e.Target }));
                         break;
 
-                    case GameEventType.UndeadDodged:
+                    case GameEventType.CoverHit:
                         Play(e.Actor, Dodge(Get(e.Actor)));
                         break;
 
-                    case GameEventType.CheatAccused:
+                    case GameEventType.Accused:
                         Accused(e);
                         break;
 
-                    case GameEventType.UndeadMoved:
+                    case GameEventType.CutLoose:
                         // Only when Flag is false and the target is someone else. The shot goes at
                         // the target's ropes, 0.22 below the chest.
                         if (!e.Flag && e.Target >= 0 && e.Target != e.Actor)
                             Play(e.Actor, ShootRopes(Get(e.Actor), ChestOf(e.Target) + Vector3.down * 0.22f));
                         break;
 
-                    case GameEventType.BeerPlayed:
+                    case GameEventType.BeerSaved:
                         Play(e.Actor, Drink(Get(e.Actor), bottlePrefab, bottleScale, 0.13f, null));
                         break;
 
-                    case GameEventType.CardReactedTo:
+                    case GameEventType.Responded:
                         if (e.Card != null)
                         {
                             if (e.Card.Def.Effect == CardEffect.Dodge) Play(e.Actor, Dodge(Get(e.Actor)));
-                            else if (e.Card.Def.Effect == CardEffect.ReAim)
+                            else if (e.Card.Def.Effect == CardEffect.Shot)
                             {
                                 // Answering a Shoot bang-for-bang: the answer IS a shot back
-                                if (lastAttack == CardEffect.Shoot && e.Target >= 0) Play(e.Actor, Shoot(Get(e.Actor), new[] { e.Target }));
-                                else if (lastAttack == CardEffect.WildShot) Play(e.Actor, ShootAt(Get(e.Actor), streetPoint));
+                                if (lastAttack == CardEffect.Duel && e.Target >= 0) Play(e.Actor, Shoot(Get(e.Actor), new[] { e.Target }));
                             }
                         }
                         break;
 
-                    case GameEventType.ItemUsed:
+                    case GameEventType.CardFlipped:
                         // Amount is the chamber the cylinder stops on and must be at least 1.
                         // Target, when given, is the count of lucky chambers, otherwise 2. Flag is
                         // passed on as the lucky result.
@@ -397,7 +395,7 @@ namespace QuaviVex.Presentation
                         if (e.Text == "dynamite" && !e.Flag) Explode();
                         break;
 
-                    case GameEventType.PlayerDied:
+                    case GameEventType.PlayerEliminated:
                         if (actors.TryGetValue(e.Target >= 0 ? e.Target : e.Actor, out var dead))
                             Cancel(dead);                                    // the pose drops with the body
                         // The kill marker is raised only for someone other than the local player,
@@ -1120,7 +1118,7 @@ namespace QuaviVex.Presentation
             {
                 switch (e.Type)
                 {
-                    case GameEventType.PlayerHit:
+                    case GameEventType.Damaged:
                         if (e.Target >= 0)
                         {
                             var shot = ShotAt(e.Target);
@@ -1145,7 +1143,7 @@ namespace QuaviVex.Presentation
                         }
                         break;
 
-                    case GameEventType.CardReactedTo:       // a dodge: the round misses
+                    case GameEventType.Responded:       // a dodge: the round misses
                         if (e.Card != null && e.Card.Def.Effect == CardEffect.Dodge)
                         {
                             var shot = ShotAt(e.Actor);
@@ -1161,7 +1159,7 @@ namespace QuaviVex.Presentation
                         }
                         break;
 
-                    case GameEventType.UndeadDodged:
+                    case GameEventType.CoverHit:
                         {
                             var shot = ShotAt(e.Actor);
                             int t = e.Actor;
@@ -1174,7 +1172,7 @@ namespace QuaviVex.Presentation
                             break;
                         }
 
-                    case GameEventType.PlayerDied:
+                    case GameEventType.PlayerEliminated:
                     {
                         int fallen = e.Target >= 0 ? e.Target : e.Actor;
                         if (fallen >= 0)
@@ -1192,7 +1190,7 @@ namespace QuaviVex.Presentation
                         break;
                     }
 
-                    case GameEventType.CardResolved:
+                    case GameEventType.Revived:
                         RestoreHat(e.Target >= 0 ? e.Target : e.Actor);
                         break;
                 }
@@ -1531,7 +1529,7 @@ namespace QuaviVex.Presentation
             for (int i = 0; i < view.Players.Count; i++)
                 if (view.Players[i].Equipment != null)
                     foreach (var c in view.Players[i].Equipment)
-                        if (c.Def.Effect == CardEffect.Cover)
+                        if (c.Def.Effect == CardEffect.Barrel)
                             ShowCracked(table.ViewOf(c.Uid), view.Players[i].CoverLeft == 1);
         }
 
@@ -1859,7 +1857,7 @@ namespace QuaviVex.Presentation
             if (table != null && Time.time >= nextCoverSync) { nextCoverSync = Time.time + 0.4f; SyncCovers(); }
             var view = table != null ? table.View : null;
             // Mugs appear only at the table once the game has started.
-            bool seated = view != null && view.Phase != Phase.AwaitingPlayers && !TableInput.InStreet;
+            bool seated = view != null && view.Phase != Phase.CharacterSelection && !TableInput.InStreet;
 
             // Actors given a mug this frame. Anyone not in the set loses their mug below.
             var drawn = new HashSet<int>();
@@ -2039,7 +2037,7 @@ namespace QuaviVex.Presentation
             {
                 if (!view.Players[id].IsAlive) continue;
                 var character = view.Players[id].Character;
-                if (character?.Ability == Ability.Oracle) continue; // Oracle has no glass
+                if (character?.Ability == Ability.Giant) continue; // Oracle has no glass
                 var mug = Spawn(glassPrefab, glassScale);
                 // Spawn fails only when the prefab is missing, which would fail every glass, so
                 // the round stops.
@@ -2088,7 +2086,7 @@ namespace QuaviVex.Presentation
             var view = table.View;
             for (int p = 0; p < view.Players.Count; p++)
                 foreach (var c in view.Players[p].Equipment)
-                    if (c.Def.Effect == CardEffect.Liquor) return p;
+                    if (c.Def.Effect == CardEffect.Dynamite) return p;
             return -1;
         }
 
@@ -2231,7 +2229,7 @@ namespace QuaviVex.Presentation
             // The player list is indexed directly, so callers must pass an id already known to be
             // in range.
             foreach (var c in table.View.Players[playerId].Equipment)
-                if (c.Def.Effect == CardEffect.Handcuff) return true;
+                if (c.Def.Effect == CardEffect.Jail) return true;
             return false;
         }
 

@@ -62,7 +62,7 @@ namespace QuaviVex.Presentation
         {
             PlayerView v = controller.Session?.View;
             if (controller.CurrentMode == GameController.Mode.Menu || v == null) return introMusic != null ? introMusic : saloonMusic;
-            if (v.Phase == Phase.CharacterChoice) return characterChoiceMusic;
+            if (v.Phase == Phase.CharacterSelection) return characterChoiceMusic;
             // The finale needs exactly two living players and a phase other than GameOver.
             bool finale = v.Config.HighNoonFinale && v.Phase != Phase.GameOver
                           && Rules.AliveCount(v.Players) == 2;
@@ -210,9 +210,9 @@ namespace QuaviVex.Presentation
                         break;
                     case GameEventType.CardPlayed:
                         bool scenes = ActionDirector.ScenesEnabled;
-                        // A Barrel with scenes enabled plays nothing here.
-                        if (e.Card != null && e.Card.Def.Effect == CardEffect.LoadChamber) Play(SoundBank.Pick("load", cardPlace), 0.9f, 0.08f);
-                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.Barrel)
+                        // A Gatling Gun with scenes enabled plays nothing here.
+                        if (e.Card != null && e.Card.Def.Effect == CardEffect.Shot) Play(SoundBank.Pick("load", cardPlace), 0.9f, 0.08f);
+                        else if (e.Card != null && e.Card.Def.Effect == CardEffect.Volley)
                         {
                             // Without a scene, one shot for every other living player.
                             if (!scenes)
@@ -225,51 +225,46 @@ namespace QuaviVex.Presentation
                         }
                         else Play(cardPlace, 0.8f, 0.1f);
                         break;
-                    case GameEventType.ShotFired:
+                    case GameEventType.Fired:
                         if (!ActionDirector.ScenesEnabled) Play(Gunshot);   // scene syncs the shot
                         break;
-                    case GameEventType.ShotAvoided:
+                    case GameEventType.CoverHit:
                         if (e.Flag || e.Actor == e.Target) Play(cardPlace, 0.9f, 0.1f); // dodged a duel – just the card onto the table
                         else if (!ActionDirector.ScenesEnabled) Play(Gunshot);
                         break;
-                    case GameEventType.FieryTurn:
+                    case GameEventType.MissedInDark:
                         Ricochet(0.8f);
                         break;
                     case GameEventType.CardDiscarded:
-                    case GameEventType.ItemAdded:
-                    case GameEventType.ItemRemoved:
+                    case GameEventType.CardEquipped:
+                    case GameEventType.CardStolen:
                         Play(cardPlace, 0.8f, 0.1f);
                         break;
-                    case GameEventType.OtherEffect:
+                    case GameEventType.CardFlipped:
                         Play(cardFlip, 0.8f, 0.05f);
                         // The boom plays only when Flag is false; the card flip plays either way.
                         if (e.Text == "dynamite" && !e.Flag) Boom();   // the fuse burned down
                         break;
-                    case GameEventType.CardDiverted:
-                        if (e.Card != null && e.Card.Def.Effect == CardEffect.Missed) Ricochet(0.7f);
+                    case GameEventType.Responded:
+                        if (e.Card != null && e.Card.Def.Effect == CardEffect.Dodge) Ricochet(0.7f);
                         else if (e.Card != null) Play(Gunshot, 0.8f, 0.05f);
                         break;
-                    case GameEventType.DamageTaken:
-                    case GameEventType.DuelHit:
+                    case GameEventType.Damaged:
                         Play(Hit, e.Target == me ? 1f : 0.6f, 0.05f);
                         break;
-                    case GameEventType.HpChanged:
-                    case GameEventType.DuelHealed:
+                    case GameEventType.Healed:
                         Play(heal, 0.6f, 0f);
                         break;
                     case GameEventType.PlayerEliminated:
                         Play(eliminated, 0.9f, 0f);
                         break;
-                    case GameEventType.MatchEnded:
-                        Play(bell, 0.7f, 0f);
-                        break;
                     case GameEventType.TurnStarted:
                         if (e.Actor == me) Bell(0.8f);
                         break;
-                    case GameEventType.DuelStarted:
+                    case GameEventType.ResponseRequested:
                         if (e.Target == me && e.Amount != 5) Bell(0.65f);
                         break;
-                    case GameEventType.CoinsAwarded:
+                    case GameEventType.NuggetsChanged:
                         if (e.Actor == me) Play(coins, 0.6f, 0f);
                         break;
                     case GameEventType.GameOver:
@@ -280,8 +275,6 @@ namespace QuaviVex.Presentation
                     case GameEventType.CharacterChosen:
                         break;  // quiet – character art is the star
                     case GameEventType.DuelRound:
-                        break;
-                    case GameEventType.Retitled:
                         break;
                 }
             }

@@ -57,7 +57,7 @@ namespace QuaviVex.Presentation
                         Debug.Log("[QuaviVex] AutoPilot: move refused – passing");
                         s.Respond(null);       // always-legal escapes
                     }
-                    else if (v.Phase == Phase.MyTurn && v.CurrentPlayer == v.ViewerId)
+                    else if (v.Phase == Phase.Playing && v.CurrentPlayer == v.ViewerId)
                     {
                         Debug.Log("[QuaviVex] AutoPilot: move refused – ending the turn");
                         s.EndTurn();
@@ -65,7 +65,7 @@ namespace QuaviVex.Presentation
                 }
                 return;
             }
-            bool showdown = v.MustRespond && v.RequestKind == RequestKind.DuelCard;
+            bool showdown = v.MustRespond && v.RequestKind == RequestKind.Draw;
             if (StreetDuel.Holding && showdown) return;     // the full-screen draw sequence is showing
             timer += Time.deltaTime;
             // The timer runs on scaled time, so time scale slows the bot.
@@ -78,7 +78,7 @@ namespace QuaviVex.Presentation
             actedAt = Time.time;
             switch (cmd.Type)
             {
-                case BotCommandType.Character: s.ChooseCharacter(cmd.CharacterId); break;
+                case BotCommandType.ChooseCharacter: s.ChooseCharacter(cmd.CharacterId); break;
                 case BotCommandType.PlayCard: s.PlayCard(cmd.CardUid, cmd.Target, cmd.TargetCard); break;
                 // A negative CardUid means pass, which is sent as null.
                 case BotCommandType.Respond: s.Respond(cmd.CardUid < 0 ? (int?)null : cmd.CardUid); break;

@@ -33,29 +33,16 @@ namespace QuaviVex.Presentation
             // Any effect not listed here is a Draw card.
             switch (def.Effect)
             {
-                case CardEffect.Bang:
-                case CardEffect.Missed:
-                case CardEffect.Carabine:
-                case CardEffect.S1851:
-                case CardEffect.Derringer:
-                case CardEffect.Remington:
-                case CardEffect.RevCarabine:
+                case CardEffect.Shot:
                 case CardEffect.Duel:
-                case CardEffect.Schofield:
-                case CardEffect.Wesson:
-                case CardEffect.Winchester:
-                case CardEffect.KitCarlson:
-                case CardEffect.HideVolcanic:
                     return Role.Attack;
                 case CardEffect.Barrel:
                 case CardEffect.Dodge:
                 case CardEffect.Jail:
-                case CardEffect.HideLeather:
-                case CardEffect.HideDusters:
                     return Role.Defense;
                 case CardEffect.Beer:
                 case CardEffect.Saloon:
-                case CardEffect.GenStore:
+                case CardEffect.GeneralStore:
                     return Role.Heal;
                 case CardEffect.Weapon:
                     return Role.Weapon;

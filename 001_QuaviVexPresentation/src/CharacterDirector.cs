@@ -139,7 +139,7 @@ namespace QuaviVex.Presentation
 
             // Settle the current player before reacting to the events.
             foreach (GameEvent e in events)
-                if (e.Type == QuaviVex.Core.GameEventType.TurnChanged) currentPlayer = e.Actor;
+                if (e.Type == QuaviVex.Core.GameEventType.TurnStarted) currentPlayer = e.Actor;
 
             // Events apply in order, so a later event's gaze replaces an earlier one from the same
             // batch.
@@ -147,16 +147,16 @@ namespace QuaviVex.Presentation
             {
                 switch (e.Type)
                 {
-                    case QuaviVex.Core.GameEventType.TurnChanged:
+                    case QuaviVex.Core.GameEventType.TurnStarted:
                         LookAll(e.Actor);
                         break;
-                    case QuaviVex.Core.GameEventType.DiceDrawn:
+                    case QuaviVex.Core.GameEventType.DrawResult:
                         if (e.Target >= 0) { LookAll(e.Target); Look(e.Actor, e.Target); }
                         break;
-                    case QuaviVex.Core.GameEventType.DiceViewed:
+                    case QuaviVex.Core.GameEventType.Peeked:
                         if (e.Target >= 0) { LookAll(e.Target); Look(e.Actor, e.Target); }
                         break;
-                    case QuaviVex.Core.GameEventType.SecretSignalled:
+                    case QuaviVex.Core.GameEventType.Accused:
                         // The later calls override LookAll for the actor and target, so those two
                         // end up facing each other while everyone else watches the target.
                         if (e.Target >= 0) { LookAll(e.Target); Look(e.Actor, e.Target); Look(e.Target, e.Actor); }
@@ -164,7 +164,7 @@ namespace QuaviVex.Presentation
                     case QuaviVex.Core.GameEventType.PlayerEliminated:
                         CharacterOf(e.Target)?.Hit();
                         break;
-                    case QuaviVex.Core.GameEventType.RoundStarted:
+                    case QuaviVex.Core.GameEventType.GameStarted:
                         foreach (SeatTarget t in seatTargets) t.Character?.LookAhead();
                         break;
                 }

@@ -85,9 +85,9 @@ namespace QuaviVex.Presentation
                 if (!n.Contains("Attach_")) continue;
                 // Bandana is checked first, so a name containing both words counts as a bandana.
                 if (n.Contains("Bandana"))
-                    ownAttachments.Add((mf.gameObject, CosmeticSlot.Bandana));
+                    ownAttachments.Add((mf.gameObject, CosmeticSlot.Neck));
                 else if (n.Contains("Holster") || n.Contains("Pouch"))
-                    ownAttachments.Add((mf.gameObject, CosmeticSlot.Accessory));
+                    ownAttachments.Add((mf.gameObject, CosmeticSlot.Belt));
             }
             return true;
         }
@@ -133,7 +133,7 @@ namespace QuaviVex.Presentation
             hatOff = false;
 
             // One material for the body and everything mounted on it.
-            CosmeticItem fxItem = shown[CosmeticSlot.Status];
+            CosmeticItem fxItem = shown[CosmeticSlot.Outfit];
             // ?? binds tighter than ?:, so a missing palette falls back to the original material
             // only on the catalogue branch.
             Material outfit = fxItem.IsOwn ? originalMaterial : lib.PaletteFor(fxItem.Asset) ?? originalMaterial;
@@ -143,8 +143,8 @@ namespace QuaviVex.Presentation
                     r.sharedMaterial = outfit;
 
             // ---- Over the head -------------------------------------------
-            foreach (CosmeticSlot slot in new[] { CosmeticSlot.Hat, CosmeticSlot.Mask,
-                         CosmeticSlot.Scarf, CosmeticSlot.Plume })
+            foreach (CosmeticSlot slot in new[] { CosmeticSlot.Hat, CosmeticSlot.FacialHair,
+                         CosmeticSlot.Eyewear, CosmeticSlot.Plume })
             {
                 CosmeticItem item = shown[slot];
                 if (item.IsOwn || item.IsNone || head == null) continue;
@@ -157,7 +157,7 @@ namespace QuaviVex.Presentation
 
             // ---- Loose gear ------------------------------------------------
             foreach (var own in ownAttachments) own.root.SetActive(false);
-            foreach (CosmeticSlot slot in new[] { CosmeticSlot.Bandana, CosmeticSlot.Accessory })
+            foreach (CosmeticSlot slot in new[] { CosmeticSlot.Neck, CosmeticSlot.Belt })
             {
                 CosmeticItem item = shown[slot];
                 if (item.IsOwn || item.IsNone) continue;

@@ -110,7 +110,7 @@ namespace QuaviVex.Presentation
             if (item == null) return false;
             // Only face hair with IsOwn false is checked here; every other item passes whatever
             // the model.
-            if (item.Slot == CosmeticSlot.FaceHair && !item.IsOwn)
+            if (item.Slot == CosmeticSlot.FacialHair && !item.IsOwn)
             {
                 var body = RigFor(meshName);
                 // A model with no rig entry is not restricted.

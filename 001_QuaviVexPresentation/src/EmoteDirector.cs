@@ -451,15 +451,15 @@ namespace QuaviVex.Presentation
                     case GameEventType.CardPlayed:
                         // The literal ids index Phrases: 3 is Cheers, 2 Missed, 9 Cheat, 8 NoWay.
                         if (ev.Card?.Def.Effect == CardEffect.Duel) Maybe(ev.Actor, 3, 0.35f);
-                        else if (ev.Card?.Def.Effect == CardEffect.DrawOthers) Maybe(RandomBot(), 3, 0.7f);
+                        else if (ev.Card?.Def.Effect == CardEffect.Saloon) Maybe(RandomBot(), 3, 0.7f);
                         break;
 
-                    case GameEventType.CardPassed:
+                    case GameEventType.DynamitePassed:
                         Maybe(ev.Actor, 3, 0.5f);
                         break;
 
-                    case GameEventType.ShotResolved:
-                        if (ev.Card?.Def.Effect == CardEffect.Death) Maybe(ev.Actor, 2, 0.3f);
+                    case GameEventType.Responded:
+                        if (ev.Card?.Def.Effect == CardEffect.Dodge) Maybe(ev.Actor, 2, 0.3f);
                         break;
 
                     case GameEventType.Accused:
@@ -467,11 +467,11 @@ namespace QuaviVex.Presentation
                         else Maybe(ev.Target, 8, 0.6f);              // "Oh, come on!"
                         break;
 
-                    case GameEventType.DrawResolved:
+                    case GameEventType.CardFlipped:
                         if (ev.Text == "barrel" && ev.Flag) Maybe(ev.Actor, 2, 0.3f);
                         break;
 
-                    case GameEventType.BangHit:
+                    case GameEventType.Damaged:
                         // The split gives 25% Remember, 20% NoWay, 15% MyTurn and 40% NiceShot
                         // from another bot. Each then has its own chance, e.g. NoWay overall 0.2 ×
                         // 0.35 = 7%.
@@ -482,11 +482,11 @@ namespace QuaviVex.Presentation
                         else Maybe(RandomBot(ev.Target), 1, 0.2f);
                         break;
 
-                    case GameEventType.PlayerDamaged:
+                    case GameEventType.CardStolen:
                         Maybe(ev.Target, 9, 0.3f);  // "You cheating snake"
                         break;
 
-                    case GameEventType.PlayerDied:
+                    case GameEventType.PlayerEliminated:
                         // Target is used whenever it is set (0 or more); Actor only when it is
                         // negative.
                         int shooter = ev.Target >= 0 ? ev.Target : ev.Actor;
@@ -497,7 +497,7 @@ namespace QuaviVex.Presentation
                                 UnityEngine.Random.value < 0.5f ? 1 /* Told you so */ : 9 /* See you down here */, 0.5f);
                         break;
 
-                    case GameEventType.GameEnded:
+                    case GameEventType.GameOver:
                         if (view.Result != null)
                         {
                             foreach (var winner in view.Result.WinnerIds)

@@ -66,12 +66,12 @@ namespace QuaviVex.Presentation
       {
          switch (e.Type)
          {
-            case GameEventType.DeckPicked:
+            case GameEventType.CharacterChosen:
                return Say(e, view, "You chose {2}.", null, "{0} chose {2}.",
                   CharacterCatalog.ById(e.Text)?.Name ?? "?");
             case GameEventType.TurnStarted:
                return Say(e, view, "— Your turn —", null, "— Turn: {0} —");
-            case GameEventType.BottleShattered:
+            case GameEventType.CardDrawn:
                // A shatter is only told when the text is "bottle". Any other shatter is hidden.
                return e.Text == "bottle"
                   ? Say(e, view, "You smash the empty bottle – the broken neck stays in your hand: a Bar Brawl.", null, "{0} smashes the empty bottle – the broken neck stays in hand: a Bar Brawl.")
@@ -87,36 +87,36 @@ namespace QuaviVex.Presentation
                // 'something'.
                switch (e.Card?.Def.Effect)
                {
-                  case CardEffect.HandSearch:
+                  case CardEffect.Mirror:
                      return Say(e, view, "You sneak a look at {1} in a pocket mirror.", "{0} sneaks a look at you in a pocket mirror.", "{0} sneaks a look at {1} in a pocket mirror.");
-                  case CardEffect.HushMoney:
+                  case CardEffect.Bribe:
                      return Say(e, view, "You slide a pouch of gold over to {1} – Hush Money. Everyone saw it.", "{0} slides a pouch of gold over to you – Hush Money. Everyone saw it.", "{0} slides a pouch of gold over to {1} – Hush Money. Everyone saw it.");
-                  case CardEffect.Bible:
+                  case CardEffect.Cross:
                      return Say(e, view, "You hold a Holy Cross over {1}'s body…", null, "{0} holds a Holy Cross over {1}'s body…");
-                  case CardEffect.LampOut:
+                  case CardEffect.Blackout:
                      return Say(e, view, "You knock the lamp over – the saloon goes dark!", null, "{0} knocks the lamp over – the saloon goes dark!");
                   case CardEffect.SnakeOil:
                      return Say(e, view, "You uncork a bottle of Snake Oil…", null, "{0} uncorks a bottle of Snake Oil…");
-                  case CardEffect.PickPocket:
+                  case CardEffect.StickyFingers:
                      return Say(e, view, "You slip a hand into {1}'s pocket…", "{0} slips a hand into your pocket…", "{0} slips a hand into {1}'s pocket…");
                   case CardEffect.Bandolier:
                      return Say(e, view, "You sling on a Bandolier – reloaded, and one more shot this turn.", null, "{0} slings on a Bandolier – reloaded, and one more shot this turn.");
                   case CardEffect.HiredGun:
                      return Say(e, view, "You pay a hired gun – who turns on {1}!", "{0} pays a hired gun – who turns on you!", "{0} pays a hired gun – who turns on {1}!");
-                  case CardEffect.Dynamite:
+                  case CardEffect.Blast:
                      return Say(e, view, "You light Blasting Powder and throw it at {1}!", "{0} lights Blasting Powder and throws it at you!", "{0} lights Blasting Powder and throws it at {1}!");
-                  case CardEffect.BlackCoffee:
+                  case CardEffect.Coffee:
                      return Say(e, view, "You down a cup of Black Coffee – sober, sharp and loaded.", null, "{0} downs a cup of Black Coffee – sober, sharp and loaded.");
                   case CardEffect.MarkedCards:
                      return Say(e, view, "You deal from a Marked deck – three in, two out.", null, "{0} deals from a Marked deck – three in, two out.");
                   // Generosity with no target falls through to the generic 'played' line.
-                  case CardEffect.GenerosityRound when e.Target >= 0:
+                  case CardEffect.Beer when e.Target >= 0:
                      return Say(e, view, "You hand {1} a Whiskey.", "{0} hands you a Whiskey.", "{0} hands {1} a Whiskey.");
                }
                return e.Target < 0
                   ? Say(e, view, "You played {2}.", null, "{0} played {2}.", Item(e.Card))
                   : Say(e, view, "You played {2} on {1}.", "{0} played {2} on you.", "{0} played {2} on {1}.", Item(e.Card));
-            case GameEventType.CardPut:
+            case GameEventType.CardEquipped:
                // The Rattlesnake is tested first, even if actor and target are the same.
                // Otherwise, actor equal to target means the card went on the actor's own table.
                return e.Card?.Def.Effect == CardEffect.Rattlesnake
@@ -124,7 +124,7 @@ namespace QuaviVex.Presentation
                   : e.Actor != e.Target
                   ? Say(e, view, "You put {2} on {1}.", "{0} put {2} on you.", "{0} put {2} on {1}.", Item(e.Card))
                   : Say(e, view, "You laid out {2}.", null, "{0} laid out {2}.", Item(e.Card));
-            case GameEventType.CharacterCardTaken:
+            case GameEventType.CardStolen:
                // Flag marks an item lifted, as opposed to a hand card taken. With no card, the
                // line does not say which one.
                if (e.Flag)
@@ -136,11 +136,11 @@ namespace QuaviVex.Presentation
                return e.Card == null
                   ? Say(e, view, "You took a hand card from {1}.", "{0} took a hand card from you.", "{0} took a hand card from {1}.")
                   : Say(e, view, "You took {2} from {1}.", "{0} took {2} from you.", "{0} took {2} from {1}.", Item(e.Card));
-            case GameEventType.BigTipPulled:
+            case GameEventType.TrapSprung:
                // The actor owns the trap and the target is the one caught, so 'your Bear Trap' is
                // the actor's line.
                return Say(e, view, "SNAP! {1} steps into your Bear Trap – that's a life, and nothing to show for it.", "SNAP! You step into {0}'s Bear Trap – that's a life, and nothing to show for it.", "SNAP! {1} steps into {0}'s Bear Trap – that's a life, and nothing to show for it.");
-            case GameEventType.CylinderSpun:
+            case GameEventType.CardFlipped:
                // Any unrecognised text reads as Russian Roulette. Lines with no mine or atMe name
                // even the viewer by seat name.
                return e.Text switch
@@ -153,11 +153,11 @@ namespace QuaviVex.Presentation
                   "snake" => Say(e, view, null, null, e.Flag ? "Rattlesnake ({0}): it slithers off into the dust." : "Rattlesnake ({0}): it bites!"),
                   _ => Say(e, view, null, null, e.Flag ? "Russian Roulette ({0}): click… empty chamber. It moves on." : "Russian Roulette ({0}): POW!"),
                };
-            case GameEventType.RevolverPassed:
+            case GameEventType.DynamitePassed:
                return Say(e, view, null, "The roulette revolver slides over to you.", "The roulette revolver slides over to {1}.");
-            case GameEventType.TurnSkipped:
+            case GameEventType.JailSkipped:
                return Say(e, view, "Hogtied: you skip the turn.", null, "Hogtied: {0} skips the turn.");
-            case GameEventType.Duel:
+            case GameEventType.Fired:
                if (!e.Flag)
                {
                   return Say(e, view, "You fire at {1}!", "{0} fires at you!", "{0} fires at {1}!");
@@ -166,12 +166,12 @@ namespace QuaviVex.Presentation
                // Noon shot.
                return e.Amount == 1 ? Say(e, view, "You are quicker and fire at {1}.", "{0} is quicker and fires at you.", "{0} is quicker and fires at {1}.")
                   : Say(e, view, "High Noon: you fire at {1}.", "High Noon: {0} fires at you.", "High Noon: {0} fires at {1}.");
-            case GameEventType.RoundResolution:
+            case GameEventType.AmmoChanged:
                // An unflagged event is hidden, and a negative amount leaves the count out.
                return !e.Flag ? null
                   : e.Amount < 0 ? Say(e, view, "You load up.", null, "{0} loads up.")
                   : Say(e, view, "You load up: {2} in the cylinder.", null, "{0} loads up: {2} in the cylinder.", e.Amount);
-            case GameEventType.SleeveOpened:
+            case GameEventType.Sleeved:
                // Only the opener learns that the sleeve was empty. Everyone else gets the same
                // line as for a real card, so they cannot tell the difference.
                if (e.Actor == view.ViewerId && e.Card == null)
@@ -179,7 +179,7 @@ namespace QuaviVex.Presentation
                   return Loc.T("Your fingers wander to your sleeve… nothing in it, but they don't know that.");
                }
                return Say(e, view, "You fiddle with your sleeve…", null, "{0} fiddles with their sleeve…");
-            case GameEventType.SleevePulled:
+            case GameEventType.Accused:
                // When the sleeves are clean, the accuser ({0}) pays the life in every version of
                // the line.
                return !e.Flag
@@ -187,11 +187,11 @@ namespace QuaviVex.Presentation
                   : Say(e, view, "You call {1} a cheat – and pull {2} out of their sleeve!", "{0} calls you a cheat – and pulls {2} out of your sleeve!", "{0} calls {1} a cheat – and pulls {2} out of their sleeve!", Item(e.Card));
             // The guarded case must come before the plain ArmorBuckle case, which takes every
             // amount above zero as the hits left before the cover breaks.
-            case GameEventType.ArmorBuckle when e.Amount <= 0:
+            case GameEventType.CoverHit when e.Amount <= 0:
                return Say(e, view, "Your Iron Cover takes the bullet and buckles.", null, "{0}'s Iron Cover takes the bullet and buckles.");
-            case GameEventType.ArmorBuckle:
+            case GameEventType.CoverHit:
                return Say(e, view, "The bullet rings off your Iron Cover ({2} more and it's scrap).", null, "The bullet rings off {0}'s Iron Cover ({2} more and it's scrap).", e.Amount);
-            case GameEventType.ResponseNeeded:
+            case GameEventType.Responded:
                // Only a flagged event with one of these five texts is a choice line. Anything else
                // is an answered attack, where a null card means the hit was taken.
                if (e.Flag && e.Text == "fireback")
@@ -215,43 +215,43 @@ namespace QuaviVex.Presentation
                   return Say(e, view, "You push the pouch back to {1}. No deal.", "{0} pushes the pouch back to you. No deal.", "{0} pushes the pouch back to {1}. No deal.");
                }
                return e.Card == null ? Say(e, view, "You took the hit.", null, "{0} took the hit.") : Say(e, view, "You answered: {2}.", null, "{0} answered: {2}.", Item(e.Card));
-            case GameEventType.LifeLost:
+            case GameEventType.Damaged:
                // The one losing lives is the target. Any amount other than 1, including 0, takes
                // the plural.
                return e.Amount != 1 ? Say(e, view, null, "You lost {2} lives.", "{1} lost {2} lives.", e.Amount) : Say(e, view, null, "You lost a life.", "{1} lost a life.");
-            case GameEventType.LifeRestored:
+            case GameEventType.Healed:
                return e.Amount != 1 ? Say(e, view, "You healed {2} lives.", null, "{0} healed {2} lives.", e.Amount) : Say(e, view, "You healed 1 life.", null, "{0} healed 1 life.");
-            case GameEventType.WhiskeyUsed:
+            case GameEventType.BeerSaved:
                return Say(e, view, "You downed a Whiskey at the last moment and live!", null, "{0} downed a Whiskey at the last moment and lives!");
-            case GameEventType.TradingPostOpened:
+            case GameEventType.StoreRevealed:
                return Say(e, view, "You opened the Trading Post.", null, "{0} opened the Trading Post.");
-            case GameEventType.BoughtFromPost:
+            case GameEventType.StorePicked:
                return Say(e, view, "You took {2}.", null, "{0} took {2}.", Item(e.Card, "a card"));
             case GameEventType.PlayerEliminated:
                // "borrowed" is tested before the role. An outlaw's fall shows how many are still
                // alive instead of the role, and a missing role reads as '?'.
                return e.Text == "borrowed"
                   ? Say(e, view, null, "Your borrowed time is up – you lie down again, for good.", "{1}'s borrowed time is up – {1} lies down again, for good.")
-                  : e.Role == Role.Outlaw ? Say(e, view, null, "You fell! {2} left standing.", "{1} fell! {2} left standing.", Rules.AliveCount(view.Players))
+                  : e.Role == Role.Gunslinger ? Say(e, view, null, "You fell! {2} left standing.", "{1} fell! {2} left standing.", Rules.AliveCount(view.Players))
                   : Say(e, view, null, "You fell! Role: {2}.", "{1} fell! Role: {2}.", e.Role.HasValue ? Loc.T(RoleNames.Name(e.Role.Value)) : "?");
             case GameEventType.GameOver:
                return Loc.F("GAME OVER: {0}", Reason(e.Text));
-            case GameEventType.HighNoonStarted:
+            case GameEventType.HighNoon:
                // With no edge record, only the noon line is shown.
                string edge = NoonEdge(e, view);
                string noon = Say(e, view, "The bell strikes noon! Only you and {1} are left – HIGH NOON.", "The bell strikes noon! Only {0} and you are left – HIGH NOON.", "The bell strikes noon! Only {0} and {1} are left – HIGH NOON.");
                return edge == null ? noon : noon + " " + edge + ".";
-            case GameEventType.RoundCounted:
+            case GameEventType.DuelRound:
                // The text carries the second score, and a failed parse leaves it 0. For example,
                // Amount 3 with text "1" reads "3:1".
                int.TryParse(e.Text, out int roundDamage);
                return Say(e, view, "You take the round – {2}:{3}.", null, "{0} takes the round – {2}:{3}.", e.Amount, roundDamage);
-            case GameEventType.DrawResolved:
+            case GameEventType.DrawResult:
                // The actor's time comes from Amount and the target's from the text, where a failed
                // parse reads as "0.00 s". Name is used here, so the viewer sees 'You'.
                int.TryParse(e.Text, out int otherDraw);
                return Loc.F("Draw: {0} {1}, {2} {3}.", Name(e.Actor, view), DrawTime(e.Amount), Name(e.Target, view), DrawTime(otherDraw));
-            case GameEventType.PowerDied:
+            case GameEventType.CutLoose:
                // Actor equal to target means a self-rescue. Otherwise, Flag separates a knife cut
                // from a shot that spends a chamber.
                return e.Actor == e.Target
@@ -259,51 +259,51 @@ namespace QuaviVex.Presentation
                   : !e.Flag
                   ? Say(e, view, "POW! You shoot the ropes off {1} – {1} is free (1 chamber spent).", "POW! {0} shoots the ropes off you – you are free (1 chamber spent).", "POW! {0} shoots the ropes off {1} – {1} is free (1 chamber spent).")
                   : Say(e, view, "You cut {1} loose with a Bowie Knife!", "{0} cuts you loose with a Bowie Knife!", "{0} cuts {1} loose with a Bowie Knife!");
-            case GameEventType.MirrorLooked:
+            case GameEventType.Peeked:
                // This bypasses Say, so every viewer gets the same line, naming the target by seat
                // name even when that is the viewer. An Amount of 1 takes the singular.
                return !e.Flag
                   ? Loc.F(e.Amount == 1 ? "In the mirror: {0} – 1 chamber loaded, sleeves empty." : "In the mirror: {0} – {1} chambers loaded, sleeves empty.", Plain(e.Target, view), e.Amount)
                   : Loc.F(e.Amount == 1 ? "In the mirror: {0} – 1 chamber loaded, and {2} up the sleeve!" : "In the mirror: {0} – {1} chambers loaded, and {2} up the sleeve!", Plain(e.Target, view), e.Amount, Item(e.Card));
-            case GameEventType.HeartShielded:
+            case GameEventType.BibleSaved:
                return Say(e, view, "The bullet stops in your Pocket Bible! You live – the Bible is shot through.", null, "The bullet stops in {0}'s Pocket Bible! {0} lives – the Bible is shot through.");
-            case GameEventType.MissAffected:
+            case GameEventType.MissedInDark:
                return e.Text == "chill"
                   ? Say(e, view, "A ghost's cold breath on your neck – your shot at {1} goes wide.", null, "A ghost's cold breath on {0}'s neck – the shot at {1} goes wide.")
                   : Say(e, view, "Your shot at {1} goes wide in the dark.", "{0}'s shot at you goes wide in the dark.", "{0}'s shot at {1} goes wide in the dark.");
-            case GameEventType.HolyCrossSet:
+            case GameEventType.RiseAwaited:
                // The viewer's own cross is checked before the shared line, which is only used for
                // other viewers.
                return e.Flag && e.Target == view.ViewerId ? Loc.T("Your Holy Cross glows – you'll rise when your turn comes.")
                   : e.Target == view.ViewerId ? Loc.T("A Holy Cross over your body – you'll rise when your turn comes.")
                   : Say(e, view, null, null, e.Flag ? "{1}'s Holy Cross glows – {1} will rise when {1}'s turn comes." : "{1} will rise when {1}'s turn comes.");
-            case GameEventType.BibleRaised:
+            case GameEventType.Revived:
                return e.Target == view.ViewerId ? Loc.T("You rise from the floorboards! This turn is yours (1 life, 1 chamber) – then Boot Hill for good.")
                   : Say(e, view, null, null, "{1} rises from the floorboards! This one turn (1 life), then Boot Hill for good.");
             case GameEventType.GhostActed:
                return Ghost(e, view);
-            case GameEventType.LampRelit:
+            case GameEventType.BlackoutEnded:
                return Loc.T("Somebody lights the lamp again.");
             // Hit, takedown, refund and hired lines are addressed to the reader whoever that is. A
             // bounty with any other text falls out of the switch as null.
-            case GameEventType.Bounty when e.Text == "hit":
+            case GameEventType.NuggetsChanged when e.Text == "hit":
                return Loc.F("+1 gold for the hit ({0} now).", e.Amount);
-            case GameEventType.Bounty when e.Text == "takedown":
+            case GameEventType.NuggetsChanged when e.Text == "takedown":
                return Loc.F("+2 gold for the takedown ({0} now).", e.Amount);
-            case GameEventType.Bounty when e.Text == "pan":
+            case GameEventType.NuggetsChanged when e.Text == "pan":
                return Say(e, view, "You cash in a gold bar: gold {2} now.", null, "{0} cashes in a gold bar: gold {2} now.", e.Amount);
-            case GameEventType.Bounty when e.Text == "bribe":
+            case GameEventType.NuggetsChanged when e.Text == "bribe":
                // Only the actor sees the bribe line.
                return e.Actor != view.ViewerId ? null : Loc.F("Gold changes hands: {0} now.", e.Amount);
-            case GameEventType.Bounty when e.Text == "refund":
+            case GameEventType.NuggetsChanged when e.Text == "refund":
                return Loc.F("Your Hush Money comes back: gold {0} now.", e.Amount);
-            case GameEventType.Bounty when e.Text == "hired":
+            case GameEventType.NuggetsChanged when e.Text == "hired":
                return Loc.F("The hired gun takes his fee: gold {0} now.", e.Amount);
-            case GameEventType.PeddleRefreshed:
+            case GameEventType.MarketRestocked:
                return Loc.T("The peddler in the corner lays out new wares (M).");
-            case GameEventType.PeddleOrdered:
+            case GameEventType.MarketBought:
                return Loc.F("You slip the peddler {0} gold – {1} arrives at the start of your turn.", e.Amount, Item(e.Card));
-            case GameEventType.PeddleDelivered:
+            case GameEventType.MarketDelivered:
                return Loc.F("The peddler's {0} is in your hand.", Item(e.Card));
             case GameEventType.BountyCollected:
                return Say(e, view, "You collect on the bounty: {1} was the leader (+{2} item).", null, "{0} collects on the bounty: {1} was the leader (+{2} item).", e.Amount);
@@ -334,11 +334,11 @@ namespace QuaviVex.Presentation
          // Any amount that is not one of these three acts is treated as a whisper.
          switch ((GhostAct)e.Amount)
          {
-            case GhostAct.JinxedAim:
+            case GhostAct.ColdBreath:
                return Say(e, view, "Your ghost breathes down {1}'s neck – {1}'s next shot will shake.", "{0}'s ghost breathes down your neck – your next shot will shake.", "{0}'s ghost breathes down {1}'s neck – {1}'s next shot will shake.");
-            case GhostAct.NudgedCylinder:
+            case GhostAct.Revenge:
                return Say(e, view, "Your ghost tugs at {1}'s revolver – a chamber spills on the floor.", "{0}'s ghost tugs at your revolver – a chamber spills on the floor.", "{0}'s ghost tugs at {1}'s revolver – a chamber spills on the floor.");
-            case GhostAct.SawTrueColors:
+            case GhostAct.SeeRoles:
                return Say(e, view, "You look behind the curtain: every role shows now – and no Holy Cross will raise you.", null, "{0}'s ghost looks behind the curtain – no Holy Cross will raise {0} now.");
          }
          string whisper = WhisperText(e, view);
@@ -435,33 +435,33 @@ namespace QuaviVex.Presentation
          {
             case RequestKind.Dodge:
                // Being hogtied overrides the cause. With no Self, the normal dodge text is used.
-               return view.Self != null && Rules.HasEquipment(view.Self, CardEffect.Hogtied)
+               return view.Self != null && Rules.HasEquipment(view.Self, CardEffect.Jail)
                   ? Loc.F("{0} is shooting at you – and you're hogtied, no dodging. Take the hit.", asked)
                   : Loc.F(
-                     view.RequestCause?.Effect == CardEffect.Gatling ? "{0} cranks the Gatling! Dodge or lose a life." :
-                     view.RequestCause?.Effect == CardEffect.KnifeThrow ? "{0} throws a Bowie Knife at you! Dodge or lose a life." :
+                     view.RequestCause?.Effect == CardEffect.Volley ? "{0} cranks the Gatling! Dodge or lose a life." :
+                     view.RequestCause?.Effect == CardEffect.Knife ? "{0} throws a Bowie Knife at you! Dodge or lose a life." :
                      view.RequestCause?.Effect == CardEffect.HiredGun ? "{0}'s hired gun takes aim at you! Dodge or lose a life." :
-                     view.RequestCause?.Effect == CardEffect.Dynamite ? "{0}'s Blasting Powder lands next to you! Dodge or lose a life." :
+                     view.RequestCause?.Effect == CardEffect.Blast ? "{0}'s Blasting Powder lands next to you! Dodge or lose a life." :
                      "{0} is shooting at you! Dodge or lose a life.", asked);
-            case RequestKind.Discard:
+            case RequestKind.DiscardShot:
                return Loc.T("Discard Bullets or lose a life.");
-            case RequestKind.FireBack:
+            case RequestKind.Duel:
                // A positive count means shots have already been exchanged, so the player is being
                // asked to answer fire rather than accept a call-out.
                return Loc.F(view.RequestCount > 0
                   ? "{0} fired! Your go: fire back (1 chamber) or back down (−1 life). Whoever runs dry takes the hit."
                   : "{0} calls you out – High Noon! Fire back (1 chamber, then it's their go) or back down (−1 life).", asked);
-            case RequestKind.RespondToBrawl:
+            case RequestKind.Brawl:
                return Loc.F("{0} starts a Bar Brawl! Drop a loaded chamber or take a punch (−1 life).", asked);
-            case RequestKind.AckHushMoney:
+            case RequestKind.Bribe:
                // The amount is only shown when it is above zero.
                return view.RequestCount > 0 ? Loc.F("{0} slides you {1} gold nuggets – Hush Money. Take it or push it back?", asked, view.RequestCount)
                   : Loc.F("{0} offers you Hush Money. Take it or push it back?", asked);
-            case RequestKind.ChooseCard:
+            case RequestKind.StorePick:
                return Loc.T("Pick one item.");
-            case RequestKind.FireNoon:
+            case RequestKind.Draw:
                return Loc.T("High Noon: draw on the signal!");
-            case RequestKind.PassCards:
+            case RequestKind.Discard:
                int count = view.RequestCount;
                bool marked = view.RequestCause?.Effect == CardEffect.MarkedCards;
                // A count of 1 takes the singular wording.

@@ -166,7 +166,7 @@ namespace QuaviVex.Presentation
         private IEnumerator SayHelloWhenSeated()
         {
             // Waits until dealt and out of the lobby, meaning characters are being picked.
-            while (controller.Session?.View == null || controller.Session.View.Phase == Phase.Lobby)
+            while (controller.Session?.View == null || controller.Session.View.Phase == Phase.CharacterSelection)
             {
                 yield return null;
             }

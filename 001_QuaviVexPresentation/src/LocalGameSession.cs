@@ -13,7 +13,7 @@ namespace QuaviVex.Presentation
     public sealed class LocalGameSession : IGameSession
     {
         /// <summary>
-        /// Minimum seconds a bot waits to respond when a bot issued the duel at a noon opening.
+        /// Minimum seconds a bot waits to respond when a bot issued the High Noon draw at its opening.
         /// </summary>
         public const float NoonBotWait = 2.6f;
 
@@ -101,7 +101,7 @@ namespace QuaviVex.Presentation
         private void NameBots()
         {
             // Names are assigned once, and only after the game has left the lobby.
-            if (botsNamed || Game.Phase == Phase.Lobby)
+            if (botsNamed || Game.Phase == Phase.CharacterSelection)
             {
                 return;
             }
@@ -147,7 +147,7 @@ namespace QuaviVex.Presentation
 
             // Bots pick at once with no delay. The timer is reset so the first bot turn waits a
             // full delay.
-            if (Game.Phase == Phase.Lobby)
+            if (Game.Phase == Phase.CharacterSelection)
             {
                 // Bots pick their characters straight away.
                 foreach (BotSeat bot in bots.Values)
@@ -202,7 +202,7 @@ namespace QuaviVex.Presentation
             // Responses take 60% of the delay: 0.9s gives 0.54s.
             float wait = Game.Phase == Phase.Responding ? BotDelay * 0.6f : BotDelay;
             if (Game.Phase == Phase.Responding
-                && Game.Request?.Kind == RequestKind.Duel
+                && Game.Request?.Kind == RequestKind.Draw
                 && Game.NoonOpening
                 && bots.ContainsKey(Game.Request.Source))
             {

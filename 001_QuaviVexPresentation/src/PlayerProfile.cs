@@ -276,7 +276,7 @@ namespace QuaviVex.Presentation
                 case "chars_played": return data.characters.FindAll(t => t.games > 0 && CharacterCatalog.ById(t.id) != null).Count;
                 case "chars_won":    return data.characters.FindAll(t => t.wins  > 0 && CharacterCatalog.ById(t.id) != null).Count;
                 // Outlaw wins and ids that don't parse as a Role are excluded.
-                case "roles_won":    return data.roles.FindAll(t => t.wins > 0 && Enum.TryParse(t.id, out Role r) && r != Role.Outlaw).Count;
+                case "roles_won":    return data.roles.FindAll(t => t.wins > 0 && Enum.TryParse(t.id, out Role r) && r != Role.Gunslinger).Count;
 
                 case "weapons":      return SeenCount("weapon:");         // distinct guns met, not 12 × times drawn
                 case "item_kinds":   return SeenCount("item:");

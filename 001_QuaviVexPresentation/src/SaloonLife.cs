@@ -697,7 +697,7 @@ namespace QuaviVex.Presentation
             foreach (var ev in events)
             {
                 // Only shots, kills and game over draw the room's attention.
-                if (ev.Type != GameEventType.ShotFired && ev.Type != GameEventType.PlayerKilled && ev.Type != GameEventType.GameOver)
+                if (ev.Type != GameEventType.Fired && ev.Type != GameEventType.PlayerEliminated && ev.Type != GameEventType.GameOver)
                     continue;
                 foreach (var guest in guests)
                 {

@@ -1,5 +1,4 @@
 using UnityEngine;
-using QuaviVex.Core.Engine;
 
 namespace QuaviVex.Presentation
 {

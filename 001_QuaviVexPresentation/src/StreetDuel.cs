@@ -105,7 +105,7 @@ namespace QuaviVex.Presentation
         void Update()
         {
             // Clear also stops the street coroutines and frees the camera shot.
-            if (Active && (controller.Session == null || controller.CurrentMode == AppMode.Table))
+            if (Active && (controller.Session == null || controller.CurrentMode == GameController.Mode.Menu))
                 Clear();                          // back home: the street empties
 
             // The SFX slider scales the wind and the crowd. Outside a duel both
@@ -233,21 +233,21 @@ namespace QuaviVex.Presentation
             {
                 switch (e.Type)
                 {
-                    case GameEventType.SessionStarted:
+                    case GameEventType.GameStarted:
                         Clear();                  // a new session: nothing is playing
                         break;
 
-                    case GameEventType.StreetScene:
+                    case GameEventType.HighNoon:
                         Begin(e.Actor, e.Target);
                         break;
 
-                    case GameEventType.DiscRevealed:
+                    case GameEventType.ResponseRequested:
                         // During the intro no hush is needed here: the intro ends with one.
                         if (Active && !IntroPlaying && e.Amount == 5)
                             Hush();               // user 8.11.: quiet from the mercy on
                         break;
 
-                    case GameEventType.KillDrawn:
+                    case GameEventType.DrawResult:
                         // A drawn card that wins a shot: the crowd gasps and the music
                         // comes back up. Text carries the deck size.
                         if (Active)
@@ -328,7 +328,7 @@ namespace QuaviVex.Presentation
             yield return Shot(0.9f, k => Blackout = Smooth(k));
             // Cleared before the checks below, so every exit leaves the hold lifted.
             GoingOut = false;
-            if (controller.Session == null || controller.CurrentMode == AppMode.Table)
+            if (controller.Session == null || controller.CurrentMode == GameController.Mode.Menu)
             { Clear(); yield break; }
 
             // The game may have ended meanwhile: fade back instead of staging.

@@ -261,7 +261,7 @@ namespace QuaviVex.Presentation
                 return;
             }
             // A Barrel request is answered by clicking a store card.
-            if (view.MustRespond && view.RequestKind == RequestKind.Barrel && table.IsStoreCard(over))
+            if (view.MustRespond && view.RequestKind == RequestKind.StorePick && table.IsStoreCard(over))
             {
                 // A Barrel request is answered by clicking a store card; ClickHandCard
                 // deliberately ignores hand clicks for it.
@@ -521,7 +521,7 @@ namespace QuaviVex.Presentation
             {
                 // Barrel requests are answered from the store row (see Update), draw picks
                 // elsewhere; any other request takes the clicked hand card.
-                if (view.RequestKind != RequestKind.Barrel && view.RequestKind != RequestKind.DrawPick)
+                if (view.RequestKind != RequestKind.StorePick && view.RequestKind != RequestKind.Draw)
                 {
                     Report(Session.Respond(card.Uid));
                 }
@@ -549,9 +549,9 @@ namespace QuaviVex.Presentation
                 bool reselect = table.SelectedUid == card.Uid;
                 // A second click backs out — except for the cross (laid out for yourself)
                 // and the Whiskey (drunk yourself), whose second click plays them untargeted.
-                bool holster = card.Def.Effect == CardEffect.Holster;
+                bool holster = card.Def.Effect == CardEffect.Knife;
                 bool cross = card.Def.Effect == CardEffect.Cross;
-                bool drink = card.Def.Effect == CardEffect.Whiskey;
+                bool drink = card.Def.Effect == CardEffect.Beer;
                 // The cross plays untargeted only when CanLayCross holds; otherwise the second
                 // click just deselects it.
                 if (reselect && ((cross && CanLayCross(view)) || drink))
@@ -583,21 +583,21 @@ namespace QuaviVex.Presentation
         {
             switch (def.Effect)
             {
-                case CardEffect.Stagecoach:
-                case CardEffect.Bang:
-                case CardEffect.Lasso:
-                case CardEffect.Barrel:
-                case CardEffect.Holster:
                 case CardEffect.Duel:
-                case CardEffect.BrokenPeep:
-                case CardEffect.SmithWesson:
-                case CardEffect.Mustang:
-                case CardEffect.Outhouse:
-                case CardEffect.Exploder:
+                case CardEffect.Pickpocket:
+                case CardEffect.Jail:
+                case CardEffect.Wanted:
+                case CardEffect.Knife:
+                case CardEffect.Mirror:
+                case CardEffect.Bribe:
+                case CardEffect.StickyFingers:
+                case CardEffect.Rattlesnake:
+                case CardEffect.HiredGun:
+                case CardEffect.Blast:
                     return true;
                 case CardEffect.Cross:
                     return view.Players.Any(p => Revivable(p));
-                case CardEffect.Whiskey:
+                case CardEffect.Beer:
                     // Only other players count, so a Whiskey nobody else can drink is played
                     // untargeted on the first click.
                     return view.Players.Any(p => p.Id != view.ViewerId && CanDrink(view, p));
@@ -609,7 +609,7 @@ namespace QuaviVex.Presentation
         /// <summary>A living player who is missing life, whose ability doesn't rule it out,
         /// while more than two players are alive.</summary>
         private static bool CanDrink(PlayerView view, PublicPlayerInfo p) =>
-            p.IsAlive && p.Life < p.MaxLife && !Rules.HasAbility(p, Ability.Teetotaler) && Rules.AliveCount(view.Players) > 2;
+            p.IsAlive && p.Life < p.MaxLife && !Rules.HasAbility(p, Ability.Giant) && Rules.AliveCount(view.Players) > 2;
 
         /// <summary>Moves the mouse pointer to a screen position (development helper).</summary>
         public static void DevMovePointer(Vector2 screen)
@@ -623,12 +623,12 @@ namespace QuaviVex.Presentation
 
         /// <summary>Dead, not yet raised, with a role and a character: a cross can raise them.</summary>
         private static bool Revivable(PublicPlayerInfo p) =>
-            !p.IsAlive && !p.Revived && p.Role != Role.None && p.Character != null;
+            !p.IsAlive && !p.Revived && p.Role != Role.Marshal && p.Character != null;
 
         /// <summary>Whether laying the cross out for yourself would be taken:
         /// not after being raised, and never a second one.</summary>
         private static bool CanLayCross(PlayerView view) =>
-            view.OwnRole != Role.None && !view.Self.Revived && !Rules.HasEquipment(view.Self, CardEffect.Cross);
+            view.OwnRole != Role.Marshal && !view.Self.Revived && !Rules.HasEquipment(view.Self, CardEffect.Cross);
 
         private CardDef SelectedDef(PlayerView view)
         {
@@ -658,7 +658,7 @@ namespace QuaviVex.Presentation
             {
                 return Revivable(view.Players[target]);
             }
-            if (def.Effect == CardEffect.Whiskey)
+            if (def.Effect == CardEffect.Beer)
             {
                 return CanDrink(view, view.Players[target]);
             }
@@ -669,28 +669,28 @@ namespace QuaviVex.Presentation
             var all = view.Players;
             switch (def.Effect)
             {
-                case CardEffect.Barrel:
-                    return !Rules.HasEquipment(all[target], CardEffect.Barrel);
-                case CardEffect.Holster:
+                case CardEffect.Wanted:
+                    return !Rules.HasEquipment(all[target], CardEffect.Wanted);
+                case CardEffect.Knife:
                     // The player who bribed you is off limits for the knife, unless they are
                     // hogtied and the knife would cut them loose.
-                    return view.Self.BribedBy != target || Rules.HasEquipment(all[target], CardEffect.Lasso);
-                case CardEffect.Stagecoach:
-                    return view.Self.BribedBy != target;
+                    return view.Self.BribedBy != target || Rules.HasEquipment(all[target], CardEffect.Jail);
                 case CardEffect.Duel:
-                    return all[target].Role != Role.None;
-                case CardEffect.BrokenPeep:
-                    // Refused when the target is bribed by the viewer.
-                    return all[target].BribedBy != view.ViewerId && all[target].Role != Role.None;
-                case CardEffect.SmithWesson:
-                    return all[target].HandCount > 0;
-                case CardEffect.Mustang:
-                    return !Rules.HasEquipment(all[target], CardEffect.Mustang);
-                case CardEffect.Outhouse:
-                case CardEffect.Exploder:
                     return view.Self.BribedBy != target;
-                case CardEffect.Lasso:
-                    return all[target].Role != Role.None && !Rules.HasAbility(all[target], Ability.MissedOnHearts) && !Rules.HasEquipment(all[target], CardEffect.Lasso);
+                case CardEffect.Mirror:
+                    return all[target].Role != Role.Marshal;
+                case CardEffect.Bribe:
+                    // Refused when the target is bribed by the viewer.
+                    return all[target].BribedBy != view.ViewerId && all[target].Role != Role.Marshal;
+                case CardEffect.StickyFingers:
+                    return all[target].HandCount > 0;
+                case CardEffect.Rattlesnake:
+                    return !Rules.HasEquipment(all[target], CardEffect.Rattlesnake);
+                case CardEffect.HiredGun:
+                case CardEffect.Blast:
+                    return view.Self.BribedBy != target;
+                case CardEffect.Jail:
+                    return all[target].Role != Role.Marshal && !Rules.HasAbility(all[target], Ability.Untouchable) && !Rules.HasEquipment(all[target], CardEffect.Jail);
                 default:
                     return true;
             }
@@ -737,7 +737,7 @@ namespace QuaviVex.Presentation
                     : accusing
                         ? playerId >= 0 && playerId != view.ViewerId && view.Players[playerId].IsAlive && view.Self.BribedBy != playerId
                         : cuttingLoose
-                            ? playerId >= 0 && playerId != view.ViewerId && view.Players[playerId].IsAlive && Rules.HasEquipment(view.Players[playerId], CardEffect.Lasso)
+                            ? playerId >= 0 && playerId != view.ViewerId && view.Players[playerId].IsAlive && Rules.HasEquipment(view.Players[playerId], CardEffect.Jail)
                             : def != null && ValidTarget(view, def, playerId);
                 // The second flag marks only a valid seat that is also the one under the pointer.
                 seat.SetMarker(valid, valid && playerId == HoveredPlayer);
@@ -844,7 +844,7 @@ namespace QuaviVex.Presentation
             {
                 // Only the first knife in hand is used. With a knife in hand no ammo is ever spent
                 // here.
-                if (card.Def.Effect == CardEffect.Holster)
+                if (card.Def.Effect == CardEffect.Knife)
                 {
                     // While a request is open the knife is neither armed nor explained; the call
                     // does nothing.
@@ -874,14 +874,14 @@ namespace QuaviVex.Presentation
         /// answering something, only while alive and not hogtied.
         /// </summary>
         public static bool CanCheatNow(PlayerView view) =>
-            view != null && view.Phase == Phase.Play && !view.MustRespond && view.Self.IsAlive && !Rules.HasEquipment(view.Self, CardEffect.Lasso);
+            view != null && view.Phase == Phase.Playing && !view.MustRespond && view.Self.IsAlive && !Rules.HasEquipment(view.Self, CardEffect.Jail);
 
         /// <summary>Some other living player at the table is hogtied.</summary>
         public static bool AnyoneHogtied(PlayerView view)
         {
             foreach (var other in view.Players)
             {
-                if (other.IsAlive && other.Id != view.ViewerId && Rules.HasEquipment(other, CardEffect.Lasso))
+                if (other.IsAlive && other.Id != view.ViewerId && Rules.HasEquipment(other, CardEffect.Jail))
                 {
                     return true;
                 }

@@ -82,7 +82,7 @@ namespace QuaviVex.Presentation
       if (lights.Length != layout.SeatCount || System.Array.Exists(lights, light => light == null))
         Build(layout.SeatCount);
 
-      bool play = view != null && (view.Phase == Phase.Move || view.Phase == Phase.React);
+      bool play = view != null && (view.Phase == Phase.Playing || view.Phase == Phase.Responding);
       for (int seat = 0; seat < lights.Length; seat++)
       {
         // Without a view nobody is found: no cone and no shading.
@@ -157,19 +157,19 @@ namespace QuaviVex.Presentation
     }
 
     private static bool IsActing(PlayerView view, int player) =>
-      (view.Phase == Phase.Move || view.Phase == Phase.React) && view.CurrentPlayer == player;
+      (view.Phase == Phase.Playing || view.Phase == Phase.Responding) && view.CurrentPlayer == player;
 
     // The player on the receiving end of the current request: the responder, or for a table-wide effect everyone
     // but its source.
     private static bool UnderAttack(PlayerView view, int player)
     {
-      if (view.Phase != Phase.React) return false;
+      if (view.Phase != Phase.Responding) return false;
       // Only these request kinds light anyone red.
-      if (view.RequestKind != RequestKind.Answer && view.RequestKind != RequestKind.Dodge
-        && view.RequestKind != RequestKind.DualDodge && view.RequestKind != RequestKind.DodgeCheck) return false;
+      if (view.RequestKind != RequestKind.Duel && view.RequestKind != RequestKind.Dodge
+        && view.RequestKind != RequestKind.DiscardShot && view.RequestKind != RequestKind.Brawl) return false;
       if (view.Responder == player) return true;
       CardEffect? cause = view.RequestCause?.Effect;
-      return (cause == CardEffect.Robbery || cause == CardEffect.Bandidos) && player != view.RequestSource;
+      return (cause == CardEffect.Stampede || cause == CardEffect.Volley) && player != view.RequestSource;
     }
   }
 }

@@ -157,18 +157,18 @@ namespace QuaviVex.Presentation
             bool remote = e.Actor >= 0 && e.Actor != localId;
             switch (e.Type)
             {
-                case GameEventType.DrawCard:
+                case GameEventType.CardDrawn:
                     // Local draws are not spawned here; Reconcile spawns them from OwnHand with
                     // their faces bound.
                     if (remote) Hand(e.Actor).Add(SpawnAtDeck(null));
                     break;
-                case GameEventType.Play:
-                case GameEventType.PlayerShowdown: {
+                case GameEventType.CardPlayed:
+                case GameEventType.BeerSaved: {
                     CardView v = TakePlayed(e.Actor, e.Card);
                     const float shuffleScale = 0.3f;
                     // A local Swindle with a token target flies to the deck and is destroyed
                     // instead of being showcased. The break also leaves showcaseSlot unchanged.
-                    if (e.Type == GameEventType.Play && e.Actor == localId && e.Card != null && e.Card.Def.Effect == CardEffect.Swindle && Tokens() != null && Tokens().TryLoadTarget(out Vector3 deck))
+                    if (e.Type == GameEventType.CardPlayed && e.Actor == localId && e.Card != null && e.Card.Def.Effect == CardEffect.Shot && Tokens() != null && Tokens().TryLoadTarget(out Vector3 deck))
                     {
                         v.FlyAndDestroy(new Pose(deck, v.transform.rotation), layout.HandScale * shuffleScale);
                         break;
@@ -179,7 +179,7 @@ namespace QuaviVex.Presentation
                     showcaseSlot = discardViews.Count;
                     break;
                 }
-                case GameEventType.PlayToTable: {
+                case GameEventType.CardEquipped: {
                     CardView t = TakePlayed(e.Actor, e.Card);
                     // Registering the object under its uid again lets Reconcile find it as
                     // equipment instead of spawning a second one. The owner is the target, which
@@ -188,12 +188,12 @@ namespace QuaviVex.Presentation
                     equipmentOwner[e.Card.Uid] = e.Target;
                     break;
                 }
-                case GameEventType.ReactionPlayed:
+                case GameEventType.Responded:
                     // Reactions use the second reveal pose and their own timer, so they can be
                     // shown alongside a showcased play.
                     if (e.Card != null) Show(TakePlayed(e.Actor, e.Card), ref answer, ref answerUntil, revealDuration);
                     break;
-                case GameEventType.DiscardCard:
+                case GameEventType.CardDiscarded:
                     // Known cards are not handled here; the sweep in Reconcile discards them. Only
                     // a remote player's unknown card needs an object taken from their hand.
                     if (e.Card != null && !byUid.ContainsKey(e.Card.Uid) && remote)
@@ -202,12 +202,12 @@ namespace QuaviVex.Presentation
                 case GameEventType.CardStolen:
                     Steal(e);
                     break;
-                case GameEventType.CardsRevealed:
+                case GameEventType.StoreRevealed:
                     if (e.Cards != null)
                         foreach (var c in e.Cards)
                             if (!byUid.ContainsKey(c.Uid)) byUid[c.Uid] = SpawnAtDeck(c);
                     break;
-                case GameEventType.CardReturned:
+                case GameEventType.StorePicked:
                     // Unbinding hides the face. Removing the uid keeps Reconcile from treating the
                     // card as discarded.
                     if (remote && e.Card != null && byUid.TryGetValue(e.Card.Uid, out var sv)) { byUid.Remove(e.Card.Uid); sv.Bind(null); Hand(e.Actor).Add(sv); }
@@ -437,9 +437,9 @@ namespace QuaviVex.Presentation
             {
                 return view.RequestKind switch
                 {
-                    RequestKind.PlayReaction => card.Def.Effect == CardEffect.Dodge && !Rules.HasEquipment(me, CardEffect.Mirror),
-                    RequestKind.PlayBullets => Rules.IsBulletsFor(me, card.Def),
-                    RequestKind.PlayShowdown => true,
+                    RequestKind.Dodge => card.Def.Effect == CardEffect.Dodge && !Rules.HasEquipment(me, CardEffect.Jail),
+                    RequestKind.DiscardShot => Rules.IsBulletsFor(me, card.Def),
+                    RequestKind.Discard => true,
                     _ => false
                 };
             }
@@ -447,7 +447,7 @@ namespace QuaviVex.Presentation
             // Bullets are usable only while ammo is below the maximum.
             if (Rules.IsBulletsFor(me, card.Def)) return me.Ammo < view.Config.MaxAmmo;
             // Trip needs at least FanCost ammo.
-            if (card.Def.Effect == CardEffect.Trip) return me.Ammo >= view.Config.FanCost;
+            if (card.Def.Effect == CardEffect.Volley) return me.Ammo >= view.Config.FanCost;
             // Dodge is never usable on the player's own turn.
             return card.Def.Effect != CardEffect.Dodge;
         }
@@ -495,7 +495,7 @@ namespace QuaviVex.Presentation
                 }
             }
 
-            bool storing = view.MustRespond && view.RequestKind == RequestKind.ChooseCards;
+            bool storing = view.MustRespond && view.RequestKind == RequestKind.StorePick;
             for (int i = 0; i < view.Store.Count; i++)
             {
                 if (byUid.TryGetValue(view.Store[i].Uid, out var v))
@@ -578,11 +578,11 @@ namespace QuaviVex.Presentation
                     slotOwner[c.Uid] = p.Id;
                     // Slot 0 belongs to gold cards; any other card keeps its slot only
                     // while it stays with the same owner.
-                    if (c.Def.Color == CardColor.Gold) equipmentSlot[c.Uid] = 0;
+                    if (c.Def.Color == CardColor.Weapon) equipmentSlot[c.Uid] = 0;
                     else if (!sameOwner) equipmentSlot.Remove(c.Uid);
                     // The recorded slot is dropped if there is none, if slot 0 disagrees with the
                     // card being gold, or if another of this owner's cards already holds it.
-                    if (!equipmentSlot.TryGetValue(c.Uid, out int recorded) || recorded == 0 != (c.Def.Color == CardColor.Gold) || !used.Add(recorded))
+                    if (!equipmentSlot.TryGetValue(c.Uid, out int recorded) || recorded == 0 != (c.Def.Color == CardColor.Weapon) || !used.Add(recorded))
                         equipmentSlot.Remove(c.Uid);
                 }
                 foreach (var c in p.Equipment)

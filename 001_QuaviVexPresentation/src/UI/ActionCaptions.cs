@@ -74,57 +74,55 @@ namespace QuaviVex.Presentation.UI
         /// </summary>
         public static Kind? KindOf(GameEvent e) => e.Type switch
         {
-            GameEventType.FireAt => Kind.Shot,
-            GameEventType.Damage => Kind.Hit,
-            GameEventType.Eliminate => Kind.Down,
-            GameEventType.Heal => Kind.Heal,
-            GameEventType.HealBlocked => Kind.Heal,
-            GameEventType.WillBlocked => Kind.Cheat,
-            GameEventType.WillRelieved => Kind.Cheat,
-            GameEventType.SoulsWarned => Kind.Ropes,
-            GameEventType.ChamberAutoShot => Kind.Ropes,
-            GameEventType.Steal => Kind.Steal,
-            GameEventType.RedirectFired => Kind.Hit,
-            GameEventType.DuckDrawn => Kind.Duck,
-            GameEventType.CoverShot => Kind.Shot,
-            GameEventType.Pickup => Kind.Item,
-            GameEventType.AreaActivated => Kind.Item,
-            GameEventType.RequestDecided => Kind.Cheat,
-            GameEventType.HostilityResult =>
+            GameEventType.Fired => Kind.Shot,
+            GameEventType.Damaged => Kind.Hit,
+            GameEventType.PlayerEliminated => Kind.Down,
+            GameEventType.Healed => Kind.Heal,
+            GameEventType.BeerSaved => Kind.Heal,
+            GameEventType.Accused => Kind.Cheat,
+            GameEventType.Sleeved => Kind.Cheat,
+            GameEventType.JailSkipped => Kind.Ropes,
+            GameEventType.CutLoose => Kind.Ropes,
+            GameEventType.CardStolen => Kind.Steal,
+            GameEventType.TrapSprung => Kind.Hit,
+            GameEventType.CoverHit => Kind.Duck,
+            GameEventType.StorePicked => Kind.Item,
+            GameEventType.CardEquipped => Kind.Item,
+            GameEventType.Peeked => Kind.Cheat,
+            GameEventType.CardFlipped =>
                 e.Text == "blackout" ? (e.Flag ? default(Kind?) : Kind.Shot)
                     : e.Text == "holdout" ? Kind.Cheat
                     : e.Text == "snakeoil" ? (e.Flag ? Kind.Heal : Kind.Hit)
                     : e.Text == "snake" ? (e.Flag ? Kind.Item : Kind.Hit)
                     : e.Text == "jail" ? Kind.Ropes
                     : e.Flag ? Kind.Item : Kind.Shot,
-            GameEventType.CandyRefused => Kind.Heal,
-            GameEventType.CandyGiven => e.Text == "chill" ? Kind.Ghost : Kind.Duck,
-            GameEventType.Risen => Kind.Risen,
-            GameEventType.GhostReleased => Kind.Ghost,
-            GameEventType.ItemDrawn => Kind.Item,
-            GameEventType.EventDrawn => Kind.Item,
-            GameEventType.HandDecision when e.Flag && e.Text == "chamber" => Kind.Duck,
-            GameEventType.HandDecision when e.Flag && e.Text == "fireback" => Kind.Shot,
-            GameEventType.HandDecision when e.Flag && e.Text == "backdown" => Kind.Duck,
-            GameEventType.HandDecision when e.Flag && (e.Text == "accept" || e.Text == "decline") => Kind.Cheat,
-            GameEventType.HandDecision when e.Card == null => null,
-            GameEventType.HandDecision => e.Card.Def.Effect == CardEffect.Pickpocket ? Kind.Duck : Kind.Shot,
-            GameEventType.Played or GameEventType.Discarded when e.Text == "throw" => Kind.Shot,
+            GameEventType.BibleSaved => Kind.Heal,
+            GameEventType.MissedInDark => e.Text == "chill" ? Kind.Ghost : Kind.Duck,
+            GameEventType.Revived => Kind.Risen,
+            GameEventType.GhostActed => Kind.Ghost,
+            GameEventType.CardDrawn => Kind.Item,
+            GameEventType.DynamitePassed => Kind.Item,
+            GameEventType.Responded when e.Flag && e.Text == "chamber" => Kind.Duck,
+            GameEventType.Responded when e.Flag && e.Text == "fireback" => Kind.Shot,
+            GameEventType.Responded when e.Flag && e.Text == "backdown" => Kind.Duck,
+            GameEventType.Responded when e.Flag && (e.Text == "accept" || e.Text == "decline") => Kind.Cheat,
+            GameEventType.Responded when e.Card == null => null,
+            GameEventType.Responded => e.Card.Def.Effect == CardEffect.Dodge ? Kind.Duck : Kind.Shot,
+            GameEventType.CardPlayed or GameEventType.CardDiscarded when e.Text == "throw" => Kind.Shot,
             // By what the card does: damage is a shot, healing a heal, a warning a pile of
             // ropes; anything else an item.
-            GameEventType.Played or GameEventType.Discarded => e.Card?.Def.Effect switch
+            GameEventType.CardPlayed or GameEventType.CardDiscarded => e.Card?.Def.Effect switch
             {
-                CardEffect.Damage1 or CardEffect.Damage2 or CardEffect.Damage2Any
-                    or CardEffect.Damage3 or CardEffect.Kill or CardEffect.Bluff
-                    or CardEffect.RedirectNext or CardEffect.DestroyItem => Kind.Shot,
-                CardEffect.Heal2 => Kind.Heal,
-                CardEffect.Auction => Kind.Steal,
-                CardEffect.SabotageItem => Kind.Cheat,
-                CardEffect.Heal1 or CardEffect.HealAll or CardEffect.RevivePlayer => Kind.Heal,
-                CardEffect.SkipWill or CardEffect.Stay or CardEffect.Veto => Kind.Cheat,
-                CardEffect.Warn or CardEffect.Swarm => Kind.Ropes,
-                CardEffect.Steal => Kind.Steal,
-                CardEffect.Bone => Kind.Risen,
+                CardEffect.HiredGun or CardEffect.Duel or CardEffect.Blast
+                    or CardEffect.Volley or CardEffect.Stampede => Kind.Shot,
+                CardEffect.SnakeOil => Kind.Heal,
+                CardEffect.Pickpocket => Kind.Steal,
+                CardEffect.Bribe => Kind.Cheat,
+                CardEffect.Beer or CardEffect.Saloon => Kind.Heal,
+                CardEffect.Mirror => Kind.Cheat,
+                CardEffect.Knife => Kind.Ropes,
+                CardEffect.StickyFingers => Kind.Steal,
+                CardEffect.Cross => Kind.Risen,
                 _ => Kind.Item,
             },
             _ => null,

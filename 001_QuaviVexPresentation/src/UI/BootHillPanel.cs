@@ -91,7 +91,7 @@ namespace QuaviVex.Presentation.UI
         /// Any role other than the four named falls back to "Outlaw".
         /// </summary>
         private static string SideName(Role r) =>
-            Loc.T(r == Role.Sheriff ? "The law" : r == Role.Bandit ? "Bandits" : r == Role.Red ? "Reds" :
+            Loc.T(r == Role.Marshal ? "The law" : r == Role.Bandit ? "Bandits" : r == Role.Red ? "Reds" :
                   r == Role.Blue ? "Blues" : "Outlaw");
 
         private void Haunt(int kind)
@@ -127,7 +127,7 @@ namespace QuaviVex.Presentation.UI
         public void Refresh(bool blocked)
         {
             var v = controller.Session?.View;
-            bool show = !blocked && v != null && controller.CurrentMode != GameController.Mode.None &&
+            bool show = !blocked && v != null && controller.CurrentMode != GameController.Mode.Menu &&
                         Hill.IsGhost && v.Phase != Phase.GameOver && !TableInput.InStreet;
             UiKit.Show(layer, show);
             // Hiding also resets the pick flow, so the panel reopens on the top-level powers.
@@ -196,7 +196,7 @@ namespace QuaviVex.Presentation.UI
         {
             powerRow.Clear();
             // Cold Breath, Revenge and Whisper are enabled only during Night.
-            bool busy = v.Phase != Phase.Night;
+            bool busy = v.Phase != Phase.Playing;
             UiKit.SetLabel(sub, self.SawRoles
                 ? "Every role shows up here – and no Holy Cross will raise you."
                 : "You're out – but not gone. No roles up here, just your gut.");
@@ -219,7 +219,7 @@ namespace QuaviVex.Presentation.UI
                         UiKit.SetLabel(powerHint, "Cold Breath – whose neck? Their next shot shakes: 2 chambers in 6 it goes wide.");
                         foreach (var p in v.Players)
                             if (p.IsAlive && p.Id != v.ViewerId && !p.Chilled) { var id = p.Id;
-                                powerRow.Add(Chip(EventText.Name(id, v), () => Act(GhostAct.Chill, id))); }
+                                powerRow.Add(Chip(EventText.Name(id, v), () => Act(GhostAct.ColdBreath, id))); }
                         break;
                     case Pick.WhisperTo:
                         UiKit.SetLabel(powerHint, "Whisper – into whose ear? Only they hear the words.");
@@ -247,7 +247,7 @@ namespace QuaviVex.Presentation.UI
             // killer to take revenge on.
             bool revengeOk = self.KilledBy >= 0 && self.KilledBy < v.Players.Count && v.Players[self.KilledBy].IsAlive;
             var btnChill = Chip("Cold Breath", () => Stage(Pick.ChillTarget), true);
-            btnChill.SetEnabled(!busy && self.GhostCan(GhostAct.Chill));
+            btnChill.SetEnabled(!busy && self.GhostCan(GhostAct.ColdBreath));
             var btnRevenge = Chip(revengeOk ? Loc.F("Revenge on {0}", EventText.Name(self.KilledBy, v)) : "Revenge",
                 () => Act(GhostAct.Revenge, self.KilledBy), true);
             btnRevenge.SetEnabled(!busy && revengeOk && self.GhostCan(GhostAct.Revenge));

@@ -107,10 +107,10 @@ namespace QuaviVex.Presentation.UI
             }
         }
 
-        public void Open(bool heldByKey)
+        public void Open(bool trigger = false)
         {
             IsOpen = true;
-            HeldByKey = heldByKey;
+            HeldByKey = trigger;
             // Opening with nothing highlighted means an immediate release says nothing.
             Select(-1);
             UiKit.Show(layer, true);

@@ -55,18 +55,18 @@ namespace QuaviVex.Presentation.UI
             // when several apply.
             tips = new[]
             {
-                new Tip { Id = "choose", Text = "Choose your character. Each has its own ability and number of lives – click one or press 1–3.", When = v => v.Phase == Phase.Chosen && v.OwnOffer != null && v.OwnOffer.Count > 0 },
-                new Tip { Id = "role", Text = "Your role and goal are bottom left. Everyone sees the Marshal; the other roles are secret – who shoots at whom tells you who's who.", When = v => v.Phase == Phase.Play && !v.IsMyTurn && !v.MustRespond },
-                new Tip { Id = "turn", Text = "It's your turn. Press R to draw your revolver and click an opponent to fire (each shot spends a chamber). Gold-labelled items can be used – hover to read, click to use. Space ends the turn.", When = v => v.Phase == Phase.Play && v.IsMyTurn && !v.MustRespond && this.table.SelectedUid == -1 },
-                new Tip { Id = "target", Text = "Pick a target: click an opponent or their nameplate – your revolver reaches the whole table. Right-click cancels.", When = v => v.Phase == Phase.Play && this.table.SelectedUid != -1 },
+                new Tip { Id = "choose", Text = "Choose your character. Each has its own ability and number of lives – click one or press 1–3.", When = v => v.Phase == Phase.CharacterSelection && v.OwnOffer != null && v.OwnOffer.Count > 0 },
+                new Tip { Id = "role", Text = "Your role and goal are bottom left. Everyone sees the Marshal; the other roles are secret – who shoots at whom tells you who's who.", When = v => v.Phase == Phase.Playing && !v.IsMyTurn && !v.MustRespond },
+                new Tip { Id = "turn", Text = "It's your turn. Press R to draw your revolver and click an opponent to fire (each shot spends a chamber). Gold-labelled items can be used – hover to read, click to use. Space ends the turn.", When = v => v.Phase == Phase.Playing && v.IsMyTurn && !v.MustRespond && this.table.SelectedUid == -1 },
+                new Tip { Id = "target", Text = "Pick a target: click an opponent or their nameplate – your revolver reaches the whole table. Right-click cancels.", When = v => v.Phase == Phase.Playing && this.table.SelectedUid != -1 },
                 new Tip { Id = "dodge", Text = "Someone is shooting at you! Click a Dodge (the sandbag) to avoid it – or take the hit and lose a life.", When = v => v.MustRespond && v.RequestKind == RequestKind.Dodge },
                 new Tip { Id = "discardShot", Text = "Discard Bullets by clicking them, or lose a life.", When = v => v.MustRespond && v.RequestKind == RequestKind.DiscardShot },
                 new Tip { Id = "discard", Text = "At the end of your turn you keep at most 5 items. Click the item to drop.", When = v => v.MustRespond && v.RequestKind == RequestKind.Discard },
-                new Tip { Id = "laidout", Text = "Blue items you lay out stay on the table in front of you and work on their own; your weapon always lies in the first spot. Hover any item on the table to read it.", When = v => v.Phase == Phase.Play && !v.MustRespond && Own(v)?.Equipment != null && Own(v).Equipment.Count > 0 },
-                new Tip { Id = "peddler", Text = "You've got gold. Press M for the peddler in the corner – one purchase per round, it lands in your hand at the start of your next turn. Nobody sees your deals.", When = v => v.Phase == Phase.Play && v.IsMyTurn && !v.MustRespond && v.OwnNuggets > 0 && !v.OwnBoughtThisRound && v.Turn >= 2 },
-                new Tip { Id = "cheat", Text = "Somebody just fiddled with their sleeve… On your turn press A and click them to accuse. Right – they pay. Wrong – you do. You can cheat too: S hides an item.", When = v => v.Phase == Phase.Play && v.IsMyTurn && !v.MustRespond && v.Turn >= 3 },
-                new Tip { Id = "guess", Text = "Got a hunch who's who? Hover over an opponent and press F – only you see the note.", When = v => v.Phase == Phase.Play && v.Turn >= 4 && !v.IsMyTurn && !v.MustRespond },
-                new Tip { Id = "emote", Text = "Hold T and point at a quip – the others see it in a speech bubble. Esc opens the menu, Tab skips a scene.", When = v => v.Phase == Phase.Play && v.Turn >= 7 && !v.IsMyTurn && !v.MustRespond },
+                new Tip { Id = "laidout", Text = "Blue items you lay out stay on the table in front of you and work on their own; your weapon always lies in the first spot. Hover any item on the table to read it.", When = v => v.Phase == Phase.Playing && !v.MustRespond && Own(v)?.Equipment != null && Own(v).Equipment.Count > 0 },
+                new Tip { Id = "peddler", Text = "You've got gold. Press M for the peddler in the corner – one purchase per round, it lands in your hand at the start of your next turn. Nobody sees your deals.", When = v => v.Phase == Phase.Playing && v.IsMyTurn && !v.MustRespond && v.OwnNuggets > 0 && !v.OwnBoughtThisRound && v.Turn >= 2 },
+                new Tip { Id = "cheat", Text = "Somebody just fiddled with their sleeve… On your turn press A and click them to accuse. Right – they pay. Wrong – you do. You can cheat too: S hides an item.", When = v => v.Phase == Phase.Playing && v.IsMyTurn && !v.MustRespond && v.Turn >= 3 },
+                new Tip { Id = "guess", Text = "Got a hunch who's who? Hover over an opponent and press F – only you see the note.", When = v => v.Phase == Phase.Playing && v.Turn >= 4 && !v.IsMyTurn && !v.MustRespond },
+                new Tip { Id = "emote", Text = "Hold T and point at a quip – the others see it in a speech bubble. Esc opens the menu, Tab skips a scene.", When = v => v.Phase == Phase.Playing && v.Turn >= 7 && !v.IsMyTurn && !v.MustRespond },
             };
 
             text = UiKit.Text("", "dc-text");
@@ -107,7 +107,7 @@ namespace QuaviVex.Presentation.UI
         {
             PlayerView view = controller.Session?.View;
             // Guests never get tips, and none show once the game is over.
-            bool inGame = view != null && controller.CurrentMode != GameMode.MultiplayerGuest && view.Phase != Phase.GameOver;
+            bool inGame = view != null && (controller.CurrentMode != GameController.Mode.Online || (controller.Online?.IsHost ?? false)) && view.Phase != Phase.GameOver;
 
             // Hiding here does not mark the tip seen, so it can come back later.
             if (!Enabled || !inGame || blocked || TableInput.InStreet)

@@ -253,7 +253,7 @@ namespace QuaviVex.Presentation.UI
             // The seat is bounds-checked before indexing. Only a living player wearing Earmuffs is
             // muffled.
             var muffled = view != null && playerId >= 0 && playerId < view.Players.Count
-                          && view.Players[playerId].IsAlive && Rules.HasEquipment(view.Players[playerId], CardEffect.Earmuffs);
+                          && view.Players[playerId].IsAlive && Rules.HasEquipment(view.Players[playerId], CardEffect.Jail);
             hud.ShowEmote(playerId, muffled
                 ? Muffled[(playerId + phrase) % Muffled.Length]
                 : EmoteDirector.Phrases[phrase]);
@@ -348,7 +348,7 @@ namespace QuaviVex.Presentation.UI
             }
             // The wheel owns the number keys while it is open.
             if (HandleWheel(kb)) return;
-            if (view.Phase == Phase.KeepersOffer)
+            if (view.Phase == Phase.CharacterSelection)
             {
                 KeyControl[] digits = { kb.digit1Key, kb.digit2Key, kb.digit3Key };
                 // Only as many digit keys as cards offered, at most three, are checked.
@@ -356,16 +356,16 @@ namespace QuaviVex.Presentation.UI
                     if (digits[i].wasPressedThisFrame) session.ChooseCharacter(view.OwnOffer[i].Id);
             }
             // F accuses the seat under the pointer, turning again to correct a slip.
-            if (kb.fKey.wasPressedThisFrame && view.Phase != Phase.Resolution && input.HoveredPlayer >= 0)
+            if (kb.fKey.wasPressedThisFrame && view.Phase != Phase.GameOver && input.HoveredPlayer >= 0)
                 hud.CycleGuess(input.HoveredPlayer);
             bool mine = view.IsMyTurn;
             // R fires the table's Colt. Other plays live in the hotbar: drag a
             // card onto the felt and it plays, no key binding needed.
             if (mine && kb.rKey.wasPressedThisFrame) input.ToggleFire();
-            if (view.Phase == Phase.Accusation && kb.aKey.wasPressedThisFrame) input.ToggleAccuse();
-            if (view.Phase == Phase.Accusation && kb.sKey.wasPressedThisFrame) input.ToggleSleeve();
+            if (view.Phase == Phase.Playing && kb.aKey.wasPressedThisFrame) input.ToggleAccuse();
+            if (view.Phase == Phase.Playing && kb.sKey.wasPressedThisFrame) input.ToggleSleeve();
             if (mine && kb.cKey.wasPressedThisFrame) input.ToggleCutLoose();
-            if (kb.mKey.wasPressedThisFrame && view.Phase != Phase.KeepersOffer) market.Toggle();
+            if (kb.mKey.wasPressedThisFrame && view.Phase != Phase.CharacterSelection) market.Toggle();
             if (mine)
             {
                 if (kb.spaceKey.wasPressedThisFrame || kb.enterKey.wasPressedThisFrame)

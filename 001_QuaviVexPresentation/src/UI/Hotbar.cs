@@ -115,7 +115,7 @@ namespace QuaviVex.Presentation.UI
         {
             var view = controller.Session?.View;
             bool show = view != null && controller.CurrentMode != GameController.Mode.Menu &&
-                        view.Phase != Phase.Resolution && !TableInput.InStreet;
+                        view.Phase != Phase.GameOver && !TableInput.InStreet;
             float w = layer.layout.width, h = layer.layout.height;
             // Zero slots until the layer has a real width; before the first layout it is NaN.
             int n = show && !float.IsNaN(w) && w > 0 ? view.OwnHand.Count : 0;

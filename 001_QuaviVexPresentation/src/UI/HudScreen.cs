@@ -29,8 +29,8 @@ namespace QuaviVex.Presentation.UI
         /// <summary>
         /// The order here is the order F cycles through; team duels use TeamGuessCycle instead.
         /// </summary>
-        private static readonly Role[] GuessCycle = { Role.Outlaw, Role.Deputy, Role.Renegade };
-        private static readonly Role[] TeamGuessCycle = { Role.Posse, Role.Gang };
+        private static readonly Role[] GuessCycle = { Role.Bandit, Role.Ranger, Role.Drifter };
+        private static readonly Role[] TeamGuessCycle = { Role.Red, Role.Blue };
 
         private const int LogLines = 120;
         private const float ToastSeconds = 3.2f;
@@ -488,7 +488,7 @@ namespace QuaviVex.Presentation.UI
                     continue;
                 }
                 string line = ColorizeNames(text, view);
-                if (e.Type == GameEventType.Accusation)
+                if (e.Type == GameEventType.Accused)
                 {
                     // An accusation gets two call-outs: the call and the verdict.
                     captions.Add(e, ColorizeNames(EventText.AccuseCall(e, view), view));
@@ -503,12 +503,12 @@ namespace QuaviVex.Presentation.UI
                     ? "<color=#" + ColorUtility.ToHtmlStringRGB(ActionCaptions.Style(kind.Value).Item2) + ">●</color> " + line
                     : line);
                 added++;
-                if (e.Type == GameEventType.Damage && e.Target == view.ViewerId)
+                if (e.Type == GameEventType.Damaged && e.Target == view.ViewerId)
                 {
                     FlashHurt(e.Amount);
                 }
                 // Only ghost events with Amount 2 aimed at the viewer open the private whisper.
-                if (e.Type == GameEventType.GhostSpoke && e.Amount == 2 && e.Target == view.ViewerId)
+                if (e.Type == GameEventType.GhostActed && e.Amount == 2 && e.Target == view.ViewerId)
                 {
                     string words = EventText.WhisperText(e, view);
                     if (words != null)
@@ -642,7 +642,7 @@ namespace QuaviVex.Presentation.UI
         {
             var session = Session;
             var view = session?.View;
-            bool hasGame = view != null && controller.CurrentMode != GameMode.None;
+            bool hasGame = view != null && controller.CurrentMode != GameController.Mode.Menu;
             // During the street draw everything rolls back: action bar, event log,
             // nameplates and the own-character panel belong to the hand, not to the draw.
             UiKit.Show(layer, hasGame && !StreetDuel.IntroPlaying);
@@ -823,7 +823,7 @@ namespace QuaviVex.Presentation.UI
 
         private void RefreshBanner(PlayerView view)
         {
-            UiKit.SetLabel(bannerTitle, view.Phase == Phase.ChoosingCharacters ? Loc.T("CHOOSING CHARACTERS") : Loc.F("TURN {0}", view.Turn));
+            UiKit.SetLabel(bannerTitle, view.Phase == Phase.CharacterSelection ? Loc.T("CHOOSING CHARACTERS") : Loc.F("TURN {0}", view.Turn));
             string text = PhaseText(view);
             var client = (Session as NetGameSession)?.Client;
             bool urgent = false;
@@ -875,15 +875,15 @@ namespace QuaviVex.Presentation.UI
         {
             switch (view.Phase)
             {
-                case Phase.ChoosingCharacters:
-                    var marshal = view.Players.FirstOrDefault(p => p.Role == Role.Sheriff);
+                case Phase.CharacterSelection:
+                    var marshal = view.Players.FirstOrDefault(p => p.Role == Role.Marshal);
                     return marshal == null
                         ? Loc.T("Free-for-all: everyone for themselves")
                         : Loc.F("Marshal: {0}", EventText.Name(marshal.Id, view));
-                case Phase.Action:
+                case Phase.Playing:
                     return view.IsMyTurn ? Loc.T("Your turn") : Loc.F("Turn: {0}", view.Players[view.CurrentPlayer].Name);
-                case Phase.Response:
-                    return view.RequestKind == RequestKind.Duel ? Loc.T("High Noon") : (view.MustRespond ? Loc.T("You must answer") : Loc.F("Answering: {0}", EventText.Name(view.Responder, view)));
+                case Phase.Responding:
+                    return view.RequestKind == RequestKind.Draw ? Loc.T("High Noon") : (view.MustRespond ? Loc.T("You must answer") : Loc.F("Answering: {0}", EventText.Name(view.Responder, view)));
                 default:
                     return Loc.T("Game over");
             }
@@ -928,7 +928,7 @@ namespace QuaviVex.Presentation.UI
 
         private static string EquipmentText(PublicPlayerInfo p) => p.Equipment.Count == 0
             ? ""
-            : Loc.F("Laid out: {0}", string.Join(", ", p.Equipment.Select(c => c.Def.Effect == CardEffect.Cage && p.CoverLeft > 0
+            : Loc.F("Laid out: {0}", string.Join(", ", p.Equipment.Select(c => c.Def.Effect == CardEffect.Barrel && p.CoverLeft > 0
                   ? $"{Loc.T(c.Def.Name)} ({p.CoverLeft})" // some of the laid-out shots are blocked already
                   : Loc.T(c.Def.Name))));
 
@@ -942,9 +942,9 @@ namespace QuaviVex.Presentation.UI
             UiKit.SetLabel(actionHint, mine
                 ? (input.IsAiming ? "Click an opponent (or their laid-out item). Right-click cancels."
                     : "R = fire your revolver · click an item to use it · Space = end turn · drag right mouse = look around")
-                : view.Phase == Phase.ChoosingCharacters ? "Choose your character."
-                : (view.Phase == Phase.Response && view.RequestKind == RequestKind.Duel ? (view.Config.DuelRounds > 0 ? Loc.F("High Noon: best of {0}. Draw on the signal – the quicker hand wins the round.", view.Config.DuelRounds) : "High Noon: no more turns. Draw on the signal – the slower one gets hit.")
-                : (self.IsAlive && Rules.HasEquipment(self, CardEffect.Hogtied) && view.OwnHand.Any(c => c.Def.Effect == CardEffect.Cut) ? "You're hogtied and gagged – but the Bowie Knife in your boot cuts you free at your turn." : self.IsAlive && Rules.HasEquipment(self, CardEffect.Hogtied) ? "You're hogtied and gagged: at your turn the cylinder decides (2 chambers in 6). Hope a friend cuts you loose." : "Waiting for your turn.  ·  F over an opponent = guess their role")));
+                : view.Phase == Phase.CharacterSelection ? "Choose your character."
+                : (view.Phase == Phase.Responding && view.RequestKind == RequestKind.Draw ? (view.Config.DuelRounds > 0 ? Loc.F("High Noon: best of {0}. Draw on the signal – the quicker hand wins the round.", view.Config.DuelRounds) : "High Noon: no more turns. Draw on the signal – the slower one gets hit.")
+                : (self.IsAlive && Rules.HasEquipment(self, CardEffect.Jail) && view.OwnHand.Any(c => c.Def.Effect == CardEffect.Knife) ? "You're hogtied and gagged – but the Bowie Knife in your boot cuts you free at your turn." : self.IsAlive && Rules.HasEquipment(self, CardEffect.Jail) ? "You're hogtied and gagged: at your turn the cylinder decides (2 chambers in 6). Hope a friend cuts you loose." : "Waiting for your turn.  ·  F over an opponent = guess their role")));
 
             endTurn.SetEnabled(mine);
             fire.SetEnabled(mine && !view.MustRespond && Rules.CanFire(self, self.ShotsThisTurn, view.Config));
@@ -958,7 +958,7 @@ namespace QuaviVex.Presentation.UI
             accuse.text = Loc.T(input.IsAccusing ? "Cancel (A)" : "Accuse (A)");
 
             // The cut-free row (and the event log above it) only while somebody is hogtied.
-            bool someoneHogtied = view.Phase == Phase.Action && TableInput.AnyoneHogtied(view);
+            bool someoneHogtied = view.Phase == Phase.Playing && TableInput.AnyoneHogtied(view);
             UiKit.Show(cutRow, someoneHogtied);
             logPanel.EnableInClassList("dc-log--raised", someoneHogtied);
             // With the peddler row showing, the log sits 272 px up (210 + 62), or 320 px while the
@@ -967,7 +967,7 @@ namespace QuaviVex.Presentation.UI
             logPanel.style.bottom = view.Config.BlackMarket && actionsPanel.resolvedStyle.display != DisplayStyle.None
                 ? new StyleLength(210f + (someoneHogtied ? 48f : 0f) + 62f)
                 : new StyleLength(StyleKeyword.Null);
-            var cutCard = view.OwnHand.FirstOrDefault(c => c.Def.Effect == CardEffect.Cut);
+            var cutCard = view.OwnHand.FirstOrDefault(c => c.Def.Effect == CardEffect.Knife);
             // Cutting loose needs either a knife in hand or at least CutLooseCost ammo.
             cutLoose.SetEnabled(canReact && (cutCard != null || self.Ammo >= view.Config.CutLooseCost));
             bool cuttingNow = input.IsCuttingLoose || (cutCard != null && input.SelectedUid == cutCard.Uid);
@@ -976,7 +976,7 @@ namespace QuaviVex.Presentation.UI
 
         private void RefreshPrompts(PlayerView view, PublicPlayerInfo self)
         {
-            bool choosing = view.Phase == Phase.ChoosingCharacters;
+            bool choosing = view.Phase == Phase.CharacterSelection;
             UiKit.Show(choosePrompt, choosing);
             if (choosing)
             {
@@ -1004,7 +1004,7 @@ namespace QuaviVex.Presentation.UI
                         }
                         // The Sheriff's offer shows the character's life plus the marshal bonus
                         // for this config and player count.
-                        int lives = card.Life + (view.OwnRole == Role.Sheriff ? Rules.MarshalBonusLife(view.Config, view.Players.Count) : 0);
+                        int lives = card.Life + (view.OwnRole == Role.Marshal ? Rules.MarshalBonusLife(view.Config, view.Players.Count) : 0);
                         btn.Add(UiKit.Text($"{i + 1}  {card.Name}", "dc-stance-name"));
                         btn.Add(UiKit.Text(new string('♥', lives) + "  " + Loc.F(lives == 1 ? "{0} life" : "{0} lives", lives), "dc-stance-life"));
                         btn.Add(UiKit.Text(card.Text, "dc-small"));
@@ -1016,22 +1016,22 @@ namespace QuaviVex.Presentation.UI
                 int chosen2 = view.Players.Count(p => p.Character != null);
                 UiKit.SetLabel(chooseWaiting, view.OwnOffer.Count == 0
                     ? Loc.F("Waiting for the others ({0}/{1})…", chosen2, view.Players.Count)
-                    : (view.OwnRole == Role.FreeForAll
+                    : (view.OwnRole == Role.Gunslinger
                         ? Loc.F("Free-for-all: no sides, the last one standing wins. Click a character or press 1–{0}.", view.OwnOffer.Count)
                         : Loc.F("You are the {0}. Click a character or press 1–{1}.", Loc.T(RoleNames.Name(view.OwnRole)), view.OwnOffer.Count)));
             }
 
-            bool duelPending = view.Phase == Phase.Response && view.RequestKind == RequestKind.Duel;
-            // A pending duel never shows the answer prompt, even when the viewer must respond.
+            bool duelPending = view.Phase == Phase.Responding && view.RequestKind == RequestKind.Draw;
+            // A pending High Noon draw never shows the answer prompt, even when the viewer must respond.
             bool answering = view.MustRespond && !duelPending;
             UiKit.Show(answerPrompt, answering);
             if (answering)
             {
                 UiKit.SetLabel(answerText, EventText.Request(view));
-                bool robberyGoing = view.RequestKind == RequestKind.Rob;
-                bool resurrectionGoing = view.RequestKind == RequestKind.Resurrect;
-                bool raiseGoing = view.RequestKind == RequestKind.Raise;
-                bool worthTaking = view.RequestKind == RequestKind.Dodge || view.RequestKind == RequestKind.Hogtied || robberyGoing || resurrectionGoing || raiseGoing;
+                bool robberyGoing = view.RequestKind == RequestKind.Brawl;
+                bool resurrectionGoing = view.RequestKind == RequestKind.Duel;
+                bool raiseGoing = view.RequestKind == RequestKind.Bribe;
+                bool worthTaking = view.RequestKind == RequestKind.Dodge || view.RequestKind == RequestKind.DiscardShot || robberyGoing || resurrectionGoing || raiseGoing;
                 UiKit.Show(takeHit, worthTaking);
                 takeHit.text = Loc.T(raiseGoing ? "Turn it down" : resurrectionGoing ? "Back down (−1 life)" : robberyGoing ? "Take the punch" : "Take the hit");
                 UiKit.Show(dropChamber, robberyGoing || resurrectionGoing || raiseGoing);
@@ -1042,7 +1042,7 @@ namespace QuaviVex.Presentation.UI
                 // Raise can always be taken. Robbery and resurrection need at least one chamber to
                 // spend.
                 dropChamber.SetEnabled(raiseGoing || ((robberyGoing || resurrectionGoing) && view.Self.Ammo > 0));
-                UiKit.SetLabel(answerHint, view.RequestKind == RequestKind.DodgeHand ? "Click an item in the middle of the table."
+                UiKit.SetLabel(answerHint, view.RequestKind == RequestKind.StorePick ? "Click an item in the middle of the table."
                     : view.RequestKind == RequestKind.Discard ? "Click the item you want to drop."
                     : robberyGoing ? "A chamber you drop is a shot you won't have – a punch costs a life."
                     : resurrectionGoing ? "Firing back spends your chambers; backing down keeps them."
@@ -1055,7 +1055,7 @@ namespace QuaviVex.Presentation.UI
             {
                 duelVerdict = null;
             }
-            else if (view.Phase == Phase.Response && !answering)
+            else if (view.Phase == Phase.Responding && !answering)
             {
                 duelVerdict = Loc.F("Waiting for {0} to answer…", EventText.Name(view.Responder, view));
             }
@@ -1208,7 +1208,7 @@ namespace QuaviVex.Presentation.UI
 
                     // In the action phase the current player is the one acting; in any other phase
                     // it is the responder. A dead player never counts as acting.
-                    bool acting = info.IsAlive && (view.Phase == Phase.Action ? view.CurrentPlayer == info.Id : view.Responder == info.Id);
+                    bool acting = info.IsAlive && (view.Phase == Phase.Playing ? view.CurrentPlayer == info.Id : view.Responder == info.Id);
                     plate.Root.EnableInClassList("dc-nameplate--turn", acting);
                     plate.Root.EnableInClassList("dc-nameplate--target", input.IsAiming && input.HoveredPlayer == info.Id);
                     plate.Root.EnableInClassList("dc-nameplate--dead", !info.IsAlive);
@@ -1508,14 +1508,14 @@ namespace QuaviVex.Presentation.UI
 
         private static (string Title, string Format) AwardText(MatchStory.AwardKind kind) => kind switch
         {
-            MatchStory.AwardKind.FastGun => ("Top Gun", "Lives taken: {0}"),
-            MatchStory.AwardKind.Sharpshooter => ("The Undertaker's Delight", "Takedowns: {0}"),
+            MatchStory.AwardKind.Gunslinger => ("Top Gun", "Lives taken: {0}"),
+            MatchStory.AwardKind.Undertaker => ("The Undertaker's Delight", "Takedowns: {0}"),
             MatchStory.AwardKind.EagleEye => ("Sharp Eyes", "Cheats caught: {0}"),
-            MatchStory.AwardKind.Resurrector => ("Nine Lives", "Saved at the last moment: {0}×"),
+            MatchStory.AwardKind.NineLives => ("Nine Lives", "Saved at the last moment: {0}×"),
             MatchStory.AwardKind.Slippery => ("Slippery as an Eel", "Dodges: {0}"),
-            MatchStory.AwardKind.Iron => ("Tough Hide", "Hits taken: {0} – still standing"),
-            MatchStory.AwardKind.Lucky => ("Lady Luck's Favourite", "Lucky spins: {0}"),
-            MatchStory.AwardKind.Unlucky => ("Jinxed", "Unlucky spins: {0}"),
+            MatchStory.AwardKind.ToughHide => ("Tough Hide", "Hits taken: {0} – still standing"),
+            MatchStory.AwardKind.LadyLuck => ("Lady Luck's Favourite", "Lucky spins: {0}"),
+            MatchStory.AwardKind.Jinxed => ("Jinxed", "Unlucky spins: {0}"),
             _ => ("False Alarm", "Wrong accusations: {0}"),
         };
 
@@ -1527,10 +1527,10 @@ namespace QuaviVex.Presentation.UI
             {
                 MatchStory.MomentKind.FirstBlood => Loc.F("{0} draws first blood from {1}", actor, target),
                 MatchStory.MomentKind.Takedown => m.Actor < 0 || m.Actor == m.Target ? Loc.F("{0} falls", target) : Loc.F("{0} takes down {1}", actor, target),
-                MatchStory.MomentKind.Stumble => Loc.F("{0} catches {1} with something up the sleeve", actor, target),
-                MatchStory.MomentKind.Miracle => Loc.F("A Pocket Bible stops the bullet meant for {0}", actor),
-                MatchStory.MomentKind.Ghost => Loc.F("{0} rises from the grave", target),
-                MatchStory.MomentKind.Trapped => Loc.F("{0} steps into the bear trap of {1}", target, actor),
+                MatchStory.MomentKind.CaughtCheating => Loc.F("{0} catches {1} with something up the sleeve", actor, target),
+                MatchStory.MomentKind.BibleSaved => Loc.F("A Pocket Bible stops the bullet meant for {0}", actor),
+                MatchStory.MomentKind.Revived => Loc.F("{0} rises from the grave", target),
+                MatchStory.MomentKind.TrapSprung => Loc.F("{0} steps into the bear trap of {1}", target, actor),
                 _ => Loc.F("High Noon: {0} and {1} walk out into the street", actor, target),
             };
         }

@@ -81,11 +81,11 @@ namespace QuaviVex.Presentation.UI
         {
             // The first matching check wins, so its order decides the message. A dead player in a
             // finished game sees "The game is over."
-            if (view.Phase == Phase.Finished) return "The game is over.";
+            if (view.Phase == Phase.GameOver) return "The game is over.";
             if (!view.Self.IsAlive) return "The dead don't shop.";
             if (view.Phase != Phase.Playing || view.MustRespond) return "Not now – the table is waiting for an answer.";
             if (view.CurrentPlayer == view.ViewerId) return "The peddler deals only while it's someone else's turn.";
-            if (Rules.HasEquipment(view.Self, CardEffect.Handcuffs)) return "Not with your hands tied.";
+            if (Rules.HasEquipment(view.Self, CardEffect.Jail)) return "Not with your hands tied.";
             if (view.OwnBoughtThisRound) return "One deal per round – come back after your turn.";
             return null;
         }
@@ -100,7 +100,7 @@ namespace QuaviVex.Presentation.UI
             var live = controller.Session?.View;
             // The close happens before the early return, so a window that just closed is not
             // repainted.
-            if (IsOpen && (blocked || live == null || controller.CurrentMode == GameMode.None
+            if (IsOpen && (blocked || live == null || controller.CurrentMode == GameController.Mode.Menu
                            || !live.Config.BlackMarket)) Close();
 
             if (!IsOpen || live == null) return;

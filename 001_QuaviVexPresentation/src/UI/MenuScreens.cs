@@ -301,10 +301,10 @@ namespace QuaviVex.Presentation.UI
         // ---- per-frame: show whichever menu screen fits the state ----------------------------
         public void Refresh(bool hideMenu = false)
         {
-            bool menu = controller.CurrentMode == GameMode.Menu && !hideMenu;
+            bool menu = controller.CurrentMode == GameController.Mode.Menu && !hideMenu;
             // Unlike menu above, this excludes the lobby and ignores hideMenu, so going into a
             // lobby counts as leaving the menu.
-            bool inMenu = controller.CurrentMode == GameMode.Menu && !controller.InLobby;
+            bool inMenu = controller.CurrentMode == GameController.Mode.Menu && !controller.InLobby;
             // Acts only on the frame the player comes back to the menu, including returning from
             // the lobby. Doing it every frame would keep pulling the player out of the
             // single-player or multiplayer panel.

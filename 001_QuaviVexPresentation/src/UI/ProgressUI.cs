@@ -65,7 +65,7 @@ namespace QuaviVex.Presentation.UI
             // A ViewerId below 0 is a spectator, and nothing is counted for them.
             if (view == null || view.ViewerId < 0) return;
             PublicPlayerInfo me = view.Self;
-            achievements.Said(me.IsAlive && view.Phase != Phase.GameOver && Rules.HasEquipment(me, CardEffect.Wanted));
+            achievements.Said(me.IsAlive && view.Phase != Phase.GameOver && Rules.HasEquipment(me, CardEffect.Jail));
             Apply();
         }
 
@@ -110,7 +110,7 @@ namespace QuaviVex.Presentation.UI
                     // The counters add up across event batches and are reset only here.
                     case GameEventType.GameStarted: turns = takedowns = fallen = myPlace = 0; noonWithMe = false; break;
                     case GameEventType.TurnStarted: if (ev.Actor == me) turns++; break;
-                    case GameEventType.PlayerFell:
+                    case GameEventType.PlayerEliminated:
                         // Falling by one's own hand is not a takedown.
                         if (ev.Actor == me && ev.Target != me) takedowns++;
                         // Place is the table size minus those who fell earlier. With 6 players and
@@ -119,7 +119,7 @@ namespace QuaviVex.Presentation.UI
                         if (ev.Target == me) myPlace = view.Players.Count - fallen;
                         fallen++;
                         break;
-                    case GameEventType.Showdown: if (ev.Actor == me || ev.Target == me) noonWithMe = true; break;
+                    case GameEventType.HighNoon: if (ev.Actor == me || ev.Target == me) noonWithMe = true; break;
                     // Boot Hill achievements are applied before Book, so they are in newThisGame
                     // when it is copied. Book runs for spectators too and rejects them itself.
                     case GameEventType.GameOver: if (me >= 0) { achievements.BootHillDone(controller.BootHill); Apply(); } Book(view); break;

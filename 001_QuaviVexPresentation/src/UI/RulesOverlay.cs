@@ -39,8 +39,8 @@ namespace QuaviVex.Presentation.UI
             // The Marshal's bonus is computed per table size, so the text lists the 6- and
             // 7-player values next to the base value.
             Section("Roles", $"The {RoleNames.Name(Role.Marshal)} is revealed, gets +{c.MarshalBonusLife} life " +
-                $"(+{Rules.MarshalBonusLife(c, 6)} at a table of 6, +{Rules.MarshalBonusLife(c, 7)} at a table of 7) and goes first. With the Rangers, they want to take down every Bandit and the {RoleNames.Name(Role.Outlaw)}.",
-                $"The {RoleNames.Plural(Role.Bandit)} win when the Marshal falls. The {RoleNames.Name(Role.Outlaw)} wins only by being the very last one standing (at a full table of 7 they get +{c.OutlawFullTableLife} life).",
+                $"(+{Rules.MarshalBonusLife(c, 6)} at a table of 6, +{Rules.MarshalBonusLife(c, 7)} at a table of 7) and goes first. With the Rangers, they want to take down every Bandit and the {RoleNames.Name(Role.Drifter)}.",
+                $"The {RoleNames.Plural(Role.Bandit)} win when the Marshal falls. The {RoleNames.Name(Role.Drifter)} wins only by being the very last one standing (at a full table of 7 they get +{c.OutlawFullTableLife} life).",
                 "You can't see the others' roles – they are revealed on death. Watch who shoots at whom.",
                 $"Whoever takes down a Bandit draws {c.BanditBounty} items and loads {c.BountyAmmo} chambers. A Marshal who takes down a Ranger loses every item and bullet.");
             Section("Characters", $"At the start you choose one of {c.CharacterOffer} offered characters (2 with 6 or more players). The character sets your lives and ability.");
@@ -74,7 +74,7 @@ namespace QuaviVex.Presentation.UI
                 $"Hush Money costs {c.HushMoneyGold} of your own gold. The one you offer it to decides: take it (the gold is theirs, and until your next turn they can't shoot, knife, call out or accuse you) or push it back (you get the gold back, the item is spent). The Marshal can't be bought. A Hired Gun costs {c.HiredGunGold} gold of your own.");
             Section("Holy Cross", "Hold it over a fallen player: they stay down until their turn comes, then rise with 1 life and 1 chamber, play that one turn, and at its end lie down again for good. Or lay it out in front of you: when you fall, you rise the same way on your turn (click the cross twice when someone could be raised).",
                 "Nobody rises twice, and the Marshal never does. Until they rise they still count – the game isn't over and High Noon waits. Taking down a risen player pays nothing. A cross laid out does nothing at High Noon – the duel in the street is final.");
-            Section("Free-for-all (Mode in the menu)", $"No roles: everyone is a {RoleNames.Name(Role.Gunman)} and only the last one standing wins (3–7 players). Nobody gets extra life, the first seat is drawn.",
+            Section("Free-for-all (Mode in the menu)", $"No roles: everyone is a {RoleNames.Name(Role.Gunslinger)} and only the last one standing wins (3–7 players). Nobody gets extra life, the first seat is drawn.",
                 $"A takedown pays {c.FfaTakedownItems} item and {c.FfaTakedownAmmo} chamber. Whoever has the most takedowns, alone in front, has a price on their head (BOUNTY): every hit on them pays the shooter {c.FfaBountyItems} item.",
                 "XP follow your finishing place – 1st pays like a win, the earlier you fall, the less.");
             Section("Team duel (Mode in the menu)", $"Exactly 6 players: three Reds against three Blues. You know only your own colour – who sits with you is a guess, like the Bandits' in the role game. A colour shows when its player falls.",

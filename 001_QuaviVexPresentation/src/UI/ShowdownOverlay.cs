@@ -92,7 +92,7 @@ namespace QuaviVex.Presentation.UI
             {
                 switch (e.Type)
                 {
-                    case GameEventType.DuelPhaseRequested:    // only a draw request aimed at us counts
+                    case GameEventType.ResponseRequested:    // only a draw request aimed at us counts
                         // Several matching requests before the next Refresh collapse into one
                         // pending flag, while requestCount still counts each of them.
                         if (view != null && e.Target == view.ViewerId && e.Amount == 5)
@@ -102,26 +102,26 @@ namespace QuaviVex.Presentation.UI
                         }
                         break;
 
-                    case GameEventType.CrestfallenAppeared:    // the edge one duellist starts with
+                    case GameEventType.HighNoon:    // the edge one duellist starts with
                         UiKit.SetLabel(edgeLine, EventText.NoonEdge(e, view) ?? "An even start");
                         // A new duel clears the round tally, so Wins reports 0 for both until the
                         // next DuelObjective arrives.
                         rounds.Clear();
                         break;
 
-                    case GameEventType.DuelStarted:
+                    case GameEventType.GameStarted:
                         UiKit.SetLabel(edgeLine, "");
                         rounds.Clear();
                         break;
 
-                    case GameEventType.DuelCompleted:
+                    case GameEventType.DrawResult:
                         UiKit.SetLabel(result, ResultText(e, view));
                         // Uses realtime, so the 3.5 s window keeps running when Time.timeScale is
                         // 0.
                         resultUntil = Now + 3.5;
                         break;
 
-                    case GameEventType.DuelObjective:                            // "who has how many rounds"
+                    case GameEventType.DuelRound:                            // "who has how many rounds"
                         // Missing or non-numeric text leaves loserTime at 0 instead of failing.
                         int.TryParse(e.Text, out int loserTime);
                         rounds[e.Actor] = e.Amount;
@@ -175,9 +175,9 @@ namespace QuaviVex.Presentation.UI
         public void Refresh(IGameSession session, ActionDirector actions)
         {
             PlayerView view = session?.View;
-            bool drawing = view != null && view.Phase == Phase.Active && view.RequestKind == RequestKind.DuelPhase;
+            bool drawing = view != null && view.Phase == Phase.Responding && view.RequestKind == RequestKind.Draw;
             // Once the game is Completed the result stays hidden, even inside its 3.5 s window.
-            bool showResult = Now < resultUntil && (view == null || view.Phase != Phase.Completed);
+            bool showResult = Now < resultUntil && (view == null || view.Phase != Phase.GameOver);
             // While StreetDuel.Holding is set, the whole layer is hidden, even mid-draw.
             UiKit.Show(layer, (drawing || showResult || IsDrawing) && !StreetDuel.Holding);
             UiKit.Show(result, showResult);
@@ -193,7 +193,7 @@ namespace QuaviVex.Presentation.UI
 
             // A pending draw request starts the wait as soon as the session asks us to respond.
             if (drawRequested && (state == State.Idle || state == State.Waiting)
-                && view.MustRespond && view.RequestKind == RequestKind.DuelPhase)
+                && view.MustRespond && view.RequestKind == RequestKind.Draw)
             {
                 // Consumed once per wait. A request arriving during Steady or Draw stays pending
                 // until the state drops back. One arriving during Waiting restarts waitSince.

@@ -35,7 +35,7 @@ namespace QuaviVex.Presentation.UI
             TesterEdition.State state = TesterEdition.Check();
             // The end screen is added first, so the stamp is drawn above it. The stamp ignores
             // picking, so Quit stays clickable.
-            if (state != TesterEdition.State.Valid)
+            if (state != TesterEdition.State.Running)
             {
                 root.Add(EndScreen(info, state));
             }

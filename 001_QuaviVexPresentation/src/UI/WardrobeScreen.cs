@@ -181,7 +181,7 @@ namespace QuaviVex.Presentation.UI
                 UiKit.Show(tabButtons[i], shown);
                 // A hidden selected tab falls back to Body, which is why highlighting runs in a
                 // second loop.
-                if (!shown && slots[i] == slot) slot = CosmeticSlot.Body;
+                if (!shown && slots[i] == slot) slot = CosmeticSlot.Outfit;
                 tabButtons[i].text = $"{Loc.T(Cosmetics.SlotName(slots[i]))} {owned}/{total}";
             }
             for (int i = 0; i < slots.Count; i++)
