@@ -62,6 +62,11 @@ namespace QuaviVex.Steam
             // FriendInvites.Current stays unset, so code-only invites remain.
             if (!ready) { enabled = false; return; }
 
+            // Earned achievements and progress stats are mirrored to Steam from here on; the ones
+            // already on file are pushed once.
+            PlayerProfile.Sink = new SteamAchievementSink();
+            PlayerProfile.Current.SyncSink();
+
             // These handlers are held in fields so they stay alive for as long as the component
             // does.
             lobbyCreated = CallResult<LobbyCreated_t>.Create(OnLobbyCreated);
@@ -223,6 +228,7 @@ namespace QuaviVex.Steam
             // Shutdown runs only after a successful init.
             if (!ready) return;
             CloseLobby();
+            if (PlayerProfile.Sink is SteamAchievementSink) PlayerProfile.Sink = null;
             SteamAPI.Shutdown();
             ready = false;
         }

@@ -1,0 +1,307 @@
+// Stand-in for Unity's engine API (not the real engine): Time, Debug, Application, Screen, QualitySettings, Random, SystemInfo, RenderSettings.
+using System;
+using System.Diagnostics;
+using System.IO;
+using UnityEngine.StandIn;
+
+namespace UnityEngine
+{
+    /// <summary>Frame timing; time/deltaTime are scaled by timeScale, the unscaled ones are real.</summary>
+    public static class Time
+    {
+        internal static readonly Stopwatch clock = Stopwatch.StartNew();
+        internal static double timeD, unscaledTimeD;
+        static float scale = 1f;
+
+        public static float time => (float)timeD;
+        public static double timeAsDouble => timeD;
+        public static float deltaTime { get; internal set; }
+        public static float unscaledTime => (float)unscaledTimeD;
+        public static double unscaledTimeAsDouble => unscaledTimeD;
+        public static float unscaledDeltaTime { get; internal set; }
+        public static float smoothDeltaTime => deltaTime;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        public static int frameCount { get; internal set; }
+        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
+        public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
+        public static float timeSinceLevelLoad => time;
+
+        public static float timeScale
+        {
+            get => scale;
+            set => scale = value < 0f ? 0f : value;
+        }
+
+        internal static void Advance(float realDelta)
+        {
+            if (realDelta < 0f) realDelta = 0f;
+            frameCount++;
+            unscaledDeltaTime = realDelta;
+            unscaledTimeD += realDelta;
+            deltaTime = Math.Min(realDelta, maximumDeltaTime) * scale;
+            timeD += deltaTime;
+        }
+
+        internal static void ResetAll()
+        {
+            timeD = 0; unscaledTimeD = 0; deltaTime = 0f; unscaledDeltaTime = 0f; frameCount = 0; scale = 1f;
+        }
+    }
+
+    /// <summary>Kind of a log message.</summary>
+    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+
+    /// <summary>Logging: one line to standard output, and Application.logMessageReceived.</summary>
+    public static class Debug
+    {
+        static readonly object gate = new object();
+
+        public static bool isDebugBuild => false;
+        public static bool developerConsoleVisible { get; set; }
+
+        public static void Log(object message) => Write(LogType.Log, message, null);
+        public static void Log(object message, Object context) => Write(LogType.Log, message, null);
+        public static void LogWarning(object message) => Write(LogType.Warning, message, null);
+        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, null);
+        public static void LogError(object message) => Write(LogType.Error, message, null);
+        public static void LogError(object message, Object context) => Write(LogType.Error, message, null);
+        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
+        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
+        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "");
+        public static void LogException(Exception exception, Object context) => LogException(exception);
+        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
+        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message, null); }
+        public static void DrawLine(Vector3 start, Vector3 end) { }
+        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
+        public static void DrawRay(Vector3 start, Vector3 dir) { }
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
+
+        static void Write(LogType type, object message, string stack)
+        {
+            string text = message?.ToString() ?? "Null";
+            string prefix = type switch { LogType.Warning => "Warning: ", LogType.Error => "Error: ", LogType.Assert => "Assert: ", LogType.Exception => "Exception: ", _ => "" };
+            lock (gate) Console.Out.WriteLine(prefix + text);
+            Application.RaiseLog(text, stack ?? "", type);
+        }
+    }
+
+    /// <summary>Application-wide state: paths, version, quitting, log events.</summary>
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+        static LogCallback logHandlers;
+        static string dataFolder;
+
+        public static event LogCallback logMessageReceived { add => logHandlers += value; remove => logHandlers -= value; }
+        public static event LogCallback logMessageReceivedThreaded;
+        public static event Action quitting;
+
+        public static bool isEditor => false;
+        public static bool isPlaying => true;
+        public static bool isFocused => true;
+        public static bool isBatchMode => false;
+        public static bool runInBackground { get; set; } = true;
+        public static int targetFrameRate { get; set; } = -1;
+        public static string version => "1.0";
+        public static string productName => "QuaviVex";
+        public static string companyName => "QuaviVex";
+        public static string identifier => "com.quavivex.game";
+        public static string unityVersion => "6000.6.0f1";
+        public static string dataPath => AppContext.BaseDirectory.TrimEnd('/', '\\');
+        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
+        public static string temporaryCachePath => Path.GetTempPath();
+
+        /// <summary>The QUAVIVEX_DATA folder (default $HOME/.local/share/QuaviVex), created on demand.</summary>
+        public static string persistentDataPath
+        {
+            get
+            {
+                string env = Environment.GetEnvironmentVariable("QUAVIVEX_DATA");
+                string path = !string.IsNullOrEmpty(env) ? env
+                    : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "QuaviVex");
+                path = Path.GetFullPath(path);
+                if (dataFolder != path) { Directory.CreateDirectory(path); dataFolder = path; }
+                return path;
+            }
+        }
+
+        /// <summary>Asks the loop to end (EngineLoop.QuitRequested).</summary>
+        public static void Quit() => Quit(0);
+        public static void Quit(int exitCode)
+        {
+            EngineLoop.ExitCode = exitCode;
+            if (!EngineLoop.QuitRequested)
+            {
+                EngineLoop.QuitRequested = true;
+                try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+
+        public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
+
+        internal static void RaiseLog(string text, string stack, LogType type)
+        {
+            LogCallback h = logHandlers;
+            if (h != null)
+            {
+                // logMessageReceived runs on the main thread only; messages from other threads are posted to it
+                if (EngineLoop.Context != null && Environment.CurrentManagedThreadId != EngineLoop.MainThreadId)
+                    EngineLoop.Context.Post(_ => { try { h(text, stack, type); } catch { } }, null);
+                else { try { h(text, stack, type); } catch { } }
+            }
+            LogCallback t = logMessageReceivedThreaded;
+            if (t != null) { try { t(text, stack, type); } catch { } }
+        }
+    }
+
+    /// <summary>Fullscreen mode of the window.</summary>
+    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
+
+    /// <summary>A screen resolution.</summary>
+    public struct Resolution
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+        public override string ToString() => $"{width} x {height}";
+    }
+
+    /// <summary>The window/screen; keeps the values set (default 1920x1080, full-screen window).</summary>
+    public static class Screen
+    {
+        static int w = 1920, h = 1080;
+        static FullScreenMode mode = FullScreenMode.FullScreenWindow;
+
+        public static int width => w;
+        public static int height => h;
+        public static float dpi => 96f;
+        public static bool fullScreen { get => mode != FullScreenMode.Windowed; set => mode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
+        public static FullScreenMode fullScreenMode { get => mode; set => mode = value; }
+        public static Resolution currentResolution => new Resolution { width = w, height = h };
+        public static Resolution[] resolutions => new[]
+        {
+            Res(1280, 720), Res(1366, 768), Res(1600, 900), Res(1920, 1080), Res(2560, 1440), Res(3840, 2160)
+        };
+
+        static Resolution Res(int rw, int rh) => new Resolution { width = rw, height = rh };
+
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { w = width; h = height; mode = fullscreenMode; }
+        public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
+
+        internal static void ResetAll() { w = 1920; h = 1080; mode = FullScreenMode.FullScreenWindow; }
+    }
+
+    /// <summary>Quality levels; keeps the level set.</summary>
+    public static class QualitySettings
+    {
+        static int level = 2;
+
+        public static string[] names => new[] { "Low", "Medium", "High" };
+        public static int GetQualityLevel() => level;
+        public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges) => level = Mathf.Clamp(index, 0, names.Length - 1);
+        public static int vSyncCount { get; set; } = 1;
+        public static int antiAliasing { get; set; }
+
+        internal static void ResetAll() { level = 2; vSyncCount = 1; antiAliasing = 0; }
+    }
+
+    /// <summary>Random numbers (one shared generator).</summary>
+    public static class Random
+    {
+        static System.Random rng = new System.Random();
+        static readonly object gate = new object();
+
+        public static void InitState(int seed) { lock (gate) rng = new System.Random(seed); }
+
+        static double Next() { lock (gate) return rng.NextDouble(); }
+
+        /// <summary>Float in [0, 1] inclusive.</summary>
+        public static float value => (float)Math.Min(1.0, Next() * (1.0 + 1e-7));
+
+        /// <summary>Float in [min, max] inclusive.</summary>
+        public static float Range(float min, float max) => min + (max - min) * value;
+
+        /// <summary>Int in [min, max) (max exclusive); min when max &lt;= min.</summary>
+        public static int Range(int min, int max)
+        {
+            if (max <= min) return min;
+            lock (gate) return rng.Next(min, max);
+        }
+
+        public static Vector3 insideUnitSphere
+        {
+            get
+            {
+                Vector3 d = onUnitSphere;
+                return d * (float)Math.Pow(Next(), 1.0 / 3.0);
+            }
+        }
+
+        public static Vector3 onUnitSphere
+        {
+            get
+            {
+                double z = Next() * 2 - 1, a = Next() * 2 * Math.PI, r = Math.Sqrt(1 - z * z);
+                return new Vector3((float)(r * Math.Cos(a)), (float)(r * Math.Sin(a)), (float)z);
+            }
+        }
+
+        public static Vector2 insideUnitCircle
+        {
+            get
+            {
+                double a = Next() * 2 * Math.PI, r = Math.Sqrt(Next());
+                return new Vector2((float)(r * Math.Cos(a)), (float)(r * Math.Sin(a)));
+            }
+        }
+
+        public static Quaternion rotation => rotationUniform;
+
+        public static Quaternion rotationUniform
+        {
+            get
+            {
+                double u1 = Next(), u2 = Next() * 2 * Math.PI, u3 = Next() * 2 * Math.PI;
+                double a = Math.Sqrt(1 - u1), b = Math.Sqrt(u1);
+                return new Quaternion((float)(a * Math.Sin(u2)), (float)(a * Math.Cos(u2)), (float)(b * Math.Sin(u3)), (float)(b * Math.Cos(u3)));
+            }
+        }
+
+        public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
+    }
+
+    /// <summary>Facts about the machine.</summary>
+    public static class SystemInfo
+    {
+        public static string operatingSystem => System.Runtime.InteropServices.RuntimeInformation.OSDescription;
+        public static string graphicsDeviceName => "Stand-in (no rendering)";
+        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
+        public static int processorCount => Environment.ProcessorCount;
+        public static string deviceUniqueIdentifier => Environment.MachineName;
+        public static string deviceName => Environment.MachineName;
+    }
+
+    /// <summary>Scene lighting settings; values are kept.</summary>
+    public static class RenderSettings
+    {
+        public static float ambientIntensity { get; set; } = 1f;
+        public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f);
+        public static bool fog { get; set; }
+        public static Color fogColor { get; set; } = Color.gray;
+        public static float fogDensity { get; set; } = 0.01f;
+
+        internal static void ResetAll() { ambientIntensity = 1f; ambientLight = new Color(0.2f, 0.2f, 0.2f); fog = false; }
+    }
+
+    /// <summary>Clipboard access (kept in memory).</summary>
+    public static class GUIUtility
+    {
+        public static string systemCopyBuffer { get; set; } = "";
+    }
+
+    /// <summary>Text anchor positions.</summary>
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+}
