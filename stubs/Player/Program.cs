@@ -1,6 +1,7 @@
 // Stand-in for Unity's player (not the real engine): starts the program the way Unity starts a built
 // game. It runs the SubsystemRegistration methods, builds the scene in code (Scene.cs), runs the
 // AfterSceneLoad methods of every game assembly, then the frame loop in real time until Application.Quit.
+// What a person types on standard input reaches the screens through ScreenInput.
 using System;
 using System.Diagnostics;
 using System.Linq;
@@ -24,12 +25,14 @@ namespace QuaviVex.Player
 
         public static int Main()
         {
-            Start();
+            var scene = Start();
+            ScreenInput.Listen();
             var clock = Stopwatch.StartNew();
             double last = 0;
             while (!EngineLoop.QuitRequested)
             {
                 double now = clock.Elapsed.TotalSeconds;
+                ScreenInput.Apply(scene.Document.rootVisualElement);
                 EngineLoop.Frame((float)(now - last));
                 last = now;
                 double wait = 1.0 / 60 - (clock.Elapsed.TotalSeconds - now);
