@@ -3,6 +3,7 @@
 //   click TEXT       click the visible element showing TEXT (the topmost one)
 //   key NAME         press a key for one frame (escape, space, enter, tab, f1, a, r, 1 …)
 //   set LABEL=VALUE  change a visible field (text field, slider, toggle, dropdown) by its label
+//                    or by the text line above it
 //   screen           print the visible texts
 using System;
 using System.Collections.Concurrent;
@@ -72,7 +73,9 @@ namespace QuaviVex.Player
 
         public static bool Set(VisualElement root, string label, string value)
         {
-            var field = Visible(root).LastOrDefault(e => LabelOf(e) == label);
+            // A field carries its label, or comes after a text line showing it.
+            var field = Visible(root).LastOrDefault(e => LabelOf(e) == label)
+                ?? Visible(root).SkipWhile(e => !(e is Label l && l.text == label)).FirstOrDefault(e => e is TextField or Slider or SliderInt or Toggle or DropdownField);
             switch (field)
             {
                 case TextField t: t.value = value; return true;

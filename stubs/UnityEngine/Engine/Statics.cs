@@ -168,18 +168,29 @@ namespace UnityEngine
         public override string ToString() => $"{width} x {height}";
     }
 
-    /// <summary>The window/screen; keeps the values set (default 1920x1080, full-screen window).</summary>
+    /// <summary>The window/screen; keeps the values set (default 1920x1080, full-screen window).
+    /// As Unity's player does, SetResolution keeps size and mode in PlayerPrefs and the next start comes back to them.</summary>
     public static class Screen
     {
         static int w = 1920, h = 1080;
         static FullScreenMode mode = FullScreenMode.FullScreenWindow;
+        const string WidthKey = "Screenmanager Resolution Width", HeightKey = "Screenmanager Resolution Height", ModeKey = "Screenmanager Fullscreen mode";
+        static bool loaded;
 
-        public static int width => w;
-        public static int height => h;
+        static void Load()
+        {
+            if (loaded) return;
+            loaded = true;
+            w = PlayerPrefs.GetInt(WidthKey, w); h = PlayerPrefs.GetInt(HeightKey, h); mode = (FullScreenMode)PlayerPrefs.GetInt(ModeKey, (int)mode);
+        }
+
+        public static int width { get { Load(); return w; } }
+        public static int height { get { Load(); return h; } }
         public static float dpi => 96f;
-        public static bool fullScreen { get => mode != FullScreenMode.Windowed; set => mode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
-        public static FullScreenMode fullScreenMode { get => mode; set => mode = value; }
-        public static Resolution currentResolution => new Resolution { width = w, height = h };
+        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
+        public static FullScreenMode fullScreenMode { get { Load(); return mode; } set { Load(); mode = value; PlayerPrefs.SetInt(ModeKey, (int)value); } }
+        /// <summary>The monitor's mode: the window's size when full screen, the desktop (1920x1080) when windowed.</summary>
+        public static Resolution currentResolution => fullScreenMode == FullScreenMode.Windowed ? Res(1920, 1080) : new Resolution { width = w, height = h };
         public static Resolution[] resolutions => new[]
         {
             Res(1280, 720), Res(1366, 768), Res(1600, 900), Res(1920, 1080), Res(2560, 1440), Res(3840, 2160)
@@ -187,18 +198,23 @@ namespace UnityEngine
 
         static Resolution Res(int rw, int rh) => new Resolution { width = rw, height = rh };
 
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { w = width; h = height; mode = fullscreenMode; }
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
+        {
+            loaded = true;
+            w = width; h = height; mode = fullscreenMode;
+            PlayerPrefs.SetInt(WidthKey, w); PlayerPrefs.SetInt(HeightKey, h); PlayerPrefs.SetInt(ModeKey, (int)mode);
+        }
         public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
 
-        internal static void ResetAll() { w = 1920; h = 1080; mode = FullScreenMode.FullScreenWindow; }
+        internal static void ResetAll() { w = 1920; h = 1080; mode = FullScreenMode.FullScreenWindow; loaded = false; }
     }
 
-    /// <summary>Quality levels; keeps the level set.</summary>
+    /// <summary>Quality levels; keeps the level set. The names are the project's levels, which SettingsScreen picks by name.</summary>
     public static class QualitySettings
     {
         static int level = 2;
 
-        public static string[] names => new[] { "Low", "Medium", "High" };
+        public static string[] names => new[] { "Mobile", "Medium", "PC" };
         public static int GetQualityLevel() => level;
         public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
         public static void SetQualityLevel(int index, bool applyExpensiveChanges) => level = Mathf.Clamp(index, 0, names.Length - 1);
