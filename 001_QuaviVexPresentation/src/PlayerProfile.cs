@@ -429,6 +429,7 @@ namespace QuaviVex.Presentation
             }
 
             Save();
+            PushStats();
             // before was read ahead of any XP change, so the two levels bracket the whole match.
             MatchBooked?.Invoke(lines, before, Level);
             return lines;
