@@ -67,7 +67,8 @@ namespace QuaviVex.Player
         public static bool Click(VisualElement root, string text)
         {
             var e = Find(root, text);
-            e?.StandInClick();
+            if (e is Foldout f) f.value = !f.value;   // its header opens and closes it
+            else e?.StandInClick();
             return e != null;
         }
 
