@@ -519,7 +519,11 @@ namespace QuaviVex.Presentation
         {
             // Release runs here only when the routine ends by itself. A stopped routine is
             // released by Cancel.
+            int started = Time.frameCount;
             yield return routine;
+            // A routine that ends without waiting would clear Routine before Play stores the
+            // handle, leaving the actor busy for good: it ends a frame later instead.
+            if (Time.frameCount == started) yield return null;
             a.Routine = null;
             Release(a);
         }

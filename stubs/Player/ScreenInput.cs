@@ -2,6 +2,8 @@
 // on standard input is one action on the UI Toolkit screens, applied at the start of a frame.
 //   click TEXT       click the visible element showing TEXT (the topmost one)
 //   key NAME         press a key for one frame (escape, space, enter, tab, f1, a, r, 1 …)
+//   point X Y        move the mouse to screen pixel X Y (origin bottom left)
+//   tap X Y          point there and click the left button for one frame (a seat, a card on the table)
 //   set LABEL=VALUE  change a visible field (text field, slider, toggle, dropdown) by its label
 //                    or by the text line above it
 //   screen           print the visible texts
@@ -21,7 +23,7 @@ namespace QuaviVex.Player
     public static class ScreenInput
     {
         static readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
-        static KeyControl held;
+        static ButtonControl held;
 
         /// <summary>Reads standard input on a background thread.</summary>
         public static void Listen()
@@ -42,6 +44,8 @@ namespace QuaviVex.Player
                 {
                     "click" => Click(root, arg),
                     "key" => (held = Key(arg)) != null,
+                    "point" => Point(arg),
+                    "tap" => Point(arg) && (held = Mouse.current.leftButton) != null,
                     "set" => arg.Contains('=') && Set(root, arg[..arg.IndexOf('=')], arg[(arg.IndexOf('=') + 1)..]),
                     "screen" => Print(root),
                     _ => false,
@@ -98,6 +102,15 @@ namespace QuaviVex.Player
         {
             string property = name.Length == 1 && char.IsDigit(name[0]) ? $"digit{name}Key" : $"{name}Key";
             return typeof(Keyboard).GetProperty(property)?.GetValue(Keyboard.current) as KeyControl;
+        }
+
+        static bool Point(string xy)
+        {
+            var p = xy.Split(' ');
+            if (p.Length != 2 || !float.TryParse(p[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                || !float.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y)) return false;
+            Mouse.current.StandInMoveTo(new Vector2(x, y));
+            return true;
         }
 
         static bool Print(VisualElement root)

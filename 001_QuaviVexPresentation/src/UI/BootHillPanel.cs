@@ -168,9 +168,11 @@ namespace QuaviVex.Presentation.UI
             if (canSide)
             {
                 if (ffa)
+                {
                     for (var i = 0; i < v.Players.Count; i++)
                         if (Hill.CanPickWinner(v, i)) { var id = i; sideRow.Add(UiKit.Button(EventText.Name(id, v),
                             () => { Hill.PickWinner(controller.Session.View, id); }, "dc-button--small", "dc-button--secondary", "dc-boothill-chip")); }
+                }
                 else
                     foreach (var side in BootHill.Sides(v.Players.Count, v.Config.TeamDuel))
                     { var s = side; sideRow.Add(UiKit.Button(SideName(s),
