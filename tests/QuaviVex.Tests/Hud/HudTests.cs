@@ -23,7 +23,7 @@ namespace QuaviVex.Tests.Hud
             Game(run).Events.Skip(from).Any(e => e.Type == type && e.Actor == actor && (target == -2 || e.Target == target));
 
         [Fact]
-        public void A_person_picks_a_character_plays_fires_cheats_and_ends_turns()
+        public void APersonPicksACharacterPlaysFiresCheatsAndEndsTurns()
         {
             using var errors = new Errors();
             // Keys 1–3 pick from the stance cards.
@@ -109,7 +109,7 @@ namespace QuaviVex.Tests.Hud
         }
 
         [Fact]
-        public void A_person_answers_requests_with_the_prompt_and_with_a_card()
+        public void APersonAnswersRequestsWithThePromptAndWithACard()
         {
             using var errors = new Errors();
             var run = Deal(28);
@@ -161,7 +161,7 @@ namespace QuaviVex.Tests.Hud
         }
 
         [Fact]
-        public void High_Noon_is_staged_in_the_street_and_drawn_by_reaction()
+        public void HighNoonIsStagedInTheStreetAndDrawnByReaction()
         {
             using var errors = new Errors();
             var run = Deal(5, mode: "ffa", players: 3);
@@ -207,7 +207,7 @@ namespace QuaviVex.Tests.Hud
         }
 
         [Fact]
-        public void A_person_buys_from_the_peddler_on_another_turn_and_is_refused_on_their_own()
+        public void APersonBuysFromThePeddlerOnAnotherTurnAndIsRefusedOnTheirOwn()
         {
             using var errors = new Errors();
             var run = Deal(28);
@@ -257,7 +257,7 @@ namespace QuaviVex.Tests.Hud
         }
 
         [Fact]
-        public void Quips_come_from_the_wheel_and_the_bots_as_bubbles()
+        public void QuipsComeFromTheWheelAndTheBotsAsBubbles()
         {
             using var errors = new Errors();
             var run = Deal(28);
@@ -292,7 +292,7 @@ namespace QuaviVex.Tests.Hud
         }
 
         [Fact]
-        public void From_Boot_Hill_a_ghost_calls_the_fall_and_the_side_uses_powers_and_haunts()
+        public void FromBootHillAGhostCallsTheFallAndTheSideUsesPowersAndHaunts()
         {
             using var errors = new Errors();
             var run = Deal(28);
@@ -344,7 +344,7 @@ namespace QuaviVex.Tests.Hud
         }
 
         [Fact]
-        public void Tips_the_log_the_guess_and_the_pause_menu_work_by_hand()
+        public void TipsTheLogTheGuessAndThePauseMenuWorkByHand()
         {
             using var errors = new Errors();
             // A first game shows beginner tips; "Got it" moves on, "Turn off tips" ends them.
@@ -413,7 +413,7 @@ namespace QuaviVex.Tests.Hud
         }
 
         [Fact]
-        public void Card_scenes_play_Tab_skips_them_and_the_settings_switch_turns_them_off()
+        public void CardScenesPlayTabSkipsThemAndTheSettingsSwitchTurnsThemOff()
         {
             using var errors = new Errors();
             var run = Deal(28, scenes: true);
@@ -484,7 +484,7 @@ namespace QuaviVex.Tests.Hud
         }
 
         [Fact]
-        public void A_hand_played_game_ends_on_the_result_panel_and_is_booked_to_the_profile()
+        public void AHandPlayedGameEndsOnTheResultPanelAndIsBookedToTheProfile()
         {
             using var errors = new Errors();
             var run = Deal(6, players: 4);                            // four turns by hand, three shots, then out

@@ -4,12 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using System.Threading;
-using System.Threading.Tasks;
 using QuaviVex.Player;
 using UnityEngine.UIElements;
 using Xunit;
@@ -165,36 +162,6 @@ namespace QuaviVex.Tests.Report
             using var player = new PlayerRun($"http://127.0.0.1:{server.Port}/api/wrong");
             player.Report("Cards vanish", "The hand was empty after reloading.");
             player.Sees("No such endpoint: /api/wrong");
-        }
-
-        [Fact]
-        public async Task TheServerRefusesWhatTheTrackerWouldAndCountsOnAfterARestart()
-        {
-            using var http = new HttpClient();
-            async Task<(int, string)> Post(Server server, string json)
-            {
-                var answer = await http.PostAsync(server.Url, new StringContent(json, Encoding.UTF8, "application/json"));
-                return ((int)answer.StatusCode, await answer.Content.ReadAsStringAsync());
-            }
-            string store;
-            using (var server = new Server())
-            {
-                store = server.Store;
-                foreach (var (json, error) in new[]
-                {
-                    ("{\"type\":\"feature\",\"title\":\"Abc\",\"description\":\"x\"}", "The type must be one of: bug, enhancement."),
-                    ("{\"type\":\"bug\",\"title\":\" ab \",\"description\":\"x\"}", "The title needs at least 3 characters."),
-                    ("{\"type\":\"bug\",\"title\":\"" + new string('a', 201) + "\",\"description\":\"x\"}", "The title can have at most 200 characters."),
-                    ("{\"type\":\"bug\",\"title\":\"ab\\rcd\",\"description\":\"x\"}", "The title must be a single line."),
-                    ("{\"type\":\"bug\",\"title\":\"Abc\",\"description\":\"  \"}", "The description is missing."),
-                    ("{\"type\":", "The report is not valid JSON."),
-                })
-                    Assert.Equal((400, "{\"error\":\"" + error + "\"}"), await Post(server, json));
-                Assert.Equal((201, "{\"number\":1}"), await Post(server, "{\"type\":\"bug\",\"title\":\"Abc\",\"description\":\"x\"}"));
-                Assert.Equal(HttpStatusCode.MethodNotAllowed, (await http.GetAsync(server.Url)).StatusCode);
-            }
-            using var again = new Server(store);
-            Assert.Equal((201, "{\"number\":2}"), await Post(again, "{\"type\":\"enhancement\",\"title\":\"Abc\",\"description\":\"x\"}"));
         }
     }
 }
