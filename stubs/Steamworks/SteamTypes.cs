@@ -52,13 +52,11 @@ namespace Steamworks
     public struct GameLobbyJoinRequested_t
     {
         public CSteamID m_steamIDLobby;
-        public CSteamID m_steamIDFriend;
     }
 
     /// <summary>Callback: the user joined a friend through rich presence; carries the "connect" value.</summary>
     public struct GameRichPresenceJoinRequested_t
     {
-        public CSteamID m_steamIDFriend;
         public string m_rgchConnect;
     }
 }

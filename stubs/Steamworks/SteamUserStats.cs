@@ -11,11 +11,10 @@ namespace Steamworks
         static readonly object gate = new object();
         static readonly HashSet<string> achieved = new HashSet<string>();
         static readonly Dictionary<string, int> ints = new Dictionary<string, int>();
-        static readonly Dictionary<string, float> floats = new Dictionary<string, float>();
 
         internal static void Clear()
         {
-            lock (gate) { achieved.Clear(); ints.Clear(); floats.Clear(); }
+            lock (gate) { achieved.Clear(); ints.Clear(); }
         }
 
         public static bool SetAchievement(string pchName)
@@ -41,22 +40,10 @@ namespace Steamworks
             return true;
         }
 
-        public static bool SetStat(string pchName, float fData)
-        {
-            if (string.IsNullOrEmpty(pchName)) return false;
-            lock (gate) floats[pchName] = fData;
-            return true;
-        }
-
         /// <summary>False (and 0) for a stat never set.</summary>
         public static bool GetStat(string pchName, out int pData)
         {
             lock (gate) { pData = 0; return pchName != null && ints.TryGetValue(pchName, out pData); }
-        }
-
-        public static bool GetStat(string pchName, out float pData)
-        {
-            lock (gate) { pData = 0; return pchName != null && floats.TryGetValue(pchName, out pData); }
         }
 
         /// <summary>Nothing to upload: what was set is already what reads back.</summary>

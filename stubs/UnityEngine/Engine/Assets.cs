@@ -7,10 +7,10 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     /// <summary>Texture pixel formats.</summary>
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
 
     /// <summary>Texture wrap modes.</summary>
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureWrapMode { Repeat, Clamp }
 
     /// <summary>Base of textures (nothing is drawn).</summary>
     public class Texture : Object
@@ -20,7 +20,6 @@ namespace UnityEngine
         public virtual int width { get => w; set => w = value; }
         public virtual int height { get => h; set => h = value; }
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
     }
 
     /// <summary>A CPU-side texture keeping its pixels.</summary>
@@ -38,23 +37,9 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; }
-        public bool isReadable => true;
-
-        public static Texture2D whiteTexture { get { var t = new Texture2D(4, 4); t.Fill(Color.white); return t; } }
-        public static Texture2D blackTexture { get { var t = new Texture2D(4, 4); t.Fill(Color.black); return t; } }
-
-        void Fill(Color32 c) { for (int i = 0; i < pixels.Length; i++) pixels[i] = c; }
 
         public void SetPixels32(Color32[] colors) { if (colors != null) Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length)); }
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public void SetPixels(Color[] colors) { for (int i = 0; i < Math.Min(colors.Length, pixels.Length); i++) pixels[i] = colors[i]; }
-        public Color[] GetPixels() { var r = new Color[pixels.Length]; for (int i = 0; i < r.Length; i++) r[i] = pixels[i]; return r; }
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)];
-        public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-        public bool Reinitialize(int width, int height) { w = width; h = height; pixels = new Color32[w * h]; return true; }
     }
 
     /// <summary>A render target (nothing is rendered).</summary>
@@ -63,11 +48,7 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth) { w = width; h = height; this.depth = depth; }
 
         public int depth { get; set; }
-        public bool IsCreated() => created;
-        public bool Create() { created = true; return true; }
-        public void Release() { created = false; }
-
-        bool created;
+        public void Release() { }
     }
 
     /// <summary>A part of a texture for 2D drawing.</summary>
@@ -81,15 +62,6 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
             new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
-    }
-
-    /// <summary>A font (nothing is rasterised).</summary>
-    public class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { this.name = name; }
-        public int fontSize { get; set; } = 16;
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
     }
 
     /// <summary>A shader; Find never returns null.</summary>
@@ -123,8 +95,6 @@ namespace UnityEngine
             lock (ids) { foreach (var kv in ids) if (kv.Value == id) return kv.Key; }
             return "#" + id;
         }
-
-        public bool isSupported => true;
     }
 
     /// <summary>Named shader values (colours, floats, textures) stored by property name.</summary>
@@ -133,7 +103,6 @@ namespace UnityEngine
         internal readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
         internal readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         internal readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
-        internal readonly Dictionary<string, Vector4> vectors = new Dictionary<string, Vector4>();
 
         internal PropertyBag Copy()
         {
@@ -141,12 +110,10 @@ namespace UnityEngine
             foreach (var kv in colors) b.colors[kv.Key] = kv.Value;
             foreach (var kv in floats) b.floats[kv.Key] = kv.Value;
             foreach (var kv in textures) b.textures[kv.Key] = kv.Value;
-            foreach (var kv in vectors) b.vectors[kv.Key] = kv.Value;
             return b;
         }
 
-        internal void Clear() { colors.Clear(); floats.Clear(); textures.Clear(); vectors.Clear(); }
-        internal bool Has(string n) => colors.ContainsKey(n) || floats.ContainsKey(n) || textures.ContainsKey(n) || vectors.ContainsKey(n);
+        internal bool Has(string n) => colors.ContainsKey(n) || floats.ContainsKey(n) || textures.ContainsKey(n);
     }
 
     /// <summary>A material: a shader and the values set on it.</summary>
@@ -159,7 +126,6 @@ namespace UnityEngine
         };
 
         internal PropertyBag bag = new PropertyBag();
-        readonly HashSet<string> keywords = new HashSet<string>();
 
         public Material(Shader shader)
         {
@@ -173,46 +139,23 @@ namespace UnityEngine
             if (source == null) throw new ArgumentNullException(nameof(source));
             shader = source.shader;
             bag = source.bag.Copy();
-            foreach (string k in source.keywords) keywords.Add(k);
             renderQueue = source.renderQueue;
             name = source.name;
         }
 
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
-        public Color color { get => GetColor("_Color"); set { SetColor("_Color", value); SetColor("_BaseColor", value); } }
         public Texture mainTexture { get => GetTexture("_MainTex"); set { SetTexture("_MainTex", value); SetTexture("_BaseMap", value); } }
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
-        public Vector2 mainTextureOffset { get; set; }
-        public bool enableInstancing { get; set; }
-        public string[] shaderKeywords => new List<string>(keywords).ToArray();
 
         public bool HasProperty(string n) => litProperties.Contains(n) || bag.Has(n);
         public bool HasProperty(int id) => HasProperty(Shader.NameOf(id));
-        public bool HasColor(string n) => HasProperty(n);
-        public bool HasFloat(string n) => HasProperty(n);
-        public bool HasTexture(string n) => HasProperty(n);
 
         public void SetColor(string n, Color c) => bag.colors[n] = c;
-        public void SetColor(int id, Color c) => SetColor(Shader.NameOf(id), c);
         public Color GetColor(string n) => bag.colors.TryGetValue(n, out Color c) ? c : n == "_EmissionColor" ? Color.black : Color.white;
         public Color GetColor(int id) => GetColor(Shader.NameOf(id));
         public void SetFloat(string n, float v) => bag.floats[n] = v;
-        public void SetFloat(int id, float v) => SetFloat(Shader.NameOf(id), v);
-        public float GetFloat(string n) => bag.floats.TryGetValue(n, out float v) ? v : 0f;
-        public float GetFloat(int id) => GetFloat(Shader.NameOf(id));
-        public void SetInt(string n, int v) => SetFloat(n, v);
-        public int GetInt(string n) => (int)GetFloat(n);
-        public void SetVector(string n, Vector4 v) => bag.vectors[n] = v;
-        public Vector4 GetVector(string n) => bag.vectors.TryGetValue(n, out Vector4 v) ? v : Vector4.zero;
         public void SetTexture(string n, Texture t) => bag.textures[n] = t;
-        public void SetTexture(int id, Texture t) => SetTexture(Shader.NameOf(id), t);
         public Texture GetTexture(string n) => bag.textures.TryGetValue(n, out Texture t) ? t : null;
-        public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id));
-        public void EnableKeyword(string k) => keywords.Add(k);
-        public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
-        public void CopyPropertiesFromMaterial(Material m) { bag = m.bag.Copy(); }
 
         internal override Object CloneObject()
         {
@@ -226,27 +169,18 @@ namespace UnityEngine
     {
         internal PropertyBag bag = new PropertyBag();
 
-        public bool isEmpty => !(bag.colors.Count > 0 || bag.floats.Count > 0 || bag.textures.Count > 0 || bag.vectors.Count > 0);
-        public void Clear() => bag.Clear();
         public void SetColor(string n, Color c) => bag.colors[n] = c;
         public void SetColor(int id, Color c) => SetColor(Shader.NameOf(id), c);
-        public Color GetColor(string n) => bag.colors.TryGetValue(n, out Color c) ? c : Color.clear;
-        public Color GetColor(int id) => GetColor(Shader.NameOf(id));
         public void SetFloat(string n, float v) => bag.floats[n] = v;
-        public void SetFloat(int id, float v) => SetFloat(Shader.NameOf(id), v);
-        public float GetFloat(string n) => bag.floats.TryGetValue(n, out float v) ? v : 0f;
-        public void SetVector(string n, Vector4 v) => bag.vectors[n] = v;
         public void SetTexture(string n, Texture t) => bag.textures[n] = t;
         public void SetTexture(int id, Texture t) => SetTexture(Shader.NameOf(id), t);
-        public Texture GetTexture(string n) => bag.textures.TryGetValue(n, out Texture t) ? t : null;
     }
 
     /// <summary>Skinning weights of one vertex.</summary>
     [Serializable]
     public struct BoneWeight
     {
-        public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
-        public float weight0, weight1, weight2, weight3;
+        public int boneIndex0;
     }
 
     /// <summary>Mesh data kept in memory (vertices, normals, tangents, uvs, sub-mesh triangles, skinning).</summary>
@@ -267,7 +201,6 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])normalsArr.Clone(); set => normalsArr = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public Vector4[] tangents { get => (Vector4[])tangentsArr.Clone(); set => tangentsArr = (Vector4[])(value ?? new Vector4[0]).Clone(); }
         public Vector2[] uv { get => GetUv(0); set => uvs[0] = (Vector2[])(value ?? new Vector2[0]).Clone(); }
-        public int[] triangles { get => GetTriangles(0); set { subMeshes = new List<int[]> { (int[])(value ?? new int[0]).Clone() }; } }
         public BoneWeight[] boneWeights { get => (BoneWeight[])weights.Clone(); set => weights = (BoneWeight[])(value ?? new BoneWeight[0]).Clone(); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])poses.Clone(); set => poses = (Matrix4x4[])(value ?? new Matrix4x4[0]).Clone(); }
         public Bounds bounds { get => meshBounds; set => meshBounds = value; }
@@ -279,22 +212,16 @@ namespace UnityEngine
         Vector2[] GetUv(int ch) => uvs.TryGetValue(ch, out Vector2[] u) ? (Vector2[])u.Clone() : new Vector2[0];
 
         public void SetVertices(List<Vector3> v) { verts = v.ToArray(); RecalculateBounds(); }
-        public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(verts); }
         public void SetNormals(List<Vector3> n) => normalsArr = n.ToArray();
         public void GetNormals(List<Vector3> n) { n.Clear(); n.AddRange(normalsArr); }
         public void SetTangents(List<Vector4> t) => tangentsArr = t.ToArray();
         public void GetTangents(List<Vector4> t) { t.Clear(); t.AddRange(tangentsArr); }
         public void SetUVs(int channel, List<Vector2> v) => uvs[channel] = v.ToArray();
-        public void SetUVs(int channel, Vector2[] v) => uvs[channel] = (Vector2[])v.Clone();
         public void GetUVs(int channel, List<Vector2> v) { v.Clear(); v.AddRange(GetUv(channel)); }
         public int[] GetTriangles(int submesh) => submesh >= 0 && submesh < subMeshes.Count ? (int[])subMeshes[submesh].Clone() : new int[0];
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
         public void SetTriangles(List<int> t, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); subMeshes[submesh] = t.ToArray(); }
         public void SetTriangles(int[] t, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); subMeshes[submesh] = (int[])t.Clone(); }
         public void Clear() { verts = new Vector3[0]; normalsArr = new Vector3[0]; tangentsArr = new Vector4[0]; uvs.Clear(); subMeshes = new List<int[]> { new int[0] }; weights = new BoneWeight[0]; meshBounds = default; }
-        public void RecalculateNormals() { if (normalsArr.Length != verts.Length) normalsArr = new Vector3[verts.Length]; }
-        public void RecalculateTangents() { if (tangentsArr.Length != verts.Length) tangentsArr = new Vector4[verts.Length]; }
-        public void UploadMeshData(bool markNoLongerReadable) { }
 
         public void RecalculateBounds()
         {
@@ -336,11 +263,9 @@ namespace UnityEngine
             }
         }
 
-        public byte[] bytes => (byte[])data.Clone();
-        public long dataSize => data.Length;
         public override string ToString() => text;
     }
 
     /// <summary>Built-in primitive shapes.</summary>
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4 }
 }

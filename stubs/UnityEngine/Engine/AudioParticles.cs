@@ -19,7 +19,6 @@ namespace UnityEngine
         public int channels { get; private set; } = 1;
         public int frequency { get; private set; } = 44100;
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public bool loadInBackground => false;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -33,15 +32,6 @@ namespace UnityEngine
             for (int i = 0; i < d.Length && start + i < data.Length; i++) data[start + i] = d[i];
             return true;
         }
-
-        public bool GetData(float[] d, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            for (int i = 0; i < d.Length && start + i < data.Length; i++) d[i] = data[start + i];
-            return true;
-        }
-
-        public bool LoadAudioData() => true;
     }
 
     /// <summary>Plays clips (silently): isPlaying is true after Play() until Stop() or the clip's length has passed.</summary>
@@ -56,17 +46,10 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
-        public bool spatialize { get; set; }
         public float spatialBlend { get; set; }
-        public float panStereo { get; set; }
-        public float minDistance { get; set; } = 1f;
-        public float maxDistance { get; set; } = 500f;
         public int priority { get; set; } = 128;
-        public float dopplerLevel { get; set; } = 1f;
 
         double Now => Time.realtimeSinceStartupAsDouble;
 
@@ -94,65 +77,45 @@ namespace UnityEngine
 
         public void Play() { playing = true; startedAt = Now; }
         public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) => Play();
         public void Stop() { playing = false; position = 0f; }
         public void Pause() { if (playing) { position = time; playing = false; } }
-        public void UnPause() { if (!playing) { playing = true; startedAt = Now; } }
-        public void PlayOneShot(AudioClip c) { }
         public void PlayOneShot(AudioClip c, float volumeScale) { }
-        public static void PlayClipAtPoint(AudioClip c, Vector3 position) { }
-        public static void PlayClipAtPoint(AudioClip c, Vector3 position, float volume) { }
-    }
-
-    /// <summary>The listener (global volume and pause kept).</summary>
-    public sealed class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 
     /// <summary>How a particle system stops.</summary>
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
     /// <summary>Particle simulation space.</summary>
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
     /// <summary>Particle scaling mode.</summary>
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
+    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1 }
     /// <summary>Emitter shape.</summary>
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5 }
     /// <summary>Particle render mode.</summary>
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
+    public enum ParticleSystemRenderMode { Billboard = 0 }
     /// <summary>Particle sort mode.</summary>
-    public enum ParticleSystemSortMode { None = 0, Distance = 1, OldestInFront = 2, YoungestInFront = 3 }
+    public enum ParticleSystemSortMode { None = 0, Distance = 1 }
     /// <summary>Min/max curve mode.</summary>
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
+    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
 
-    /// <summary>Particle emitter: settings kept, Play/Stop flip isPlaying, Emit counts particles; nothing is simulated.</summary>
+    /// <summary>Particle emitter: settings kept, Emit counts particles; nothing is simulated.</summary>
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         internal readonly Settings s = new Settings();
-        bool playing, emitting;
 
         internal sealed class Settings
         {
-            public float duration = 5f, gravity, simulationSpeed = 1f, frequency = 0.5f, dampen, rateOverDistance;
+            public float duration = 5f, gravity, frequency = 0.5f, dampen;
             public bool loop = true, playOnAwake = true, emissionOn = true, shapeOn = true, colorOn, sizeOn, noiseOn, limitOn, dragBySize, dragByVelocity;
             public int maxParticles = 1000, particleCount;
             public ParticleSystemSimulationSpace space;
             public ParticleSystemScalingMode scaling = ParticleSystemScalingMode.Local;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-            public Vector3 shapeScale = Vector3.one, shapePosition;
-            public float shapeRadius = 1f, shapeAngle = 25f;
-            public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, startDelay = 0f, rateOverTime = 10f,
+            public Vector3 shapeScale = Vector3.one;
+            public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, rateOverTime = 10f,
                 size = 1f, strength = 1f, scrollSpeed = 0f, limit = 1f, drag = 0f;
             public MinMaxGradient startColor = Color.white, color = Color.white;
         }
-
-        public bool isPlaying => playing;
-        public bool isEmitting => playing && emitting;
-        public bool isStopped => !playing;
-        public int particleCount => s.particleCount;
-        public float time { get; set; }
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -163,26 +126,17 @@ namespace UnityEngine
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
 
         public void Play() => Play(true);
-        public void Play(bool withChildren) { playing = true; emitting = true; if (withChildren) foreach (var p in Children()) p.Play(false); }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
+        public void Play(bool withChildren) { if (withChildren) foreach (var p in Children()) p.Play(false); }
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
-            emitting = false;
-            playing = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s.particleCount = 0;
             if (withChildren) foreach (var p in Children()) p.Stop(false, stopBehavior);
         }
 
-        public void Pause() { playing = false; }
-        public void Clear() => Clear(true);
-        public void Clear(bool withChildren) { s.particleCount = 0; if (withChildren) foreach (var p in Children()) p.Clear(false); }
+        public void Pause() { }
         public void Emit(int count) { s.particleCount = Math.Min(s.maxParticles, s.particleCount + Math.Max(0, count)); }
         public void Emit(EmitParams emitParams, int count) => Emit(count);
-        public void Simulate(float t) { time += t; }
-        public bool IsAlive() => IsAlive(true);
-        public bool IsAlive(bool withChildren) => playing || s.particleCount > 0;
 
         ParticleSystem[] Children()
         {
@@ -194,7 +148,6 @@ namespace UnityEngine
         public struct MinMaxCurve
         {
             public ParticleSystemCurveMode mode { get; set; }
-            public float constant { get => constantMax; set { constantMin = value; constantMax = value; } }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
             public float curveMultiplier { get; set; }
@@ -204,7 +157,6 @@ namespace UnityEngine
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
 
-            public float Evaluate(float t) => mode == ParticleSystemCurveMode.Curve && curve != null ? curve.Evaluate(t) * curveMultiplier : Mathf.Lerp(constantMin, constantMax, 0.5f);
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -217,7 +169,6 @@ namespace UnityEngine
             public Gradient gradient { get; set; }
 
             public MinMaxGradient(Color color) : this() { this.color = color; colorMin = color; colorMax = color; }
-            public MinMaxGradient(Color min, Color max) : this() { color = max; colorMin = min; colorMax = max; }
             public MinMaxGradient(Gradient gradient) : this() { this.gradient = gradient; color = Color.white; }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
@@ -230,13 +181,10 @@ namespace UnityEngine
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
             public float startSize { get; set; }
-            public Vector3 startSize3D { get; set; }
             public float startLifetime { get; set; }
             public Color32 startColor { get; set; }
             public float rotation { get; set; }
-            public Vector3 rotation3D { get; set; }
             public float angularVelocity { get; set; }
-            public bool applyShapeToPosition { get; set; }
         }
 
         /// <summary>Main settings.</summary>
@@ -248,14 +196,11 @@ namespace UnityEngine
             public bool loop { get => s.loop; set => s.loop = value; }
             public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; }
             public int maxParticles { get => s.maxParticles; set => s.maxParticles = value; }
-            public float simulationSpeed { get => s.simulationSpeed; set => s.simulationSpeed = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => s.space; set => s.space = value; }
             public ParticleSystemScalingMode scalingMode { get => s.scaling; set => s.scaling = value; }
             public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value; }
             public MinMaxCurve startSpeed { get => s.startSpeed; set => s.startSpeed = value; }
             public MinMaxCurve startSize { get => s.startSize; set => s.startSize = value; }
-            public MinMaxCurve startRotation { get => s.startRotation; set => s.startRotation = value; }
-            public MinMaxCurve startDelay { get => s.startDelay; set => s.startDelay = value; }
             public MinMaxCurve gravityModifier { get => s.gravity; set => s.gravity = value.constantMax; }
             public MinMaxGradient startColor { get => s.startColor; set => s.startColor = value; }
         }
@@ -267,7 +212,6 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem p) { s = p.s; }
             public bool enabled { get => s.emissionOn; set => s.emissionOn = value; }
             public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value; }
-            public MinMaxCurve rateOverDistance { get => s.rateOverDistance; set => s.rateOverDistance = value.constantMax; }
         }
 
         /// <summary>Emitter shape settings.</summary>
@@ -278,9 +222,6 @@ namespace UnityEngine
             public bool enabled { get => s.shapeOn; set => s.shapeOn = value; }
             public ParticleSystemShapeType shapeType { get => s.shapeType; set => s.shapeType = value; }
             public Vector3 scale { get => s.shapeScale; set => s.shapeScale = value; }
-            public Vector3 position { get => s.shapePosition; set => s.shapePosition = value; }
-            public float radius { get => s.shapeRadius; set => s.shapeRadius = value; }
-            public float angle { get => s.shapeAngle; set => s.shapeAngle = value; }
         }
 
         /// <summary>Colour over lifetime.</summary>
@@ -331,8 +272,5 @@ namespace UnityEngine
     {
         public ParticleSystemRenderMode renderMode { get; set; }
         public ParticleSystemSortMode sortMode { get; set; }
-        public Material trailMaterial { get; set; }
-        public float minParticleSize { get; set; }
-        public float maxParticleSize { get; set; } = 0.5f;
     }
 }

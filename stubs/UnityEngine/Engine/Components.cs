@@ -40,8 +40,6 @@ namespace UnityEngine
             }
         }
 
-        public static Camera[] allCameras => Runtime.FindAll<Camera>(FindObjectsInactive.Exclude).FindAll(c => c.enabled).ToArray();
-
         public void CopyFrom(Camera other)
         {
             fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; depth = other.depth;
@@ -85,25 +83,13 @@ namespace UnityEngine
             Vector3 v = WorldToViewportPoint(world);
             return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
         }
-
-        public Vector3 ViewportToWorldPoint(Vector3 v)
-        {
-            Ray r = ViewportPointToRay(v);
-            float forward = Vector3.Dot(r.direction, transform.forward);
-            return transform.position + r.direction * (v.z / Math.Max(forward, 1e-6f));
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z));
-        public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z);
-        public Vector3 ViewportToScreenPoint(Vector3 v) => new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-        public void Render() { }
     }
 
     /// <summary>Kind of light.</summary>
     public enum LightType { Spot = 0, Directional = 1, Point = 2 }
 
     /// <summary>Shadow mode of a light.</summary>
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightShadows { None = 0 }
 
     /// <summary>A light (values kept, nothing lit).</summary>
     public sealed class Light : Behaviour
@@ -115,9 +101,6 @@ namespace UnityEngine
         public float spotAngle { get; set; } = 30f;
         public float innerSpotAngle { get; set; } = 21.8f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
     }
 
     /// <summary>Base of renderers; bounds is the world box of the mesh.</summary>
@@ -127,33 +110,11 @@ namespace UnityEngine
         MaterialPropertyBlock block;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public bool receiveShadows { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
 
-        public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { if (mats.Length == 0) mats = new Material[1]; mats[0] = value; ownMaterial = false; } }
-        public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])(value ?? new Material[0]).Clone(); }
+        public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set { if (mats.Length == 0) mats = new Material[1]; mats[0] = value; } }
 
-        /// <summary>This renderer's own copy of its first material (made on first use).</summary>
-        public Material material
-        {
-            get
-            {
-                if (mats.Length == 0) mats = new Material[1];
-                if (mats[0] == null) mats[0] = new Material(Shader.Find("Universal Render Pipeline/Lit"));
-                if (!ownMaterial) { mats[0] = new Material(mats[0]) { name = mats[0].name + " (Instance)" }; ownMaterial = true; }
-                return mats[0];
-            }
-            set { sharedMaterial = value; ownMaterial = value != null; }
-        }
-
-        public Material[] materials { get { _ = material; return sharedMaterials; } set => sharedMaterials = value; }
-
-        bool ownMaterial;
-
-        public bool HasPropertyBlock() => block != null && !block.isEmpty;
         public void GetPropertyBlock(MaterialPropertyBlock dest) { if (dest == null) return; dest.bag = block != null ? block.bag.Copy() : new PropertyBag(); }
         public void SetPropertyBlock(MaterialPropertyBlock properties) { block = properties == null ? null : new MaterialPropertyBlock { bag = properties.bag.Copy() }; }
 
@@ -167,8 +128,6 @@ namespace UnityEngine
                 return m == null ? new Bounds(transform.position, Vector3.zero) : Physics.WorldBox(transform, m.bounds.center, m.bounds.size);
             }
         }
-
-        public Bounds localBounds { get { Mesh m = BoundsMesh; return m == null ? default : m.bounds; } }
     }
 
     /// <summary>Draws the MeshFilter's mesh (not really).</summary>
@@ -178,13 +137,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh
-        {
-            get { if (sharedMesh != null && !ownMesh) { sharedMesh = (Mesh)sharedMesh.CloneObject(); ownMesh = true; } return sharedMesh; }
-            set { sharedMesh = value; ownMesh = true; }
-        }
-
-        bool ownMesh;
     }
 
     /// <summary>A skinned mesh with bones; BakeMesh copies the mesh as it stands.</summary>
@@ -192,12 +144,8 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
-        public bool updateWhenOffscreen { get; set; }
 
         internal override Mesh BoundsMesh => sharedMesh;
-
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
 
         public void BakeMesh(Mesh mesh, bool useScale)
         {
@@ -223,14 +171,6 @@ namespace UnityEngine
         internal virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.zero);
         internal virtual bool Oriented => false;
         public Bounds bounds => Physics.WorldBox(transform, LocalBox.center, LocalBox.size);
-
-        public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
-
-        public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
-        {
-            hit = default;
-            return Physics.HitCollider(this, ray, maxDistance, ref hit);
-        }
     }
 
     /// <summary>Box collider (center, size in local space).</summary>
@@ -273,13 +213,12 @@ namespace UnityEngine
     public sealed class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         internal override Bounds LocalBox => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
         internal override bool Oriented => true;
     }
 
     /// <summary>Whether queries hit triggers.</summary>
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
 
     /// <summary>Result of a raycast.</summary>
     public struct RaycastHit
@@ -287,7 +226,6 @@ namespace UnityEngine
         internal Collider hitCollider;
 
         public Collider collider => hitCollider;
-        public Transform transform => hitCollider != null ? hitCollider.transform : null;
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
@@ -297,10 +235,7 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 1 << 2;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         internal static Bounds WorldBox(Transform t, Vector3 center, Vector3 size)
         {
@@ -354,14 +289,7 @@ namespace UnityEngine
             return true;
         }
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo) => Raycast(ray.origin, ray.direction, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
-        public static bool Raycast(Ray ray, float maxDistance) => Raycast(ray.origin, ray.direction, out _, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance) => Raycast(origin, direction, out _, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) => Raycast(origin, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) => Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
 
         /// <summary>Nearest hit along the ray.</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
@@ -402,9 +330,6 @@ namespace UnityEngine
             }
             return false;
         }
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            CheckCapsule(position, position, radius, layerMask, q);
     }
 
     /// <summary>Builds CreatePrimitive objects.</summary>

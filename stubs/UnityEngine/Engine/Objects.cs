@@ -9,9 +9,6 @@ namespace UnityEngine
     /// <summary>Which objects the Find functions include.</summary>
     public enum FindObjectsInactive { Exclude, Include }
 
-    /// <summary>Sort order of FindObjectsByType results.</summary>
-    public enum FindObjectsSortMode { None, InstanceID }
-
     /// <summary>Base of all engine objects; destroyed objects compare equal to null.</summary>
     public class Object
     {
@@ -47,8 +44,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         /// <summary>Destroys the object after t seconds (scaled time), at the end of that frame.</summary>
         public static void Destroy(Object obj, float t) { if (!IsNull(obj)) Runtime.QueueDestroy(obj, t); }
-        public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) Runtime.DestroyNow(obj); }
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
         public static void DontDestroyOnLoad(Object target)
         {
             if (IsNull(target)) return;
@@ -62,24 +57,10 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Instantiate(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Instantiate(original, null, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Instantiate(original, parent, true, position, rotation);
-        public static Object Instantiate(Object original) => Cloner.Instantiate(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Instantiate(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool worldPositionStays) => Cloner.Instantiate(original, parent, worldPositionStays, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Instantiate(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Instantiate(original, parent, true, position, rotation);
 
         public static T FindAnyObjectByType<T>() where T : Object => FindFirst<T>(FindObjectsInactive.Exclude);
-        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindFirst<T>(inactive);
-        public static T FindFirstObjectByType<T>() where T : Object => FindFirst<T>(FindObjectsInactive.Exclude);
-        public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindFirst<T>(inactive);
-        public static T FindObjectOfType<T>() where T : Object => FindFirst<T>(FindObjectsInactive.Exclude);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindFirst<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
         public static T[] FindObjectsByType<T>() where T : Object => Runtime.FindAll<T>(FindObjectsInactive.Exclude).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Runtime.FindAll<T>(FindObjectsInactive.Exclude).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive) where T : Object => Runtime.FindAll<T>(inactive).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => Runtime.FindAll<T>(inactive).ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => Runtime.FindAll<T>(FindObjectsInactive.Exclude).ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Runtime.FindAll<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude).ToArray();
 
         static T FindFirst<T>(FindObjectsInactive inactive) where T : Object
         {
@@ -123,13 +104,7 @@ namespace UnityEngine
             Runtime.Register(transformRef);
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
-
         public Transform transform => transformRef;
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy => !destroyed && activeSelfFlag && (transformRef.parentRef == null ? !isPrefab : transformRef.parentRef.gameObject.activeInHierarchy);
 
@@ -221,12 +196,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public T[] GetComponents<T>() { var r = new List<T>(); foreach (Component c in components) if (!c.destroyed && c is T t) r.Add(t); return r.ToArray(); }
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public Component[] GetComponents(Type type) { var r = new List<Component>(); foreach (Component c in components) if (!c.destroyed && type.IsInstanceOfType(c)) r.Add(c); return r.ToArray(); }
-
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             List<T> r = new List<T>();
@@ -241,7 +210,6 @@ namespace UnityEngine
             Collect(transformRef, includeInactive, r, false);
             return r.ToArray();
         }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Collect(transformRef, includeInactive, results, false); }
 
         static bool Collect<T>(Transform t, bool includeInactive, List<T> r, bool firstOnly)
         {
@@ -258,7 +226,6 @@ namespace UnityEngine
             return false;
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             for (Transform t = transformRef; t != null; t = t.parentRef)
@@ -270,42 +237,7 @@ namespace UnityEngine
             return default;
         }
 
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var r = new List<T>();
-            for (Transform t = transformRef; t != null; t = t.parentRef)
-            {
-                if (!includeInactive && !t.gameObject.ActiveChain) continue;
-                r.AddRange(t.gameObject.GetComponents<T>());
-            }
-            return r.ToArray();
-        }
-
         public static GameObject CreatePrimitive(PrimitiveType type) => Primitives.Create(type);
-
-        public static GameObject Find(string name)
-        {
-            foreach (GameObject go in Runtime.FindAll<GameObject>(FindObjectsInactive.Exclude))
-            {
-                if (name.Contains("/"))
-                {
-                    Transform t = go.transform.parentRef == null ? go.transform.Find(name.Substring(name.IndexOf('/') + 1)) : null;
-                    if (t != null && go.name == name.Substring(0, name.IndexOf('/'))) return t.gameObject;
-                }
-                else if (go.name == name) return go;
-            }
-            return null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in Runtime.FindAll<GameObject>(FindObjectsInactive.Exclude)) if (go.tag == tag) return go;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag) =>
-            Runtime.FindAll<GameObject>(FindObjectsInactive.Exclude).FindAll(g => g.tag == tag).ToArray();
     }
 
     /// <summary>Base of everything attached to a GameObject.</summary>
@@ -317,26 +249,16 @@ namespace UnityEngine
 
         public GameObject gameObject => owner;
         public Transform transform => owner?.transformRef;
-        public string tag { get => owner.tag; set => owner.tag = value; }
-        public bool CompareTag(string t) => owner.CompareTag(t);
 
         internal override string GetName() => owner != null ? owner.name : base.GetName();
         internal override void SetName(string value) { if (owner != null) owner.name = value; else base.SetName(value); }
 
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
-        public T[] GetComponents<T>() => owner.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => owner.GetComponents(results);
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => owner.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>() => owner.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => owner.GetComponentsInParent<T>(includeInactive);
     }
 
     /// <summary>A component that can be enabled and disabled.</summary>
@@ -365,8 +287,6 @@ namespace UnityEngine
         internal Action updateCall, lateUpdateCall;
         internal int executionOrder;
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new ArgumentNullException(nameof(routine));
@@ -379,18 +299,7 @@ namespace UnityEngine
         }
 
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
         public void StopAllCoroutines() => Coroutines.StopAll(this);
-
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
-
-        IEnumerator InvokeLater(string methodName, float time)
-        {
-            if (time > 0f) yield return new WaitForSeconds(time);
-            Runtime.Send(this, methodName);
-        }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     /// <summary>A data object that lives outside the scene.</summary>

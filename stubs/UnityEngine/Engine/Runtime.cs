@@ -71,10 +71,6 @@ namespace UnityEngine
         Action<AsyncOperation> completedHandlers;
 
         public bool isDone { get; private set; }
-        public float progress => isDone ? 1f : progressValue;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        internal float progressValue;
 
         /// <summary>Raised when done (at once if already done).</summary>
         public event Action<AsyncOperation> completed
@@ -109,11 +105,6 @@ namespace UnityEngine.StandIn
             running.Add(c);
             Step(c);
             return c;
-        }
-
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine c in running) if (ReferenceEquals(c.owner, owner) && ReferenceEquals(c.root, routine)) c.done = true;
         }
 
         internal static void StopAll(MonoBehaviour owner)

@@ -17,15 +17,10 @@ namespace UnityEngine
         public static double timeAsDouble => timeD;
         public static float deltaTime { get; internal set; }
         public static float unscaledTime => (float)unscaledTimeD;
-        public static double unscaledTimeAsDouble => unscaledTimeD;
         public static float unscaledDeltaTime { get; internal set; }
-        public static float smoothDeltaTime => deltaTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
-        public static float timeSinceLevelLoad => time;
 
         public static float timeScale
         {
@@ -58,25 +53,11 @@ namespace UnityEngine
         static readonly object gate = new object();
 
         public static bool isDebugBuild => false;
-        public static bool developerConsoleVisible { get; set; }
 
         public static void Log(object message) => Write(LogType.Log, message, null);
-        public static void Log(object message, Object context) => Write(LogType.Log, message, null);
         public static void LogWarning(object message) => Write(LogType.Warning, message, null);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, null);
         public static void LogError(object message) => Write(LogType.Error, message, null);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message, null);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "");
-        public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
-        public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message, null); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
 
         static void Write(LogType type, object message, string stack)
         {
@@ -100,19 +81,7 @@ namespace UnityEngine
         public static event Action quitting;
 
         public static bool isEditor => false;
-        public static bool isPlaying => true;
-        public static bool isFocused => true;
-        public static bool isBatchMode => false;
-        public static bool runInBackground { get; set; } = true;
-        public static int targetFrameRate { get; set; } = -1;
         public static string version => "1.0";
-        public static string productName => "QuaviVex";
-        public static string companyName => "QuaviVex";
-        public static string identifier => "com.quavivex.game";
-        public static string unityVersion => "6000.6.0f1";
-        public static string dataPath => AppContext.BaseDirectory.TrimEnd('/', '\\');
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath => Path.GetTempPath();
 
         /// <summary>The QUAVIVEX_DATA folder (default $HOME/.local/share/QuaviVex), created on demand.</summary>
         public static string persistentDataPath
@@ -140,8 +109,6 @@ namespace UnityEngine
             }
         }
 
-        public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
-
         internal static void RaiseLog(string text, string stack, LogType type)
         {
             LogCallback h = logHandlers;
@@ -158,7 +125,7 @@ namespace UnityEngine
     }
 
     /// <summary>Fullscreen mode of the window.</summary>
-    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
+    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, Windowed = 3 }
 
     /// <summary>A screen resolution.</summary>
     public struct Resolution
@@ -186,8 +153,6 @@ namespace UnityEngine
 
         public static int width { get { Load(); return w; } }
         public static int height { get { Load(); return h; } }
-        public static float dpi => 96f;
-        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
         public static FullScreenMode fullScreenMode { get { Load(); return mode; } set { Load(); mode = value; PlayerPrefs.SetInt(ModeKey, (int)value); } }
         /// <summary>The monitor's mode: the window's size when full screen, the desktop (1920x1080) when windowed.</summary>
         public static Resolution currentResolution => fullScreenMode == FullScreenMode.Windowed ? Res(1920, 1080) : new Resolution { width = w, height = h };
@@ -204,7 +169,6 @@ namespace UnityEngine
             w = width; h = height; mode = fullscreenMode;
             PlayerPrefs.SetInt(WidthKey, w); PlayerPrefs.SetInt(HeightKey, h); PlayerPrefs.SetInt(ModeKey, (int)mode);
         }
-        public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
 
         internal static void ResetAll() { w = 1920; h = 1080; mode = FullScreenMode.FullScreenWindow; loaded = false; }
     }
@@ -216,7 +180,6 @@ namespace UnityEngine
 
         public static string[] names => new[] { "Mobile", "Medium", "PC" };
         public static int GetQualityLevel() => level;
-        public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
         public static void SetQualityLevel(int index, bool applyExpensiveChanges) => level = Mathf.Clamp(index, 0, names.Length - 1);
         public static int vSyncCount { get; set; } = 1;
         public static int antiAliasing { get; set; }
@@ -229,8 +192,6 @@ namespace UnityEngine
     {
         static System.Random rng = new System.Random();
         static readonly object gate = new object();
-
-        public static void InitState(int seed) { lock (gate) rng = new System.Random(seed); }
 
         static double Next() { lock (gate) return rng.NextDouble(); }
 
@@ -265,15 +226,6 @@ namespace UnityEngine
             }
         }
 
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                double a = Next() * 2 * Math.PI, r = Math.Sqrt(Next());
-                return new Vector2((float)(r * Math.Cos(a)), (float)(r * Math.Sin(a)));
-            }
-        }
-
         public static Quaternion rotation => rotationUniform;
 
         public static Quaternion rotationUniform
@@ -285,8 +237,6 @@ namespace UnityEngine
                 return new Quaternion((float)(a * Math.Sin(u2)), (float)(a * Math.Cos(u2)), (float)(b * Math.Sin(u3)), (float)(b * Math.Cos(u3)));
             }
         }
-
-        public static Color ColorHSV() => Color.HSVToRGB(value, value, value);
     }
 
     /// <summary>Facts about the machine.</summary>
@@ -295,9 +245,6 @@ namespace UnityEngine
         public static string operatingSystem => System.Runtime.InteropServices.RuntimeInformation.OSDescription;
         public static string graphicsDeviceName => "Stand-in (no rendering)";
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
-        public static int processorCount => Environment.ProcessorCount;
-        public static string deviceUniqueIdentifier => Environment.MachineName;
-        public static string deviceName => Environment.MachineName;
     }
 
     /// <summary>Scene lighting settings; values are kept.</summary>
@@ -306,8 +253,6 @@ namespace UnityEngine
         public static float ambientIntensity { get; set; } = 1f;
         public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f);
         public static bool fog { get; set; }
-        public static Color fogColor { get; set; } = Color.gray;
-        public static float fogDensity { get; set; } = 0.01f;
 
         internal static void ResetAll() { ambientIntensity = 1f; ambientLight = new Color(0.2f, 0.2f, 0.2f); fog = false; }
     }
@@ -319,5 +264,5 @@ namespace UnityEngine
     }
 
     /// <summary>Text anchor positions.</summary>
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter }
 }

@@ -55,13 +55,11 @@ namespace UnityEngine
         public static void SetString(string key, string value) { lock (gate) Values[key] = value ?? ""; }
         public static int GetInt(string key) => GetInt(key, 0);
         public static int GetInt(string key, int defaultValue) { lock (gate) return Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue; }
-        public static float GetFloat(string key) => GetFloat(key, 0f);
         public static float GetFloat(string key, float defaultValue) { lock (gate) return Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue; }
         public static string GetString(string key) => GetString(key, "");
         public static string GetString(string key, string defaultValue) { lock (gate) return Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue; }
         public static bool HasKey(string key) { lock (gate) return Values.ContainsKey(key); }
         public static void DeleteKey(string key) { lock (gate) Values.Remove(key); }
-        public static void DeleteAll() { lock (gate) Values.Clear(); }
 
         /// <summary>Writes all keys to the data folder.</summary>
         public static void Save()
@@ -107,7 +105,6 @@ namespace UnityEngine
         public static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-        public static Object Load(string path) => Load(path, typeof(Object));
 
         public static Object Load(string path, Type type)
         {
@@ -132,8 +129,6 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
-
         public static Object[] LoadAll(string path, Type type)
         {
             var r = new List<Object>();
@@ -154,10 +149,6 @@ namespace UnityEngine
 
         /// <summary>Forgets loaded assets (EngineLoop.Reset).</summary>
         internal static void Forget() { lock (cache) cache.Clear(); }
-
-        public static void UnloadAsset(Object asset) { lock (cache) { var keys = new List<(string, Type)>(); foreach (var kv in cache) if (ReferenceEquals(kv.Value, asset)) keys.Add(kv.Key); foreach (var k in keys) cache.Remove(k); } }
-
-        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
 
         static IEnumerable<string> Candidates(string path)
         {

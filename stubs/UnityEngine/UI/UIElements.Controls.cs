@@ -48,8 +48,6 @@ namespace UnityEngine.UIElements
     /// <summary>A control holding a value of type T.</summary>
     public interface INotifyValueChanged<T>
     {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
     }
 
     /// <summary>Value-changed callback registration.</summary>

@@ -56,8 +56,6 @@ namespace UnityEngine.UIElements
         public static implicit operator StyleLength(float v) => new StyleLength(v);
         public static implicit operator StyleLength(Length v) => new StyleLength(v);
         public static implicit operator StyleLength(StyleKeyword k) => new StyleLength(k);
-        public static bool operator ==(StyleLength a, StyleLength b) => a.Equals(b);
-        public static bool operator !=(StyleLength a, StyleLength b) => !a.Equals(b);
         public bool Equals(StyleLength o) => keyword == o.keyword && value == o.value;
         public override bool Equals(object o) => o is StyleLength s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
@@ -75,8 +73,6 @@ namespace UnityEngine.UIElements
 
         public static implicit operator StyleFloat(float v) => new StyleFloat(v);
         public static implicit operator StyleFloat(StyleKeyword k) => new StyleFloat(k);
-        public static bool operator ==(StyleFloat a, StyleFloat b) => a.Equals(b);
-        public static bool operator !=(StyleFloat a, StyleFloat b) => !a.Equals(b);
         public bool Equals(StyleFloat o) => keyword == o.keyword && value.Equals(o.value);
         public override bool Equals(object o) => o is StyleFloat s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
@@ -94,8 +90,6 @@ namespace UnityEngine.UIElements
 
         public static implicit operator StyleColor(Color v) => new StyleColor(v);
         public static implicit operator StyleColor(StyleKeyword k) => new StyleColor(k);
-        public static bool operator ==(StyleColor a, StyleColor b) => a.Equals(b);
-        public static bool operator !=(StyleColor a, StyleColor b) => !a.Equals(b);
         public bool Equals(StyleColor o) => keyword == o.keyword && value.Equals(o.value);
         public override bool Equals(object o) => o is StyleColor s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(value, keyword);
@@ -130,8 +124,6 @@ namespace UnityEngine.UIElements
         public StyleBackground(StyleKeyword k) { texture = null; keyword = k; }
 
         public static implicit operator StyleBackground(StyleKeyword k) => new StyleBackground(k);
-        public static bool operator ==(StyleBackground a, StyleBackground b) => a.Equals(b);
-        public static bool operator !=(StyleBackground a, StyleBackground b) => !a.Equals(b);
         public bool Equals(StyleBackground o) => keyword == o.keyword && ReferenceEquals(texture, o.texture);
         public override bool Equals(object o) => o is StyleBackground s && Equals(s);
         public override int GetHashCode() => HashCode.Combine(texture, keyword);
@@ -174,7 +166,6 @@ namespace UnityEngine.UIElements
         public StyleTranslate(Translate v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleTranslate(StyleKeyword k) { value = default; keyword = k; }
 
-        public static implicit operator StyleTranslate(Translate v) => new StyleTranslate(v);
         public static implicit operator StyleTranslate(StyleKeyword k) => new StyleTranslate(k);
     }
 
