@@ -27,8 +27,9 @@ namespace QuaviVex.Tests
             EngineLoop.Reset();
             data ??= Kit.NewFolder();
             Environment.SetEnvironmentVariable("QUAVIVEX_DATA", data);
-            // What a new process starts without: the loaded profile and the command line's table.
+            // What a new process starts without: the loaded profile and language, and the command line's table.
             typeof(PlayerProfile).GetField("current", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            typeof(Localization).GetField("ready", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
             GameController.ModeOverride = null;
             GameController.PlayersOverride = 0;
             var run = new Running { DataFolder = data, Scene = Program.Start() };

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Linq;
-using System.Reflection;
 using QuaviVex.Core;
 using QuaviVex.Player;
 using QuaviVex.Presentation;
@@ -15,17 +14,10 @@ namespace QuaviVex.Tests.Menus
     /// <summary>The screens outside a game, driven as a person would: buttons found by their text, clicked, frames run.</summary>
     public class MenuTests
     {
-        /// <summary>A start as a new process makes it: the language is read from the data folder again.</summary>
-        static Running Start(string data = null)
-        {
-            typeof(Localization).GetField("ready", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
-            return Running.Start(data);
-        }
-
         static Running Restart(Running run)
         {
             run.Stop();
-            return Start(run.DataFolder);
+            return Running.Start(run.DataFolder);
         }
 
         static VisualElement[] All(Running run, string text) =>
@@ -53,7 +45,7 @@ namespace QuaviVex.Tests.Menus
         [Fact]
         public void MainMenuStartsTheChosenOfflineGame()
         {
-            var run = Start();
+            var run = Running.Start();
             var c = run.Scene.Controller;
             ScreenInput.Visible(run.Root).OfType<TextField>().Single(f => f.label == "Name").value = "Annie";
             run.Click("Single player");
@@ -85,7 +77,7 @@ namespace QuaviVex.Tests.Menus
         [Fact]
         public void SettingsAreThereOnTheNextStartAndTheLanguageWaitsForTheMenu()
         {
-            var run = Start();
+            var run = Running.Start();
             run.Click("Settings");
             run.Click("Windowed");
             ScreenInput.Visible(run.Root).OfType<DropdownField>().Single().value = "1280 × 720";
@@ -127,7 +119,7 @@ namespace QuaviVex.Tests.Menus
         [Fact]
         public void CzechRebuildsTheScreensFromTheShippedTable()
         {
-            var run = Start();
+            var run = Running.Start();
             try
             {
                 run.Click("Settings");
@@ -152,7 +144,7 @@ namespace QuaviVex.Tests.Menus
         [Fact]
         public void ProfileRanksAndAchievementsShowTheSavedProfile()
         {
-            var run = Start();
+            var run = Running.Start();
             PlayerProfile.Current.DevPlayMatches(12);
             PlayerProfile.Current.DevUnlock("NOON_FALSE_START");        // a hidden one, earned
             run = Restart(run);
@@ -189,7 +181,7 @@ namespace QuaviVex.Tests.Menus
         [Fact]
         public void WardrobeKeepsTheOwnedLookAfterARestartAndRefusesLockedItems()
         {
-            var run = Start();
+            var run = Running.Start();
             var titled = Achievements.All.First(a => a.TitleId != null && !a.Hidden);
             PlayerProfile.Current.DevUnlock(titled.Id);
             var p = PlayerProfile.Current;
@@ -220,7 +212,7 @@ namespace QuaviVex.Tests.Menus
         [Fact]
         public void HelpScreensOpenAndEscClosesTheTopmostLayer()
         {
-            var run = Start();
+            var run = Running.Start();
             run.Click("How to play");
             Assert.True(run.Shows("1 / 10"));
             run.Click("Next ▶");
@@ -250,7 +242,7 @@ namespace QuaviVex.Tests.Menus
         [Fact]
         public void ReportWindowOpensFromTheMenu()
         {
-            var run = Start();
+            var run = Running.Start();
             run.Click("Report a bug / suggest");
             Assert.True(run.Shows("REPORT A BUG") && run.Shows("Send  ➤"));
             run.Key("escape");

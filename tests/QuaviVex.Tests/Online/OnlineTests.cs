@@ -77,8 +77,8 @@ namespace QuaviVex.Tests.Online
         PlayerView GuestView => guest.Controller.Session?.View;
         HostSession Table => host.Scene.Online.Host;
 
-        [Fact]
-        public void ByAddressTheGuestJoinsBothPlayToTheSameEndAndARematch()
+        /// <summary>Ann hosts on a free port, Bob joins by address, and four seats are dealt.</summary>
+        ushort DealtByAddress()
         {
             TwoCopies();
             ushort port = FreePort();
@@ -86,6 +86,13 @@ namespace QuaviVex.Tests.Online
             Token("bob"); guest.Controller.Join("Bob", "127.0.0.1", port);
             Wait(() => Table.Members.Count == 2);
             Assert.Null(host.Scene.Controller.HostStartGame(4));
+            return port;
+        }
+
+        [Fact]
+        public void ByAddressTheGuestJoinsBothPlayToTheSameEndAndARematch()
+        {
+            DealtByAddress();
             for (int game = 1; game <= 2; game++)
             {
                 Wait(() => guest.Controller.GameNumber == game && GuestView?.Phase == Phase.GameOver && HostView?.Phase == Phase.GameOver, 60);
@@ -114,12 +121,7 @@ namespace QuaviVex.Tests.Online
         [Fact]
         public void AGuestThatDropsOutGetsItsSeatBackAndANewcomerIsRefused()
         {
-            TwoCopies();
-            ushort port = FreePort();
-            Token("ann"); host.Scene.Controller.StartHosting("Ann", port);
-            Token("bob"); guest.Controller.Join("Bob", "127.0.0.1", port);
-            Wait(() => Table.Members.Count == 2);
-            Assert.Null(host.Scene.Controller.HostStartGame(4));
+            ushort port = DealtByAddress();
             Wait(() => GuestView != null && GuestView.Phase != Phase.CharacterSelection);
             int seat = GuestView.ViewerId;
 
