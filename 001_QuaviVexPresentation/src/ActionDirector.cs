@@ -2041,7 +2041,7 @@ namespace QuaviVex.Presentation
             {
                 if (!view.Players[id].IsAlive) continue;
                 var character = view.Players[id].Character;
-                if (character?.Ability == Ability.Giant) continue; // Oracle has no glass
+                if (character?.Ability == Ability.Giant) continue; // the Giant has no glass
                 var mug = Spawn(glassPrefab, glassScale);
                 // Spawn fails only when the prefab is missing, which would fail every glass, so
                 // the round stops.

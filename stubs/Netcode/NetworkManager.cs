@@ -17,7 +17,7 @@ using UnityEngine;
 namespace Unity.Netcode
 {
     /// <summary>TCP is reliable and ordered, so every value is carried alike.</summary>
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableSequenced = 3, ReliableFragmentedSequenced }
 
     public class NetworkConfig
     {

@@ -42,10 +42,10 @@ namespace QuaviVex.Player
             return EngineLoop.ExitCode;
         }
 
-        /// <summary>Everything Unity does before the first frame; the scene it built.</summary>
+        /// <summary>Everything Unity does before the first frame, in a fresh engine world; the scene it built.</summary>
         public static Scene Start()
         {
-            EngineLoop.Install();
+            EngineLoop.Reset();
             RunInitializers(RuntimeInitializeLoadType.SubsystemRegistration);
             var scene = Scene.Build();
             RunInitializers(RuntimeInitializeLoadType.AfterSceneLoad);

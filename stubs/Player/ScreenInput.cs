@@ -1,17 +1,21 @@
 // Stand-in for the screen, mouse and keyboard a person would use (not a real display): each line typed
 // on standard input is one action on the UI Toolkit screens, applied at the start of a frame.
-//   click TEXT       click the visible element showing TEXT (the topmost one)
+//   click TEXT       click the visible element showing TEXT (the topmost one; TEXT #N: the N-th shown)
+//                    where a pointer would: what the screen shows on top there gets the click, so a
+//                    covered element is reported ("TEXT" is covered) and nothing is clicked
 //   key NAME         press a key for one frame (escape, space, enter, tab, f1, a, r, 1 …)
 //   point X Y        move the mouse to screen pixel X Y (origin bottom left)
 //   tap X Y          point there and click the left button for one frame (a seat, a card on the table)
 //   set LABEL=VALUE  change a visible field (text field, slider, toggle, dropdown) by its label
 //                    or by the text line above it
-//   screen           print the visible texts
+//   screen           print what is shown: texts, field values, (disabled), marked choices (on), and
+//                    each one's place in the pixels tap takes (@ X,Y)
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -42,7 +46,7 @@ namespace QuaviVex.Player
                 string arg = parts.Length > 1 ? parts[1] : "";
                 bool ok = parts[0] switch
                 {
-                    "click" => Click(root, arg),
+                    "click" => Click(root, arg) || Find(root, arg) != null,     // a covered one was reported
                     "key" => (held = Key(arg)) != null,
                     "point" => Point(arg),
                     "tap" => Point(arg) && (held = Mouse.current.leftButton) != null,
@@ -56,24 +60,60 @@ namespace QuaviVex.Player
         }
 
         /// <summary>Every element shown on screen, in drawing order (the last is on top).</summary>
-        public static IEnumerable<VisualElement> Visible(VisualElement root)
+        public static IEnumerable<VisualElement> Visible(VisualElement root) => Shown(root, false);
+
+        // Pop-ups the project's stylesheet (not in the repo) shows only while their "--on" class is set.
+        static readonly string[] PopUps = { "dc-achtoast", "dc-levelup", "dc-whisper" };
+
+        static IEnumerable<VisualElement> Shown(VisualElement e, bool hiddenAbove)
         {
-            if (root.resolvedStyle.display == DisplayStyle.None) yield break;
-            yield return root;
-            foreach (var child in root.Children())
-                foreach (var e in Visible(child)) yield return e;
+            if (e.resolvedStyle.display == DisplayStyle.None || e.resolvedStyle.opacity <= 0f
+                || PopUps.Any(c => e.ClassListContains(c) && !e.ClassListContains(c + "--on"))) yield break;
+            var visibility = e.style.visibility;
+            bool hidden = visibility.keyword == StyleKeyword.Undefined ? visibility.value == Visibility.Hidden : hiddenAbove;
+            if (!hidden) yield return e;
+            foreach (var child in e.Children())
+                foreach (var c in Shown(child, hidden)) yield return c;
         }
 
-        /// <summary>The topmost shown element whose text or label is <paramref name="text"/>.</summary>
-        public static VisualElement Find(VisualElement root, string text) =>
-            Visible(root).LastOrDefault(e => (e is TextElement t && t.text == text) || (e is Foldout f && f.text == text));
+        /// <summary>The topmost shown element whose text or label is <paramref name="text"/>; "TEXT #N" is the N-th of them.</summary>
+        public static VisualElement Find(VisualElement root, string text)
+        {
+            var all = Visible(root).Where(e => TextOf(e) == text).ToList();
+            var nth = Regex.Match(text, @"^(.*) #(\d+)$");
+            if (all.Count > 0 || !nth.Success) return all.LastOrDefault();
+            all = Visible(root).Where(e => TextOf(e) == nth.Groups[1].Value).ToList();
+            int n = int.Parse(nth.Groups[2].Value, CultureInfo.InvariantCulture);
+            return n >= 1 && n <= all.Count ? all[n - 1] : null;
+        }
 
+        static string TextOf(VisualElement e) => e is TextElement t ? t.text : e is Foldout f ? f.text : null;
+
+        /// <summary>Clicks what the screen shows at the element's place; false when there is no such element or it is covered.</summary>
         public static bool Click(VisualElement root, string text)
         {
             var e = Find(root, text);
-            if (e is Foldout f) f.value = !f.value;   // its header opens and closes it
-            else e?.StandInClick();
-            return e != null;
+            if (e == null) return false;
+            var hit = Reach(root, e);
+            if (hit == null) Console.WriteLine($"[screen] \"{text}\" is covered");
+            hit?.StandInClick();
+            return hit != null;
+        }
+
+        /// <summary>What the panel picks at the element's place (its first line), when that is the element, part of it or its holder.</summary>
+        static VisualElement Reach(VisualElement root, VisualElement e)
+        {
+            var hit = root.panel.Pick(Place(e));
+            for (var a = hit; a != null; a = a.parent) if (a == e) return hit;
+            for (var a = e; a != null; a = a.parent) if (a == hit) return hit;
+            return null;
+        }
+
+        // The middle of an element's first line (a line of text is 22 px on the stand-in panel), in panel pixels.
+        static Vector2 Place(VisualElement e)
+        {
+            Rect r = e.worldBound;
+            return new Vector2(r.x + r.width / 2f, r.y + Math.Min(r.height, 22f) / 2f);
         }
 
         public static bool Set(VisualElement root, string label, string value)
@@ -117,10 +157,21 @@ namespace QuaviVex.Player
         {
             foreach (var e in Visible(root))
             {
-                string text = e is TextElement t ? t.text : LabelOf(e);
-                if (!string.IsNullOrWhiteSpace(text)) Console.WriteLine($"[screen] {e.GetType().Name}: {text}");
+                string text = TextOf(e) ?? LabelOf(e), value = ValueOf(e);
+                if (value != null) text = (text + " = " + value).Trim();
+                if (string.IsNullOrWhiteSpace(text)) continue;
+                if (e is not Label && !e.enabledInHierarchy) text += " (disabled)";
+                if (e.GetClasses().Any(c => c.EndsWith("--on") && !PopUps.Contains(c[..^4]))) text += " (on)";
+                Vector2 at = Place(e);
+                Console.WriteLine($"[screen] {e.GetType().Name}: {text} @ {Mathf.RoundToInt(at.x)},{Mathf.RoundToInt(Screen.height - at.y)}");
             }
             return true;
         }
+
+        static string ValueOf(VisualElement e) => e switch
+        {
+            TextField t => t.value, Slider s => s.value.ToString("0.##", CultureInfo.InvariantCulture), SliderInt s => s.value.ToString(CultureInfo.InvariantCulture),
+            Toggle t => t.value ? "on" : "off", DropdownField d => d.value, _ => null,
+        };
     }
 }

@@ -1,5 +1,5 @@
 // A small working replacement of the report server (not the real tracker): it takes the reports that
-// BugReport.Send POSTs to /api/barrelsandbullets/reports on 127.0.0.1, checks them against the limits
+// BugReport.Send POSTs to /reports on 127.0.0.1, checks them against the limits
 // BugReport.Validate states, stores each as N.json in a folder and answers 201 {"number": N} or
 // 400 {"error": "…"}.
 // Usage: ReportServer [port (8770)] [storeFolder (<temp>/QuaviVex-reports)]
@@ -16,7 +16,7 @@ namespace QuaviVex.ReportServer
 {
     static class Program
     {
-        const string Endpoint = "/api/barrelsandbullets/reports";
+        const string Endpoint = "/reports";
         const int TitleMin = 3, TitleMax = 200, DescriptionMax = 10000, ShortMax = 100, LogMax = 18000;
         const int BodyMax = 1 << 20;
         static readonly string[] Types = { "bug", "enhancement" };

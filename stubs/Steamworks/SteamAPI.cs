@@ -32,12 +32,11 @@ namespace Steamworks
                 ? r : ESteamAPIInitResult.k_ESteamAPIInitResult_OK;
         }
 
-        /// <summary>Starts a fresh Steam session: nothing queued, no handles registered, no stats or presence set.</summary>
+        /// <summary>Starts a fresh Steam session: nothing queued, no handles registered, no stats set.</summary>
         public static ESteamAPIInitResult InitEx(out string OutSteamErrMsg)
         {
             Dispatcher.Clear();
             SteamUserStats.Clear();
-            SteamFriends.ClearRichPresence();
             var r = StandInInitResult;
             Initialized = r == ESteamAPIInitResult.k_ESteamAPIInitResult_OK;
             OutSteamErrMsg = Initialized ? "" : "Steam stand-in set to fail (" + r + ")";
@@ -58,9 +57,6 @@ namespace Steamworks
             Dispatcher.Clear();
             Initialized = false;
         }
-
-        /// <summary>Stand-in only: queues a callback (e.g. GameLobbyJoinRequested_t) for the next RunCallbacks.</summary>
-        public static void StandInRaise<T>(T callback) where T : struct => Dispatcher.Raise(callback);
     }
 
     public struct SteamAPICall_t
@@ -75,12 +71,11 @@ namespace Steamworks
         static readonly object gate = new object();
         static readonly Queue<Action> pending = new Queue<Action>();
         static readonly Dictionary<ulong, object> calls = new Dictionary<ulong, object>();
-        static readonly Dictionary<Type, List<object>> listeners = new Dictionary<Type, List<object>>();
         static ulong nextCall = 1;
 
         internal static void Clear()
         {
-            lock (gate) { pending.Clear(); calls.Clear(); listeners.Clear(); }
+            lock (gate) { pending.Clear(); calls.Clear(); }
         }
 
         /// <summary>An async call: the result is made (and the work done) in the next RunCallbacks.</summary>
@@ -104,32 +99,12 @@ namespace Steamworks
             }
         }
 
-        internal static void Raise<T>(T value) where T : struct
-        {
-            lock (gate)
-                pending.Enqueue(() =>
-                {
-                    List<object> copy;
-                    lock (gate) copy = listeners.TryGetValue(typeof(T), out var l) ? new List<object>(l) : null;
-                    if (copy != null) foreach (var c in copy) ((Callback<T>)c).Deliver(value);
-                });
-        }
-
         internal static void Watch(ulong handle, ulong replaced, object target)
         {
             lock (gate)
             {
                 if (replaced != 0 && calls.TryGetValue(replaced, out var o) && o == target) calls.Remove(replaced);
                 calls[handle] = target;
-            }
-        }
-
-        internal static void Listen(Type type, object target)
-        {
-            lock (gate)
-            {
-                if (!listeners.TryGetValue(type, out var l)) listeners[type] = l = new List<object>();
-                l.Add(target);
             }
         }
 
@@ -172,20 +147,11 @@ namespace Steamworks
         }
     }
 
-    /// <summary>Receives every callback of type T from Create on.</summary>
+    /// <summary>A callback registration. No Steam client raises callbacks here: a friend joins with +connect_lobby.</summary>
     public sealed class Callback<T> where T : struct
     {
         public delegate void DispatchDelegate(T param);
 
-        DispatchDelegate func;
-
-        public static Callback<T> Create(DispatchDelegate func)
-        {
-            var c = new Callback<T> { func = func };
-            Dispatcher.Listen(typeof(T), c);
-            return c;
-        }
-
-        internal void Deliver(T value) => func?.Invoke(value);
+        public static Callback<T> Create(DispatchDelegate func) => new Callback<T>();
     }
 }

@@ -1,7 +1,6 @@
 // A plain stand-in for the Steam client (Steamworks.NET API), no real Steam: this user's id and
-// name, rich presence kept in memory, and an invite dialog that only logs (there is no overlay).
+// name, rich presence and an invite dialog that only log (there is no overlay).
 using System;
-using System.Collections.Generic;
 
 namespace Steamworks
 {
@@ -17,32 +16,16 @@ namespace Steamworks
 
     public static class SteamFriends
     {
-        static readonly Dictionary<string, string> presence = new Dictionary<string, string>();
-
         public static string GetPersonaName() => Environment.UserName;
 
         public static bool SetRichPresence(string pchKey, string pchValue)
         {
             if (string.IsNullOrEmpty(pchKey)) return false;
-            lock (presence)
-            {
-                if (string.IsNullOrEmpty(pchValue)) presence.Remove(pchKey);
-                else presence[pchKey] = pchValue;
-            }
+            Console.WriteLine($"[Steam stand-in] Rich presence {pchKey}: {pchValue}");
             return true;
         }
 
-        public static void ClearRichPresence()
-        {
-            lock (presence) presence.Clear();
-        }
-
-        /// <summary>Rich presence as friends see it; only this user's own is known here ("" otherwise).</summary>
-        public static string GetFriendRichPresence(CSteamID steamIDFriend, string pchKey)
-        {
-            lock (presence)
-                return steamIDFriend == SteamUser.GetSteamID() && pchKey != null && presence.TryGetValue(pchKey, out var v) ? v : "";
-        }
+        public static void ClearRichPresence() => Console.WriteLine("[Steam stand-in] Rich presence cleared");
 
         public static void ActivateGameOverlayInviteDialog(CSteamID steamIDLobby)
         {

@@ -1,6 +1,6 @@
 // A plain stand-in for the Steam client (Steamworks.NET API), no real Steam: achievements and stats
-// are kept in memory for one Steam session (from InitEx on; there is no schema: any name is accepted)
-// and can be read back.
+// are kept in memory for one Steam session (from InitEx on; there is no schema: any name is accepted),
+// and each one that is set or changes is shown on standard output.
 using System;
 using System.Collections.Generic;
 
@@ -26,27 +26,16 @@ namespace Steamworks
             return true;
         }
 
-        /// <summary>True, with pbAchieved telling whether SetAchievement was called for it.</summary>
-        public static bool GetAchievement(string pchName, out bool pbAchieved)
-        {
-            lock (gate) pbAchieved = pchName != null && achieved.Contains(pchName);
-            return !string.IsNullOrEmpty(pchName);
-        }
-
         public static bool SetStat(string pchName, int nData)
         {
             if (string.IsNullOrEmpty(pchName)) return false;
-            lock (gate) ints[pchName] = nData;
+            bool changed;
+            lock (gate) { changed = (ints.TryGetValue(pchName, out int was) ? was : 0) != nData; ints[pchName] = nData; }
+            if (changed) Console.WriteLine($"[Steam stand-in] Stat set: {pchName} = {nData}");
             return true;
         }
 
-        /// <summary>False (and 0) for a stat never set.</summary>
-        public static bool GetStat(string pchName, out int pData)
-        {
-            lock (gate) { pData = 0; return pchName != null && ints.TryGetValue(pchName, out pData); }
-        }
-
-        /// <summary>Nothing to upload: what was set is already what reads back.</summary>
+        /// <summary>Nothing to upload: what was set is already Steam's.</summary>
         public static bool StoreStats() => SteamAPI.Initialized;
     }
 }

@@ -40,9 +40,7 @@ namespace Unity.Services.Core
     /// <summary>Base of every service failure (sign-in, relay, …).</summary>
     public class RequestFailedException : Exception
     {
-        public int ErrorCode { get; }
-
         public RequestFailedException(int errorCode, string message, Exception innerException = null)
-            : base(message, innerException) { ErrorCode = errorCode; }
+            : base(message, innerException) { }
     }
 }

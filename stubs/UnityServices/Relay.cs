@@ -62,7 +62,7 @@ namespace Unity.Services.Relay.Models
 
 namespace Unity.Services.Relay
 {
-    public enum RelayExceptionReason { Unknown, Unauthorized, AllocationNotFound, JoinCodeNotFound, NetworkError }
+    public enum RelayExceptionReason { Unauthorized = 1, AllocationNotFound, JoinCodeNotFound, NetworkError }
 
     public class RelayServiceException : RequestFailedException
     {

@@ -24,7 +24,6 @@ namespace QuaviVex.Tests
         /// <summary>A fresh start: empty world, new data folder (or <paramref name="data"/> to start again on it).</summary>
         public static Running Start(string data = null)
         {
-            EngineLoop.Reset();
             data ??= Kit.NewFolder();
             Environment.SetEnvironmentVariable("QUAVIVEX_DATA", data);
             // What a new process starts without: the loaded profile and language, and the command line's table.

@@ -174,6 +174,7 @@ namespace QuaviVex.Presentation.UI
             Mark(sceneButtons, ActionDirector.ScenesEnabled ? 0 : 1);
             Mark(tipButtons, FirstGameTips.Enabled ? 0 : 1);
             Mark(languageButtons, (int)Loc.Current);
+            sensitivity.SetValueWithoutNotify(PlayerPrefs.GetFloat(TableInput.SensitivityKey, sensitivity.value));
             UiKit.Show(languageHint, false);
             FillResolutions();
             UiKit.Show(layer, true);

@@ -28,8 +28,8 @@ namespace QuaviVex.Core.Simulation
                 if (++steps > maxSteps) throw new InvalidOperationException($"Game did not finish (players {players}, seed {seed}, phase {game.Phase}).");
                 if (game.Phase == Phase.CharacterSelection)
                 {
-                    // In a duel every seat that still owes an action acts in the same step. The
-                    // continue skips shopping, reactions and the single acting player.
+                    // In character selection every seat that still owes a pick acts in the same
+                    // step. The continue skips shopping, reactions and the single acting player.
                     foreach (var s in seats) if (s.NeedsToAct(game)) s.Act(game);
                     continue;
                 }

@@ -32,11 +32,8 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             w = Math.Max(1, width); h = Math.Max(1, height);
-            format = textureFormat;
             pixels = new Color32[w * h];
         }
-
-        public TextureFormat format { get; }
 
         public void SetPixels32(Color32[] colors) { if (colors != null) Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length)); }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -45,23 +42,17 @@ namespace UnityEngine
     /// <summary>A render target (nothing is rendered).</summary>
     public class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) { w = width; h = height; this.depth = depth; }
+        public RenderTexture(int width, int height, int depth) { w = width; h = height; }
 
-        public int depth { get; set; }
         public void Release() { }
     }
 
     /// <summary>A part of a texture for 2D drawing.</summary>
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; } = 100f;
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
+            new Sprite { name = texture != null ? texture.name : "" };
     }
 
     /// <summary>A shader; Find never returns null.</summary>
@@ -130,21 +121,16 @@ namespace UnityEngine
         public Material(Shader shader)
         {
             if (shader == null) throw new ArgumentNullException(nameof(shader), "Material needs a shader");
-            this.shader = shader;
             name = "";
         }
 
         public Material(Material source)
         {
             if (source == null) throw new ArgumentNullException(nameof(source));
-            shader = source.shader;
             bag = source.bag.Copy();
-            renderQueue = source.renderQueue;
             name = source.name;
         }
 
-        public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
         public Texture mainTexture { get => GetTexture("_MainTex"); set { SetTexture("_MainTex", value); SetTexture("_BaseMap", value); } }
 
         public bool HasProperty(string n) => litProperties.Contains(n) || bag.Has(n);

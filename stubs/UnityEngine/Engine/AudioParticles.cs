@@ -76,9 +76,7 @@ namespace UnityEngine
         }
 
         public void Play() { playing = true; startedAt = Now; }
-        public void Play(ulong delay) => Play();
         public void Stop() { playing = false; position = 0f; }
-        public void Pause() { if (playing) { position = time; playing = false; } }
         public void PlayOneShot(AudioClip c, float volumeScale) { }
     }
 
@@ -89,13 +87,11 @@ namespace UnityEngine
     /// <summary>Particle scaling mode.</summary>
     public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1 }
     /// <summary>Emitter shape.</summary>
-    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5 }
+    public enum ParticleSystemShapeType { Cone = 4, Box = 5 }
     /// <summary>Particle render mode.</summary>
     public enum ParticleSystemRenderMode { Billboard = 0 }
     /// <summary>Particle sort mode.</summary>
     public enum ParticleSystemSortMode { None = 0, Distance = 1 }
-    /// <summary>Min/max curve mode.</summary>
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
 
     /// <summary>Particle emitter: settings kept, Emit counts particles; nothing is simulated.</summary>
     [RequireComponent(typeof(ParticleSystemRenderer))]
@@ -134,7 +130,6 @@ namespace UnityEngine
             if (withChildren) foreach (var p in Children()) p.Stop(false, stopBehavior);
         }
 
-        public void Pause() { }
         public void Emit(int count) { s.particleCount = Math.Min(s.maxParticles, s.particleCount + Math.Max(0, count)); }
         public void Emit(EmitParams emitParams, int count) => Emit(count);
 
@@ -147,15 +142,11 @@ namespace UnityEngine
         /// <summary>A constant, a range or a curve.</summary>
         public struct MinMaxCurve
         {
-            public ParticleSystemCurveMode mode { get; set; }
-            public float constantMin { get; set; }
             public float constantMax { get; set; }
-            public float curveMultiplier { get; set; }
-            public AnimationCurve curve { get; set; }
 
-            public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMin = constant; constantMax = constant; }
-            public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
+            public MinMaxCurve(float constant) : this() { constantMax = constant; }
+            public MinMaxCurve(float min, float max) : this() { constantMax = max; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
@@ -163,13 +154,8 @@ namespace UnityEngine
         /// <summary>A colour, two colours or a gradient.</summary>
         public struct MinMaxGradient
         {
-            public Color color { get; set; }
-            public Color colorMin { get; set; }
-            public Color colorMax { get; set; }
-            public Gradient gradient { get; set; }
-
-            public MinMaxGradient(Color color) : this() { this.color = color; colorMin = color; colorMax = color; }
-            public MinMaxGradient(Gradient gradient) : this() { this.gradient = gradient; color = Color.white; }
+            public MinMaxGradient(Color color) : this() { }
+            public MinMaxGradient(Gradient gradient) : this() { }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);

@@ -13,12 +13,7 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public int cullingMask { get; set; } = -1;
         public RenderTexture targetTexture { get; set; }
-        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
 
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
@@ -43,8 +38,7 @@ namespace UnityEngine
         public void CopyFrom(Camera other)
         {
             fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; depth = other.depth;
-            orthographic = other.orthographic; orthographicSize = other.orthographicSize; backgroundColor = other.backgroundColor;
-            cullingMask = other.cullingMask; targetTexture = other.targetTexture; rect = other.rect;
+            targetTexture = other.targetTexture;
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
         }
 
@@ -57,11 +51,6 @@ namespace UnityEngine
         {
             Transform t = transform;
             float nx = v.x * 2f - 1f, ny = v.y * 2f - 1f;
-            if (orthographic)
-            {
-                Vector3 o = t.position + t.rotation * new Vector3(nx * orthographicSize * aspect, ny * orthographicSize, nearClipPlane);
-                return new Ray(o, t.forward);
-            }
             Vector3 local = new Vector3(nx * TanHalf * aspect, ny * TanHalf, 1f);
             Vector3 dir = (t.rotation * local).normalized;
             return new Ray(t.position + t.rotation * (local * nearClipPlane), dir);
@@ -72,16 +61,8 @@ namespace UnityEngine
         {
             Transform t = transform;
             Vector3 local = Quaternion.Inverse(t.rotation) * (world - t.position);
-            if (orthographic)
-                return new Vector3(local.x / (orthographicSize * aspect) * 0.5f + 0.5f, local.y / orthographicSize * 0.5f + 0.5f, local.z);
             float z = Math.Abs(local.z) < 1e-6f ? 1e-6f : local.z;
             return new Vector3(local.x / (z * TanHalf * aspect) * 0.5f + 0.5f, local.y / (z * TanHalf) * 0.5f + 0.5f, local.z);
-        }
-
-        public Vector3 WorldToScreenPoint(Vector3 world)
-        {
-            Vector3 v = WorldToViewportPoint(world);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
         }
     }
 
@@ -166,7 +147,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
 
         internal virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.zero);
         internal virtual bool Oriented => false;
@@ -227,7 +207,6 @@ namespace UnityEngine
 
         public Collider collider => hitCollider;
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
     }
 
@@ -235,7 +214,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public static bool queriesHitTriggers { get; set; } = true;
 
         internal static Bounds WorldBox(Transform t, Vector3 center, Vector3 size)
         {
@@ -250,11 +228,10 @@ namespace UnityEngine
             return b;
         }
 
-        static bool Usable(Collider c, int mask, QueryTriggerInteraction q)
+        static bool Usable(Collider c, int mask)
         {
             if (!c.enabled || c.destroyed || !c.gameObject.activeInHierarchy) return false;
             if ((mask & (1 << c.gameObject.layer)) == 0) return false;
-            if (c.isTrigger && (q == QueryTriggerInteraction.Ignore || (q == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers))) return false;
             return true;
         }
 
@@ -284,8 +261,6 @@ namespace UnityEngine
             hit.hitCollider = c;
             hit.point = point;
             hit.distance = dist;
-            Vector3 n = point - c.bounds.center;
-            hit.normal = n.sqrMagnitude > 0f ? n.normalized : -ray.direction;
             return true;
         }
 
@@ -308,7 +283,7 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             foreach (Collider c in Runtime.FindAll<Collider>(FindObjectsInactive.Exclude))
             {
-                if (!Usable(c, layerMask, q)) continue;
+                if (!Usable(c, layerMask)) continue;
                 RaycastHit h = default;
                 if (HitCollider(c, ray, maxDistance, ref h)) hits.Add(h);
             }
@@ -321,7 +296,7 @@ namespace UnityEngine
         {
             foreach (Collider c in Runtime.FindAll<Collider>(FindObjectsInactive.Exclude))
             {
-                if (!Usable(c, layerMask, q)) continue;
+                if (!Usable(c, layerMask)) continue;
                 Bounds b = c.bounds;
                 for (int i = 0; i <= 16; i++)
                 {

@@ -25,9 +25,6 @@ namespace UnityEngine.StandIn
         /// <summary>Raised at the start of every frame, after time advances (input frame boundary).</summary>
         public static event Action BeforeFrame;
 
-        /// <summary>Raised after LateUpdate (UI scheduling and layout).</summary>
-        public static event Action AfterLateUpdate;
-
         /// <summary>Raised by Reset so other stand-in parts can drop their state.</summary>
         public static event Action Resetting;
 
@@ -98,7 +95,6 @@ namespace UnityEngine.StandIn
             Runtime.RunUpdates(false);
             Coroutines.Tick(false);
             Runtime.RunUpdates(true);
-            Hook(AfterLateUpdate);
             Coroutines.Tick(true);
             Runtime.ProcessDestroyQueue();
             Runtime.Compact();

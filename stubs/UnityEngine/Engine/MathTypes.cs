@@ -240,9 +240,9 @@ namespace UnityEngine
     [Serializable]
     public struct Keyframe
     {
-        public float time, value, inTangent, outTangent;
+        public float time;
 
-        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = 0f; outTangent = 0f; }
+        public Keyframe(float time, float value) { this.time = time; }
     }
 
     /// <summary>A curve of keys, evaluated with Hermite tangents.</summary>
@@ -252,27 +252,20 @@ namespace UnityEngine
         public Keyframe[] keys;
 
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys ?? new Keyframe[0]; Array.Sort(this.keys, (p, q) => p.time.CompareTo(q.time)); }
-        public AnimationCurve() : this(new Keyframe[0]) { }
     }
 
     /// <summary>A colour key of a Gradient.</summary>
     [Serializable]
     public struct GradientColorKey
     {
-        public Color color;
-        public float time;
-
-        public GradientColorKey(Color color, float time) { this.color = color; this.time = time; }
+        public GradientColorKey(Color color, float time) { }
     }
 
     /// <summary>An alpha key of a Gradient.</summary>
     [Serializable]
     public struct GradientAlphaKey
     {
-        public float alpha;
-        public float time;
-
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public GradientAlphaKey(float alpha, float time) { }
     }
 
     /// <summary>A colour gradient, evaluated linearly between keys.</summary>

@@ -115,7 +115,6 @@ namespace UnityEngine
         internal bool ActiveChain => !destroyed && activeSelfFlag && (transformRef.parentRef == null || transformRef.parentRef.gameObject.ActiveChain);
 
         internal bool InScene { get { Transform t = transformRef; while (t.parentRef != null) t = t.parentRef; return !t.gameObject.isPrefab; } }
-        public bool isStatic { get; set; }
         public int layer { get => layerValue; set => layerValue = value; }
         public string tag { get => tagValue; set => tagValue = value ?? "Untagged"; }
         public bool CompareTag(string t) => tagValue == t;
@@ -143,7 +142,7 @@ namespace UnityEngine
             }
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (Type needed in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                foreach (Type needed in new[] { req.m_Type0, req.m_Type1 })
                 {
                     if (needed != null && GetComponent(needed) == null) AddComponent(Runtime.Concrete(needed));
                 }

@@ -228,7 +228,6 @@ namespace UnityEngine.StandIn
             g.SetActiveRaw(src.activeSelf);
             g.layer = src.layer;
             g.tag = src.tag;
-            g.isStatic = src.isStatic;
             map[src] = g;
             if (src.transform is RectTransform) g.AddComponentRaw(typeof(RectTransform));
             Transform st = src.transform, dt = g.transform;

@@ -63,7 +63,8 @@ namespace UnityEngine
         {
             string text = message?.ToString() ?? "Null";
             string prefix = type switch { LogType.Warning => "Warning: ", LogType.Error => "Error: ", LogType.Assert => "Assert: ", LogType.Exception => "Exception: ", _ => "" };
-            lock (gate) Console.Out.WriteLine(prefix + text);
+            // As Unity's console, an exception shows its stack under the message.
+            lock (gate) Console.Out.WriteLine(prefix + text + (type == LogType.Exception && !string.IsNullOrEmpty(stack) ? Environment.NewLine + stack : ""));
             Application.RaiseLog(text, stack ?? "", type);
         }
     }
@@ -77,8 +78,6 @@ namespace UnityEngine
         static string dataFolder;
 
         public static event LogCallback logMessageReceived { add => logHandlers += value; remove => logHandlers -= value; }
-        public static event LogCallback logMessageReceivedThreaded;
-        public static event Action quitting;
 
         public static bool isEditor => false;
         public static string version => "1.0";
@@ -102,11 +101,7 @@ namespace UnityEngine
         public static void Quit(int exitCode)
         {
             EngineLoop.ExitCode = exitCode;
-            if (!EngineLoop.QuitRequested)
-            {
-                EngineLoop.QuitRequested = true;
-                try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
-            }
+            EngineLoop.QuitRequested = true;
         }
 
         internal static void RaiseLog(string text, string stack, LogType type)
@@ -119,13 +114,11 @@ namespace UnityEngine
                     EngineLoop.Context.Post(_ => { try { h(text, stack, type); } catch { } }, null);
                 else { try { h(text, stack, type); } catch { } }
             }
-            LogCallback t = logMessageReceivedThreaded;
-            if (t != null) { try { t(text, stack, type); } catch { } }
         }
     }
 
     /// <summary>Fullscreen mode of the window.</summary>
-    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, Windowed = 3 }
+    public enum FullScreenMode { FullScreenWindow = 1, Windowed = 3 }
 
     /// <summary>A screen resolution.</summary>
     public struct Resolution
@@ -181,10 +174,8 @@ namespace UnityEngine
         public static string[] names => new[] { "Mobile", "Medium", "PC" };
         public static int GetQualityLevel() => level;
         public static void SetQualityLevel(int index, bool applyExpensiveChanges) => level = Mathf.Clamp(index, 0, names.Length - 1);
-        public static int vSyncCount { get; set; } = 1;
-        public static int antiAliasing { get; set; }
 
-        internal static void ResetAll() { level = 2; vSyncCount = 1; antiAliasing = 0; }
+        internal static void ResetAll() { level = 2; }
     }
 
     /// <summary>Random numbers (one shared generator).</summary>
@@ -251,10 +242,8 @@ namespace UnityEngine
     public static class RenderSettings
     {
         public static float ambientIntensity { get; set; } = 1f;
-        public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f);
-        public static bool fog { get; set; }
 
-        internal static void ResetAll() { ambientIntensity = 1f; ambientLight = new Color(0.2f, 0.2f, 0.2f); fog = false; }
+        internal static void ResetAll() { ambientIntensity = 1f; }
     }
 
     /// <summary>Clipboard access (kept in memory).</summary>
@@ -264,5 +253,5 @@ namespace UnityEngine
     }
 
     /// <summary>Text anchor positions.</summary>
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter }
+    public enum TextAnchor { UpperLeft, MiddleCenter = 4 }
 }

@@ -56,7 +56,6 @@ namespace UnityEngine
         public static int GetInt(string key) => GetInt(key, 0);
         public static int GetInt(string key, int defaultValue) { lock (gate) return Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue; }
         public static float GetFloat(string key, float defaultValue) { lock (gate) return Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue; }
-        public static string GetString(string key) => GetString(key, "");
         public static string GetString(string key, string defaultValue) { lock (gate) return Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue; }
         public static bool HasKey(string key) { lock (gate) return Values.ContainsKey(key); }
         public static void DeleteKey(string key) { lock (gate) Values.Remove(key); }

@@ -11,10 +11,7 @@ namespace UnityEngine.InputSystem.Controls
     /// <summary>Non-generic base of every control.</summary>
     public abstract class InputControl
     {
-        /// <summary>Control name, e.g. "escape" or "leftButton".</summary>
-        public string name { get; }
-
-        internal InputControl(string name) { this.name = name; }
+        internal InputControl(string name) { }
         internal abstract void BeginFrame();
         internal abstract void ResetState();
     }

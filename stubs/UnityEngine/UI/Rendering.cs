@@ -28,11 +28,10 @@ namespace UnityEngine.Rendering
     {
         internal readonly List<VolumeComponent> components = new List<VolumeComponent>();
 
-        /// <summary>Adds a component of type T, its parameters made and marked overridden when asked.</summary>
+        /// <summary>Adds a component of type T, its parameters made.</summary>
         public T Add<T>(bool overrides = false) where T : VolumeComponent
         {
             T c = CreateInstance<T>();
-            if (overrides) c.SetAllOverrides(true);
             components.Add(c);
             return c;
         }
@@ -41,19 +40,11 @@ namespace UnityEngine.Rendering
     /// <summary>Base of the volume settings blocks (Bloom, ColorAdjustments ...).</summary>
     public abstract class VolumeComponent : ScriptableObject
     {
-        internal virtual IEnumerable<VolumeParameter> Parameters() { yield break; }
-
-        internal void SetAllOverrides(bool state)
-        {
-            foreach (VolumeParameter p in Parameters()) p.overrideState = state;
-        }
     }
 
     /// <summary>Non-generic base of a volume parameter.</summary>
     public abstract class VolumeParameter
     {
-        /// <summary>Whether this parameter overrides the lower-priority volumes.</summary>
-        public bool overrideState { get; set; }
     }
 
     /// <summary>A value in a volume component.</summary>
@@ -62,10 +53,10 @@ namespace UnityEngine.Rendering
         /// <summary>The kept value.</summary>
         public virtual T value { get; set; }
 
-        internal VolumeParameter(T value, bool overrideState = false) { this.value = value; this.overrideState = overrideState; }
+        internal VolumeParameter(T value) { this.value = value; }
 
-        /// <summary>Sets the value and marks it overridden.</summary>
-        public void Override(T x) { overrideState = true; value = x; }
+        /// <summary>Sets the value.</summary>
+        public void Override(T x) { value = x; }
     }
 
     /// <summary>A float parameter.</summary>
@@ -103,8 +94,6 @@ namespace UnityEngine.Rendering.Universal
         public ColorParameter colorFilter = new ColorParameter(Color.white);
         /// <summary>Saturation -100..100.</summary>
         public ClampedFloatParameter saturation = new ClampedFloatParameter(0f, -100f, 100f);
-
-        internal override IEnumerable<VolumeParameter> Parameters() => new VolumeParameter[] { postExposure, contrast, colorFilter, saturation };
     }
 
     /// <summary>URP's per-camera settings component.</summary>

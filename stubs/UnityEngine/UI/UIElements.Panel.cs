@@ -100,9 +100,11 @@ namespace UnityEngine.UIElements
             e.measuredH = h;
         }
 
-        // Children of the root fill it (full-screen layers); elements with left/top/right/bottom set are
-        // placed absolutely; empty plain containers cover their parent; the rest stack top to bottom at
-        // full width, flex-grow sharing the spare height.
+        // Named children of the root (the screens' layers) fill it, other children of the root take their
+        // content's size; elements with left/top/right/bottom set are placed absolutely; empty plain
+        // containers cover their parent; a layer's panels cover only their content and line up along its
+        // top, left to right, a new row where one is full; the rest stack top to bottom at full width,
+        // flex-grow sharing the spare height.
         void Arrange(VisualElement e)
         {
             float W = e.laid.width, H = e.laid.height;
@@ -118,10 +120,19 @@ namespace UnityEngine.UIElements
                 StyleFloat g = c.style.flexGrow;
                 if (g.keyword == StyleKeyword.Undefined && g.value > 0f) grow += g.value;
             }
-            float spare = Math.Max(0f, H - used), y = 0f;
+            float spare = Math.Max(0f, H - used), x = 0f, y = 0f, row = 0f;
+            bool layer = e.name.Length > 0;
             foreach (VisualElement c in flow)
             {
-                float w = Size(c.style.width, W) ?? W, h = Size(c.style.height, H) ?? c.measuredH;
+                float w = Size(c.style.width, W) ?? (layer ? Math.Min(W, c.measuredW) : W), h = Size(c.style.height, H) ?? c.measuredH;
+                if (layer)
+                {
+                    if (x > 0f && x + w > W) { x = 0f; y += row; row = 0f; }
+                    Place(c, e, new Rect(x, y, w, h));
+                    x += w;
+                    row = Math.Max(row, h);
+                    continue;
+                }
                 StyleFloat g = c.style.flexGrow;
                 if (grow > 0f && g.keyword == StyleKeyword.Undefined && g.value > 0f) h += spare * g.value / grow;
                 Place(c, e, new Rect(0f, y, w, h));
@@ -147,7 +158,7 @@ namespace UnityEngine.UIElements
         {
             IStyle s = c.style;
             float? l = Size(s.left, W), r = Size(s.right, W), t = Size(s.top, H), b = Size(s.bottom, H);
-            bool fill = !l.HasValue && !r.HasValue && !t.HasValue && !b.HasValue;
+            bool fill = !l.HasValue && !r.HasValue && !t.HasValue && !b.HasValue && c.name.Length > 0;
             float w = Size(s.width, W) ?? (fill ? W : l.HasValue && r.HasValue ? W - l.Value - r.Value : c.measuredW);
             float h = Size(s.height, H) ?? (fill ? H : t.HasValue && b.HasValue ? H - t.Value - b.Value : c.measuredH);
             float x = l ?? (r.HasValue ? W - r.Value - w : 0f);
@@ -155,9 +166,11 @@ namespace UnityEngine.UIElements
             return new Rect(x, y, Math.Max(0f, w), Math.Max(0f, h));
         }
 
-        // A plain container with no in-flow content (a layer of absolutely placed or drawn children) covers its parent.
+        // A layer (a named plain container), or one with no in-flow content that draws or holds absolutely placed
+        // children, covers its parent; an empty one has no size.
         static bool Overlays(VisualElement c) =>
-            c.measuredH == 0f && c.style.height.keyword != StyleKeyword.Undefined
+            c.style.height.keyword != StyleKeyword.Undefined
+            && (c.name.Length > 0 || c.measuredH == 0f && (c.generateVisualContent != null || c.HierarchyChildren.Exists(IsAbsolute)))
             && (c.GetType() == typeof(VisualElement) || c.GetType().Namespace != typeof(VisualElement).Namespace);
 
         static bool IsAbsolute(VisualElement c)

@@ -132,18 +132,14 @@ namespace UnityEngine.UIElements
     /// <summary>A scale transform.</summary>
     public struct Scale
     {
-        public Vector3 value { get; set; }
-        public Scale(Vector3 scale) { value = scale; }
+        public Scale(Vector3 scale) { }
     }
 
     /// <summary>An inline scale or keyword.</summary>
     public struct StyleScale
     {
-        public Scale value { get; set; }
-        public StyleKeyword keyword { get; set; }
-
-        public StyleScale(Scale v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleScale(StyleKeyword k) { value = default; keyword = k; }
+        public StyleScale(Scale v) { }
+        public StyleScale(StyleKeyword k) { }
 
         public static implicit operator StyleScale(Scale v) => new StyleScale(v);
         public static implicit operator StyleScale(StyleKeyword k) => new StyleScale(k);
@@ -152,19 +148,14 @@ namespace UnityEngine.UIElements
     /// <summary>A translation.</summary>
     public struct Translate
     {
-        public Length x { get; set; }
-        public Length y { get; set; }
-        public Translate(Length x, Length y) { this.x = x; this.y = y; }
+        public Translate(Length x, Length y) { }
     }
 
     /// <summary>An inline translation or keyword.</summary>
     public struct StyleTranslate
     {
-        public Translate value { get; set; }
-        public StyleKeyword keyword { get; set; }
-
-        public StyleTranslate(Translate v) { value = v; keyword = StyleKeyword.Undefined; }
-        public StyleTranslate(StyleKeyword k) { value = default; keyword = k; }
+        public StyleTranslate(Translate v) { }
+        public StyleTranslate(StyleKeyword k) { }
 
         public static implicit operator StyleTranslate(StyleKeyword k) => new StyleTranslate(k);
     }

@@ -185,6 +185,8 @@ namespace UnityEngine.UIElements
         public void EnableInClassList(string className, bool enable) { if (enable) AddToClassList(className); else RemoveFromClassList(className); }
         /// <summary>Whether the element has the class.</summary>
         public bool ClassListContains(string cls) => classes.Contains(cls);
+        /// <summary>The element's classes.</summary>
+        public IEnumerable<string> GetClasses() => classes.ToArray();
 
         /// <summary>Enables or disables this element (and so its subtree).</summary>
         public void SetEnabled(bool value) => enabledSelfFlag = value;

@@ -22,8 +22,7 @@ namespace QuaviVex.Tests.Hud
         {
             var run = Running.Start(data);
             PlayerPrefs.SetInt("dc.tempo", 4);                    // Veterans: short captions
-            // The stand-in lays a tip panel (a child of the root) over the whole screen, where it would
-            // catch every table click: tips stay off unless the test is about them.
+            // A tip panel lies over the HUD's top buttons: tips stay off unless the test is about them.
             PlayerPrefs.SetInt("dc.tips", tips ? 1 : 0);
             ActionDirector.ScenesEnabled = scenes;
             Set(run.Scene.Controller, "seed", seed);
@@ -48,8 +47,8 @@ namespace QuaviVex.Tests.Hud
         public static PlayerView View(Running run) => run.Scene.Controller.Session?.View;
         public static int Me(Running run) => Session(run).LocalPlayerId;
 
-        /// <summary>Other living players the pointer can reach on the table right now (the stand-in lays the HUD's
-        /// panels out as full-width bands, so a seat under one is out of reach), the one across the table first.</summary>
+        /// <summary>Other living players the pointer can reach on the table right now (a seat under a HUD panel is
+        /// out of reach), the one across the table first.</summary>
         public static int[] InView(Running run)
         {
             var reach = new HashSet<int>(Grid(Vector2.zero, new Vector2(Screen.width, Screen.height)).Select(p => Under(run, p).Player));
@@ -133,7 +132,7 @@ namespace QuaviVex.Tests.Hud
             for (int tries = 0; tries < 8; tries++)
             {
                 var spot = Grid(Vector2.zero, new Vector2(Screen.width, Screen.height)).OrderBy(q => (q - near).sqrMagnitude).FirstOrDefault(wanted);
-                if (spot == default)
+                if (spot.Equals(default(Vector2)))
                 {
                     // a hovered card may stand in the way: point off the table and let it settle
                     Mouse.current.StandInMoveTo(new Vector2(Screen.width - 2, Screen.height / 2f));
@@ -159,8 +158,14 @@ namespace QuaviVex.Tests.Hud
         {
             var table = run.Scene.Table;
             var seat = run.Scene.Seats.First(s => table.Layout.PlayerAtSeat(s.SeatIndex, table.LocalId, table.PlayerCount) == playerId);
-            Vector2 c = Camera.main.WorldToScreenPoint(seat.GetComponent<Collider>().bounds.center);
-            ClickWhere(run, p => Under(run, p).Player == playerId, c);
+            ClickWhere(run, p => Under(run, p).Player == playerId, OnScreen(seat.GetComponent<Collider>().bounds.center));
+        }
+
+        /// <summary>Where a point of the world shows on the screen, in pixels (bottom-left origin).</summary>
+        public static Vector2 OnScreen(Vector3 world)
+        {
+            Vector3 v = Camera.main.WorldToViewportPoint(world);
+            return new Vector2(v.x * Screen.width, v.y * Screen.height);
         }
 
         /// <summary>Clicks this card of the own hand (the card itself or its hotbar slot).</summary>

@@ -369,7 +369,7 @@ namespace QuaviVex.Tests.Hud
             int other = InView(run).First(id => View(run).Players[id].Role == null);
             string name = View(run).Players[other].Name;
             var seat = run.Scene.Table.Layout.Seat(run.Scene.Table.SeatOf(other));
-            ClickWhere(run, p => Under(run, p).Player == other, UnityEngine.Camera.main.WorldToScreenPoint(seat.position + UnityEngine.Vector3.up), click: false);
+            ClickWhere(run, p => Under(run, p).Player == other, OnScreen(seat.position + UnityEngine.Vector3.up), click: false);
             run.Key("f");
             Assert.Equal($"{name}: you suspect Bandit  (F again = next option)", Toast(run));
             run.Key("f");

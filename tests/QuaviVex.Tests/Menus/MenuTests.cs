@@ -71,7 +71,7 @@ namespace QuaviVex.Tests.Menus
             Assert.Equal(4, c.Session.View.Players.Count);
             Assert.True(c.Session.View.Config.FreeForAll);
             Assert.Equal(TableTempo.BotDelay(4), c.BotDelay);
-            Assert.Equal("Annie", PlayerPrefs.GetString("dc.playerName"));
+            Assert.Equal("Annie", PlayerPrefs.GetString("dc.playerName", ""));
         }
 
         [Fact]
@@ -100,7 +100,7 @@ namespace QuaviVex.Tests.Menus
             run.Click("Settings");
             Assert.True(On(run, "Windowed") && On(run, "Low") && On(run, "English"));
             Assert.True(All(run, "Off").All(off => off.ClassListContains("dc-choice--on")));     // card scenes and tips
-            Assert.Equal(0.3f, Field<Slider>(run, "Effects").value);
+            Assert.Equal((0.3f, 0.25f), (Field<Slider>(run, "Effects").value, Field<Slider>(run, "Mouse look").value));
             run.Click("Done");
 
             // From the pause menu of a game the language is refused with the hint.
@@ -129,7 +129,7 @@ namespace QuaviVex.Tests.Menus
                 run.Click("Jeden hráč");
                 Assert.True(run.Shows("Hrát"));
                 run = Restart(run);
-                Assert.True(run.Shows("Jeden hráč"));
+                Assert.True(run.Shows("Jeden hráč") && run.Shows("Hry 0 · Výhry 0 · Sejmutí 0"));      // the profile card too
                 run.Click("Nastavení");
                 run.Click("English");
                 Assert.True(run.Shows("Settings"));
@@ -229,9 +229,9 @@ namespace QuaviVex.Tests.Menus
 
             run.Click("Credits");
             run.Key("f1");                                               // the rules come up with the credits open
-            Assert.True(run.Shows("Full rules") && run.Shows("Made by the Barrels & Bullets team."));
+            Assert.True(run.Shows("Full rules") && run.Shows("All other sound effects made for this game."));
             run.Key("escape");
-            Assert.False(run.Shows("Made by the Barrels & Bullets team."));
+            Assert.False(run.Shows("All other sound effects made for this game."));
             Assert.True(run.Shows("Full rules"));
             run.Key("escape");
             Assert.False(run.Shows("Full rules"));
@@ -240,13 +240,29 @@ namespace QuaviVex.Tests.Menus
         }
 
         [Fact]
-        public void ReportWindowOpensFromTheMenu()
+        public void AnExpiredTesterCopyLetsOnlyQuitBeClicked()
         {
-            var run = Running.Start();
-            run.Click("Report a bug / suggest");
-            Assert.True(run.Shows("REPORT A BUG") && run.Shows("Send  ➤"));
-            run.Key("escape");
-            Assert.False(run.Shows("Send  ➤"));
+            var info = ScriptableObject.CreateInstance<TesterEditionInfo>();
+            info.Enabled = true;
+            info.ValidUntil = "2000-01-01";
+            Tester(info);
+            try
+            {
+                var run = Running.Start();
+                Assert.False(ScreenInput.Click(run.Root, "Single player"));        // the end screen lies over the menu
+                run.Frames(1);
+                Assert.False(run.Shows("Play"));
+                run.Click("Quit");
+                Assert.True(EngineLoop.QuitRequested);
+            }
+            finally { Tester(null); }
+
+            static void Tester(TesterEditionInfo copy)
+            {
+                const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic;
+                typeof(TesterEdition).GetField("info", flags).SetValue(null, copy);
+                typeof(TesterEdition).GetField("loaded", flags).SetValue(null, copy != null);
+            }
         }
 
         [Fact]

@@ -31,7 +31,7 @@ namespace QuaviVex.Tests.Report
             Assert.StartsWith("Report server on", process.StandardOutput.ReadLine());
         }
 
-        public string Url => $"http://127.0.0.1:{Port}/api/barrelsandbullets/reports";
+        public string Url => $"http://127.0.0.1:{Port}/reports";
 
         /// <summary>Report number <paramref name="n"/> as the server stored it.</summary>
         public JsonElement Stored(int n) => JsonDocument.Parse(File.ReadAllText(Path.Combine(Store, n + ".json"))).RootElement;
@@ -76,7 +76,7 @@ namespace QuaviVex.Tests.Report
                 lock (printed)
                 {
                     Assert.DoesNotContain(printed, l => l.StartsWith("[screen] nothing to do"));
-                    if (printed.Any(l => l.StartsWith("[screen] ") && l.EndsWith(": " + text))) { printed.Clear(); return; }
+                    if (printed.Any(l => l.StartsWith("[screen] ") && l.Contains(": " + text + " @"))) { printed.Clear(); return; }
                 }
             }
             Assert.Fail($"\"{text}\" never showed");
@@ -148,7 +148,7 @@ namespace QuaviVex.Tests.Report
         [Fact]
         public void WithTheServerDownTheWindowSaysNoAnswer()
         {
-            using var player = new PlayerRun($"http://127.0.0.1:{Server.FreePort()}/api/barrelsandbullets/reports");
+            using var player = new PlayerRun($"http://127.0.0.1:{Server.FreePort()}/reports");
             player.Report("Cards vanish", "The hand was empty after reloading.");
             player.Sees("No answer from the report server – check your connection and try again later.");
         }

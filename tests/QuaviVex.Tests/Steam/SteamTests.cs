@@ -59,8 +59,6 @@ namespace QuaviVex.Tests.Steam
             return ulong.Parse(Regex.Match(Printed, @"Steam lobby (\d+) ready").Groups[1].Value);
         }
 
-        static string Presence() => SteamFriends.GetFriendRichPresence(SteamUser.GetSteamID(), "connect");
-
         [Fact]
         public void AHostWithACodeGetsALobbyFriendsAreInvitedTo()
         {
@@ -69,7 +67,7 @@ namespace QuaviVex.Tests.Steam
             var lobby = new CSteamID(id);
             Assert.Equal(run.Scene.Online.JoinCode, SteamMatchmaking.GetLobbyData(lobby, "bb_code"));
             Assert.Equal(Application.version, SteamMatchmaking.GetLobbyData(lobby, "bb_version"));
-            Assert.Equal("+connect_lobby " + id, Presence());
+            Assert.Contains("Rich presence connect: +connect_lobby " + id, Printed);
             run.Click("Invite Steam friends");
             Assert.Contains("invite dialog for lobby " + id, Printed);
         }
@@ -100,12 +98,14 @@ namespace QuaviVex.Tests.Steam
         [Fact]
         public void JoiningALobbyWithoutACodeSaysSo()
         {
-            var run = Running.Start();
-            // A friend's "Join game" in the friends list, for a lobby that holds no code.
-            SteamAPI.StandInRaise(new GameLobbyJoinRequested_t { m_steamIDLobby = new CSteamID(0x0186000000000001UL) });
-            run.Frames(3, 0.1f);
-            Assert.Contains("The friend's Steam lobby has no game code", Printed);
-            Assert.Equal(GameController.Mode.Menu, run.Scene.Controller.CurrentMode);
+            // A friend's invite for a lobby that holds no code.
+            using var p = Kit.StartPlayer(Kit.NewFolder(), "+connect_lobby", "109775240917123073");
+            string seen = "";
+            var clock = Stopwatch.StartNew();
+            while (!seen.Contains("no game code") && clock.Elapsed.TotalSeconds < 30) seen += p.StandardOutput.ReadLine() + "\n";
+            p.Kill(true);
+            Assert.Contains("The friend's Steam lobby has no game code", seen);
+            Assert.DoesNotContain("Joining code", seen);
         }
 
         [Fact]
@@ -116,7 +116,7 @@ namespace QuaviVex.Tests.Steam
             run.Click("Back to menu");
             run.Frames(2, 0.1f);
             Assert.Equal("", SteamMatchmaking.GetLobbyData(lobby, "bb_code"));
-            Assert.Equal("", Presence());
+            Assert.True(Printed.LastIndexOf("Rich presence cleared") > Printed.LastIndexOf("Rich presence connect"));
             Assert.False(FriendInvites.Current.CanInvite);
         }
 
@@ -152,14 +152,12 @@ namespace QuaviVex.Tests.Steam
             var match = new MatchAchievements();
             match.Said(true);
             PlayerProfile.Current.ApplyProgress(match.Drain());
-            Assert.True(SteamUserStats.GetAchievement("GAGGED_QUIP", out bool achieved) && achieved);
-            Assert.True(SteamUserStats.GetStat(Achievements.StatQuips, out int quips));
-            Assert.Equal(1, quips);
+            Assert.Contains("Achievement set: GAGGED_QUIP", Printed);
+            Assert.Contains($"Stat set: {Achievements.StatQuips} = 1", Printed);
             // A booked match sets the progress stats it changed.
             PlayerProfile.Current.BookMatch(new MatchSummary { Won = true, Survived = true, TablePlayers = 4, Takedowns = 2 });
-            SteamUserStats.GetStat(Achievements.StatGames, out int games);
-            SteamUserStats.GetStat(Achievements.StatTakedowns, out int takedowns);
-            Assert.Equal((1, 2), (games, takedowns));
+            Assert.Contains($"Stat set: {Achievements.StatGames} = 1", Printed);
+            Assert.Contains($"Stat set: {Achievements.StatTakedowns} = 2", Printed);
         }
     }
 }
