@@ -6,6 +6,7 @@
 //   key NAME         press a key for one frame (escape, space, enter, tab, f1, a, r, 1 …)
 //   point X Y        move the mouse to screen pixel X Y (origin bottom left)
 //   tap X Y          point there and click the left button for one frame (a seat, a card on the table)
+//   scroll X Y N     turn the mouse wheel N lines (down; up when negative) over the list at X Y
 //   set LABEL=VALUE  change a visible field (text field, slider, toggle, dropdown) by its label
 //                    or by the text line above it
 //   screen           print what is shown: texts, field values, (disabled), marked choices (on), and
@@ -50,6 +51,7 @@ namespace QuaviVex.Player
                     "key" => (held = Key(arg)) != null,
                     "point" => Point(arg),
                     "tap" => Point(arg) && (held = Mouse.current.leftButton) != null,
+                    "scroll" => Scroll(root, arg),
                     "set" => arg.Contains('=') && Set(root, arg[..arg.IndexOf('=')], arg[(arg.IndexOf('=') + 1)..]),
                     "screen" => Print(root),
                     _ => false,
@@ -60,20 +62,23 @@ namespace QuaviVex.Player
         }
 
         /// <summary>Every element shown on screen, in drawing order (the last is on top).</summary>
-        public static IEnumerable<VisualElement> Visible(VisualElement root) => Shown(root, false);
+        public static IEnumerable<VisualElement> Visible(VisualElement root) => Shown(root, false, float.MinValue, float.MaxValue);
 
         // Pop-ups the project's stylesheet (not in the repo) shows only while their "--on" class is set.
         static readonly string[] PopUps = { "dc-achtoast", "dc-levelup", "dc-whisper" };
 
-        static IEnumerable<VisualElement> Shown(VisualElement e, bool hiddenAbove)
+        // A list (ScrollView) shows only what is scrolled into its view.
+        static IEnumerable<VisualElement> Shown(VisualElement e, bool hiddenAbove, float top, float bottom)
         {
             if (e.resolvedStyle.display == DisplayStyle.None || e.resolvedStyle.opacity <= 0f
                 || PopUps.Any(c => e.ClassListContains(c) && !e.ClassListContains(c + "--on"))) yield break;
             var visibility = e.style.visibility;
             bool hidden = visibility.keyword == StyleKeyword.Undefined ? visibility.value == Visibility.Hidden : hiddenAbove;
-            if (!hidden) yield return e;
+            Rect r = e.worldBound;
+            if (!hidden && r.yMax > top && r.y < bottom) yield return e;
+            if (e is ScrollView) (top, bottom) = (Math.Max(top, r.y), Math.Min(bottom, r.yMax));
             foreach (var child in e.Children())
-                foreach (var c in Shown(child, hidden)) yield return c;
+                foreach (var c in Shown(child, hidden, top, bottom)) yield return c;
         }
 
         /// <summary>The topmost shown element whose text or label is <paramref name="text"/>; "TEXT #N" is the N-th of them.</summary>
@@ -151,6 +156,23 @@ namespace QuaviVex.Player
                 || !float.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y)) return false;
             Mouse.current.StandInMoveTo(new Vector2(x, y));
             return true;
+        }
+
+        /// <summary>Turns the mouse wheel over the list at a screen pixel: "X Y LINES".</summary>
+        public static bool Scroll(VisualElement root, string arg)
+        {
+            int k = arg.LastIndexOf(' ');
+            if (k < 0 || !int.TryParse(arg[(k + 1)..], out int lines) || !Point(arg[..k])) return false;
+            Vector2 at = Mouse.current.position.ReadValue();
+            for (var e = root.panel.Pick(new Vector2(at.x, Screen.height - at.y)); e != null; e = e.parent)
+            {
+                if (e is not ScrollView list) continue;
+                var first = list.Children().FirstOrDefault();
+                float now = first == null ? 0f : list.worldBound.y - first.worldBound.y;
+                list.scrollOffset = new Vector2(0f, Math.Max(0f, now + lines * 22f));
+                return true;
+            }
+            return false;
         }
 
         static bool Print(VisualElement root)

@@ -230,10 +230,11 @@ namespace UnityEngine.UIElements
         }
     }
 
-    /// <summary>A scrolling container; Add/Clear act on its content.</summary>
+    /// <summary>A scrolling container; Add/Clear act on its content, of which it shows at most eight lines.</summary>
     public class ScrollView : VisualElement
     {
         readonly VisualElement content = new VisualElement();
+        Vector2 offset;
 
         public ScrollView() : this(ScrollViewMode.Vertical) { }
         public ScrollView(ScrollViewMode scrollViewMode) { mode = scrollViewMode; HierarchyAdd(content); }
@@ -241,8 +242,8 @@ namespace UnityEngine.UIElements
         internal override VisualElement ContentContainer => content;
         internal readonly ScrollViewMode mode;
 
-        /// <summary>Scroll position of the content (kept as set).</summary>
-        public Vector2 scrollOffset { get; set; }
+        /// <summary>Scroll position of the content (kept within it by the layout).</summary>
+        public Vector2 scrollOffset { get => offset; set { offset = value; LayoutChanged(); } }
         /// <summary>Horizontal scroller visibility (kept as set).</summary>
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
     }

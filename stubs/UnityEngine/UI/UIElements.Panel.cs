@@ -37,12 +37,13 @@ namespace UnityEngine.UIElements
     /// <summary>The stand-in runtime panel.</summary>
     sealed class Panel : IPanel
     {
-        const float CharWidth = 9f, LineHeight = 22f;
+        const float CharWidth = 9f, LineHeight = 22f, WrapWidth = 480f, ScrollLines = 8f;
         static readonly Regex Tags = new Regex("<[^>]*>", RegexOptions.Compiled);
 
         internal readonly VisualElement root = new VisualElement { name = "root" };
         internal VisualElement focused;
         int doneEpoch = -1, doneW, doneH;
+        float rowX, rowY, rowH;
         VisualElement pressed;
         readonly List<VisualElement> hovered = new List<VisualElement>();
 
@@ -52,7 +53,7 @@ namespace UnityEngine.UIElements
 
         static VisualElement PickIn(VisualElement e, Vector2 p, bool hiddenAbove)
         {
-            if (e.DisplayNone) return null;
+            if (e.DisplayNone || e is ScrollView && !e.worldBound.Contains(p)) return null;     // a list shows only its view
             bool hidden = e.style.visibility.keyword == StyleKeyword.Undefined ? e.HiddenSelf : hiddenAbove;
             List<VisualElement> kids = e.HierarchyChildren;
             for (int i = kids.Count - 1; i >= 0; i--)
@@ -72,10 +73,11 @@ namespace UnityEngine.UIElements
             doneH = Screen.height;
             Measure(root);
             root.laid = root.world = new Rect(0f, 0f, doneW, doneH);
+            rowX = rowY = rowH = 0f;
             Arrange(root);
         }
 
-        // Intrinsic size: in-flow children stack vertically; text adds its lines.
+        // Intrinsic size: in-flow children stack vertically; text adds its lines, wrapped at WrapWidth.
         static void Measure(VisualElement e)
         {
             float w = 0f, h = 0f;
@@ -90,54 +92,67 @@ namespace UnityEngine.UIElements
             if (!string.IsNullOrEmpty(text))
             {
                 string[] lines = (e is TextElement te && te.enableRichText ? Tags.Replace(text, "") : text).Split('\n');
-                int longest = 0;
-                foreach (string l in lines) longest = Math.Max(longest, l.Length);
-                w = Math.Max(w, longest * CharWidth);
-                h += lines.Length * LineHeight;
+                foreach (string l in lines)
+                {
+                    w = Math.Max(w, Math.Min(l.Length * CharWidth, WrapWidth));
+                    h += Math.Max(1f, MathF.Ceiling(l.Length * CharWidth / WrapWidth)) * LineHeight;
+                }
             }
             if (e is BaseField<string> || e is BaseField<bool> || e is BaseField<int> || e is BaseField<float>) h = Math.Max(h, LineHeight);
+            if (e is ScrollView && !Pixels(e.style.height).HasValue) h = Math.Min(h, ScrollLines * LineHeight);
             e.measuredW = w;
             e.measuredH = h;
         }
 
-        // Named children of the root (the screens' layers) fill it, other children of the root take their
-        // content's size; elements with left/top/right/bottom set are placed absolutely; empty plain
-        // containers cover their parent; a layer's panels cover only their content and line up along its
-        // top, left to right, a new row where one is full; the rest stack top to bottom at full width,
-        // flex-grow sharing the spare height.
+        // Named children of the root (the screens' layers) fill it; elements with left/top/right/bottom set
+        // are placed absolutely; empty plain containers cover their parent; the panels of the layers, and
+        // the root's other children, cover only their content and line up across the screen from the top
+        // left, a new row where one is full, so that none lies over another; the rest stack top to bottom
+        // at full width, flex-grow sharing the spare height.
         void Arrange(VisualElement e)
         {
             float W = e.laid.width, H = e.laid.height;
+            if (e is ScrollView view)
+            {
+                // The content keeps its full height and moves up by the scroll offset, kept within it.
+                VisualElement content = e.HierarchyChildren[0];
+                float off = Math.Clamp(view.scrollOffset.y, 0f, Math.Max(0f, content.measuredH - H));
+                Place(content, e, new Rect(0f, -off, W, content.measuredH));
+                return;
+            }
             var flow = new List<VisualElement>();
             float used = 0f, grow = 0f;
             foreach (VisualElement c in e.HierarchyChildren)
             {
                 if (c.DisplayNone) { ZeroOut(c, e.world); continue; }
-                if (e == root || IsAbsolute(c)) { Place(c, e, Absolute(c, W, H)); continue; }
+                if (IsAbsolute(c) || e == root && c.name.Length > 0) { Place(c, e, Absolute(c, W, H)); continue; }
+                if (e == root) { InRow(c, e, W); continue; }
                 if (Overlays(c)) { Place(c, e, new Rect(0f, 0f, Size(c.style.width, W) ?? W, H)); continue; }
                 flow.Add(c);
                 used += Size(c.style.height, H) ?? c.measuredH;
                 StyleFloat g = c.style.flexGrow;
                 if (g.keyword == StyleKeyword.Undefined && g.value > 0f) grow += g.value;
             }
-            float spare = Math.Max(0f, H - used), x = 0f, y = 0f, row = 0f;
-            bool layer = e.name.Length > 0;
+            float spare = Math.Max(0f, H - used), y = 0f;
             foreach (VisualElement c in flow)
             {
-                float w = Size(c.style.width, W) ?? (layer ? Math.Min(W, c.measuredW) : W), h = Size(c.style.height, H) ?? c.measuredH;
-                if (layer)
-                {
-                    if (x > 0f && x + w > W) { x = 0f; y += row; row = 0f; }
-                    Place(c, e, new Rect(x, y, w, h));
-                    x += w;
-                    row = Math.Max(row, h);
-                    continue;
-                }
+                if (e.name.Length > 0) { InRow(c, e, W); continue; }
+                float w = Size(c.style.width, W) ?? W, h = Size(c.style.height, H) ?? c.measuredH;
                 StyleFloat g = c.style.flexGrow;
                 if (grow > 0f && g.keyword == StyleKeyword.Undefined && g.value > 0f) h += spare * g.value / grow;
                 Place(c, e, new Rect(0f, y, w, h));
                 y += h;
             }
+        }
+
+        // The next place in the row of panels (layers lie at the screen's origin, so their places are the screen's).
+        void InRow(VisualElement c, VisualElement parent, float W)
+        {
+            float w = Math.Min(W, Pixels(c.style.width) ?? c.measuredW), h = Pixels(c.style.height) ?? c.measuredH;
+            if (rowX > 0f && rowX + w > W) { rowX = 0f; rowY += rowH; rowH = 0f; }
+            Place(c, parent, new Rect(rowX, rowY, w, h));
+            rowX += w;
+            rowH = Math.Max(rowH, h);
         }
 
         void Place(VisualElement c, VisualElement parent, Rect r)

@@ -22,7 +22,7 @@ namespace QuaviVex.Tests.Hud
         {
             var run = Running.Start(data);
             PlayerPrefs.SetInt("dc.tempo", 4);                    // Veterans: short captions
-            // A tip panel lies over the HUD's top buttons: tips stay off unless the test is about them.
+            // Tips stay off unless the test is about them.
             PlayerPrefs.SetInt("dc.tips", tips ? 1 : 0);
             ActionDirector.ScenesEnabled = scenes;
             Set(run.Scene.Controller, "seed", seed);

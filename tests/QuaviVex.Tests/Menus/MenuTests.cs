@@ -40,6 +40,19 @@ namespace QuaviVex.Tests.Menus
         static T Field<T>(Running run, string label) where T : BaseField<float>
             => ScreenInput.Visible(run.Root).OfType<T>().Single(f => f.label == label);
 
+        /// <summary>Turns the wheel over the list holding <paramref name="text"/> until it shows, as a person scrolls to it.</summary>
+        static void ScrollTo(Running run, string text)
+        {
+            var list = Hud.HudKit.All(run.Root).First(e => e is TextElement t && t.text == text).GetFirstAncestorOfType<ScrollView>();
+            for (int i = 0; i < 40 && !run.Shows(text); i++)
+                Assert.True(ScreenInput.Scroll(run.Root, $"{list.worldBound.x + 1} {Screen.height - list.worldBound.y - 1} 5"));
+            Assert.True(run.Shows(text), $"\"{text}\" not in the list");
+        }
+
+        /// <summary>Whether a list holds this line, scrolled into view or not.</summary>
+        static bool Listed(Running run, string text) =>
+            Hud.HudKit.All(run.Root).Any(e => e is TextElement t && t.text == text && e.resolvedStyle.display == DisplayStyle.Flex);
+
         static bool On(Running run, string text) => ScreenInput.Find(run.Root, text).ClassListContains("dc-choice--on");
 
         [Fact]
@@ -155,10 +168,10 @@ namespace QuaviVex.Tests.Menus
             Assert.True(run.Shows("Player"));
             Assert.True(run.Shows($"{p.Tier.Name} · Level {p.Level}"));
             Assert.True(run.Shows("12"));
-            Assert.True(run.Shows($"Achievements {p.AchievementCount} / {Achievements.All.Count}"));
-            Assert.True(run.Shows(CharacterCatalog.ById(p.CharacterStats[0].id).Name));
             var next = Cosmetics.NextUnlock(p.Level);
-            Assert.True(run.Shows($"Next unlock at level {next.Level}: {Cosmetics.SlotName(next.Slot)} – {next.Name}"));
+            foreach (var line in new[] { $"Achievements {p.AchievementCount} / {Achievements.All.Count}", CharacterCatalog.ById(p.CharacterStats[0].id).Name,
+                                         $"Next unlock at level {next.Level}: {Cosmetics.SlotName(next.Slot)} – {next.Name}" })
+                ScrollTo(run, line);
 
             run.Click("Ranks");
             Assert.True(run.Shows("RANKS OF THE WEST"));
@@ -166,11 +179,11 @@ namespace QuaviVex.Tests.Menus
             Assert.False(run.Shows("RANKS OF THE WEST"));
             run.Click("Achievements");
             ClickStarting(run, Achievements.GroupName(Achievements.Get("NOON_FALSE_START").Group));
-            Assert.True(run.Shows("Itchy Finger"));                      // earned: its real name
-            Assert.True(run.Shows("Hidden achievement"));                // the group's other hidden one
-            Assert.False(run.Shows("Patience Pays"));
+            ScrollTo(run, "Itchy Finger");                              // earned: its real name
             Assert.True(ScreenInput.Find(run.Root, "Itchy Finger").parent.parent.ClassListContains("dc-ach-row--done"));
-            Assert.False(run.Shows("Reach level 10."));                  // the Ranks group is filtered out
+            ScrollTo(run, "Hidden achievement");                        // the group's other hidden one
+            Assert.False(Listed(run, "Patience Pays"));
+            Assert.False(Listed(run, "Reach level 10."));                // the Ranks group is filtered out
             run.Key("escape");
             Assert.False(run.Shows("ACHIEVEMENTS"));
             Assert.True(run.Shows("Wardrobe"));
@@ -200,6 +213,7 @@ namespace QuaviVex.Tests.Menus
             Assert.True(p.LookOf(who.Id).IsDefault);
             run.Click(owned.Name);
             ClickStarting(run, Cosmetics.SlotName(CosmeticSlot.Title) + " ");
+            ScrollTo(run, Cosmetics.Get(titled.TitleId).Name);
             run.Click(Cosmetics.Get(titled.TitleId).Name);
 
             run = Restart(run);                                          // the profile is read from profile.dat again
@@ -223,11 +237,12 @@ namespace QuaviVex.Tests.Menus
             ClickStarting(run, "Weapons");
             Assert.True(run.Shows("Derringer") && !run.Shows("Whiskey"));
             run.Click("Full rules");
-            Assert.True(run.Shows("The peddler – black market (M)"));
+            ScrollTo(run, "The peddler – black market (M)");
             run.Click("Close");
             Assert.False(run.Shows("Full rules"));
 
             run.Click("Credits");
+            ScrollTo(run, "All other sound effects made for this game.");
             run.Key("f1");                                               // the rules come up with the credits open
             Assert.True(run.Shows("Full rules") && run.Shows("All other sound effects made for this game."));
             run.Key("escape");
