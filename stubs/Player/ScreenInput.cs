@@ -27,6 +27,7 @@ namespace QuaviVex.Player
 {
     public static class ScreenInput
     {
+        const float Line = 22f;       // a line of text on the stand-in panel, in pixels
         static readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
         static ButtonControl held;
 
@@ -114,11 +115,11 @@ namespace QuaviVex.Player
             return null;
         }
 
-        // The middle of an element's first line (a line of text is 22 px on the stand-in panel), in panel pixels.
+        // The middle of an element's first line, in panel pixels.
         static Vector2 Place(VisualElement e)
         {
             Rect r = e.worldBound;
-            return new Vector2(r.x + r.width / 2f, r.y + Math.Min(r.height, 22f) / 2f);
+            return new Vector2(r.x + r.width / 2f, r.y + Math.Min(r.height, Line) / 2f);
         }
 
         public static bool Set(VisualElement root, string label, string value)
@@ -169,7 +170,7 @@ namespace QuaviVex.Player
                 if (e is not ScrollView list) continue;
                 var first = list.Children().FirstOrDefault();
                 float now = first == null ? 0f : list.worldBound.y - first.worldBound.y;
-                list.scrollOffset = new Vector2(0f, Math.Max(0f, now + lines * 22f));
+                list.scrollOffset = new Vector2(0f, Math.Max(0f, now + lines * Line));
                 return true;
             }
             return false;

@@ -59,6 +59,17 @@ namespace QuaviVex.Tests.Steam
             return ulong.Parse(Regex.Match(Printed, @"Steam lobby (\d+) ready").Groups[1].Value);
         }
 
+        /// <summary>What a player started with these arguments prints until <paramref name="text"/> shows (30 s at most).</summary>
+        static string PrintedUntil(string text, params string[] args)
+        {
+            using var p = Kit.StartPlayer(Kit.NewFolder(), args);
+            string seen = "";
+            var clock = Stopwatch.StartNew();
+            while (!seen.Contains(text) && clock.Elapsed.TotalSeconds < 30) seen += p.StandardOutput.ReadLine() + "\n";
+            p.Kill(true);
+            return seen;
+        }
+
         [Fact]
         public void AHostWithACodeGetsALobbyFriendsAreInvitedTo()
         {
@@ -99,11 +110,7 @@ namespace QuaviVex.Tests.Steam
         public void JoiningALobbyWithoutACodeSaysSo()
         {
             // A friend's invite for a lobby that holds no code.
-            using var p = Kit.StartPlayer(Kit.NewFolder(), "+connect_lobby", "109775240917123073");
-            string seen = "";
-            var clock = Stopwatch.StartNew();
-            while (!seen.Contains("no game code") && clock.Elapsed.TotalSeconds < 30) seen += p.StandardOutput.ReadLine() + "\n";
-            p.Kill(true);
+            string seen = PrintedUntil("no game code", "+connect_lobby", "109775240917123073");
             Assert.Contains("The friend's Steam lobby has no game code", seen);
             Assert.DoesNotContain("Joining code", seen);
         }
@@ -134,11 +141,7 @@ namespace QuaviVex.Tests.Steam
             Assert.False(run.Shows("Invite Steam friends"));
 
             // -dcNoSteam: the Steam layer is not even started, the code is still handed out.
-            using var p = Kit.StartPlayer(Kit.NewFolder(), "-dcNoSteam", "-dcHostCode");
-            string seen = "";
-            var clock = Stopwatch.StartNew();
-            while (!seen.Contains("join code") && clock.Elapsed.TotalSeconds < 30) seen += p.StandardOutput.ReadLine() + "\n";
-            p.Kill(true);
+            string seen = PrintedUntil("join code", "-dcNoSteam", "-dcHostCode");
             Assert.Contains("Relay host ready, join code", seen);
             Assert.DoesNotContain("Steam", seen);
         }
