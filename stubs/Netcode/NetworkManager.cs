@@ -1,6 +1,7 @@
 // Stand-in for Unity Netcode for GameObjects' NetworkManager and named messages (not the real
 // package): a small working replacement that carries named messages over TCP on 127.0.0.1.
-// Sockets are read only in Update, on the main thread. Wire format: frames of
+// Sockets are read only in Update, on the main thread, before every other behaviour's Update
+// (as Netcode handles incoming messages at the start of the frame). Wire format: frames of
 // [int32 length][byte kind][body], little-endian; kind 0 = approval (body: the ulong client id the
 // host gives the new client), kind 1 = named message (body: uint16 name length, UTF-8 name, payload).
 // The host's own player is ClientId 0 and never crosses the wire; remote clients get 1, 2, …
@@ -33,6 +34,7 @@ namespace Unity.Netcode
         internal abstract IPEndPoint StandInEndpoint(bool listen, out string error);
     }
 
+    [DefaultExecutionOrder(-10000)]
     public class NetworkManager : MonoBehaviour
     {
         public const ulong ServerClientId = 0;

@@ -9,6 +9,8 @@
 //   scroll X Y N     turn the mouse wheel N lines (down; up when negative) over the list at X Y
 //   set LABEL=VALUE  change a visible field (text field, slider, toggle, dropdown) by its label
 //                    or by the text line above it
+//   steam accept     accept the newest Steam invite this copy received (the overlay's part)
+//   steam join       click "Join game" on a Steam friend whose rich presence offers one
 //   screen           print what is shown: texts, field values, (disabled), marked choices (on), and
 //                    each one's place in the pixels tap takes (@ X,Y)
 using System;
@@ -18,6 +20,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Steamworks;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
@@ -54,6 +57,7 @@ namespace QuaviVex.Player
                     "tap" => Point(arg) && (held = Mouse.current.leftButton) != null,
                     "scroll" => Scroll(root, arg),
                     "set" => arg.Contains('=') && Set(root, arg[..arg.IndexOf('=')], arg[(arg.IndexOf('=') + 1)..]),
+                    "steam" => arg == "accept" ? SteamFriends.StandInAcceptInvite() : arg == "join" && SteamFriends.StandInJoinFriend(),
                     "screen" => Print(root),
                     _ => false,
                 };

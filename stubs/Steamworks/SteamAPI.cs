@@ -3,6 +3,7 @@
 // inside SteamAPI.RunCallbacks, as Steam does.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Steamworks
 {
@@ -32,13 +33,14 @@ namespace Steamworks
                 ? r : ESteamAPIInitResult.k_ESteamAPIInitResult_OK;
         }
 
-        /// <summary>Starts a fresh Steam session: nothing queued, no handles registered, no stats set.</summary>
+        /// <summary>Starts a fresh Steam session: nothing queued, no handles registered, no stats set, no rich presence.</summary>
         public static ESteamAPIInitResult InitEx(out string OutSteamErrMsg)
         {
             Dispatcher.Clear();
             SteamUserStats.Clear();
             var r = StandInInitResult;
             Initialized = r == ESteamAPIInitResult.k_ESteamAPIInitResult_OK;
+            if (Initialized) SteamFriends.SignIn();
             OutSteamErrMsg = Initialized ? "" : "Steam stand-in set to fail (" + r + ")";
             return r;
         }
@@ -54,6 +56,7 @@ namespace Steamworks
         {
             if (!Initialized) return;
             SteamMatchmaking.LeaveOwned();
+            SteamFriends.SignOut();
             Dispatcher.Clear();
             Initialized = false;
         }
@@ -71,11 +74,12 @@ namespace Steamworks
         static readonly object gate = new object();
         static readonly Queue<Action> pending = new Queue<Action>();
         static readonly Dictionary<ulong, object> calls = new Dictionary<ulong, object>();
+        static readonly List<object> callbacks = new List<object>();
         static ulong nextCall = 1;
 
         internal static void Clear()
         {
-            lock (gate) { pending.Clear(); calls.Clear(); }
+            lock (gate) { pending.Clear(); calls.Clear(); callbacks.Clear(); }
         }
 
         /// <summary>An async call: the result is made (and the work done) in the next RunCallbacks.</summary>
@@ -97,6 +101,23 @@ namespace Steamworks
                 });
                 return handle;
             }
+        }
+
+        internal static void Listen(object callback)
+        {
+            lock (gate) callbacks.Add(callback);
+        }
+
+        /// <summary>A callback: delivered in the next RunCallbacks to every handle registered for its type.</summary>
+        internal static void Raise<T>(T value) where T : struct
+        {
+            lock (gate)
+                pending.Enqueue(() =>
+                {
+                    Callback<T>[] targets;
+                    lock (gate) targets = callbacks.OfType<Callback<T>>().ToArray();
+                    foreach (var t in targets) t.Deliver(value);
+                });
         }
 
         internal static void Watch(ulong handle, ulong replaced, object target)
@@ -147,11 +168,20 @@ namespace Steamworks
         }
     }
 
-    /// <summary>A callback registration. No Steam client raises callbacks here: a friend joins with +connect_lobby.</summary>
+    /// <summary>A callback registration: its delegate gets every callback of its type that Steam raises.</summary>
     public sealed class Callback<T> where T : struct
     {
         public delegate void DispatchDelegate(T param);
 
-        public static Callback<T> Create(DispatchDelegate func) => new Callback<T>();
+        DispatchDelegate func;
+
+        public static Callback<T> Create(DispatchDelegate func)
+        {
+            var c = new Callback<T> { func = func };
+            Dispatcher.Listen(c);
+            return c;
+        }
+
+        internal void Deliver(T value) => func?.Invoke(value);
     }
 }

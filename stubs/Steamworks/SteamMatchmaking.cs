@@ -21,14 +21,14 @@ namespace Steamworks
 
         static readonly HashSet<ulong> owned = new HashSet<ulong>();
 
-        static string Folder
+        static string Folder => Shared("steam-lobbies");
+
+        /// <summary>A folder under QUAVIVEX_SHARED, which every copy of the game on this machine reads.</summary>
+        internal static string Shared(string name)
         {
-            get
-            {
-                string shared = Environment.GetEnvironmentVariable("QUAVIVEX_SHARED");
-                if (string.IsNullOrEmpty(shared)) shared = Path.Combine(Path.GetTempPath(), "QuaviVex-shared");
-                return Path.Combine(shared, "steam-lobbies");
-            }
+            string shared = Environment.GetEnvironmentVariable("QUAVIVEX_SHARED");
+            if (string.IsNullOrEmpty(shared)) shared = Path.Combine(Path.GetTempPath(), "QuaviVex-shared");
+            return Path.Combine(shared, name);
         }
 
         static string FileOf(ulong id) => Path.Combine(Folder, id + ".json");
@@ -47,7 +47,7 @@ namespace Steamworks
             catch (Exception) { return null; }
         }
 
-        static bool Alive(int pid)
+        internal static bool Alive(int pid)
         {
             try { using (var p = Process.GetProcessById(pid)) return !p.HasExited; }
             catch (Exception) { return false; }

@@ -92,6 +92,7 @@ namespace QuaviVex.Tests.Online
         [Fact]
         public void ByAddressTheGuestJoinsBothPlayToTheSameEndAndARematch()
         {
+            using var errors = new Hud.HudKit.Errors();         // a guest's first frame at the table included
             DealtByAddress();
             for (int game = 1; game <= 2; game++)
             {

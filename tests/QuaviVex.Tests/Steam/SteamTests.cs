@@ -83,21 +83,25 @@ namespace QuaviVex.Tests.Steam
             Assert.Contains("invite dialog for lobby " + id, Printed);
         }
 
-        [Fact]
-        public void ACopyStartedWithConnectLobbyJoinsByTheCodeAndTheGameRuns()
+        [Theory]
+        [InlineData(true)]      // started with +connect_lobby ID
+        [InlineData(false)]     // already in its main menu: "Join game" on the host in the friends list
+        public void AFriendJoinsTheHostsLobbyByTheCodeAndTheGameRuns(bool launched)
         {
             var run = Running.Start();
             run.Scene.Controller.HostWithCode("Ann");
             Pump(run, () => Printed.Contains("Steam lobby"));
             string id = Regex.Match(Printed, @"Steam lobby (\d+) ready").Groups[1].Value;
 
-            using var guest = Kit.StartPlayer(Kit.NewFolder(), "+connect_lobby", id);
+            using var guest = launched ? Kit.StartPlayer(Kit.NewFolder(), "+connect_lobby", id) : Kit.StartPlayer(Kit.NewFolder());
             var seen = new StringBuilder();
             guest.OutputDataReceived += (s, e) => { lock (seen) seen.AppendLine(e.Data); };
             guest.BeginOutputReadLine();
             string Seen() { lock (seen) return seen.ToString(); }
             try
             {
+                Pump(run, () => Seen().Contains("Steam ready"));
+                if (!launched) guest.StandardInput.WriteLine("steam join");
                 Pump(run, () => run.Scene.Online.Host.Members.Count == 2, 30);
                 Assert.Contains("Joining code " + run.Scene.Online.JoinCode + " from Steam", Seen());
                 Assert.Null(run.Scene.Controller.HostStartGame(4));
