@@ -69,7 +69,7 @@ namespace Steamworks
                 }
                 catch (Exception) { }
             }
-            Console.WriteLine($"[Steam stand-in] Overlay invite dialog for lobby {steamIDLobby.m_SteamID}: sent to {sent} running copies.");
+            Console.WriteLine($"[Steam stand-in] Overlay invite dialog for lobby {steamIDLobby.m_SteamID}: invite sent to {sent} other running cop{(sent == 1 ? "y" : "ies")}.");
         }
 
         /// <summary>Stand-in only ("steam accept"): accepts the newest invite this copy received; false when there is none.</summary>
