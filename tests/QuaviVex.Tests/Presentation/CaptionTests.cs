@@ -158,6 +158,7 @@ namespace QuaviVex.Tests.Presentation
         {
             var run = Running.Start();
             var controller = run.Scene.Controller;
+            Hud.HudKit.Set(controller, "seed", 1);   // a deal where the hogtie still holds when the quip is said
             controller.BotDelay = 0.05f;
             run.Scene.AutoPilot.Active = true;   // picks the character, then hands the table back
             controller.StartOffline();
