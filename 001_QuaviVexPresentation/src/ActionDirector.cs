@@ -193,7 +193,7 @@ namespace QuaviVex.Presentation
                 {
                     if (jailed)
                     {
-                        foreach (var b in a.Bonds) if (b != null) b.localScale = Vector3.one;
+                        foreach (var b in a.Bonds) if (b != null) b.localScale = UnitScale(b);
                     }
                     else ClearBonds(a);
                 }
