@@ -108,7 +108,7 @@ namespace QuaviVex.Presentation
                 bool has = i < ammo;
                 // Only a newly loaded pocket gets a start time. The delay goes by pocket index, so
                 // loading from pocket 4 waits 0.24 s past the base time.
-                if (has && !want[i])
+                if (has && !want[i] && !first)
                 {
                     // Rounds come in one after another.
                     from[i] = Mathf.Max(Time.time, notBefore) + Stagger * i;
