@@ -156,7 +156,7 @@ namespace QuaviVex.Presentation
             }
 
             // ---- Loose gear ------------------------------------------------
-            foreach (var own in ownAttachments) own.root.SetActive(false);
+            foreach (var own in ownAttachments) own.root.SetActive(shown[own.slot].IsOwn);
             foreach (CosmeticSlot slot in new[] { CosmeticSlot.Neck, CosmeticSlot.Belt })
             {
                 CosmeticItem item = shown[slot];
