@@ -256,7 +256,7 @@ namespace QuaviVex.Presentation
                 foreach (string id in new[] { "UpperLeg_R", "LowerLeg_R", "Ankle_R", "UpperLeg_L", "LowerLeg_L", "Ankle_L" })
                 {
                     var t = Find(id);
-                    if (t == null) return;
+                    if (t == null) { legRest.Clear(); return; }
                     legRest.Add((t, t.localRotation));
                 }
             // Every solve starts again from the authored pose, so repeated calls don't compound.
