@@ -342,11 +342,11 @@ namespace QuaviVex.Presentation
                return Say(e, view, "You look behind the curtain: every role shows now – and no Holy Cross will raise you.", null, "{0}'s ghost looks behind the curtain – no Holy Cross will raise {0} now.");
          }
          string whisper = WhisperText(e, view);
-         if (whisper != null)
+         if (whisper != null && (e.Actor == view.ViewerId || e.Target == view.ViewerId))
          {
-            return e.Target != view.ViewerId ? Loc.F("You whisper to {0}: “{1}”", Plain(e.Target, view), whisper) : Loc.F("{0}'s ghost whispers in your ear: “{1}”", Plain(e.Actor, view), whisper);
+            return e.Actor == view.ViewerId ? Loc.F("You whisper to {0}: “{1}”", Plain(e.Target, view), whisper) : Loc.F("{0}'s ghost whispers in your ear: “{1}”", Plain(e.Actor, view), whisper);
          }
-         // If the whisper cannot be read, every viewer gets the same vague line.
+         // If the whisper cannot be read, or the viewer is neither maker nor target, the viewer gets the same vague line.
          return Say(e, view, null, null, "{0}'s ghost whispers something in {1}'s ear…");
       }
 
