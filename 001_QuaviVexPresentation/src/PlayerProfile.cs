@@ -505,7 +505,7 @@ namespace QuaviVex.Presentation
 
         public PlayerProfile() { }
 
-        /// <summary>True when the file on disk failed its signature check, until the next save replaces it.</summary>
+        /// <summary>True when the file on disk failed its signature check or could not be read, until the next save replaces it.</summary>
         public bool WasTampered { get; private set; }
 
         static PlayerProfile current;
@@ -604,6 +604,11 @@ namespace QuaviVex.Presentation
             }
             catch (Exception e)
             {
+                // A file that could not be read is kept out of the backup, and the backup is tried
+                // instead.
+                p.WasTampered = true;
+                try { if (File.Exists(backup) && TryUnpack(File.ReadAllText(backup), out var bk)) p.data = bk; }
+                catch { }
                 Debug.LogWarning("[QuaviVex] Profile load failed: " + e.Message);
             }
 
