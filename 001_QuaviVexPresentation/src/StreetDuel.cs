@@ -199,7 +199,7 @@ namespace QuaviVex.Presentation
             if (windNext == null) windNext = Source("WindNext", windLoop, false);
             if (murmur == null) murmur = Source("Crowd", crowdLoop, true);
             // A source with no clip, used only for PlayOneShot.
-            if (oneShots == null) oneShots = Source("OneShots", null, false);
+            if (oneShots == null) { oneShots = Source("OneShots", null, false); oneShots.volume = 1f; }
             if (crowdLoop != null && !murmur.isPlaying)
             {
                 murmur.time = UnityEngine.Random.Range(0f, crowdLoop.length);
