@@ -43,6 +43,12 @@ namespace QuaviVex.Core
                 // still points at the same list.
                 GameEvent redacted = (GameEvent)MemberwiseClone();
                 redacted.Text = null;
+                if (!CardsPublic)
+                {
+                    redacted.Card = null;
+                    redacted.SecondCard = null;
+                    redacted.Cards = null;
+                }
                 return redacted;
             }
             if (Type == GameEventType.AmmoChanged && viewerId != Actor)
