@@ -260,9 +260,9 @@ namespace QuaviVex.Core
             {
                 // The first letter of the id is uppercased for the badge name, so an id "kid"
                 // gives "WIN_KID" and "Kid Rides Again". An empty id would throw here.
-                string Up = char.ToUpperInvariant(c.Id[0]) + c.Id.Substring(1);
+                string capitalisedId = char.ToUpperInvariant(c.Id[0]) + c.Id.Substring(1);
                 Add(new AchievementDef("WIN_" + c.Id.ToUpperInvariant(), AchievementGroup.Characters,
-                    Up + " Rides Again", "Win a game as " + c.Name + ".", 0, StatCharacterWins(c.Id)));
+                    capitalisedId + " Rides Again", "Win a game as " + c.Name + ".", 0, StatCharacterWins(c.Id)));
             }
             // Both collection targets follow the catalog's count at build time, not the number
             // written in the description.

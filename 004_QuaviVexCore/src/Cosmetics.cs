@@ -221,7 +221,7 @@ namespace QuaviVex.Core
             // Each free level gets at most one plain title. Fixed items alone hold every level
             // from 2 to 10, so unless a rank claims 11, "Tenderfoot" (title.t00) lands at 11. The
             // loop stops at 100 or when the names run out, whichever comes first.
-            for (var level = 2; level <= 100 && nameIndex < TitleNames.Length; level++)
+            for (var level = 2; level <= Progression.MaxLevel && nameIndex < TitleNames.Length; level++)
             {
                 if (taken.Contains(level)) continue;
                 // The id is the name's array position, title.t00 to title.t62. Inserting or

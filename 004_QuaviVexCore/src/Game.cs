@@ -140,11 +140,11 @@ namespace QuaviVex.Core
             config = config ?? new GameConfig();
             // Free-for-all accepts as few as 3 players even when MinPlayers is higher; it never
             // raises the minimum.
-            int min = config.FreeForAll ? Math.Min(config.MinPlayers, 3) : config.MinPlayers;
+            int min = config.FreeForAll ? Math.Min(config.MinPlayers, GameConfig.FreeForAllMinPlayers) : config.MinPlayers;
             if (config.TeamDuel && config.FreeForAll)
                 throw new ArgumentException("A team duel is not a free-for-all.", "config");
-            if (config.TeamDuel && playerNames.Count != 6)
-                throw new ArgumentException(string.Format("The team duel is for exactly {0} players.", 6), "playerNames");
+            if (config.TeamDuel && playerNames.Count != GameConfig.TeamDuelPlayers)
+                throw new ArgumentException(string.Format("The team duel is for exactly {0} players.", GameConfig.TeamDuelPlayers), "playerNames");
             if (playerNames.Count < min || playerNames.Count > config.MaxPlayers)
                 throw new ArgumentException(string.Format("The game is for {0}–{1} players.", min, config.MaxPlayers), "playerNames");
             var g = new Game(config, seed);
@@ -1032,8 +1032,8 @@ namespace QuaviVex.Core
             foreach (var q in players) q.BribedBy = -1;   // no bribe holds at the showdown
             // Nobody stays hogtied at the showdown.
             foreach (var q in players)
-            { var lasso = q.EquipmentInternal.FirstOrDefault(c => c.Def.Effect == CardEffect.Jail);
-              if (lasso != null) { q.EquipmentInternal.Remove(lasso); discard.Add(lasso); Emit(new GameEvent { Type = GameEventType.CardDiscarded, Actor = q.Id, Card = lasso }); } }
+            { var tie = q.EquipmentInternal.FirstOrDefault(c => c.Def.Effect == CardEffect.Jail);
+              if (tie != null) { q.EquipmentInternal.Remove(tie); discard.Add(tie); Emit(new GameEvent { Type = GameEventType.CardDiscarded, Actor = q.Id, Card = tie }); } }
             // Any queued mass effect is dropped, so no Dodge or brawl request survives into the
             // draw.
             massQueue.Clear();
@@ -1043,9 +1043,8 @@ namespace QuaviVex.Core
             var a = players[noonFirst];
             var b = players[noonSecond];
             // Text reads "damageA;ammoA;damageB;ammoB", for example "3;2;1;4".
-            var noon = new GameEvent { Type = GameEventType.HighNoon, Actor = noonFirst, Target = noonSecond,
-                Text = DamageDealt(a.Id) + ";" + a.Ammo + ";" + DamageDealt(b.Id) + ";" + b.Ammo };
-            Emit(noon);
+            Emit(new GameEvent { Type = GameEventType.HighNoon, Actor = noonFirst, Target = noonSecond,
+                Text = DamageDealt(a.Id) + ";" + a.Ammo + ";" + DamageDealt(b.Id) + ";" + b.Ammo });
             NextDraw();
         }
 
@@ -1124,7 +1123,7 @@ namespace QuaviVex.Core
             {
                 // Neither showed. After DuelRounds idle rounds the one with the edge (or else the first) wins.
                 if (dueling) { if (++noonIdleRounds >= Config.DuelRounds)
-                    { int dead = net != 0 ? (net > 0 ? a : b) : a; Eliminate(players[dead == a ? b : a], dead); } }
+                    { int edgeHolder = net != 0 ? (net > 0 ? a : b) : a; Eliminate(players[edgeHolder == a ? b : a], edgeHolder); } }
                 else { Damage(players[a], 1, b); Damage(players[b], 1, a); }
             }
             // Equal timed draws land in neither branch: nobody is hit and the next round simply
@@ -1352,7 +1351,7 @@ namespace QuaviVex.Core
 
         /// <summary>The chamber spin. Each spin is public, seeded by the game and auditable.
         /// Returns true on 1..luckyChambers (Lucky Star widens that by a chamber).</summary>
-        private bool Spin(PlayerState p, string reason, int luckyChambers, int chambers = 6)
+        private bool Spin(PlayerState p, string reason, int luckyChambers, int chambers = Chambers)
         {
             // Lucky Star adds one chamber but is capped at chambers − 1, so it never makes a spin
             // certain.
@@ -1376,12 +1375,12 @@ namespace QuaviVex.Core
             if (!passed)
             {
                 // A laid-out lucky charm spends itself for a re-roll on a fail.
-                var cross = p.EquipmentInternal.FirstOrDefault(c => c.Def.Effect == CardEffect.Lucky);
-                if (cross != null)
+                var coin = p.EquipmentInternal.FirstOrDefault(c => c.Def.Effect == CardEffect.Lucky);
+                if (coin != null)
                 {
-                    p.EquipmentInternal.Remove(cross);
-                    discard.Add(cross);
-                    Emit(new GameEvent { Type = GameEventType.CardDiscarded, Actor = p.Id, Card = cross });
+                    p.EquipmentInternal.Remove(coin);
+                    discard.Add(coin);
+                    Emit(new GameEvent { Type = GameEventType.CardDiscarded, Actor = p.Id, Card = coin });
                     // Each re-roll uses up one charm, so the recursion ends when the charms run
                     // out. The failed spin's event stays in the log ahead of the retry.
                     return Spin(p, reason, odds, chambers); // re-roll with the same odds
@@ -1702,14 +1701,14 @@ namespace QuaviVex.Core
             bool dyingAgain = target.Revived;               // a second down is a second down, however it happens
             // The cross has to be laid out on their table, and it is read before the table is
             // cleared below. No cross works for the Marshal or during High Noon.
-            bool crossFromHand = !dyingAgain && !IsHighNoon && target.Role != Role.Marshal && Rules.HasEquipment(target, CardEffect.Cross);
+            bool crossLaidOut = !dyingAgain && !IsHighNoon && target.Role != Role.Marshal && Rules.HasEquipment(target, CardEffect.Cross);
             target.Life = 0;
             target.IsAlive = false;
             target.Risen = false;
             target.Chilled = false;
             target.KilledBy = killerId != target.Id ? killerId : -1;   // a backfired accusation is no killer's credit
             Emit(new GameEvent { Type = GameEventType.PlayerEliminated, Actor = killerId, Target = target.Id, Role = target.Role, Text = why });
-            bool wantedTake = Rules.HasEquipment(target, CardEffect.Wanted);   // read before their table is cleared
+            bool wasWanted = Rules.HasEquipment(target, CardEffect.Wanted);   // read before their table is cleared
 
             // Their cards die with them.
             target.Ammo = 0;
@@ -1731,7 +1730,7 @@ namespace QuaviVex.Core
             target.PendingInternal.Clear();
             // This runs after the table is cleared, so the cross card itself is already in the
             // discard. RisePending then keeps the player Standing for CheckWin and NextAlive.
-            if (crossFromHand) AwaitRise(target, target.Id, true);   // they hold their own cross: back at their next turn
+            if (crossLaidOut) AwaitRise(target, target.Id, true);   // they hold their own cross: back at their next turn
 
             // CheckWin runs before any reward, so a shot that ends the game pays no cards, ammo or
             // nuggets.
@@ -1751,7 +1750,7 @@ namespace QuaviVex.Core
                 // Takedown nuggets are paid only with the black market on.
                 if (Config.BlackMarket && killer != target)
                     AddNuggets(killer, Config.TakedownNuggets, "takedown");
-                if (wantedTake)
+                if (wasWanted)
                 {
                     DrawCards(killer, 3);
                     AddAmmo(killer, 2);
@@ -1934,10 +1933,10 @@ namespace QuaviVex.Core
             int Left(Role r) => players.Count(p => p.Role == r && Standing(p));
             int Lives(Role r) => players.Where(p => p.Role == r && Standing(p)).Sum(p => p.Life);
             int Damage(Role r) => players.Where(p => p.Role == r).Sum(p => DamageDealt(p.Id));
-            int cmb = Left(Role.Red) - Left(Role.Blue);
-            if (cmb != 0) return cmb > 0 ? Role.Red : Role.Blue;
-            int lb = Lives(Role.Red) - Lives(Role.Blue);
-            if (lb != 0) return lb > 0 ? Role.Red : Role.Blue;
+            int standingDiff = Left(Role.Red) - Left(Role.Blue);
+            if (standingDiff != 0) return standingDiff > 0 ? Role.Red : Role.Blue;
+            int lifeDiff = Lives(Role.Red) - Lives(Role.Blue);
+            if (lifeDiff != 0) return lifeDiff > 0 ? Role.Red : Role.Blue;
             return Damage(Role.Blue) > Damage(Role.Red) ? Role.Blue : Role.Red;   // damage done breaks it; a dead match favours Red
         }
 
@@ -2000,10 +1999,10 @@ namespace QuaviVex.Core
         private void SmashBottle(PlayerState drinker)
         {
             if (!Config.BrokenBottle || !drinker.IsAlive || drinker.Life <= 0) return;   // a corpse has nothing to drop
-            var gun = new CardInstance(nextUid++, CardCatalog.Stampede, (Suit)(nextUid % 4), 2 + nextUid % 13);
-            brokenBottles.Add(gun.Uid);                       // never reshuffled into the deck
-            drinker.HandInternal.Add(gun);
-            Emit(new GameEvent { Type = GameEventType.CardDrawn, Actor = drinker.Id, Card = gun, Text = "bottle" });
+            var bottle = new CardInstance(nextUid++, CardCatalog.Stampede, (Suit)(nextUid % 4), 2 + nextUid % 13);
+            brokenBottles.Add(bottle.Uid);                       // never reshuffled into the deck
+            drinker.HandInternal.Add(bottle);
+            Emit(new GameEvent { Type = GameEventType.CardDrawn, Actor = drinker.Id, Card = bottle, Text = "bottle" });
         }
 
         /// <summary>Whether a card was handed out by a broken bottle this game.</summary>

@@ -110,10 +110,10 @@ namespace QuaviVex.Core
 
         public void Said(bool gagged)
         {
-            Count("quips");
+            Count(Achievements.StatQuips);
             if (gagged) Earn("GAGGED_QUIP");
         }
-        public void Haunted() { Count("haunts"); }
+        public void Haunted() { Count(Achievements.StatHaunts); }
 
         // Boot Hill: who they called, and whether they called it.
         public void BootHillDone(BootHill hill)
@@ -176,7 +176,7 @@ namespace QuaviVex.Core
                     break;
                 case GameEventType.Responded:
                     if (e.Actor != me || e.Card == null || e.Card.Def.Effect != CardEffect.Dodge) break;
-                    Count("ducks");
+                    Count(Achievements.StatDucks);
                     Saw("item:" + e.Card.Def.Id);
                     break;
                 case GameEventType.CardStolen:
@@ -234,12 +234,12 @@ namespace QuaviVex.Core
                 case GameEventType.Sleeved:
                     if (e.Actor != me || e.Card == null) break;
                     sleeves++;
-                    Count("sleeved");
+                    Count(Achievements.StatSleeved);
                     break;
                 case GameEventType.Accused:
                     if (e.Actor == me)
                     {
-                        if (e.Flag) Count("caught_cheats");
+                        if (e.Flag) Count(Achievements.StatCaughtCheats);
                         else Earn("ACCUSE_WRONG");
                     }
                     if (e.Target == me && e.Flag) { caught = true; Earn("CAUGHT"); }
@@ -277,12 +277,12 @@ namespace QuaviVex.Core
                     int.TryParse(e.Text, out otherTime);
                     myTime = e.Actor == me ? e.Amount : otherTime;
                     int theirTime = e.Actor == me ? otherTime : e.Amount;   // e.Text is the target's reaction
-                    // A time of 99999 earns the false-start id and skips the checks below.
-                    if (myTime == 99999) { Earn("NOON_FALSE_START"); break; }
-                    if (theirTime == 99999) Earn("NOON_THEIR_FALSE_START");
+                    // A jumped draw earns the false-start id and skips the checks below.
+                    if (myTime == Game.DrawJumped) { Earn("NOON_FALSE_START"); break; }
+                    if (theirTime == Game.DrawJumped) Earn("NOON_THEIR_FALSE_START");
                     // The range is inclusive: 300 earns NOON_FAST, 301 does not, and negative
                     // times never do.
-                    if (myTime >= 0 && myTime <= 300) Earn("NOON_FAST");
+                    if (myTime >= 0 && myTime <= Achievements.FastDrawMs) Earn("NOON_FAST");
                     break;
 
                 case GameEventType.GameOver:

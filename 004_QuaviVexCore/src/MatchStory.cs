@@ -71,12 +71,12 @@ namespace QuaviVex.Core {
         /// <summary>
         /// Reading creates an entry, so asking about any non-negative player adds a zero row.
         /// </summary>
-        PlayerStats S(int player) {
+        PlayerStats StatsFor(int player) {
             if (!stats.TryGetValue(player, out PlayerStats s)) stats[player] = s = new PlayerStats();
             return s;
         }
         /// <summary>A player's tallies — zeros for a negative player id.</summary>
-        public PlayerStats StatsOf(int player) => player >= 0 ? S(player) : new PlayerStats();
+        public PlayerStats StatsOf(int player) => player >= 0 ? StatsFor(player) : new PlayerStats();
         public bool Over { get; private set; }
 
         // Awards in priority order, each with the least tally that earns it.
@@ -138,11 +138,11 @@ namespace QuaviVex.Core {
                 case GameEventType.TurnStarted:
                     // The turn counter advances even when the turn has no actor.
                     turn++;
-                    if (e.Actor >= 0) S(e.Actor).Turns++;
+                    if (e.Actor >= 0) StatsFor(e.Actor).Turns++;
                     return;
 
                 case GameEventType.Fired:
-                    if (e.Actor >= 0) S(e.Actor).Shots++;
+                    if (e.Actor >= 0) StatsFor(e.Actor).Shots++;
                     return;
                 case GameEventType.AmmoChanged:
                 case GameEventType.TurnEnded:
@@ -163,19 +163,19 @@ namespace QuaviVex.Core {
                 case GameEventType.BeerSaved:
                     // Only cards flagged public and not actor-only are counted, so every peer
                     // tallies the same cards.
-                    if (e.Actor >= 0 && e.Card != null && e.CardsPublic && !e.ActorOnly) S(e.Actor).Used(e.Card.Def);
+                    if (e.Actor >= 0 && e.Card != null && e.CardsPublic && !e.ActorOnly) StatsFor(e.Actor).Used(e.Card.Def);
                     if (e.Type == GameEventType.BeerSaved) Add(AwardKind.NineLives, e.Actor);
                     return;
 
                 case GameEventType.Damaged:
                     // Lives lost and ToughHide count every damage, including self-inflicted or
                     // sourceless damage.
-                    if (e.Target >= 0) S(e.Target).LivesLost += e.Amount;
+                    if (e.Target >= 0) StatsFor(e.Target).LivesLost += e.Amount;
                     if (e.Actor >= 0 && e.Actor != e.Target) {
                         // Counted once per damage event, while LivesTaken and Gunslinger add the
                         // full amount.
-                        S(e.Actor).Hits++;                // blood drawn: an actor exists and isn't the target
-                        S(e.Actor).LivesTaken += e.Amount;
+                        StatsFor(e.Actor).Hits++;                // blood drawn: an actor exists and isn't the target
+                        StatsFor(e.Actor).LivesTaken += e.Amount;
                         Add(AwardKind.Gunslinger, e.Actor, e.Amount);
                         // first blood, unless it just follows a caught cheat of the same pair this turn
                         if (!bloodDrawn) {
@@ -196,7 +196,7 @@ namespace QuaviVex.Core {
                     fallen.Add(e.Target);
                     if (e.Actor >= 0 && e.Actor != e.Target) {
                         Add(AwardKind.Undertaker, e.Actor);
-                        S(e.Actor).Takedowns++;
+                        StatsFor(e.Actor).Takedowns++;
                     }
                     // Noted even without an outside shooter, but only a different actor earns
                     // Undertaker and a takedown.
@@ -211,16 +211,16 @@ namespace QuaviVex.Core {
                     return;
 
                 case GameEventType.Responded:
-                    if (e.Card != null && e.Actor >= 0 && e.CardsPublic && !e.ActorOnly) S(e.Actor).Used(e.Card.Def);
+                    if (e.Card != null && e.Actor >= 0 && e.CardsPublic && !e.ActorOnly) StatsFor(e.Actor).Used(e.Card.Def);
                     // With no card the comparison is false, so nothing is counted.
                     if (e.Card?.Def.Effect == CardEffect.Dodge) {
                         Add(AwardKind.Slippery, e.Actor);
-                        if (e.Actor >= 0) S(e.Actor).Dodges++;
+                        if (e.Actor >= 0) StatsFor(e.Actor).Dodges++;
                     }
                     return;
                 case GameEventType.CoverHit:
                     Add(AwardKind.Slippery, e.Actor);
-                    if (e.Actor >= 0) S(e.Actor).Dodges++;
+                    if (e.Actor >= 0) StatsFor(e.Actor).Dodges++;
                     return;
                 case GameEventType.CardFlipped:
                     Add(e.Flag ? AwardKind.LadyLuck : AwardKind.Jinxed, e.Actor);

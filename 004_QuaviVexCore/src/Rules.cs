@@ -75,10 +75,9 @@ namespace QuaviVex.Core {
         public static int FireCost<T>(IReadOnlyList<T> players, int from, int to, int shotsThisTurn) where T : ISeatInfo {
             if (!CanShoot(players, from, to)) return -1;
             var s = players[from];
-            var totalShots = shotsThisTurn;
             // Free only when nothing was fired this turn. FreeShot with the buffalo gun while
             // drunk costs 0+1+1 = 2 on the first shot and 3 after.
-            var cost = (HasAbility(s, Ability.FreeShot) && totalShots == 0) ? 0 : 1;
+            var cost = (HasAbility(s, Ability.FreeShot) && shotsThisTurn == 0) ? 0 : 1;
             if (Unduckable(s)) cost += 1;
             if (s.Drunk) cost += 1;
             return cost;

@@ -42,13 +42,13 @@ namespace QuaviVex.Core.Bots
                     // With Ammo 1 and Life 4 the bot declines. Any acceptance also needs Ammo
                     // above zero.
                     bool yes = me.Ammo > 1 || me.Life < 3;
-                    return BotCommand.Respond(me.Ammo > 0 && yes ? 99998 : -1);
+                    return BotCommand.Respond(me.Ammo > 0 && yes ? Game.DropChamber : -1);
                 case RequestKind.Duel:
                     // The bot accepts with two or more ammo, or when down to its last life or
                     // below.
-                    return BotCommand.Respond(me.Ammo >= 2 || me.Life <= 1 ? 99997 : -1);
+                    return BotCommand.Respond(me.Ammo >= 2 || me.Life <= 1 ? Game.FireBack : -1);
                 case RequestKind.Bribe:
-                    return BotCommand.Respond(99996);
+                    return BotCommand.Respond(Game.AcceptBribe);
 
                 case RequestKind.StorePick:
                     return BotCommand.Respond(BotValues.Best(view.Store)?.Uid ?? -1);
@@ -123,9 +123,9 @@ namespace QuaviVex.Core.Bots
                     // The first choice is a dead player who has not been revived, has not seen
                     // roles, is not the Marshal and is not the bot. In defensive mode this is
                     // skipped, but the bot may still equip the card on itself.
-                    var saw = players.FirstOrDefault(p => !p.IsAlive && !p.Revived && !p.SawRoles
-                                                          && p.Role != Role.Marshal && p.Id != me);
-                    if (saw != null && !defensiveOnly) return BotCommand.Play(card.Uid, saw.Id, -1);
+                    var fallen = players.FirstOrDefault(p => !p.IsAlive && !p.Revived && !p.SawRoles
+                                                             && p.Role != Role.Marshal && p.Id != me);
+                    if (fallen != null && !defensiveOnly) return BotCommand.Play(card.Uid, fallen.Id, -1);
                     if (self.Role != Role.Marshal && !self.Revived && !Rules.HasEquipment(self, CardEffect.Cross))
                         return BotCommand.Play(card.Uid, -1, -1);
                     return null;
@@ -202,7 +202,7 @@ namespace QuaviVex.Core.Bots
             // Checking the target's range comes before indexing Players.
             if (target < 0 || target == me || !view.Players[target].IsAlive) return null;
             if (!Rules.CanFireAt(view.Players, me, target, self.ShotsThisTurn, view.Config)) return null;
-            return BotCommand.Play(-2, target, -1);
+            return BotCommand.Play(Game.FireUid, target, -1);
         }
     }
 }

@@ -178,7 +178,7 @@ public sealed class SmartBot : IBot, IInterjectingBot, IShoppingBot, IGhostBot
     private static bool IsTeam(Role r) => r is Role.Red or Role.Blue;
 
     /// <summary>A team player with only three seats still standing: the endgame.</summary>
-    private bool Standoff => IsTeam(ownRole) && 6 - fallen == 3;
+    private bool Standoff => IsTeam(ownRole) && GameConfig.TeamDuelPlayers - fallen == 3;
 
     /// <summary>
     /// This counts down from six seats: it is the endgame once three have fallen, net of revivals.
@@ -326,9 +326,9 @@ public sealed class SmartBot : IBot, IInterjectingBot, IShoppingBot, IGhostBot
         float s = Suspicion(id);
         bool law = id == marshalId;
         int alive = Rules.AliveCount(view.Players);
-        int outlawsInTown = Rules.RolesFor(view.Players.Count).Count(r=>r==Role.Bandit);
+        int banditsInTown = Rules.RolesFor(view.Players.Count).Count(r=>r==Role.Bandit);
         // When the role table for this seat count holds no Bandit, this is true from the start.
-        bool banditsDownAlready = view.Players.Count(p=>!p.IsAlive && p.Role==Role.Bandit) >= outlawsInTown;
+        bool banditsDownAlready = view.Players.Count(p=>!p.IsAlive && p.Role==Role.Bandit) >= banditsInTown;
         switch (role)
         {
             case Role.Bandit: // shoot the law in broad daylight
@@ -362,9 +362,9 @@ public sealed class SmartBot : IBot, IInterjectingBot, IShoppingBot, IGhostBot
                 return teams;
             case Role.Gunslinger:
                 // A bounty seat at 2 of 4 life scores 3 + 3 + 1.2 = 7.2, plus any grudge.
-                float sheriff = 3f + (id == view.BountyOn ? 3f : 0f) + (p.MaxLife - p.Life) * 0.6f; // the bounty and the wounded first
-                if (grudges.TryGetValue(id, out float score)) sheriff += score;
-                return sheriff;
+                float ffaScore = 3f + (id == view.BountyOn ? 3f : 0f) + (p.MaxLife - p.Life) * 0.6f; // the bounty and the wounded first
+                if (grudges.TryGetValue(id, out float score)) ffaScore += score;
+                return ffaScore;
             default: // Drifter: someone has to draw fire
                 if (law) return alive > 2 ? -8f : 10f; // down to the decider, the law is the Drifter's to spend
                 return alive <= 3 || banditsDownAlready ? 5f + s * 0.1f : s;
@@ -486,11 +486,11 @@ public sealed class SmartBot : IBot, IInterjectingBot, IShoppingBot, IGhostBot
             foreach (var t in view.Players.Where(p => p.IsAlive && p.Id != me && Rules.HasEquipment(p, CardEffect.Jail)))
                 if (Enmity(view, t.Id) < -0.5f) return BotCommand.Play(knife.Uid, t.Id);
             // Otherwise the worst enemy who is not jailed, trapped, or the seat that bribed you.
-            var mate = view.Players.Where(p => p.IsAlive && p.Id != me && !Rules.HasEquipment(p, CardEffect.Jail) && self.BribedBy != p.Id && !Rules.HasEquipment(p, CardEffect.BearTrap))
+            var enemy = view.Players.Where(p => p.IsAlive && p.Id != me && !Rules.HasEquipment(p, CardEffect.Jail) && self.BribedBy != p.Id && !Rules.HasEquipment(p, CardEffect.BearTrap))
                 .OrderByDescending(p => Enmity(view, p.Id)).FirstOrDefault();
             // The bar of 3 keeps the knife for clear enemies; a jailed friend below -0.5 is always
             // helped first.
-            if (mate is not null && Enmity(view, mate.Id) >= 3f) return BotCommand.Play(knife.Uid, mate.Id);
+            if (enemy is not null && Enmity(view, enemy.Id) >= 3f) return BotCommand.Play(knife.Uid, enemy.Id);
         }
         // Lie a jailed friend out.
         if (self.Ammo >= 2)
@@ -518,14 +518,14 @@ public sealed class SmartBot : IBot, IInterjectingBot, IShoppingBot, IGhostBot
                 // Each enemy counts +1 and each friend -1.5, and the sum must exceed 0.9. Two
                 // enemies and a friend total 0.5 and are rejected; three enemies and a friend
                 // total 1.5 and pass.
-                int best = -1; float bs = 0.9f; // needs at least +1 by this rough tally
+                int best = -1; float bestTally = 0.9f; // needs at least +1 by this rough tally
                 foreach (int t in targets)
                 {
                     if (self.BribedBy == t) continue;
                     float s = 0f;
                     foreach (int v in Game.BlastVictims(view.Players, me, t))
                     { float e = Enmity(view, v); s += e > 0 ? 1f : e < 0 ? -1.5f : 0f; }
-                    if (s > bs) { bs = s; best = t; }
+                    if (s > bestTally) { bestTally = s; best = t; }
                 }
                 if (best >= 0) return BotCommand.Play(blast.Uid, best);
             }
@@ -539,9 +539,9 @@ public sealed class SmartBot : IBot, IInterjectingBot, IShoppingBot, IGhostBot
             }
             // Volley and Stampede hit everyone: only when enemies outnumber friends.
             int foes = view.Players.Count(p => p.IsAlive && p.Id != me && Enmity(view, p.Id) > 0);
-            int unfriendly = view.Players.Count(p => p.IsAlive && p.Id != me && Enmity(view, p.Id) < 0);
+            int friends = view.Players.Count(p => p.IsAlive && p.Id != me && Enmity(view, p.Id) < 0);
             // Seats scoring exactly 0 count on neither side.
-            if (foes > unfriendly)
+            if (foes > friends)
                 foreach (var c in hand.Where(c => c.Def.Effect == CardEffect.Volley || c.Def.Effect == CardEffect.Stampede))
                 { var cmd = BotLogic.TryPlay(view, c); if (cmd is not null) return cmd.Value; }
         }
@@ -562,11 +562,11 @@ public sealed class SmartBot : IBot, IInterjectingBot, IShoppingBot, IGhostBot
             }
 
         // --- don't be caught holding more than you may -----------------------
-        int loadFoul = hand.Count - (view.OwnSleeveUid >= 0 ? 1 : 0);
-        int keepUp = Rules.HasAbility(self, Ability.SlickSleeve) ? 60 : 12; // a slicker keeps a spare up the sleeve more often
+        int visibleHandCount = hand.Count - (view.OwnSleeveUid >= 0 ? 1 : 0);
+        int sleeveChance = Rules.HasAbility(self, Ability.SlickSleeve) ? 60 : 12; // a slicker keeps a spare up the sleeve more often
         // At most one card is sleeved; beyond that, a hand of three or more is sleeved at random
         // even when within the limit.
-        if (view.OwnSleeveUid < 0 && (loadFoul > Rules.HandLimit(self, view.Config) || (hand.Count >= 3 && rng.Next(100) < keepUp)))
+        if (view.OwnSleeveUid < 0 && (visibleHandCount > Rules.HandLimit(self, view.Config) || (hand.Count >= 3 && rng.Next(100) < sleeveChance)))
         {
             // A Dodge is preferred over a Beer; with neither in hand nothing is sleeved.
             var spare = hand.FirstOrDefault(c => c.Def.Effect == CardEffect.Dodge) ?? hand.FirstOrDefault(c => c.Def.Effect == CardEffect.Beer);
@@ -623,9 +623,9 @@ public sealed class SmartBot : IBot, IInterjectingBot, IShoppingBot, IGhostBot
         {
             // The friendliest seat other than the foe receives the whisper, and only if it scores
             // below 0.
-            var mark = alive.Where(p => p.Id != foe.Id).OrderBy(p => Enmity(view, p.Id)).FirstOrDefault();
-            if (mark is not null && Enmity(view, mark.Id) < 0) // whisper to a friend
-                return BotCommand.Play((int)BotCode.Haunt, mark.Id, Game.GhostCode(GhostAct.Whisper, 1, foe.Id));
+            var friend = alive.Where(p => p.Id != foe.Id).OrderBy(p => Enmity(view, p.Id)).FirstOrDefault();
+            if (friend is not null && Enmity(view, friend.Id) < 0) // whisper to a friend
+                return BotCommand.Play((int)BotCode.Haunt, friend.Id, Game.GhostCode(GhostAct.Whisper, 1, foe.Id));
         }
         return BotCommand.None;
     }

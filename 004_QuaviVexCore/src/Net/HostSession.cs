@@ -412,9 +412,9 @@ namespace QuaviVex.Core.Net
             totalPlayers = Math.Max(totalPlayers, people.Count);
 
             // Free-for-all caps the minimum at 3: with MinPlayers 4, three players are enough.
-            int min = config.FreeForAll ? Math.Min(config.MinPlayers, 3) : config.MinPlayers;
-            if (config.TeamDuel && totalPlayers != 6)
-                return ActionResult.Fail(Loc.Pack("The team duel is for exactly {0} players.", 6));
+            int min = config.FreeForAll ? Math.Min(config.MinPlayers, GameConfig.FreeForAllMinPlayers) : config.MinPlayers;
+            if (config.TeamDuel && totalPlayers != GameConfig.TeamDuelPlayers)
+                return ActionResult.Fail(Loc.Pack("The team duel is for exactly {0} players.", GameConfig.TeamDuelPlayers));
             if (totalPlayers < min || totalPlayers > config.MaxPlayers)
                 return ActionResult.Fail(Loc.Pack("The game is for {0}–{1} players.", min, config.MaxPlayers));
 

@@ -39,7 +39,7 @@ namespace QuaviVex.Core.Net
 
             // Clamped to 1..100 so it fits the byte Write sends: 250 becomes 100 and 0 becomes 1.
             // This must run before Global and Clean, which test unlocks against Level.
-            Level = Math.Max(1, Math.Min(100, level));
+            Level = Math.Max(1, Math.Min(Progression.MaxLevel, level));
 
             // Only a cosmetic the SENDER could legitimately wear survives the
             // wire: anything else falls back to the slot's default.

@@ -132,7 +132,7 @@ namespace QuaviVex.Core.Net
                 switch (type)
                 {
                     case MessageType.Welcome:
-                        r.ReadInt32(); r.ReadInt32(); // player id, protocol version — unused here
+                        r.ReadInt32(); r.ReadInt32(); // protocol version, player id — unused here
                         Welcomed = true;
                         // Forces a resend after every welcome, even if this fingerprint was sent
                         // before.

@@ -117,7 +117,7 @@ namespace QuaviVex.Core.Simulation
                         result.Revivals++;
                         break;
                     case GameEventType.GhostActed:
-                        if (e.Amount != 3) result.Haunts++;
+                        if (e.Amount != (int)GhostAct.SeeRoles) result.Haunts++;
                         break;
                     case GameEventType.CardPlayed:
                         Count(result.CardsPlayed, e.Card.Def.Id);
