@@ -51,7 +51,7 @@ namespace QuaviVex.Presentation
         [SerializeField] GameObject fireFxPrefab;
         [SerializeField] GameObject smokeFxPrefab;
 
-        [Header("Street (Roadmap 9)")]
+        [Header("Street")]
         [SerializeField] GameObject sackPrefab;
         [SerializeField] GameObject chestPrefab;
         [SerializeField] GameObject dustFxPrefab;
@@ -67,7 +67,7 @@ namespace QuaviVex.Presentation
         [SerializeField] Transform doorLeft;
         [SerializeField] Transform doorRight;
 
-        [Tooltip("Players at the game table keep a mug by the hand and sip now and then (off since issue #31).")]
+        [Tooltip("Players at the game table keep a mug by the hand and sip now and then.")]
         [SerializeField] bool tableMugs;
 
         const string ScenesKey = "dc.cardScenes";
@@ -426,7 +426,7 @@ namespace QuaviVex.Presentation
                 OnGlance?.Invoke(ChestOf(other) + Vector3.up * 0.25f, 1.8f);
             }
             AudioDirector.Hush(1.7f);
-            Sound(SoundBank.Pick("cock"), 0.7f, 0.04f);
+            Sound(SoundBank.Pick(SoundBank.Cock), 0.7f, 0.04f);
             Play(e.Actor, Accuse(Get(e.Actor), e.Target, e.Flag));
         }
 
@@ -455,7 +455,7 @@ namespace QuaviVex.Presentation
                 {
                     var a = Get(actor);
                     if (Rigged(a)) { if (a.Bonds == null) TieUp(a); }  // straight onto the body
-                    else if (a.Cage == null) { a.Cage = BuildCage(actor); a.CageDrop = 1f; StartCoroutine(MoveCage(a, 0f, SlowMoRate)); }
+                    else if (a.Cage == null) { a.Cage = BuildCage(actor); a.CageDrop = 1f; StartCoroutine(MoveCage(a, 0f, 0.45f)); }
                     break;
                 }
                 case "unjail":
@@ -664,7 +664,7 @@ namespace QuaviVex.Presentation
                 ShotLanded(targets[i]);
                 yield return Wait(targets.Length > 1 ? 0.22f : 0.5f);
             }
-            yield return Wait(SlowMoRate);
+            yield return Wait(0.45f);
             yield return Holster(a);
         }
 
@@ -712,13 +712,13 @@ namespace QuaviVex.Presentation
                     a.PropForward = Vector3.Slerp(Vector3.down, Vector3.up, k);
                 });
             }
-            yield return Wait(MugGrip);
+            yield return Wait(0.07f);
             var knife = a.Prop;
             a.Prop = null;                                         // the hand lets go
             // FlyKnife now owns the knife. With the prop slot empty, Holster and Release cannot
             // destroy it in flight.
             if (knife != null) StartCoroutine(FlyKnife(knife, knife.position, point));
-            yield return Wait(SlowMoRate);
+            yield return Wait(0.45f);
             yield return Holster(a);
         }
 
@@ -744,8 +744,8 @@ namespace QuaviVex.Presentation
             knife.rotation = Quaternion.LookRotation(dir) * Quaternion.Euler(knifeEuler);   // stuck in
             // A harder shake when the knife sticks within 0.7 m of the camera.
             OnShake?.Invoke(Vector3.Distance(to, viewCamera.transform.position) < 0.7f ? 0.3f : 0.08f);
-            // AccuseBeat doubles as how long the knife stays stuck.
-            yield return Wait(AccuseBeat);
+            // The knife stays stuck for 0.9 s.
+            yield return Wait(0.9f);
             if (knife != null) Destroy(knife.gameObject);
         }
 
@@ -789,14 +789,14 @@ namespace QuaviVex.Presentation
             // gives 0.33. Fire multiplies the result by the spawned prop's scale.
             if (prefab == null) return 0.33f;
             if (muzzles.TryGetValue(prefab, out var m)) return m;
-            float m2 = 0f;
+            float farthest = 0f;
             foreach (var f in prefab.GetComponentsInChildren<MeshFilter>())
                 if (f.sharedMesh != null)
                 {
                     var corner = prefab.transform.InverseTransformPoint(f.transform.TransformPoint(new Vector3(f.sharedMesh.bounds.center.x, f.sharedMesh.bounds.center.y, f.sharedMesh.bounds.max.z)));
-                    m2 = Mathf.Max(m2, corner.z);
+                    farthest = Mathf.Max(farthest, corner.z);
                 }
-            return muzzles[prefab] = m2 > 0.05f ? m2 : 0.33f;
+            return muzzles[prefab] = farthest > 0.05f ? farthest : 0.33f;
         }
 
         IEnumerator Aim(Actor a, Vector3 point, float seconds)
@@ -937,7 +937,7 @@ namespace QuaviVex.Presentation
                 a.Prop.localScale *= 0.75f;
                 // A served glass rises from where it stands instead of from below the view.
                 if (served != null) low = served.position;
-                yield return Tween(SlowMoRate, t => a.FreePalm = Vector3.Lerp(low, lips, Ease(t)));
+                yield return Tween(0.45f, t => a.FreePalm = Vector3.Lerp(low, lips, Ease(t)));
                 yield return Tween(0.3f, t => a.PropUp = Vector3.Slerp(Vector3.up, -cam.forward + Vector3.up * 0.2f, Ease(t)));
                 yield return Wait(0.5f);
                 yield return Tween(0.3f, t => a.PropUp = Vector3.Slerp(-cam.forward + Vector3.up * 0.2f, Vector3.up, Ease(t)));
@@ -958,7 +958,7 @@ namespace QuaviVex.Presentation
             }
             var from = body.ArmTarget;
             body.ArmWeight = 1f;
-            yield return Tween(SlowMoRate, t => body.ArmTarget = Vector3.Lerp(from, mouthHold, Ease(t)));
+            yield return Tween(0.45f, t => body.ArmTarget = Vector3.Lerp(from, mouthHold, Ease(t)));
             yield return Tween(0.3f, t =>
             {
                 float k = Ease(t);
@@ -999,7 +999,7 @@ namespace QuaviVex.Presentation
             else
             {
                 // Not caught: a dry click, and the accused nods.
-                Sound(SoundBank.Pick("dryfire"), 0.7f, 0.03f);
+                Sound(SoundBank.Pick(SoundBank.DryFire), 0.7f, 0.03f);
                 if (accused != null) accused.Nod();
                 yield return Wait(0.25f);
             }
@@ -1326,7 +1326,7 @@ namespace QuaviVex.Presentation
             while (t < lifetime && hat != null)
             {
                 // The first 0.3 s of real time run at 0.45 speed; t advances by the unscaled step.
-                float dt = Time.deltaTime * (t < 0.3f ? SlowMoRate : 1f);    // a slow-motion start
+                float dt = Time.deltaTime * (t < SlowMoSeconds ? SlowMoRate : 1f);    // a slow-motion start
                 v += Vector3.down * gravity * dt;
                 var from = hat.position;
                 var to = from + v * dt;
@@ -1517,8 +1517,8 @@ namespace QuaviVex.Presentation
                     while (Time.time < spun) { Spin(); yield return null; }
                 }
             }
-            // The barrels spin down over SlowMoRate seconds.
-            yield return Tween(SlowMoRate, k => { rate = Mathf.Lerp(900f, 0f, k); if (gun != null) Spin(); });
+            // The barrels spin down over 0.45 s.
+            yield return Tween(0.45f, k => { rate = Mathf.Lerp(900f, 0f, k); if (gun != null) Spin(); });
             if (gun == null) yield break;
             yield return Tween(0.25f, k => { if (gun != null) gun.localScale = Vector3.one * GatlingScale * (1f - Mathf.SmoothStep(0f, 1f, k)); });
             if (gun != null) Destroy(gun.gameObject);
@@ -1647,11 +1647,11 @@ namespace QuaviVex.Presentation
             lim.drag = 3.5f;                                // the drag eats the push: the puff lingers
             lim.multiplyDragByParticleSize = false;
             lim.multiplyDragByParticleVelocity = false;
-            var eng = ps.sizeOverLifetime; eng.enabled = true;
+            var sizeOverLife = ps.sizeOverLifetime; sizeOverLife.enabled = true;
             // The size curve starts at 1/grow, so a particle is born at size and grows to size ×
             // grow. With size 0.05 and grow 4.5 it goes from 0.05 to 0.225, passing 0.169 at 35 %
             // of its life.
-            eng.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(
+            sizeOverLife.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(
                 new Keyframe(0f, 1f / grow), new Keyframe(0.35f, 0.75f), new Keyframe(1f, 1f)));
             var col = ps.colorOverLifetime; col.enabled = true;
             var grad = new Gradient();
@@ -1741,9 +1741,9 @@ namespace QuaviVex.Presentation
         {
             var cam = viewCamera != null ? viewCamera.transform : Camera.main.transform;
             var spin = new GameObject("Cylinder").transform;
-            // The spin floats GatlingScale (0.42) of the way from just above the reveal point
+            // The spin floats 0.42 of the way from just above the reveal point
             // toward the camera.
-            var center = Vector3.Lerp(table.Layout.RevealCenterPose().position + Vector3.up * 0.12f, cam.position, GatlingScale);
+            var center = Vector3.Lerp(table.Layout.RevealCenterPose().position + Vector3.up * 0.12f, cam.position, 0.42f);
             spin.SetPositionAndRotation(center, Quaternion.LookRotation(center - cam.position, Vector3.up));
             var side = spin.right;                                // across the view
             spins.RemoveAll(s => s == null);
@@ -1760,9 +1760,9 @@ namespace QuaviVex.Presentation
             }
             Lay(Vector3.zero);
             var iron = ironMaterial != null ? ironMaterial : new Material(Shader.Find("Universal Render Pipeline/Lit"));
-            var parts = new Material(iron);
-            parts.SetColor("_BaseColor", new Color(0.85f, 0.62f, 0.25f));
-            parts.SetFloat("_Metallic", 0.9f);                    // brass
+            var brass = new Material(iron);
+            brass.SetColor("_BaseColor", new Color(0.85f, 0.62f, 0.25f));
+            brass.SetFloat("_Metallic", 0.9f);                    // brass
             var loaded = new Material(iron);
             loaded.SetColor("_BaseColor", new Color(0.03f, 0.03f, 0.03f));
             var spent = new Material(iron);
@@ -1777,9 +1777,9 @@ namespace QuaviVex.Presentation
                 mini.localScale = Vector3.one * 1.3f;
                 for (int ch = 0; ch < 6; ch++)    // one round per chamber: shown past the lucky count
                 {
-                    var record = mini.Find($"Round_{ch + 1}");
+                    var round = mini.Find($"Round_{ch + 1}");
                     // With 2 lucky chambers, rounds 3 to 6 show.
-                    if (record != null) record.gameObject.SetActive(ch + 1 > luckyChambers);
+                    if (round != null) round.gameObject.SetActive(ch + 1 > luckyChambers);
                 }
             }
             else
@@ -1787,10 +1787,10 @@ namespace QuaviVex.Presentation
                 Piece(PrimitiveType.Cylinder, drum, Vector3.zero, new Vector3(0.17f, 0.03f, 0.17f), iron);
                 for (int chamber_index = 0; chamber_index < 6; chamber_index++)
                 {
-                    float cs = chamber_index * Mathf.PI * 2f / 6f;
-                    var cp = new Vector3(Mathf.Sin(cs), Mathf.Cos(cs), 0f) * 0.052f + new Vector3(0f, 0f, -0.031f);
+                    float angle = chamber_index * Mathf.PI * 2f / 6f;
+                    var at = new Vector3(Mathf.Sin(angle), Mathf.Cos(angle), 0f) * 0.052f + new Vector3(0f, 0f, -0.031f);
                     bool lit = chamber_index + 1 > luckyChambers;
-                    Piece(PrimitiveType.Cylinder, drum, cp, new Vector3(0.036f, 0.002f, 0.036f), lit ? parts : loaded);
+                    Piece(PrimitiveType.Cylinder, drum, at, new Vector3(0.036f, 0.002f, 0.036f), lit ? brass : loaded);
                 }
             }
             Piece(PrimitiveType.Cube, spin, new Vector3(0f, cylinderPrefab != null ? 0.128f : 0.1f, -0.04f),
@@ -1814,13 +1814,13 @@ namespace QuaviVex.Presentation
                 if (click != lastClick && t - lastClickAt >= 0.045f)
                 {
                     lastClickAt = t;
-                    Sound(SoundBank.Pick("tick"), 0.35f + 0.25f * k, 0.05f);
+                    Sound(SoundBank.Pick(SoundBank.Tick), 0.35f + 0.25f * k, 0.05f);
                 }
                 lastClick = click;
                 yield return null;
             }
             drum.localRotation = Quaternion.Euler(0f, 0f, target);
-            Sound(SoundBank.Pick(lucky ? "dryfire" : "cock"), 0.8f, 0.03f);
+            Sound(SoundBank.Pick(lucky ? SoundBank.DryFire : SoundBank.Cock), 0.8f, 0.03f);
 
             // Lucky: a small swell; unlucky: a short rattle
             for (float t = 0f; t < 0.9f; t += Time.deltaTime)
@@ -1833,7 +1833,7 @@ namespace QuaviVex.Presentation
             spins.Remove(spin);
             Destroy(spin.gameObject);
             // The per-spin materials are destroyed along with it.
-            Destroy(parts);
+            Destroy(brass);
             Destroy(loaded);
             Destroy(spent);
         }
@@ -1864,13 +1864,13 @@ namespace QuaviVex.Presentation
             bool seated = view != null && view.Phase != Phase.CharacterSelection && !TableInput.InStreet;
 
             // Actors given a mug this frame. Anyone not in the set loses their mug below.
-            var drawn = new HashSet<int>();
+            var withMug = new HashSet<int>();
             if (tableMugs && seated && mugPrefab != null)
             {
                 for (int id = 0; id < view.Players.Count; id++)
                 {
                     if (IsLocal(id) || !view.Players[id].IsAlive || BodyOf(id) == null) continue;
-                    drawn.Add(id);
+                    withMug.Add(id);
                     var actor = Get(id);
                     if (actor.TableMug == null)
                     {
@@ -1902,7 +1902,7 @@ namespace QuaviVex.Presentation
                 }
             }
             foreach (var actor in actors.Values)
-                if (!drawn.Contains(actor.Id) && actor.TableMug != null)
+                if (!withMug.Contains(actor.Id) && actor.TableMug != null)
                 {
                     if (actor.Sip != null) { StopCoroutine(actor.Sip); actor.Sip = null; }
                     Destroy(actor.TableMug.gameObject);
@@ -1969,10 +1969,10 @@ namespace QuaviVex.Presentation
             var body = a.Body;
             var mug = a.TableMug;
             float grip = MugGrip * mugScale;
-            var interest = body.transform.forward;
-            var mouthHold = body.MouthPosition + interest * 0.16f - body.transform.up * 0.05f;
+            var facing = body.transform.forward;
+            var mouthHold = body.MouthPosition + facing * 0.16f - body.transform.up * 0.05f;
             var handle = a.MugRest + Vector3.up * grip;
-            yield return Tween(SlowMoRate,
+            yield return Tween(0.45f,
                 t => { body.ArmTarget = handle; body.ArmWeight = Ease(t); });
             // Holding closes the hand while the mug travels.
             a.Holding = true;
@@ -1983,7 +1983,7 @@ namespace QuaviVex.Presentation
             });
             var upright = mug.rotation;
             // Tipped 55° toward the face, about the body's sideways axis.
-            var tipped = Quaternion.AngleAxis(-55f, Vector3.Cross(Vector3.up, interest)) * upright;
+            var tipped = Quaternion.AngleAxis(-55f, Vector3.Cross(Vector3.up, facing)) * upright;
             yield return Tween(0.3f, t =>
             {
                 body.HeadTilt = 14f * Ease(t);
@@ -2176,8 +2176,8 @@ namespace QuaviVex.Presentation
             Incoming(target, -1);                                  // somebody out there, unknown
             yield return Wait(0.35f);                              // heard before seen
             Vector3 origin = streetPoint;
-            Vector3 inTo = ChestOf(target);
-            Vector3 dir = (inTo - origin).normalized;
+            Vector3 chest = ChestOf(target);
+            Vector3 dir = (chest - origin).normalized;
             GunSmoke(origin, dir, 1.3f);
             Flash(origin, new Color(1f, 0.75f, 0.4f), 8f, 4f, 0.08f);
             Sound(Gunshot, 1f, 0.06f);
@@ -2188,14 +2188,14 @@ namespace QuaviVex.Presentation
 
         IEnumerator Thrown(int target)
         {
-            yield return Wait(SlowMoRate);
+            yield return Wait(0.45f);
             Vector3 c = table.Layout.transform.position + Vector3.up * TableTop;
             Vector3 p = Vector3.Lerp(ChestOf(target), c, 0.35f);    // lands on the table in front of the target
             p.y = c.y + 0.12f;
             Explosion(p);
             // Falls back to the gunshot clip, with more pitch jitter, when the bank has no
             // explosion sound.
-            Sound(SoundBank.Pick("explosion", gunshotClip), 1, SoundBank.Has("explosion") ? 0.08f : 0.3f);
+            Sound(SoundBank.Pick(SoundBank.Explosion, gunshotClip), 1, SoundBank.Has(SoundBank.Explosion) ? 0.08f : 0.3f);
         }
 
         // ---- Dynamite ----------------------------------------------------
@@ -2253,7 +2253,7 @@ namespace QuaviVex.Presentation
                 {
                     a.Cage = BuildCage(id);                 // drops over them
                     a.CageDrop = 1f;
-                    StartCoroutine(MoveCage(a, 0f, SlowMoRate));
+                    StartCoroutine(MoveCage(a, 0f, 0.45f));
                 }
                 else if (!should && a.Cage != null && a.CageDrop <= 0f)
                     StartCoroutine(MoveCage(a, 1f, 0.6f));
@@ -2289,13 +2289,13 @@ namespace QuaviVex.Presentation
             // the camera.
             if (IsLocal(playerId)) return cage;             // the local player is the camera
             // The ring is centred 0.08 toward the table from the seat.
-            var c0 = seat.position + toTable * 0.08f;
+            var ringCentre = seat.position + toTable * 0.08f;
             Vector3 Around(int i)                           // 16 evenly around this seat
             {
                 float ang = i * Mathf.PI * 2f / 16f;
                 Vector3 nearTable = -toTable, side = Vector3.Cross(Vector3.up, nearTable);
                 // Sixteen bars on a circle of radius 0.6.
-                return c0 + (nearTable * Mathf.Cos(ang) + side * Mathf.Sin(ang)) * 0.6f;
+                return ringCentre + (nearTable * Mathf.Cos(ang) + side * Mathf.Sin(ang)) * 0.6f;
             }
             // A point more than 0.3 toward the table counts as over it.
             bool OverTable(Vector3 p) => Vector3.Dot(p - seat.position, toTable) > 0.3f;
@@ -2726,7 +2726,7 @@ namespace QuaviVex.Presentation
 
         // ---- sound and light ----------------------------------------------
 
-        AudioClip Gunshot => SoundBank.Pick("gunshot", gunshotClip);
+        AudioClip Gunshot => SoundBank.Pick(SoundBank.Gunshot, gunshotClip);
 
         void Sound(AudioClip clip, float volume, float pitchJitter)
         {

@@ -37,13 +37,13 @@ namespace QuaviVex.Presentation
         /// <summary>Where the barkeep stands behind the counter, facing the room.</summary>
         [Tooltip("Where the barkeep stands behind the counter, facing the room.")]
         [SerializeField] private Transform barkeepSpot;
-        /// <summary>Top of the bar counter (measured on the saloon mesh: 1.10 m; issue #39 – at 1.16 the rag floated).</summary>
-        [Tooltip("Top of the bar counter (measured on the saloon mesh: 1.10 m; issue #39 – at 1.16 the rag floated).")]
+        /// <summary>Top of the bar counter (measured on the saloon mesh: 1.10 m; at 1.16 the rag floated).</summary>
+        [Tooltip("Top of the bar counter (measured on the saloon mesh: 1.10 m; at 1.16 the rag floated).")]
         [SerializeField] private float counterHeight = 1.1f;
         [SerializeField] private float stoolLift = 0.3f;
         [SerializeField] private float barkeepLift = 0.4f;
-        /// <summary>How far the barkeep strolls along the counter either side of the spot (m; 0 = stays put). Issue #22.</summary>
-        [Tooltip("How far the barkeep strolls along the counter either side of the spot (m; 0 = stays put). Issue #22.")]
+        /// <summary>How far the barkeep strolls along the counter either side of the spot (m; 0 = stays put).</summary>
+        [Tooltip("How far the barkeep strolls along the counter either side of the spot (m; 0 = stays put).")]
         [SerializeField] private float barkeepWalk = 0.9f;
         [SerializeField] private float barkeepWalkSpeed = 0.75f;
         private const float WipeReach = 0.6f;    // how far in front of the counter spot the rag is wiped (m)
@@ -146,7 +146,7 @@ namespace QuaviVex.Presentation
         public void Snuff(float seconds = 1.6f) => snuffUntil = Time.time + seconds;
 
         /// <summary>Whether this light is a flame this room animates.</summary>
-        public bool Flickers(Light l) { foreach (var f in flames) if (f.Item1 == l) return true; return false; }
+        public bool Flickers(Light l) { foreach (var f in flames) if (f.light == l) return true; return false; }
 
         private void Update()
         {

@@ -25,13 +25,13 @@ namespace QuaviVex.Presentation
         [Tooltip("Sideways from the duel line to where the onlookers stand.")]
         [SerializeField] float spectatorOffset = 4.3f;
         [SerializeField] float cameraFov = 48f;
-        [Tooltip("Rolls across the street now and then while they stare each other down (user 8. 11.).")]
+        [Tooltip("Rolls across the street now and then while they stare each other down.")]
         [SerializeField] GameObject tumbleweedPrefab;
 
-        [Header("Sound (user 8. 11.: wind, the town clock striking twelve, the crowd falling silent)")]
+        [Header("Sound (wind, the town clock striking twelve, the crowd falling silent)")]
         [SerializeField] AudioClip towerBell;
         [SerializeField] AudioClip windLoop;
-        [Tooltip("Crowd murmur under the wind. Empty since 9. 11.: the made-up one sounded like " +
+        [Tooltip("Crowd murmur under the wind. Left empty: a made-up one sounded like " +
                  "running water – only a real recording belongs here.")]
         [SerializeField] AudioClip crowdLoop;
         [SerializeField] AudioClip crowdGasp;
@@ -123,7 +123,7 @@ namespace QuaviVex.Presentation
             if (!Active) MusicDuck = Mathf.MoveTowards(MusicDuck, 1f, Time.unscaledDeltaTime * 1f);
         }
 
-        // ---------- Sound: the wind and the crowd (user 8. 11.) ----------
+        // ---------- Sound: the wind and the crowd ----------
         // The wind under the duel, the crowd's murmur around the onlookers, the
         // bell striking twelve.
         static float Sfx => PlayerPrefs.GetFloat("dc.sfxVolume", 0.8f);
@@ -221,7 +221,7 @@ namespace QuaviVex.Presentation
         {
             // The murmur fades toward zero at 0.6 per second.
             crowdTarget = 0f;
-            // The music falls low too (user 8.11.).
+            // The music falls low too.
             MusicDuck = 0.35f;
         }
 
@@ -244,7 +244,7 @@ namespace QuaviVex.Presentation
                     case GameEventType.ResponseRequested:
                         // During the intro no hush is needed here: the intro ends with one.
                         if (Active && !IntroPlaying && e.Amount == 5)
-                            Hush();               // user 8.11.: quiet from the mercy on
+                            Hush();               // quiet from the mercy on
                         break;
 
                     case GameEventType.DrawResult:
@@ -296,7 +296,7 @@ namespace QuaviVex.Presentation
         /// </summary>
         public void Begin(int a, int b)
         {
-            // Any duel already staged, or walking out, is dropped first, so a repeat StreetScene
+            // Any duel already staged, or walking out, is dropped first, so a repeated High Noon
             // restarts cleanly.
             Clear();
             StartCoroutine(GoOut(a, b));
@@ -448,7 +448,7 @@ namespace QuaviVex.Presentation
             if (body == null) { Destroy(go); return null; }
 
             body.SetHoldingCards(false);
-            body.SetStanding(true);            // put the mesh on its feet (user 8.11.)
+            body.SetStanding(true);            // put the mesh on its feet
             // StandingLift raises the root off the floor; Fall subtracts the same lift to find its
             // pivot.
             go.transform.position = feet + Vector3.up * body.StandingLift;
@@ -486,26 +486,26 @@ namespace QuaviVex.Presentation
                 (0.36f, -1f), (0.64f, -1f),
             };
             // Onlookers face the midpoint between the two heads.
-            Vector3 standing = (a.HeadPosition + b.HeadPosition) * 0.5f;
+            Vector3 headsMid = (a.HeadPosition + b.HeadPosition) * 0.5f;
             int n = 0;
             // i walks the pool and n the spots, so a failed spawn moves on to the next character
             // but keeps the same spot. No more than seven onlookers ever appear, whatever
             // spectators says.
             for (int i = 0; i < pool.Count && n < Mathf.Min(spectators, spots.Length); i++)
             {
-                (float along, float dir) = spots[n];
+                (float along, float side) = spots[n];
                 // LerpUnclamped is needed: the spots at -0.18 and 1.30 stand behind the near mark
                 // and past the far one.
                 Vector3 spot = Vector3.LerpUnclamped(markNear.position, markFar.position, along)
-                             + right * dir * (spectatorOffset + UnityEngine.Random.Range(-0.35f, 0.35f));
+                             + right * side * (spectatorOffset + UnityEngine.Random.Range(-0.35f, 0.35f));
                 spot = StandingSpot(spot, fwd, markNear.position.y); // feet on a floor, not in it
-                Vector3 look = standing - spot;
+                Vector3 look = headsMid - spot;
                 look.y = 0;
                 var body = Spawn(pool[i], spot,
                                  Quaternion.LookRotation(look.normalized, Vector3.up),
                                  "Onlooker_");
                 if (body == null) continue;
-                body.LookAt(standing);
+                body.LookAt(headsMid);
                 crowd.Add(body);
                 n++;
             }
@@ -576,7 +576,7 @@ namespace QuaviVex.Presentation
         IEnumerator Tumbleweeds(Vector3 fwd, Vector3 right)
         {
             // A tumbleweed rolling across the street once in a while while the
-            // two look each other down (user 8.11.). Pure ornament: no collider.
+            // two look each other down. Pure ornament: no collider.
             yield return new WaitForSeconds(UnityEngine.Random.Range(0.8f, 2f));
             while (Active)
             {
@@ -716,10 +716,10 @@ namespace QuaviVex.Presentation
             });
             yield return Shot(1.1f, k =>
             {
-                Vector3 hand = far.HeadPosition - Vector3.up * 0.06f;
+                Vector3 eyes = far.HeadPosition - Vector3.up * 0.06f;
                 Vector3 look = far.transform.forward;
-                TableInput.SetStreetShot(hand + look * (0.85f - 0.15f * k) + Vector3.up * 0.02f,
-                                          hand, 22f);
+                TableInput.SetStreetShot(eyes + look * (0.85f - 0.15f * k) + Vector3.up * 0.02f,
+                                          eyes, 22f);
             });
 
             TableInput.SetStreetShot(shotPos, shotLook, cameraFov);   // away we go
@@ -746,7 +746,7 @@ namespace QuaviVex.Presentation
 
         IEnumerator Bell()
         {
-            // Twelve strokes (user 8.11.), while the duel stays staged.
+            // Twelve strokes, while the duel stays staged.
             yield return new WaitForSeconds(0.25f);
             // 0.25 s, then a stroke every 0.58 s: the twelfth falls about 6.6 s in, unless the
             // duel is cleared first.
@@ -761,18 +761,17 @@ namespace QuaviVex.Presentation
         /// half of the split screen.</summary>
         Camera FaceCam(string name, CharacterView who, float side, out RenderTexture rt)
         {
-            Camera built = Camera.main;
+            Camera mainCam = Camera.main;
             var go = new GameObject(name);
             go.transform.SetParent(transform, false);
             var cam = go.AddComponent<Camera>();
-            if (built != null) cam.CopyFrom(built);
+            if (mainCam != null) cam.CopyFrom(mainCam);
             cam.fieldOfView = 24f;                 // close on the face
             cam.nearClipPlane = 0.05f;
             cam.farClipPlane = 700f;
             // One below the main camera, so it renders before the main camera each frame.
-            cam.depth = (built != null ? built.depth : 0) - 1;
-            // The same URP post-processing as the main camera, only smaller
-            // (user 8.16.).
+            cam.depth = (mainCam != null ? mainCam.depth : 0) - 1;
+            // The same URP post-processing as the main camera, only smaller.
             var urpCam = cam.GetUniversalAdditionalCameraData();
             urpCam.renderPostProcessing = true;
             // Three quarters of the screen, no smaller than 256 × 144, e.g. 1920 × 1080 gives 1440
@@ -797,11 +796,11 @@ namespace QuaviVex.Presentation
             // split screen.
             Vector3 at = head + look * distance + rt * (-side * 0.25f) + Vector3.up * 0.03f;
             Vector3 toward = head - at;
-            Vector3 roll = Vector3.Cross(Vector3.up, toward).normalized;
+            Vector3 sideways = Vector3.Cross(Vector3.up, toward).normalized;
             // Half the frame's width at the face distance. At 1.35 m and 24° that is about 0.29 m
             // times the aspect; the aim moves 45% of it sideways.
             float half = distance * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad) * cam.aspect;
-            Vector3 aim = head - roll * side * half * 0.45f;   // the face off to one side
+            Vector3 aim = head - sideways * side * half * 0.45f;   // the face off to one side
             cam.transform.SetPositionAndRotation(at, Quaternion.LookRotation(aim - at, Vector3.up));
         }
 
