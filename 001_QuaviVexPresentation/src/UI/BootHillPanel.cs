@@ -106,7 +106,7 @@ namespace QuaviVex.Presentation.UI
             if (s == null) return;
             // Ghost powers go through the same PlayCard path as any other play, with the power,
             // phrase and subject packed by Game.GhostCode.
-            var r = s.PlayCard(-6 /* GhostAction */, target, Game.GhostCode(act, phrase, subject));
+            var r = s.PlayCard(Game.GhostUid, target, Game.GhostCode(act, phrase, subject));
             lastError = r.Success ? null : r.Error;
             // Any attempt, whether it succeeds or fails, ends the current pick flow. A failure's
             // message then shows in the power hint.
@@ -153,12 +153,12 @@ namespace QuaviVex.Presentation.UI
                 for (var i = 0; i < v.Players.Count; i++)
                     if (Hill.CanPickNext(v, i)) { var id = i; nextRow.Add(UiKit.Button(EventText.Name(id, v),
                         () => { Hill.PickNext(controller.Session.View, id); }, "dc-button--small", "dc-button--secondary", "dc-boothill-chip")); }
-            // The 15 XP figure appears in three strings here, and they should change together.
+            // The call's reward is BootHill.NextFallXp.
             UiKit.SetLabel(nextHint, Hill.NextSettled
-                ? Hill.NextCalls > 0 ? Loc.F("Called it: {0} · +{1} XP", EventText.Name(Hill.NextPick, v), 15)
+                ? Hill.NextCalls > 0 ? Loc.F("Called it: {0} · +{1} XP", EventText.Name(Hill.NextPick, v), BootHill.NextFallXp)
                                      : Loc.F("Missed: it wasn't {0}.", EventText.Name(Hill.NextPick, v))
-                : Hill.NextPick >= 0 ? Loc.F("Locked in: {0} · +{1} XP if right", EventText.Name(Hill.NextPick, v), 15)
-                : open ? Loc.F("Pick one – you can't change it · +{0} XP if right", 15) : Loc.T("Too late to call it."));
+                : Hill.NextPick >= 0 ? Loc.F("Locked in: {0} · +{1} XP if right", EventText.Name(Hill.NextPick, v), BootHill.NextFallXp)
+                : open ? Loc.F("Pick one – you can't change it · +{0} XP if right", BootHill.NextFallXp) : Loc.T("Too late to call it."));
 
             sideRow.Clear();
             var ffa = v.Config.FreeForAll;

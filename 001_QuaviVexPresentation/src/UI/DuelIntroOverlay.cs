@@ -64,10 +64,10 @@ namespace QuaviVex.Presentation.UI
 
         public void Refresh()
         {
-            float split = StreetDuel.Split;
+            float wipe = StreetDuel.Split;
             // Strips and nameplates need both shots and a non-zero wipe; otherwise only the
             // curtain can show.
-            bool active = split > 0.001f && StreetDuel.LeftShot != null && StreetDuel.RightShot != null;
+            bool active = wipe > 0.001f && StreetDuel.LeftShot != null && StreetDuel.RightShot != null;
             float dark = StreetDuel.Blackout;
 
             // The layer stays visible during a blackout alone, so the curtain can draw without the
@@ -84,9 +84,9 @@ namespace QuaviVex.Presentation.UI
                 return;
             }
 
-            this.split.Set(StreetDuel.LeftShot, StreetDuel.RightShot, split);
-            // The backdrop peaks at 0.85 opacity; at split 0.5 it is 0.425.
-            backdrop.style.opacity = split * 0.85f;
+            this.split.Set(StreetDuel.LeftShot, StreetDuel.RightShot, wipe);
+            // The backdrop peaks at 0.85 opacity; at wipe 0.5 it is 0.425.
+            backdrop.style.opacity = wipe * 0.85f;
 
             leftName.text = StreetDuel.LeftName;
             leftPlayer.text = StreetDuel.LeftPlayer;
@@ -95,13 +95,13 @@ namespace QuaviVex.Presentation.UI
             // The slide distance has a 400 floor: a 1000-wide layer gives 620, and a 500-wide one
             // gives 400 rather than 310.
             float width = Mathf.Max(400f, layer.resolvedStyle.width * 0.62f);
-            // At split 0.5 with width 620 each nameplate sits 310 off its rest position; at split
+            // At wipe 0.5 with width 620 each nameplate sits 310 off its rest position; at wipe
             // 1 both are at rest.
-            float slide = (1f - split) * width;
+            float slide = (1f - wipe) * width;
             leftBlock.style.translate = new StyleTranslate(new Translate(-slide, 0));
             rightBlock.style.translate = new StyleTranslate(new Translate(slide, 0));
-            leftBlock.style.opacity = split;
-            rightBlock.style.opacity = split;
+            leftBlock.style.opacity = wipe;
+            rightBlock.style.opacity = wipe;
         }
 
         /// <summary>
@@ -146,12 +146,12 @@ namespace QuaviVex.Presentation.UI
                 // The diagonal between the two frames.
                 float top = w * 0.58f, bottom = w * 0.42f;
                 // A little extra so the junction passes off-screen instead of stopping on it.
-                float leanBottom = (1f - amount) * w * 0.62f;
+                float slide = (1f - amount) * w * 0.62f;
 
                 // Left frame: its right edge slopes back toward its own top corner.
-                Panel(mgc, left, w, h, -leanBottom, new Vector2(0, 0), new Vector2(top, 0), new Vector2(bottom, h), new Vector2(0, h));
+                Panel(mgc, left, w, h, -slide, new Vector2(0, 0), new Vector2(top, 0), new Vector2(bottom, h), new Vector2(0, h));
                 // Right frame: its left edge slopes away from its own top corner.
-                Panel(mgc, right, w, h, +leanBottom, new Vector2(top, 0), new Vector2(w, 0), new Vector2(w, h), new Vector2(bottom, h));
+                Panel(mgc, right, w, h, +slide, new Vector2(top, 0), new Vector2(w, 0), new Vector2(w, h), new Vector2(bottom, h));
 
                 // The seam is drawn on the unshifted diagonal, so it only lines up once the frames
                 // have nearly closed; at 0.98 the frames are still offset by 0.02 × 0.62 ≈ 1.2% of

@@ -173,10 +173,10 @@ namespace QuaviVex.Presentation.UI
         {
             var view = controller.Session?.View;
             if (view == null) return;
-            // The +15 XP is fixed text.
+            // The XP is the next-fall reward.
             hud.AddLogLine("<color=#a9b7c4>" + Loc.T("Boot Hill") + "</color> · "
                            + Loc.F("You called it: {0} fell.", EventText.Name(fallen, view))
-                           + $" <color=#e8c46a>+{15} XP</color>");
+                           + $" <color=#e8c46a>+{BootHill.NextFallXp} XP</color>");
         }
 
         private void ShowdownEvents(IReadOnlyList<GameEvent> events)
@@ -250,8 +250,8 @@ namespace QuaviVex.Presentation.UI
         private void ShowEmote(int playerId, int phrase)
         {
             var view = controller.Session?.View;
-            // The seat is bounds-checked before indexing. Only a living player wearing Earmuffs is
-            // muffled.
+            // The seat is bounds-checked before indexing. Only a living player who is hogtied
+            // (gagged) is muffled.
             var muffled = view != null && playerId >= 0 && playerId < view.Players.Count
                           && view.Players[playerId].IsAlive && Rules.HasEquipment(view.Players[playerId], CardEffect.Jail);
             hud.ShowEmote(playerId, muffled
@@ -407,7 +407,7 @@ namespace QuaviVex.Presentation.UI
             return true;
         }
 
-        /// What an emote turns into when the speaker wears earmuffs.
+        /// What an emote turns into when the speaker is hogtied (gagged).
         private static readonly string[] Muffled = { "Mmmph!", "Mmph-mmph!", "MMMPH!!", "Mm-mmmph…" };
     }
 

@@ -119,7 +119,7 @@ namespace QuaviVex.Presentation.UI
         /// RefreshPrompts sets it on every frame the answer prompt is up, picking the value by
         /// request kind.
         /// </summary>
-        private int choiceAnswer = 99998;
+        private int choiceAnswer = Game.DropChamber;
 
         private readonly Label infoPrompt;
         private readonly Label toast;
@@ -596,7 +596,7 @@ namespace QuaviVex.Presentation.UI
             arrowUntil = arrowStart + Mathf.Clamp(controller.BotDelay * 2f, 1.6f, 4.5f);
         }
 
-        /// <summary>F cycles the local (purely informational) guess for a player: blank → Outlaw → Deputy → Renegade → blank.</summary>
+        /// <summary>F cycles the local (purely informational) guess for a player: blank → Bandit → Ranger → Drifter → blank.</summary>
         public void CycleGuess(int playerId)
         {
             var view = Session?.View;
@@ -613,7 +613,7 @@ namespace QuaviVex.Presentation.UI
             var cycle = view.Config.TeamDuel ? TeamGuessCycle : GuessCycle;
             // A player with no guess starts at index 0. A stored guess that is not in the current
             // cycle gives IndexOf -1 + 1 = 0, which restarts the cycle. Going past the last entry
-            // clears the guess; for example, Renegade is index 2, so the next press gives 3 and
+            // clears the guess; for example, Drifter is index 2, so the next press gives 3 and
             // clears.
             int idx = guesses.TryGetValue(playerId, out var current) ? System.Array.IndexOf(cycle, current) + 1 : 0;
             if (idx >= cycle.Length)
@@ -1002,7 +1002,7 @@ namespace QuaviVex.Presentation.UI
                             picture.style.backgroundImage = new StyleBackground(artwork);
                             btn.Add(picture);
                         }
-                        // The Sheriff's offer shows the character's life plus the marshal bonus
+                        // The Marshal's offer shows the character's life plus the marshal bonus
                         // for this config and player count.
                         int lives = card.Life + (view.OwnRole == Role.Marshal ? Rules.MarshalBonusLife(view.Config, view.Players.Count) : 0);
                         btn.Add(UiKit.Text($"{i + 1}  {card.Name}", "dc-stance-name"));
@@ -1013,9 +1013,9 @@ namespace QuaviVex.Presentation.UI
                     }
                 }
                 UiKit.Show(chooseRow, view.OwnOffer.Count > 0);
-                int chosen2 = view.Players.Count(p => p.Character != null);
+                int chosenCount = view.Players.Count(p => p.Character != null);
                 UiKit.SetLabel(chooseWaiting, view.OwnOffer.Count == 0
-                    ? Loc.F("Waiting for the others ({0}/{1})…", chosen2, view.Players.Count)
+                    ? Loc.F("Waiting for the others ({0}/{1})…", chosenCount, view.Players.Count)
                     : (view.OwnRole == Role.Gunslinger
                         ? Loc.F("Free-for-all: no sides, the last one standing wins. Click a character or press 1–{0}.", view.OwnOffer.Count)
                         : Loc.F("You are the {0}. Click a character or press 1–{1}.", Loc.T(RoleNames.Name(view.OwnRole)), view.OwnOffer.Count)));
@@ -1028,51 +1028,51 @@ namespace QuaviVex.Presentation.UI
             if (answering)
             {
                 UiKit.SetLabel(answerText, EventText.Request(view));
-                bool robberyGoing = view.RequestKind == RequestKind.Brawl;
-                bool resurrectionGoing = view.RequestKind == RequestKind.Duel;
-                bool raiseGoing = view.RequestKind == RequestKind.Bribe;
-                bool worthTaking = view.RequestKind == RequestKind.Dodge || view.RequestKind == RequestKind.DiscardShot || robberyGoing || resurrectionGoing || raiseGoing;
+                bool brawlGoing = view.RequestKind == RequestKind.Brawl;
+                bool duelGoing = view.RequestKind == RequestKind.Duel;
+                bool bribeGoing = view.RequestKind == RequestKind.Bribe;
+                bool worthTaking = view.RequestKind == RequestKind.Dodge || view.RequestKind == RequestKind.DiscardShot || brawlGoing || duelGoing || bribeGoing;
                 UiKit.Show(takeHit, worthTaking);
-                takeHit.text = Loc.T(raiseGoing ? "Turn it down" : resurrectionGoing ? "Back down (−1 life)" : robberyGoing ? "Take the punch" : "Take the hit");
-                UiKit.Show(dropChamber, robberyGoing || resurrectionGoing || raiseGoing);
-                dropChamber.text = raiseGoing
+                takeHit.text = Loc.T(bribeGoing ? "Turn it down" : duelGoing ? "Back down (−1 life)" : brawlGoing ? "Take the punch" : "Take the hit");
+                UiKit.Show(dropChamber, brawlGoing || duelGoing || bribeGoing);
+                dropChamber.text = bribeGoing
                     ? (view.RequestCount > 0 ? Loc.F("Take the gold (+{0})", view.RequestCount) : Loc.T("Take the money"))
-                    : Loc.T(resurrectionGoing ? "Fire back" : "Drop a chamber");
-                choiceAnswer = raiseGoing ? 99996 : resurrectionGoing ? 99997 : 99998;
-                // Raise can always be taken. Robbery and resurrection need at least one chamber to
+                    : Loc.T(duelGoing ? "Fire back" : "Drop a chamber");
+                choiceAnswer = bribeGoing ? Game.AcceptBribe : duelGoing ? Game.FireBack : Game.DropChamber;
+                // A bribe can always be taken. A brawl or duel needs at least one chamber to
                 // spend.
-                dropChamber.SetEnabled(raiseGoing || ((robberyGoing || resurrectionGoing) && view.Self.Ammo > 0));
+                dropChamber.SetEnabled(bribeGoing || ((brawlGoing || duelGoing) && view.Self.Ammo > 0));
                 UiKit.SetLabel(answerHint, view.RequestKind == RequestKind.StorePick ? "Click an item in the middle of the table."
                     : view.RequestKind == RequestKind.Discard ? "Click the item you want to drop."
-                    : robberyGoing ? "A chamber you drop is a shot you won't have – a punch costs a life."
-                    : resurrectionGoing ? "Firing back spends your chambers; backing down keeps them."
-                    : raiseGoing ? Loc.F("Take it and you can't shoot, knife, call out or accuse {0} until their next turn. The gold is yours for the peddler.", EventText.Name(view.RequestSource, view))
+                    : brawlGoing ? "A chamber you drop is a shot you won't have – a punch costs a life."
+                    : duelGoing ? "Firing back spends your chambers; backing down keeps them."
+                    : bribeGoing ? Loc.F("Take it and you can't shoot, knife, call out or accuse {0} until their next turn. The gold is yours for the peddler.", EventText.Name(view.RequestSource, view))
                     : "Click a highlighted item (Dodge), or take the hit.");
             }
 
-            string duelVerdict = null;
+            string infoText = null;
             if (duelPending)
             {
-                duelVerdict = null;
+                infoText = null;
             }
             else if (view.Phase == Phase.Responding && !answering)
             {
-                duelVerdict = Loc.F("Waiting for {0} to answer…", EventText.Name(view.Responder, view));
+                infoText = Loc.F("Waiting for {0} to answer…", EventText.Name(view.Responder, view));
             }
             else if (view.IsMyTurn && input.IsAiming)
             {
-                duelVerdict = Loc.T("Choose a target: click an opponent. Right-click cancels.");
+                infoText = Loc.T("Choose a target: click an opponent. Right-click cancels.");
             }
             else if (table.ShowcaseCard != null)
             {
-                duelVerdict = Loc.T(table.ShowcaseCard.Def.Name) + ": " + Loc.T(table.ShowcaseCard.Def.Text);
+                infoText = Loc.T(table.ShowcaseCard.Def.Name) + ": " + Loc.T(table.ShowcaseCard.Def.Text);
             }
             // The info line is hidden while the choose or answer prompt is up, even when a text
             // was picked.
-            UiKit.Show(infoPrompt, duelVerdict != null && !choosing && !answering);
-            if (duelVerdict != null)
+            UiKit.Show(infoPrompt, infoText != null && !choosing && !answering);
+            if (infoText != null)
             {
-                UiKit.SetLabel(infoPrompt, duelVerdict);
+                UiKit.SetLabel(infoPrompt, infoText);
             }
         }
 
@@ -1111,11 +1111,11 @@ namespace QuaviVex.Presentation.UI
                     float y = Mathf.Clamp((1f - vp.y) * height, 235f, height - 300f);
                     // The plate sits below any status block in the top area (the banner and the
                     // prompts), or it would sit on top of those words. Measured once it lays out.
-                    float blockH = plate.Root.layout.height;
-                    float blockHalf = plate.Root.layout.width * 0.5f;
+                    float plateH = plate.Root.layout.height;
+                    float plateHalfW = plate.Root.layout.width * 0.5f;
                     // The plate height is NaN until the plate's first layout, so on its first
                     // frame the plate skips the dodging.
-                    if (!float.IsNaN(blockH))
+                    if (!float.IsNaN(plateH))
                     {
                         foreach (var block in TopBlocks())
                         {
@@ -1124,9 +1124,9 @@ namespace QuaviVex.Presentation.UI
                             // would be under it, y is pushed to at least the block's bottom + 6 +
                             // the plate height. For example, a banner ending at 80 and a 120 px
                             // plate give y ≥ 206.
-                            if (!float.IsNaN(r.height) && x + blockHalf > r.xMin && x - blockHalf < r.xMax)
+                            if (!float.IsNaN(r.height) && x + plateHalfW > r.xMin && x - plateHalfW < r.xMax)
                             {
-                                y = Mathf.Max(y, r.yMax + 6f + blockH);
+                                y = Mathf.Max(y, r.yMax + 6f + plateH);
                             }
                         }
                     }

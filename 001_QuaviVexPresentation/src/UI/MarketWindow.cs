@@ -151,8 +151,8 @@ namespace QuaviVex.Presentation.UI
         {
             var session = controller.Session;
             if (session == null) return;
-            // -5 marks a market purchase; the second argument is the offer's slot.
-            var result = session.PlayCard(-5, index, -1);
+            // Game.MarketUid marks a market purchase; the second argument is the offer's slot.
+            var result = session.PlayCard(Game.MarketUid, index, -1);
             if (!result.Success)
             {
                 // The error stays until the next repaint overwrites the status, and the key is

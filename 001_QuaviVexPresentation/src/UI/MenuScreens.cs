@@ -472,16 +472,16 @@ namespace QuaviVex.Presentation.UI
                 // At least the host is counted as a human, so the seat maths never assumes an
                 // empty table.
                 int humans = Mathf.Max(1, names?.Count ?? 1);
-                int floorSeats = controller.FreeForAll ? 3 : 4;
+                int floorSeats = controller.FreeForAll ? GameConfig.FreeForAllMinPlayers : 4;
                 // Worked example in Roles mode with 2 humans: floor is 4 − 2 = 2 bots, and top is
                 // SeatCount − 2, never below that floor. In free-for-all the floor seat count is
                 // 3, so 2 humans need at least 1 bot.
                 int floor = Mathf.Max(0, floorSeats - humans), top = Mathf.Max(floor, controller.SeatCount - humans);
                 // In Team duel the slider collapses to a single value. With 2 humans, floor and
                 // top are both 4 bots, making 6 seats.
-                if (controller.TeamDuel) floor = top = Mathf.Max(0, 6 - humans);     // 3v3 is the fixed size
+                if (controller.TeamDuel) floor = top = Mathf.Max(0, GameConfig.TeamDuelPlayers - humans);     // 3v3 is the fixed size
                 // The range is reset only when it changes, and the saved preference is clamped
-                // into it. SetValueWithoutNotify keeps that clamp from firing the callback at 176,
+                // into it. SetValueWithoutNotify keeps that clamp from firing the value-changed callback,
                 // so the player's own preferred bot count stays stored even while the current
                 // lobby can't fit it.
                 if (botCount.lowValue != floor || botCount.highValue != top)

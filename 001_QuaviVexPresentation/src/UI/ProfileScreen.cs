@@ -141,7 +141,7 @@ namespace QuaviVex.Presentation.UI
             UiKit.SetLabel(title, titleItem != null && !titleItem.IsNone ? "“" + Loc.T(titleItem.Name, true) + "”" : "");
             UiKit.Show(title, titleItem != null && !titleItem.IsNone);
             UiKit.SetLabel(tierLine, Loc.T(tier.Name, true) + " · " +
-                (p.Level >= 100 ? Loc.F("Level {0} · MAX", p.Level) : Loc.F("Level {0}", p.Level)));
+                (p.Level >= Progression.MaxLevel ? Loc.F("Level {0} · MAX", p.Level) : Loc.F("Level {0}", p.Level)));
             (int into, int span) = Progression.Progress(p.Xp);
             // span 0 means a full bar and total XP only. into 350, span 1000 gives 0.35 and "350 /
             // 1,000 XP to level n+1".

@@ -211,8 +211,8 @@ namespace QuaviVex.Presentation.UI
             RankTier tier = profile.Tier;
             RankIcons.Set(icon, tier);
             UiKit.SetLabel(tierName, tier.Name);
-            // Level 100 is treated as the cap.
-            UiKit.SetLabel(level, profile.Level >= 100
+            // MaxLevel is the cap.
+            UiKit.SetLabel(level, profile.Level >= Progression.MaxLevel
                 ? Loc.F("Level {0} · MAX", profile.Level)
                 : Loc.F("Level {0}", profile.Level));
             var (into, span) = Progression.Progress(profile.Xp);
@@ -268,8 +268,8 @@ namespace QuaviVex.Presentation.UI
             {
                 RankTier tier = tiers[i];
                 // A tier ends one level below the next tier's start (next at 21 → ends at 20). The
-                // last tier ends at 100.
-                int to = i + 1 < tiers.Count ? tiers[i + 1].MinLevel - 1 : 100;
+                // last tier ends at MaxLevel.
+                int to = i + 1 < tiers.Count ? tiers[i + 1].MinLevel - 1 : Progression.MaxLevel;
                 // A tier one level wide reads "Level N" rather than a range.
                 string span = tier.MinLevel == to ? Loc.F("Level {0}", tier.MinLevel) : Loc.F("Levels {0}–{1}", tier.MinLevel, to);
                 long fromXp = Progression.TotalXpFor(tier.MinLevel);
@@ -354,10 +354,9 @@ namespace QuaviVex.Presentation.UI
             lines.Clear();
             foreach (XpLine line in got)
             {
-                XpLine l = line;
                 lines.Add(UiKit.With(UiKit.Box("dc-row"),
-                    UiKit.Text(XpLabel(l.Label), "dc-small", "dc-grow"),
-                    UiKit.Text((l.Xp >= 0 ? "+" : "") + l.Xp + " XP", "dc-small", l.Xp >= 0 ? "dc-xp-plus" : "dc-xp-minus")));
+                    UiKit.Text(XpLabel(line.Label), "dc-small", "dc-grow"),
+                    UiKit.Text((line.Xp >= 0 ? "+" : "") + line.Xp + " XP", "dc-small", line.Xp >= 0 ? "dc-xp-plus" : "dc-xp-minus")));
             }
             int sum = Progression.Sum(got);
             UiKit.SetLabel(total, $"+{sum} XP");

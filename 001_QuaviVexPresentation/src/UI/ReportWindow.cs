@@ -40,11 +40,10 @@ namespace QuaviVex.Presentation.UI
             heading = UiKit.Text("", "dc-report-heading");
             bugTab = UiKit.Button("Bug", () => SetKind(BugReport.Kind.Bug), "dc-button--secondary", "dc-button--small", "dc-tab");
             ideaTab = UiKit.Button("Suggestion", () => SetKind(BugReport.Kind.Suggestion), "dc-button--secondary", "dc-button--small", "dc-tab");
-            // The 10000 limit on description is repeated in the counter text in Changed.
-            title = new TextField { maxLength = 200 };
+            title = new TextField { maxLength = BugReport.TitleMax };
             title.AddToClassList("dc-field");
             title.AddToClassList("dc-report-field");
-            description = new TextField { multiline = true, maxLength = 10000 };
+            description = new TextField { multiline = true, maxLength = BugReport.DescriptionMax };
             description.AddToClassList("dc-field");
             description.AddToClassList("dc-report-field");
             description.AddToClassList("dc-report-description");
@@ -120,7 +119,7 @@ namespace QuaviVex.Presentation.UI
         {
             // Counts the trimmed description and treats null as empty, so "  hi  " shows 2.
             var length = (description.value ?? "").Trim().Length;
-            counter.text = $"{length} / {10000}";
+            counter.text = $"{length} / {BugReport.DescriptionMax}";
             // Validate returns null when the input is acceptable, and otherwise a message that
             // Send shows as status.
             send.SetEnabled(!sending && BugReport.Validate(title.value, description.value) == null);

@@ -95,7 +95,7 @@ namespace QuaviVex.Presentation.UI
                     case GameEventType.ResponseRequested:    // only a draw request aimed at us counts
                         // Several matching requests before the next Refresh collapse into one
                         // pending flag, while requestCount still counts each of them.
-                        if (view != null && e.Target == view.ViewerId && e.Amount == 5)
+                        if (view != null && e.Target == view.ViewerId && e.Amount == (int)RequestKind.Draw)
                         {
                             drawRequested = true;
                             requestCount++;

@@ -54,10 +54,9 @@ namespace QuaviVex.Presentation.UI
                 UiKit.Text("EDITION", "dc-stamp-word"));
 
             // two rings and two stars are painted around the stamp
-            VisualElement panel = stamp;
             // Rings and stars are repainted whenever the stamp's visual content is regenerated, so
             // they follow its size.
-            panel.generateVisualContent += DrawRings;
+            stamp.generateVisualContent += DrawRings;
             UiKit.IgnorePicking(stamp);
             root.Add(stamp);
             Refresh();

@@ -48,10 +48,8 @@ namespace QuaviVex.Presentation.UI
             slots.AddRange(Cosmetics.GlobalSlots);
             foreach (CosmeticSlot item in slots)
             {
-                // Each tab's handler keeps its own slot value.
-                CosmeticSlot captured = item;
                 Button tab = UiKit.Button(Cosmetics.SlotName(item),
-                    () => { slot = captured; Refresh(); }, "dc-button--small", "dc-tab");
+                    () => { slot = item; Refresh(); }, "dc-button--small", "dc-tab");
                 tabButtons.Add(tab);
                 tabs.Add(tab);
             }
@@ -179,7 +177,7 @@ namespace QuaviVex.Presentation.UI
                 // unlocked.
                 bool shown = slots[i] == CosmeticSlot.Revolver || slots[i] == CosmeticSlot.Title || total > 0;
                 UiKit.Show(tabButtons[i], shown);
-                // A hidden selected tab falls back to Body, which is why highlighting runs in a
+                // A hidden selected tab falls back to Outfit, which is why highlighting runs in a
                 // second loop.
                 if (!shown && slots[i] == slot) slot = CosmeticSlot.Outfit;
                 tabButtons[i].text = $"{Loc.T(Cosmetics.SlotName(slots[i]))} {owned}/{total}";
@@ -206,14 +204,14 @@ namespace QuaviVex.Presentation.UI
                 Button row = new Button(() => Pick(item));
                 row.AddToClassList("dc-item");
                 row.Add(UiKit.Text(item.Name, "dc-item-name"));
-                AchievementDef who = item.Achievement != null ? Achievements.Get(item.Achievement) : null;
-                string note = who == null
+                AchievementDef achievement = item.Achievement != null ? Achievements.Get(item.Achievement) : null;
+                string note = achievement == null
                     ? Loc.F("Level {0}", item.Level)
-                    : who.Hidden ? Loc.F("Achievement: {0}", "???") : Loc.F("Achievement: {0}", Loc.T(who.Name));
+                    : achievement.Hidden ? Loc.F("Achievement: {0}", "???") : Loc.F("Achievement: {0}", Loc.T(achievement.Name));
                 row.Add(UiKit.Text(
                     !owns ? note : !fits ? "Not for this character" : item.Id == current ? "✓ Wearing" : "",
                     "dc-item-state"));
-                row.EnableInClassList("dc-item--exclusive", who != null);
+                row.EnableInClassList("dc-item--exclusive", achievement != null);
                 row.EnableInClassList("dc-item--on", item.Id == current);
                 row.EnableInClassList("dc-item--locked", !owns || !fits);
                 // Locked rows stay listed so players see what is left to unlock.
