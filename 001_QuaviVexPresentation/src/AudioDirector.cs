@@ -162,24 +162,24 @@ namespace QuaviVex.Presentation
             sfx.PlayOneShot(clip, volume * SfxVolume);
         }
 
-        AudioClip Gunshot => SoundBank.Pick("gunshot", gunshot);
-        AudioClip Hit => SoundBank.Pick("hit", hit);
+        AudioClip Gunshot => SoundBank.Pick(SoundBank.Gunshot, gunshot);
+        AudioClip Hit => SoundBank.Pick(SoundBank.Hit, hit);
 
         /// <summary>A ricochet; the dedicated clip plays a little quieter.</summary>
         void Ricochet(float volume)
         {
-            bool dedicated = SoundBank.Has("ricochet");
-            Play(SoundBank.Pick("ricochet", ricochet), dedicated ? volume * 0.6f : volume,
+            bool dedicated = SoundBank.Has(SoundBank.Ricochet);
+            Play(SoundBank.Pick(SoundBank.Ricochet, ricochet), dedicated ? volume * 0.6f : volume,
                  dedicated ? 0.04f : 0.05f);
         }
 
         /// <summary>Dynamite going off – a deep thud with a long tail.</summary>
         void Boom()
         {
-            bool dedicated = SoundBank.Has("explosion");
+            bool dedicated = SoundBank.Has(SoundBank.Explosion);
             // With no explosion clip the gunshot is reused, and the wide jitter changes its pitch
             // by up to 30%.
-            Play(SoundBank.Pick("explosion", gunshot), 1f, dedicated ? 0.08f : 0.3f);
+            Play(SoundBank.Pick(SoundBank.Explosion, gunshot), 1f, dedicated ? 0.08f : 0.3f);
         }
 
         /// <summary>A volley of shots, slightly staggered.</summary>
@@ -211,7 +211,7 @@ namespace QuaviVex.Presentation
                     case GameEventType.CardPlayed:
                         bool scenes = ActionDirector.ScenesEnabled;
                         // A Gatling Gun with scenes enabled plays nothing here.
-                        if (e.Card != null && e.Card.Def.Effect == CardEffect.Shot) Play(SoundBank.Pick("load", cardPlace), 0.9f, 0.08f);
+                        if (e.Card != null && e.Card.Def.Effect == CardEffect.Shot) Play(SoundBank.Pick(SoundBank.Load, cardPlace), 0.9f, 0.08f);
                         else if (e.Card != null && e.Card.Def.Effect == CardEffect.Volley)
                         {
                             // Without a scene, one shot for every other living player.
@@ -262,7 +262,7 @@ namespace QuaviVex.Presentation
                         if (e.Actor == me) Bell(0.8f);
                         break;
                     case GameEventType.ResponseRequested:
-                        if (e.Target == me && e.Amount != 5) Bell(0.65f);
+                        if (e.Target == me && e.Amount != (int)RequestKind.Draw) Bell(0.65f);
                         break;
                     case GameEventType.NuggetsChanged:
                         if (e.Actor == me) Play(coins, 0.6f, 0f);

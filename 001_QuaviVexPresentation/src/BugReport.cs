@@ -5,6 +5,7 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.Networking;
 using QuaviVex.Core;
+using QuaviVex.Core.Net;
 
 namespace QuaviVex.Presentation
 {
@@ -114,7 +115,7 @@ namespace QuaviVex.Presentation
                 desc += "\n\n---\n" + context;
             Field(sb, "description", desc);
             sb.Append(',');
-            Field(sb, "version", Single(Application.version + " (protocol 27, "
+            Field(sb, "version", Single(Application.version + " (protocol " + NetCodec.ProtocolVersion + ", "
                                         + (Debug.isDebugBuild ? "dev" : "release") + ")", 100));
             sb.Append(',');
             Field(sb, "os", Single(SystemInfo.operatingSystem, 100));

@@ -202,7 +202,7 @@ namespace QuaviVex.Presentation
             if (src != null)
             {
                 // Made at the origin with its final turn, so the bounds below are measured in the
-                // same frame the pivot uses at 231.
+                // same frame the pivot uses below.
                 GameObject obj = Instantiate(src, Vector3.zero, Quaternion.Euler(euler));
                 foreach (Collider col in obj.GetComponentsInChildren<Collider>(true)) Destroy(col);
                 Renderer[] rs = obj.GetComponentsInChildren<Renderer>();
@@ -223,7 +223,7 @@ namespace QuaviVex.Presentation
                 else if (ext.x <= ext.z)
                 {
                     // A turn about z brings x to the vertical, so the half-height becomes ext.x.
-                    // At 226, a turn about x does the same for z.
+                    // In the next branch, a turn about x does the same for z.
                     flatTilt = Quaternion.Euler(0f, 0f, 90f); flatHalfHeight = ext.x;
                 }
                 else
@@ -446,7 +446,7 @@ namespace QuaviVex.Presentation
             }
 
             Color c = RoleColor(role);
-            // Kind text sits 15% toward black; the frame at 419 sits 25% toward black.
+            // Kind text sits 15% toward black; the frame below sits 25% toward black.
             kindText.color = Color.Lerp(c, Color.black, 0.15f);
 
             if (block == null) block = new MaterialPropertyBlock();

@@ -100,7 +100,7 @@ namespace QuaviVex.Presentation
                     float which = Random.value;
                     // The forward vector is flattened to the horizontal so head or body pitch
                     // doesn't tilt the aside point.
-                    Vector3 glanceSpot = Vector3.ProjectOnPlane(c.transform.forward, Vector3.up).normalized;
+                    Vector3 flatForward = Vector3.ProjectOnPlane(c.transform.forward, Vector3.up).normalized;
                     // Splits: 35% at someone, 25% aside, 20% at the current player, 20% ahead;
                     // with no current player the ahead share rises to 40%.
                     if (which < 0.35f)
@@ -118,7 +118,7 @@ namespace QuaviVex.Presentation
                     else if (which < 0.6f)
                     {
                         // At nothing: a glance aside, staring through the scene.
-                        c.LookAt(c.transform.position + glanceSpot * 0.55f + Vector3.up * 0.75f);
+                        c.LookAt(c.transform.position + flatForward * 0.55f + Vector3.up * 0.75f);
                     }
                     else if (which < 0.8f && currentPlayer >= 0)
                     {

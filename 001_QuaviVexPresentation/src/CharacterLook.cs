@@ -133,10 +133,10 @@ namespace QuaviVex.Presentation
             hatOff = false;
 
             // One material for the body and everything mounted on it.
-            CosmeticItem fxItem = shown[CosmeticSlot.Outfit];
+            CosmeticItem outfitItem = shown[CosmeticSlot.Outfit];
             // ?? binds tighter than ?:, so a missing palette falls back to the original material
             // only on the catalogue branch.
-            Material outfit = fxItem.IsOwn ? originalMaterial : lib.PaletteFor(fxItem.Asset) ?? originalMaterial;
+            Material outfit = outfitItem.IsOwn ? originalMaterial : lib.PaletteFor(outfitItem.Asset) ?? originalMaterial;
             body.sharedMaterial = outfit;
             foreach (var own in ownAttachments)
                 foreach (MeshRenderer r in own.root.GetComponentsInChildren<MeshRenderer>(true))
@@ -303,16 +303,16 @@ namespace QuaviVex.Presentation
                     parent = hips;
                     Transform thigh = FindBone("UpperLeg_L");
                     if (parent == null || thigh == null) return;
-                    Vector3 out3 = thigh.position - hips.position;
+                    Vector3 outward = thigh.position - hips.position;
                     // The outward vector is flattened, so a tilted pelvis does not tilt the belt
                     // piece.
-                    out3.y = 0;
+                    outward.y = 0;
                     Vector3 fwd = Vector3.ProjectOnPlane(transform.forward, Vector3.up).normalized;
-                    pos = hips.position + out3.normalized * (0.16f * Scale) + Vector3.up * (0.04f * Scale);
+                    pos = hips.position + outward.normalized * (0.16f * Scale) + Vector3.up * (0.04f * Scale);
                     // Upright, facing along the hip toward the figure's front.
                     rot = Quaternion.LookRotation(
-                        Vector3.Cross(out3.normalized, Vector3.up) * Mathf.Sign(
-                            Vector3.Dot(Vector3.Cross(out3.normalized, Vector3.up), fwd) + 0.0001f),
+                        Vector3.Cross(outward.normalized, Vector3.up) * Mathf.Sign(
+                            Vector3.Dot(Vector3.Cross(outward.normalized, Vector3.up), fwd) + 0.0001f),
                         Vector3.up);
                     break;
                 }
@@ -547,7 +547,7 @@ namespace QuaviVex.Presentation
             rad /= sorted.Count;
             // With a mean radius of 0.1, the peak sits 0.042 above the rim centre and the wall
             // ring 0.030 above the rim, 45% of the way in.
-            Vector3 ss = ctr + Vector3.up * rad * 0.42f;
+            Vector3 peak = ctr + Vector3.up * rad * 0.42f;
 
             // The new vertices take the UVs of the rim vertex whose UV is
             // shared by the most rim vertices.
@@ -574,7 +574,7 @@ namespace QuaviVex.Presentation
             // Every triangle gets three new vertices of its own, so each face carries its own flat
             // normal. Tangents and the second UV set are only extended when the mesh has them,
             // which keeps their lengths equal to the vertex count.
-            void Ti(Vector3 p, BoneWeight w, Vector3 n)
+            void AddVertex(Vector3 p, BoneWeight w, Vector3 n)
             {
                 newTris.Add(pos.Count);
                 pos.Add(p); nrm.Add(n);
@@ -595,9 +595,9 @@ namespace QuaviVex.Presentation
                 // All three triangles for this rim edge take the bone weights of its first rim
                 // vertex, so the cap deforms with the head.
                 BoneWeight w = weights[sorted[i]];
-                Tj(src[sorted[i]], src[sorted[n]], wall[n], w);
-                Tj(src[sorted[i]], wall[n], wall[i], w);
-                Tj(wall[i], wall[n], ss, w);
+                AddTriangle(src[sorted[i]], src[sorted[n]], wall[n], w);
+                AddTriangle(src[sorted[i]], wall[n], wall[i], w);
+                AddTriangle(wall[i], wall[n], peak, w);
             }
             // Past 65535 vertices the mesh needs 32-bit indices.
             if (pos.Count > 65535) mesh.indexFormat = IndexFormat.UInt32;
@@ -611,16 +611,16 @@ namespace QuaviVex.Presentation
             mesh.RecalculateBounds();
             return true;
 
-            void Tj(Vector3 a, Vector3 b, Vector3 c, BoneWeight w)
+            void AddTriangle(Vector3 a, Vector3 b, Vector3 c, BoneWeight w)
             {
                 Vector3 n = Vector3.Cross(b - a, c - a);
                 // The winding is swapped so the face normal always points upward, and the stored
                 // normal agrees with the vertex order.
                 if (n.y < 0f) { Vector3 t = c; c = b; b = t; n = -n; }
                 n.Normalize();
-                Ti(a, w, n);
-                Ti(b, w, n);
-                Ti(c, w, n);
+                AddVertex(a, w, n);
+                AddVertex(b, w, n);
+                AddVertex(c, w, n);
             }
         }
 

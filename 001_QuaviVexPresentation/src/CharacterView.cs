@@ -461,13 +461,13 @@ namespace QuaviVex.Presentation
 
             for (int i = 0; i < fingers.Count; i++)
             {
-                var (bone, rest, shut) = fingers[i];
+                var (bone, rest, relaxed) = fingers[i];
                 float weight = relax;
                 if (habitShown == Habit.Drum && i < rightFingers)
                     weight *= 1f - 0.75f * habit * Mathf.Max(0f, Mathf.Sin(time * 15f - i * 1.3f));
                 if (i < rightFingers)
                     weight *= 1f - Mathf.Clamp01(RightGrip);
-                bone.localRotation = Quaternion.Slerp(rest, shut, weight);
+                bone.localRotation = Quaternion.Slerp(rest, relaxed, weight);
             }
 
             // Tied up, every so often a short struggle against the rope.
@@ -746,7 +746,7 @@ namespace QuaviVex.Presentation
         Transform armUpperL, armLowerL, armHandL;
         Quaternion upperRestL, lowerRestL, handRestL;
         int rightFingers;
-        readonly List<(Transform t, Quaternion rest, Quaternion shut)> fingers = new List<(Transform, Quaternion, Quaternion)>();
+        readonly List<(Transform t, Quaternion rest, Quaternion relaxed)> fingers = new List<(Transform, Quaternion, Quaternion)>();
         Transform indexR, thumbR, indexL, thumbL;
 
         // small choreography: a cheap bank of things to do with the hands (a chin-rest,

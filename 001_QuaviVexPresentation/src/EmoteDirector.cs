@@ -444,31 +444,30 @@ namespace QuaviVex.Presentation
                             greeted = true;
                             // Greeted is set even if Maybe stays silent, so a game gets at most
                             // one greeting attempt.
-                            Maybe(RandomBot(), 0, 0.9f);
+                            Maybe(RandomBot(), Hello, 0.9f);
                         }
                         break;
 
                     case GameEventType.CardPlayed:
-                        // The literal ids index Phrases: 3 is Cheers, 2 Missed, 9 Cheat, 8 NoWay.
-                        if (ev.Card?.Def.Effect == CardEffect.Duel) Maybe(ev.Actor, 3, 0.35f);
-                        else if (ev.Card?.Def.Effect == CardEffect.Saloon) Maybe(RandomBot(), 3, 0.7f);
+                        if (ev.Card?.Def.Effect == CardEffect.Duel) Maybe(ev.Actor, Cheers, 0.35f);
+                        else if (ev.Card?.Def.Effect == CardEffect.Saloon) Maybe(RandomBot(), Cheers, 0.7f);
                         break;
 
                     case GameEventType.DynamitePassed:
-                        Maybe(ev.Actor, 3, 0.5f);
+                        Maybe(ev.Actor, Cheers, 0.5f);
                         break;
 
                     case GameEventType.Responded:
-                        if (ev.Card?.Def.Effect == CardEffect.Dodge) Maybe(ev.Actor, 2, 0.3f);
+                        if (ev.Card?.Def.Effect == CardEffect.Dodge) Maybe(ev.Actor, Missed, 0.3f);
                         break;
 
                     case GameEventType.Accused:
-                        if (ev.Flag) Maybe(ev.Actor, 9, 0.8f);       // "You cheating snake!"
-                        else Maybe(ev.Target, 8, 0.6f);              // "Oh, come on!"
+                        if (ev.Flag) Maybe(ev.Actor, Cheat, 0.8f);       // "You cheating snake!"
+                        else Maybe(ev.Target, NoWay, 0.6f);              // "Oh, come on!"
                         break;
 
                     case GameEventType.CardFlipped:
-                        if (ev.Text == "barrel" && ev.Flag) Maybe(ev.Actor, 2, 0.3f);
+                        if (ev.Text == "barrel" && ev.Flag) Maybe(ev.Actor, Missed, 0.3f);
                         break;
 
                     case GameEventType.Damaged:
@@ -476,14 +475,14 @@ namespace QuaviVex.Presentation
                         // from another bot. Each then has its own chance, e.g. NoWay overall 0.2 ×
                         // 0.35 = 7%.
                         float r = UnityEngine.Random.value;
-                        if (r < 0.25f) Maybe(ev.Target, 4, 0.35f);
-                        else if (r < 0.45f) Maybe(ev.Target, 8, 0.35f);          // "Oh, come on!"
+                        if (r < 0.25f) Maybe(ev.Target, Remember, 0.35f);
+                        else if (r < 0.45f) Maybe(ev.Target, NoWay, 0.35f);          // "Oh, come on!"
                         else if (r < 0.6f) Maybe(ev.Target, MyTurn, 0.35f);      // "Wait till my turn…"
-                        else Maybe(RandomBot(ev.Target), 1, 0.2f);
+                        else Maybe(RandomBot(ev.Target), NiceShot, 0.2f);
                         break;
 
                     case GameEventType.CardStolen:
-                        Maybe(ev.Target, 9, 0.3f);  // "You cheating snake"
+                        Maybe(ev.Target, Cheat, 0.3f);  // "You cheating snake"
                         break;
 
                     case GameEventType.PlayerEliminated:
@@ -491,7 +490,7 @@ namespace QuaviVex.Presentation
                         // negative.
                         int shooter = ev.Target >= 0 ? ev.Target : ev.Actor;
                         if (UnityEngine.Random.value < 0.5f) Maybe(shooter, SeeYou, 0.6f);
-                        else Maybe(RandomBot(), 6, 0.35f);                  // "Hmm…"
+                        else Maybe(RandomBot(), Hmm, 0.35f);                  // "Hmm…"
                         if (shooter != view.ViewerId)
                             MaybeGhost(RandomDeadBot(shooter),
                                 UnityEngine.Random.value < 0.5f ? 1 /* Told you so */ : 9 /* See you down here */, 0.5f);
@@ -507,7 +506,7 @@ namespace QuaviVex.Presentation
                                 {
                                     // SayLater skips Maybe's cooldowns, but its IsBot check keeps
                                     // a dead winner silent.
-                                    StartCoroutine(SayLater(winner, 7, 1.2f));  // "Good game."
+                                    StartCoroutine(SayLater(winner, GoodGame, 1.2f));  // "Good game."
                                     // Only the first eligible winner speaks.
                                     break;
                                 }
@@ -533,7 +532,7 @@ namespace QuaviVex.Presentation
             // Set before the attempt, so a hurry-up lost to a cooldown is not retried this turn.
             // Example: a turn starting at 100 s is hurried once, at 130 s.
             hurried = true;
-            Maybe(RandomBot(), 5, 1f);   // "Hurry it up!"
+            Maybe(RandomBot(), Hurry, 1f);   // "Hurry it up!"
         }
     }
 }

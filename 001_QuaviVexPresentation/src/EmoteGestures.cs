@@ -17,19 +17,19 @@ namespace QuaviVex.Presentation
             // Any index not listed here, including negative ones, falls through to Nod.
             switch (phrase)
             {
-                case 0: case 7: case 11:
+                case EmoteDirector.Hello: case EmoteDirector.GoodGame: case EmoteDirector.SeeYou:
                     return Kind.TipHat;
-                case 3:
+                case EmoteDirector.Cheers:
                     return Kind.Toast;
-                case 2: case 8:
+                case EmoteDirector.Missed: case EmoteDirector.NoWay:
                     return Kind.Shrug;
-                case 4: case 10:
+                case EmoteDirector.Remember: case EmoteDirector.MyTurn:
                     return Kind.TapHolster;
-                case 5:
+                case EmoteDirector.Hurry:
                     return Kind.Drum;
-                case 6:
+                case EmoteDirector.Hmm:
                     return Kind.Ponder;
-                case 9:
+                case EmoteDirector.Cheat:
                     return Kind.Jab;
                 default:
                     return Kind.Nod;

@@ -185,7 +185,7 @@ namespace QuaviVex.Presentation
                return !e.Flag
                   ? Say(e, view, "You call {1} a cheat… but their sleeves are clean. That'll cost you a life.", "{0} calls you a cheat… but your sleeves are clean. That'll cost {0} a life.", "{0} calls {1} a cheat… but their sleeves are clean. That'll cost {0} a life.")
                   : Say(e, view, "You call {1} a cheat – and pull {2} out of their sleeve!", "{0} calls you a cheat – and pulls {2} out of your sleeve!", "{0} calls {1} a cheat – and pulls {2} out of their sleeve!", Item(e.Card));
-            // The guarded case must come before the plain ArmorBuckle case, which takes every
+            // The guarded case must come before the plain CoverHit case, which takes every
             // amount above zero as the hits left before the cover breaks.
             case GameEventType.CoverHit when e.Amount <= 0:
                return Say(e, view, "Your Iron Cover takes the bullet and buckles.", null, "{0}'s Iron Cover takes the bullet and buckles.");

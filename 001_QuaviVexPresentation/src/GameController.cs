@@ -47,7 +47,7 @@ namespace QuaviVex.Presentation
         /// Used only for the player-count bounds below; each deal builds its own config in
         /// NewConfig.
         /// </summary>
-        private static readonly GameConfig Rules = new GameConfig();
+        private static readonly GameConfig DefaultConfig = new GameConfig();
 
         private IGameSession session;
 
@@ -106,14 +106,14 @@ namespace QuaviVex.Presentation
         /// <summary>Opponents dealt in when you play.</summary>
         public int MaxOpponents => TeamDuel
             ? 5
-            : Mathf.Min(SeatCount, Rules.MaxPlayers) - 1;
+            : Mathf.Min(SeatCount, DefaultConfig.MaxPlayers) - 1;
 
         /// <summary>
         /// Team duel pins min and max to 5. Free-for-all allows three players, so two opponents.
         /// </summary>
         public int MinOpponents => TeamDuel
             ? 5
-            : (FreeForAll ? 3 : Rules.MinPlayers) - 1;
+            : (FreeForAll ? GameConfig.FreeForAllMinPlayers : DefaultConfig.MinPlayers) - 1;
 
         /// <summary>Test-only: pins the variant for scripted runs.</summary>
         public static string ModeOverride;

@@ -94,11 +94,11 @@ namespace QuaviVex.Presentation
             {
                 Debug.Log($"[QuaviVex] Hosting through Unity Relay as {name}");
                 controller.HostWithCode(name);
-                if (int.TryParse(Arg(args, "-dcStartWith"), out int triggered))
+                if (int.TryParse(Arg(args, "-dcStartWith"), out int humans))
                 {
                     // The total at the table, including bots, defaults to 5.
                     int target = int.TryParse(Arg(args, "-dcPlayers"), out int p) ? p : 5;
-                    StartCoroutine(StartWhenSeated(triggered, target));
+                    StartCoroutine(StartWhenSeated(humans, target));
                 }
             }
             else if (joinCode != null)
@@ -112,10 +112,10 @@ namespace QuaviVex.Presentation
                 controller.StartHosting(name, port);
 
                 // Testing only: start when enough humans have joined.
-                if (int.TryParse(Arg(args, "-dcStartWith"), out int triggered))
+                if (int.TryParse(Arg(args, "-dcStartWith"), out int humans))
                 {
                     int target = int.TryParse(Arg(args, "-dcPlayers"), out int p) ? p : 5;
-                    StartCoroutine(StartWhenSeated(triggered, target));
+                    StartCoroutine(StartWhenSeated(humans, target));
                 }
             }
             else if (Has(args, "-dcOffline"))
@@ -172,8 +172,8 @@ namespace QuaviVex.Presentation
             }
 
             yield return new WaitForSeconds(1.0f);
-            EmoteDirector table = Object.FindAnyObjectByType<EmoteDirector>();
-            bool sent = table != null && table.SayLocal(0);
+            EmoteDirector emotes = Object.FindAnyObjectByType<EmoteDirector>();
+            bool sent = emotes != null && emotes.SayLocal(EmoteDirector.Hello);
             Debug.Log($"[QuaviVex] Hello emote sent: {sent}");
         }
 

@@ -13,10 +13,10 @@ namespace QuaviVex.Presentation
     /// <summary>Rank, history, and unlocks — rebuilt from local facts on every match.</summary>
     public sealed class PlayerProfile
     {
+        const string FileName  = "profile.dat";
         /// <summary>
         /// Save copies the current file here before each overwrite.
         /// </summary>
-        const string FileName  = "profile.dat";
         const string BackupName = "profile.bak";
 
         /// <summary>
@@ -275,7 +275,7 @@ namespace QuaviVex.Presentation
                 // Characters that are no longer in the catalogue are not counted.
                 case "chars_played": return data.characters.FindAll(t => t.games > 0 && CharacterCatalog.ById(t.id) != null).Count;
                 case "chars_won":    return data.characters.FindAll(t => t.wins  > 0 && CharacterCatalog.ById(t.id) != null).Count;
-                // Outlaw wins and ids that don't parse as a Role are excluded.
+                // Gunslinger wins and ids that don't parse as a Role are excluded.
                 case "roles_won":    return data.roles.FindAll(t => t.wins > 0 && Enum.TryParse(t.id, out Role r) && r != Role.Gunslinger).Count;
 
                 case "weapons":      return SeenCount("weapon:");         // distinct guns met, not 12 × times drawn
@@ -411,21 +411,21 @@ namespace QuaviVex.Presentation
             // A null Role gives a null id, which Count skips.
             Count(data.roles, m.Role?.ToString(), m.Won);
 
-            var achievers = new List<AchievementDef>();
+            var earnedAchievements = new List<AchievementDef>();
             if (m.Achievements != null)
-                achievers.AddRange(m.Achievements.Select(Achievements.Get).Where(a => a?.Xp > 0));
+                earnedAchievements.AddRange(m.Achievements.Select(Achievements.Get).Where(a => a?.Xp > 0));
             // These do add their XP to data.xp through Unlock, after the match XP, so the level
             // after includes both.
-            achievers.AddRange(UnlockReached(quiet: false).Where(a => a.Xp > 0));
+            earnedAchievements.AddRange(UnlockReached(quiet: false).Where(a => a.Xp > 0));
 
             // Up to three achievements are listed one by one; more are summarized in a single line.
-            if (achievers.Count <= 3)
-                foreach (var a in achievers) lines.Add(new XpLine(Loc.F("Achievement: {0}", Loc.T(a.Name, true)), a.Xp));
+            if (earnedAchievements.Count <= 3)
+                foreach (var a in earnedAchievements) lines.Add(new XpLine(Loc.F("Achievement: {0}", Loc.T(a.Name, true)), a.Xp));
             else
             {
                 // For example, five achievements of 50 XP each become one line of 250.
-                int sum = 0; foreach (var a in achievers) sum += a.Xp;
-                lines.Add(new XpLine($"Achievements ({achievers.Count})", sum));
+                int sum = 0; foreach (var a in earnedAchievements) sum += a.Xp;
+                lines.Add(new XpLine($"Achievements ({earnedAchievements.Count})", sum));
             }
 
             Save();

@@ -131,10 +131,10 @@ namespace QuaviVex.Presentation
         private Vector3 GunPoint()
         {
             // Used when the model has no CharacterView to report a shoulder.
-            var to = body != null ? body.ShoulderPosition : Seat + Vector3.up * 0.95f + Right * 0.18f;
+            var shoulder = body != null ? body.ShoulderPosition : Seat + Vector3.up * 0.95f + Right * 0.18f;
             // These offsets match the arm target Live sets, so the wardrobe camera frames where
             // the hand ends up.
-            return to + Forward * 0.34f - Vector3.up * 0.30f - Right * 0.04f;
+            return shoulder + Forward * 0.34f - Vector3.up * 0.30f - Right * 0.04f;
         }
 
         /// <param name="characterId">Who the figure is. Changing it swaps the model; re-applying the
@@ -190,10 +190,10 @@ namespace QuaviVex.Presentation
         public void ShowRevolver(string finishKey)
         {
             // Showing or stowing the weapon changes which shot the wardrobe frames.
-            bool composed = (finishKey == null) != (revolverFinish == null);
+            bool revolverShownChanges = (finishKey == null) != (revolverFinish == null);
             // Frame reads revolverFinish, so it must be set before reframing.
             revolverFinish = finishKey;
-            if (composed && CurrentShot != Shot.None) Frame();
+            if (revolverShownChanges && CurrentShot != Shot.None) Frame();
 
             if (finishKey == null)
             {

@@ -50,14 +50,14 @@ namespace QuaviVex.Presentation
             // retried.
             shownCharacter = characterId;
             var t = figure.transform;
-            var look = Instantiate(prefab, t.parent);
-            look.name = prefab.name;
-            look.transform.SetLocalPositionAndRotation(t.localPosition, t.localRotation);
-            look.transform.localScale = t.localScale;
+            var replacement = Instantiate(prefab, t.parent);
+            replacement.name = prefab.name;
+            replacement.transform.SetLocalPositionAndRotation(t.localPosition, t.localRotation);
+            replacement.transform.localScale = t.localScale;
             // The new figure inherits the occupied state that SetOccupied applied to the old one.
-            look.SetActive(occupied);
+            replacement.SetActive(occupied);
             Destroy(figure);
-            figure = look;
+            figure = replacement;
         }
 
         /// Dress this seat in a player's own look for the shown character.

@@ -50,16 +50,16 @@ namespace QuaviVex.Presentation
         public System.Func<Vector2, int> PlateUnderPointer { get; set; }
 
         /// <summary>Fire mode: the revolver is drawn and the next click on a player shoots them.</summary>
-        public bool IsFiring => table.SelectedUid == -2;
+        public bool IsFiring => table.SelectedUid == Game.FireUid;
 
         /// <summary>
         /// Accuse mode, set by ToggleAccuse and cleared by UpdateMarkers when accusing is no longer
         /// allowed.
         /// </summary>
-        public bool IsAccusing => table.SelectedUid == -3;
+        public bool IsAccusing => table.SelectedUid == Game.AccuseUid;
 
         /// <summary>Cut loose — shoot somebody's ropes off, at the cost of a chamber.</summary>
-        public bool IsCuttingLoose => table.SelectedUid == -4;
+        public bool IsCuttingLoose => table.SelectedUid == Game.CutLooseUid;
 
         public bool Enabled { get; set; } = true;
 
@@ -260,10 +260,10 @@ namespace QuaviVex.Presentation
                 table.SelectedUid = -1;
                 return;
             }
-            // A Barrel request is answered by clicking a store card.
+            // A store-pick request is answered by clicking a store card.
             if (view.MustRespond && view.RequestKind == RequestKind.StorePick && table.IsStoreCard(over))
             {
-                // A Barrel request is answered by clicking a store card; ClickHandCard
+                // A store-pick request is answered by clicking a store card; ClickHandCard
                 // deliberately ignores hand clicks for it.
                 Report(Session.Respond(over.Card.Uid));
                 return;
@@ -371,9 +371,9 @@ namespace QuaviVex.Presentation
             viewCamera.transform.localPosition = Vector3.Lerp(menuPosition, restPosition, blend) + Vector3.up * (Mathf.Sin(blend * Mathf.PI) * 0.7f);
             // The lift added just above is sin(blend·π)·0.7: 0 at both ends and 0.7 at blend 0.5.
             var rot = Quaternion.Slerp(menuRot, tableLook, blend);
-            var toward = table.View;
+            var view = table.View;
             // ViewerId is bounds-checked because the view can name no player or a stale one.
-            bool groggy = toward != null && toward.ViewerId >= 0 && toward.ViewerId < toward.Players.Count && toward.Players[toward.ViewerId].Drunk;
+            bool groggy = view != null && view.ViewerId >= 0 && view.ViewerId < view.Players.Count && view.Players[view.ViewerId].Drunk;
             if (!groggy)
             {
                 swaySince = -1;
@@ -382,11 +382,11 @@ namespace QuaviVex.Presentation
             {
                 // Remembers the turn drunkenness was first seen, so the sway can run out even
                 // while Drunk stays set.
-                swaySince = toward.Turn;
+                swaySince = view.Turn;
             }
             // Sways only once the camera has fully arrived, and for max(2, living players) turns
             // from the first drunk turn. With 5 alive that is 5 turns.
-            bool sway = groggy && blend > 0.99f && toward.Turn - swaySince < Mathf.Max(2, Rules.AliveCount(toward.Players));
+            bool sway = groggy && blend > 0.99f && view.Turn - swaySince < Mathf.Max(2, Rules.AliveCount(view.Players));
             // Fades in or out at 0.5 per second, so a full sway takes 2 s to build or settle.
             swayAmount = Mathf.MoveTowards(swayAmount, sway ? 1f : 0f, Time.unscaledDeltaTime * 0.5f);
 
@@ -515,11 +515,11 @@ namespace QuaviVex.Presentation
 
         private void ClickHandCard(CardInstance card, PlayerView view)
         {
-            // While a request is open, a hand click never plays a card. Barrel and DrawPick
+            // While a request is open, a hand click never plays a card. Store-pick and DrawPick
             // requests swallow it without an answer.
             if (view.MustRespond)
             {
-                // Barrel requests are answered from the store row (see Update), draw picks
+                // Store-pick requests are answered from the store row (see Update), draw picks
                 // elsewhere; any other request takes the clicked hand card.
                 if (view.RequestKind != RequestKind.StorePick && view.RequestKind != RequestKind.Draw)
                 {
@@ -533,7 +533,7 @@ namespace QuaviVex.Presentation
                 table.SelectedUid = -1;
                 // Sleeve mode and the selection are cleared before the call, so a refused request
                 // does not leave sleeve mode on.
-                var result = Session.PlayCard(card.Uid, -9, -1);
+                var result = Session.PlayCard(card.Uid, Game.SleeveTarget, -1);
                 Report(result);
                 if (result.Success)
                 {
@@ -700,13 +700,13 @@ namespace QuaviVex.Presentation
         {
             // Each mode is re-checked every frame and dropped as soon as its conditions fail. This
             // happens, for example, when the turn passes or a request opens.
-            bool firing = table.SelectedUid == -2;
+            bool firing = table.SelectedUid == Game.FireUid;
             if (firing && (!view.IsMyTurn || view.MustRespond || !Rules.CanFire(view.Self, view.Self.ShotsThisTurn, view.Config)))
             {
                 table.SelectedUid = -1;
                 firing = false;
             }
-            bool accusing = table.SelectedUid == -3;
+            bool accusing = table.SelectedUid == Game.AccuseUid;
             if (accusing && (!CanCheatNow(view) || view.OwnAccusedThisTurn))
             {
                 table.SelectedUid = -1;
@@ -716,7 +716,7 @@ namespace QuaviVex.Presentation
             {
                 IsSleeving = false;
             }
-            bool cuttingLoose = table.SelectedUid == -4;
+            bool cuttingLoose = table.SelectedUid == Game.CutLooseUid;
             if (cuttingLoose && (!view.IsMyTurn || view.Self.Ammo < view.Config.CutLooseCost))
             {
                 table.SelectedUid = -1;
@@ -752,7 +752,7 @@ namespace QuaviVex.Presentation
             {
                 return;
             }
-            if (table.SelectedUid == -2)
+            if (table.SelectedUid == Game.FireUid)
             {
                 table.SelectedUid = -1;
                 LastMessage = null;
@@ -776,7 +776,7 @@ namespace QuaviVex.Presentation
                 return;
             }
             IsSleeving = false;
-            table.SelectedUid = -2;
+            table.SelectedUid = Game.FireUid;
             LastMessage = "Revolver drawn: click an opponent.";
         }
 
@@ -791,7 +791,7 @@ namespace QuaviVex.Presentation
             {
                 return;
             }
-            if (table.SelectedUid == -3)
+            if (table.SelectedUid == Game.AccuseUid)
             {
                 table.SelectedUid = -1;
                 LastMessage = null;
@@ -808,7 +808,7 @@ namespace QuaviVex.Presentation
                 return;
             }
             IsSleeving = false;
-            table.SelectedUid = -3;
+            table.SelectedUid = Game.AccuseUid;
             LastMessage = "Who's cheating? Click an opponent. Right – they lose a life. Wrong – you do.";
         }
 
@@ -823,7 +823,7 @@ namespace QuaviVex.Presentation
             {
                 return;
             }
-            if (table.SelectedUid == -4)
+            if (table.SelectedUid == Game.CutLooseUid)
             {
                 table.SelectedUid = -1;
                 LastMessage = null;
@@ -865,7 +865,7 @@ namespace QuaviVex.Presentation
                 return;
             }
             IsSleeving = false;
-            table.SelectedUid = -4;
+            table.SelectedUid = Game.CutLooseUid;
             LastMessage = "Click a hogtied player to shoot their ropes off (1 chamber). Everyone will see whose side you're on.";
         }
 
@@ -945,7 +945,7 @@ namespace QuaviVex.Presentation
         public static float DefaultLookSensitivity => DefaultSensitivity;
 
         [Header("Looking around")]
-        [SerializeField] private float lookSensitivity = 0.12f;
+        [SerializeField] private float lookSensitivity = DefaultSensitivity;
         [SerializeField] private float maxYaw = 75f;
         [SerializeField] private float maxPitch = 30f;
 
@@ -996,7 +996,7 @@ namespace QuaviVex.Presentation
 
         /// <summary>The turn at which the local player was first seen drunk, or -1.</summary>
         private int swaySince = -1;
-        private float focusLength = 2.2f;
+        private float focusLength = FocusDuration;
 
         /// <summary>How strongly the camera is currently turned toward the focus point.</summary>
         private float focusAim;

@@ -69,7 +69,7 @@ namespace QuaviVex.Presentation
     [SerializeField, Tooltip("World width of a hand miniature at hand scale (hotbar slots shrink the items to fit).")]
     private float handItemWidth = 0.075f;
 
-    [Header("E3 table tokens: life candles and your cartridge belt")]
+    [Header("Table tokens: life candles and your cartridge belt")]
     [SerializeField] private float candleDistance = 1.0f;
     [SerializeField] private float candleSide = 0.32f;
     [SerializeField] private float localCandleDistance = 0.8f;
@@ -123,7 +123,7 @@ namespace QuaviVex.Presentation
     public Pose DeckPose(int index)
     {
       // Seeded 0.06 below the felt, the same as HoleDepth.
-      return new Pose(OnTable(discardPosition, -0.06f), FaceDown); // the pile proper is the 3D model; this pose only seeds the flip-in
+      return new Pose(OnTable(discardPosition, -HoleDepth), FaceDown); // the pile proper is the 3D model; this pose only seeds the flip-in
     }
 
     public const float HoleRadius = 0.1f;

@@ -89,15 +89,15 @@ namespace QuaviVex.Presentation
         int player = view == null ? -1 : layout.PlayerAtSeat(seat, table.LocalId, table.PlayerCount);
         float want = 0f;
         Color tint = playerLightColor;
-        bool player_light = false;
+        bool hasCone = false;
         // The viewer and dead players never get a cone; the count check guards the Players index.
         if (player >= 0 && player != view.ViewerId && player < view.Players.Count && view.Players[player].IsAlive)
         {
-          if (UnderAttack(view, player)) { want = targetLightIntensity; tint = targetLightColor; player_light = true; }
-          else if (IsActing(view, player)) { want = playerLightIntensity; player_light = true; }
+          if (UnderAttack(view, player)) { want = targetLightIntensity; tint = targetLightColor; hasCone = true; }
+          else if (IsActing(view, player)) { want = playerLightIntensity; hasCone = true; }
         }
         // Seated players without a light of their own recede while a play is on.
-        Shade(layout, seat, play && player >= 0 && !player_light ? bystanderShade : 1f);
+        Shade(layout, seat, play && player >= 0 && !hasCone ? bystanderShade : 1f);
 
         // Every cone fades instead of switching, so nobody's light pops.
         levels[seat] = Mathf.MoveTowards(levels[seat], want, Time.unscaledDeltaTime * fadeSpeed * Mathf.Max(playerLightIntensity, targetLightIntensity));
@@ -113,11 +113,11 @@ namespace QuaviVex.Presentation
         Vector3 stand = layout.Seat(seat).position;
         Vector3 target = stand + Vector3.up * aimHeight;
         Camera eye = Camera.main;
-        Vector3 from_eye = (eye != null ? eye.transform.position : layout.transform.position) - stand;
-        from_eye.y = 0f;
+        Vector3 toEye = (eye != null ? eye.transform.position : layout.transform.position) - stand;
+        toEye.y = 0f;
         // Ends up height above the seat, pushed 0.6 toward the eye on the flat; with the eye
         // straight above there is no push.
-        light.transform.position = target + Vector3.up * (height - aimHeight) + from_eye.normalized * 0.6f;
+        light.transform.position = target + Vector3.up * (height - aimHeight) + toEye.normalized * 0.6f;
         light.transform.rotation = Quaternion.LookRotation(target - light.transform.position);
       }
     }

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace QuaviVex.Presentation
 {
   /// <summary>
-  /// E3's two tokens. Every player's life is a candle on the table at that player's side, and your own cartridge
+  /// The two table tokens. Every player's life is a candle on the table at that player's side, and your own cartridge
   /// belt lies on your side of the felt.
   /// </summary>
   public sealed class TableTokens : MonoBehaviour

@@ -165,12 +165,13 @@ namespace QuaviVex.Presentation
                 case GameEventType.CardPlayed:
                 case GameEventType.BeerSaved: {
                     CardView v = TakePlayed(e.Actor, e.Card);
-                    const float shuffleScale = 0.3f;
-                    // A local Swindle with a token target flies to the deck and is destroyed
-                    // instead of being showcased. The break also leaves showcaseSlot unchanged.
-                    if (e.Type == GameEventType.CardPlayed && e.Actor == localId && e.Card != null && e.Card.Def.Effect == CardEffect.Shot && Tokens() != null && Tokens().TryLoadTarget(out Vector3 deck))
+                    const float flyScale = 0.3f;
+                    // A local Bullets card with a free belt slot flies into the cartridge belt and
+                    // is destroyed instead of being showcased. The break also leaves showcaseSlot
+                    // unchanged.
+                    if (e.Type == GameEventType.CardPlayed && e.Actor == localId && e.Card != null && e.Card.Def.Effect == CardEffect.Shot && Tokens() != null && Tokens().TryLoadTarget(out Vector3 beltSlot))
                     {
-                        v.FlyAndDestroy(new Pose(deck, v.transform.rotation), layout.HandScale * shuffleScale);
+                        v.FlyAndDestroy(new Pose(beltSlot, v.transform.rotation), layout.HandScale * flyScale);
                         break;
                     }
                     Show(v, ref showcase, ref showcaseUntil, showcaseDuration);
@@ -275,7 +276,7 @@ namespace QuaviVex.Presentation
                 present.Add(c.Uid);
                 if (!byUid.ContainsKey(c.Uid)) byUid[c.Uid] = SpawnAtDeck(c);
             }
-            // Rebuilt from the view, so owners set by PlayToTable events are replaced by the
+            // Rebuilt from the view, so owners set by CardEquipped events are replaced by the
             // authoritative ones.
             equipmentOwner.Clear();
             foreach (var p in view.Players)
@@ -337,7 +338,7 @@ namespace QuaviVex.Presentation
         {
             // Index 0 is the bottom of the pile, so older cards sink first until only the top
             // remains.
-            while (discardViews.Count > 1)
+            while (discardViews.Count > KeptOnTable)
             {
                 SinkIntoHole(discardViews[0]);
                 discardViews.RemoveAt(0);
@@ -446,7 +447,7 @@ namespace QuaviVex.Presentation
             if (!view.IsMyTurn) return false;
             // Bullets are usable only while ammo is below the maximum.
             if (Rules.IsBulletsFor(me, card.Def)) return me.Ammo < view.Config.MaxAmmo;
-            // Trip needs at least FanCost ammo.
+            // Volley needs at least FanCost ammo.
             if (card.Def.Effect == CardEffect.Volley) return me.Ammo >= view.Config.FanCost;
             // Dodge is never usable on the player's own turn.
             return card.Def.Effect != CardEffect.Dodge;
@@ -547,11 +548,11 @@ namespace QuaviVex.Presentation
             if (Inspected != null)
             {
                 Pose? target = default;
-                int sourceOf = EquipmentOwnerOf(Inspected);
-                if (sourceOf >= 0)
+                int owner = EquipmentOwnerOf(Inspected);
+                if (owner >= 0)
                 {
                     if (equipmentSlot.TryGetValue(Inspected.Card.Uid, out int slot))
-                        target = layout.EquipmentPose(SeatOf(sourceOf), slot);
+                        target = layout.EquipmentPose(SeatOf(owner), slot);
                 }
                 else if (IsDiscardTop(Inspected))
                     target = layout.DiscardPose(discardViews.Count - 1, Inspected.Card != null ? Inspected.Card.Uid : 0);
@@ -576,12 +577,12 @@ namespace QuaviVex.Presentation
                     seen.Add(c.Uid);
                     bool sameOwner = slotOwner.TryGetValue(c.Uid, out int prev) && prev == p.Id;
                     slotOwner[c.Uid] = p.Id;
-                    // Slot 0 belongs to gold cards; any other card keeps its slot only
+                    // Slot 0 belongs to weapon cards; any other card keeps its slot only
                     // while it stays with the same owner.
                     if (c.Def.Color == CardColor.Weapon) equipmentSlot[c.Uid] = 0;
                     else if (!sameOwner) equipmentSlot.Remove(c.Uid);
                     // The recorded slot is dropped if there is none, if slot 0 disagrees with the
-                    // card being gold, or if another of this owner's cards already holds it.
+                    // card being a weapon, or if another of this owner's cards already holds it.
                     if (!equipmentSlot.TryGetValue(c.Uid, out int recorded) || recorded == 0 != (c.Def.Color == CardColor.Weapon) || !used.Add(recorded))
                         equipmentSlot.Remove(c.Uid);
                 }
