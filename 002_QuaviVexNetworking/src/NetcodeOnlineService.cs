@@ -86,7 +86,7 @@ namespace QuaviVex.Networking
             // Read after Shutdown has bumped the counter, so this call owns the current number.
             // Any later Shutdown or Start makes it stale, and the checks below then drop this
             // attempt's results.
-            int my = attempt;
+            int myAttempt = attempt;
             PrepareHost(playerName);
             IsBusy = true;
             Status = "Setting up the game via Unity Relay…";
@@ -98,7 +98,7 @@ namespace QuaviVex.Networking
                 string code = await RelayService.Instance.GetJoinCodeAsync(allocation.AllocationId);
                 // Awaits above can finish after the player cancelled or started something else.
                 // Touching the transport or status then would override the newer attempt.
-                if (my != attempt) return; // cancelled while we were waiting
+                if (myAttempt != attempt) return; // cancelled while we were waiting
                 transport.SetRelayServerData(allocation.ToRelayServerData("dtls"));
                 if (!LaunchHost())
                 { Fail("Couldn't start the game via Relay."); return; }
@@ -110,18 +110,18 @@ namespace QuaviVex.Networking
             {
                 // A stale attempt's error must not show, and the finally below leaves IsBusy to
                 // whichever attempt is current.
-                if (my != attempt) return;
+                if (myAttempt != attempt) return;
                 Debug.LogWarning("[QuaviVex] Relay host failed: " + e);
                 Fail(RelaySignIn.Explain(e));
             }
-            finally { if (my == attempt) IsBusy = false; }
+            finally { if (myAttempt == attempt) IsBusy = false; }
         }
 
         /// <summary>Join an internet game with the host's join code.</summary>
         public async void StartClientWithCode(string playerName, string joinCode)
         {
             Shutdown();
-            int my = attempt;
+            int myAttempt = attempt;
             Client = new RemoteClient(SendToHost, playerName, ReconnectToken());
             // Null becomes empty, and spacing and case are normalised, so " ab12cd " and "AB12CD"
             // look up the same game.
@@ -132,7 +132,7 @@ namespace QuaviVex.Networking
             {
                 await RelaySignIn.EnsureAsync();
                 var allocation = await RelayService.Instance.JoinAllocationAsync(joinCode);
-                if (my != attempt) return;
+                if (myAttempt != attempt) return;
                 transport.SetRelayServerData(allocation.ToRelayServerData("dtls"));
                 if (!LaunchClient()) { Fail("Couldn't connect via Relay."); return; }
                 JoinCode = joinCode;
@@ -141,11 +141,11 @@ namespace QuaviVex.Networking
             }
             catch (Exception e)
             {
-                if (my != attempt) return;
+                if (myAttempt != attempt) return;
                 Debug.LogWarning("[QuaviVex] Relay join failed: " + e);
                 Fail(RelaySignIn.Explain(e, joining: true));
             }
-            finally { if (my == attempt) IsBusy = false; }
+            finally { if (myAttempt == attempt) IsBusy = false; }
         }
 
         // ---- start plumbing -----------------------------------------------------------
@@ -403,7 +403,7 @@ namespace QuaviVex.Networking
                     return "Couldn't reach the Unity Relay service. Are you connected to the internet?";
                 return "Unity Relay refused the request: " + relay.Reason;
             }
-            if (e is AuthenticationException || e is Unity.Services.Core.RequestFailedException)
+            if (e is AuthenticationException || e is RequestFailedException)
                 return "Signing in to Unity services failed. Check your internet connection.";
             return "The online service failed: " + e.Message;
         }

@@ -108,9 +108,9 @@ namespace QuaviVex.Steam
             {
                 // Cleared before joining so a launch-time join runs once. It waits here until a
                 // GameController exists, because JoinByCode needs it.
-                ulong j = pendingJoin;
+                ulong lobbyId = pendingJoin;
                 pendingJoin = 0;
-                JoinLobby(j);
+                JoinLobby(lobbyId);
             }
 
             // A host's code appears/disappears with the duel; reflect it in the lobby.
@@ -125,8 +125,7 @@ namespace QuaviVex.Steam
                 creating = true;
                 lobbyCode = code;
                 // A friends-only lobby with room for 8 members.
-                var call = SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeFriendsOnly, 8);
-                lobbyCreated.Set(call);
+                lobbyCreated.Set(SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeFriendsOnly, 8));
             }
             else if (code == null && lobby != CSteamID.Nil)
             {

@@ -159,7 +159,7 @@ namespace Unity.Netcode
         private void Update()
         {
             if (!IsListening) return;
-            int now = session;
+            int sessionAtStart = session;
             if (!isServer && !approved && !ClientConnecting()) return;
             while (listener != null && listener.Pending())
             {
@@ -170,13 +170,13 @@ namespace Unity.Netcode
                 BinaryPrimitives.WriteUInt64LittleEndian(approval, peer.Id);
                 Write(peer, 0, approval);
                 Raise(OnClientConnectedCallback, peer.Id);
-                if (now != session) return;
+                if (sessionAtStart != session) return;
             }
             for (int n = toSelf.Count; n > 0; n--)
             {
                 var (name, payload) = toSelf.Dequeue();
                 Deliver(name, ServerClientId, payload);
-                if (now != session) return;
+                if (sessionAtStart != session) return;
             }
             foreach (var peer in peers.ToArray())
             {
@@ -184,9 +184,9 @@ namespace Unity.Netcode
                 while (open && peer.Inbox.Count > 0)
                 {
                     open = Dispatch(peer, peer.Inbox.Dequeue());
-                    if (now != session) return;
+                    if (sessionAtStart != session) return;
                 }
-                if (!open) { Drop(peer); if (now != session) return; }
+                if (!open) { Drop(peer); if (sessionAtStart != session) return; }
             }
         }
 

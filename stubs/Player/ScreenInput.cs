@@ -173,8 +173,8 @@ namespace QuaviVex.Player
             {
                 if (e is not ScrollView list) continue;
                 var first = list.Children().FirstOrDefault();
-                float now = first == null ? 0f : list.worldBound.y - first.worldBound.y;
-                list.scrollOffset = new Vector2(0f, Math.Max(0f, now + lines * Line));
+                float scrolled = first == null ? 0f : list.worldBound.y - first.worldBound.y;
+                list.scrollOffset = new Vector2(0f, Math.Max(0f, scrolled + lines * Line));
                 return true;
             }
             return false;

@@ -278,7 +278,7 @@ namespace UnityEngine
         }
 
         /// <summary>All hits along the ray, nearest first.</summary>
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var hits = new List<RaycastHit>();
             foreach (Collider c in Runtime.FindAll<Collider>(FindObjectsInactive.Exclude))
@@ -291,8 +291,8 @@ namespace UnityEngine
             return hits.ToArray();
         }
 
-        /// <summary>Whether a capsule (segment a-b, radius r) touches any collider box.</summary>
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        /// <summary>Whether a capsule (segment start-end, of the given radius) touches any collider box.</summary>
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             foreach (Collider c in Runtime.FindAll<Collider>(FindObjectsInactive.Exclude))
             {

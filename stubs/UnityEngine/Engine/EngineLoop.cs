@@ -114,7 +114,7 @@ namespace UnityEngine.StandIn
             if (a == null) return;
             foreach (Action h in a.GetInvocationList())
             {
-                try { ((Action)h)(); } catch (Exception e) { Debug.LogException(e); }
+                try { h(); } catch (Exception e) { Debug.LogException(e); }
             }
         }
 

@@ -203,8 +203,7 @@ namespace UnityEngine
         {
             get
             {
-                Vector3 d = onUnitSphere;
-                return d * (float)Math.Pow(Next(), 1.0 / 3.0);
+                return onUnitSphere * (float)Math.Pow(Next(), 1.0 / 3.0);
             }
         }
 

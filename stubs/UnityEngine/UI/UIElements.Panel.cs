@@ -204,7 +204,7 @@ namespace UnityEngine.UIElements
         /// <summary>One panel update: pointer input, due scheduled items, repaint callbacks.</summary>
         internal void Tick()
         {
-            Pointer();
+            RoutePointer();
             var all = new List<VisualElement>();
             Collect(root, all);
             long now = ScheduledItem.NowMs;
@@ -230,7 +230,7 @@ namespace UnityEngine.UIElements
         }
 
         // The stand-in Mouse drives hover (PointerEnter/Leave) and left clicks, like Unity's runtime panel input.
-        void Pointer()
+        void RoutePointer()
         {
             Mouse mouse = Mouse.current;
             Vector2 s = mouse.position.ReadValue();

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace QuaviVex.Tests.Core
 {
-    /// <summary>One test per fault mended in Core; each fails with its mend undone.</summary>
+    /// <summary>Core rules that are easy to get wrong: bots' duel answers, negative seeds, the lucky-coin re-roll, bot codes, bot names.</summary>
     public class MendTests
     {
         static int Uid(Game g, int player, CardDef def) => g.Players[player].Hand.Last(c => c.Def == def).Uid;

@@ -110,19 +110,19 @@ namespace QuaviVex.Tests.Hud
             if (OverHud(run, p)) return (null, -1);
             int plate = input.PlateUnderPointer?.Invoke(ui) ?? -1;
             if (plate >= 0) return (null, plate);
-            CardView over = null;
-            SeatTarget below = null;
+            CardView card = null;
+            SeatTarget seat = null;
             if (Physics.Raycast(Camera.main.ScreenPointToRay(p), out var hit, 20f))
             {
-                over = hit.collider.GetComponentInParent<CardView>();
-                below = hit.collider.GetComponentInParent<SeatTarget>();
+                card = hit.collider.GetComponentInParent<CardView>();
+                seat = hit.collider.GetComponentInParent<SeatTarget>();
             }
-            var docked = table.IsInOwnHand(over) ? null : input.HotbarUnderPointer?.Invoke(ui);
-            if (docked != null) { over = docked; below = null; }
-            int owner = table.EquipmentOwnerOf(over);
-            int player = below != null ? table.Layout.PlayerAtSeat(below.SeatIndex, table.LocalId, table.PlayerCount)
-                : owner >= 0 && owner != table.LocalId ? owner : over != null ? table.OpponentOwnerOf(over) : -1;
-            return (over, player);
+            var docked = table.IsInOwnHand(card) ? null : input.HotbarUnderPointer?.Invoke(ui);
+            if (docked != null) { card = docked; seat = null; }
+            int owner = table.EquipmentOwnerOf(card);
+            int player = seat != null ? table.Layout.PlayerAtSeat(seat.SeatIndex, table.LocalId, table.PlayerCount)
+                : owner >= 0 && owner != table.LocalId ? owner : card != null ? table.OpponentOwnerOf(card) : -1;
+            return (card, player);
         }
 
         /// <summary>Moves the pointer to a spot where <paramref name="wanted"/> holds, checks it still holds

@@ -6,7 +6,7 @@ using G = QuaviVex.Core.Game;
 
 namespace QuaviVex.Tests.Hud
 {
-    /// <summary>Issue 6: a game played by hand through the HUD and the table, in the running player.</summary>
+    /// <summary>A game played by hand through the HUD and the table, in the running player.</summary>
     public class HudTests
     {
         /// <summary>Waits for a bot's turn and holds it still (the bots stop acting on their own); the bot gets these cards.</summary>

@@ -10,8 +10,8 @@ using Xunit;
 
 namespace QuaviVex.Tests.Presentation
 {
-    /// <summary>The log line (EventText) and the caption kind (ActionCaptions.KindOf) the renamed
-    /// switches give the events a real Core game emits, and the request sentences a live game asks.</summary>
+    /// <summary>The log line (EventText) and the caption kind (ActionCaptions.KindOf) for the events a
+    /// real Core game emits, and the request sentences a live game asks.</summary>
     public class CaptionTests
     {
         static readonly MethodInfo KindOfMethod = typeof(EventText).Assembly
