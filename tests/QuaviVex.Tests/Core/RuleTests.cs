@@ -8,7 +8,7 @@ using Xunit;
 namespace QuaviVex.Tests.Core
 {
     /// <summary>Core rules that are easy to get wrong: bots' duel answers, negative seeds, the lucky-coin re-roll, bot codes, bot names.</summary>
-    public class MendTests
+    public class RuleTests
     {
         static int Uid(Game g, int player, CardDef def) => g.Players[player].Hand.Last(c => c.Def == def).Uid;
 
