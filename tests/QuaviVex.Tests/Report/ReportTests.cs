@@ -65,11 +65,11 @@ namespace QuaviVex.Tests.Report
             foreach (var a in actions) process.StandardInput.WriteLine(a);
         }
 
-        /// <summary>Looks at the screen until <paramref name="text"/> shows; fails after 30 s.</summary>
+        /// <summary>Looks at the screen until <paramref name="text"/> shows; fails after 60 s (a busy machine can take long to start the player).</summary>
         public void Sees(string text)
         {
             var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < 30)
+            while (clock.Elapsed.TotalSeconds < 60)
             {
                 Do("screen");
                 Thread.Sleep(150);
